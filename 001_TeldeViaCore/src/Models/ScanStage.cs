@@ -1,0 +1,19 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using TeldeVia.Core.Models.ArtifactIntake;
+
+namespace TeldeVia.Core.Models;
+
+public enum ScanStage
+{
+    /// <summary>
+    /// Stages are listed in run order; Completed and Failed are the terminal ones.
+    /// </summary>
+    Starting,
+    Authenticating,
+    Authenticated,
+    CollectingMetadata,
+    CollectingPerformance,
+    Finalizing,
+    Completed,
+    Failed
+}
