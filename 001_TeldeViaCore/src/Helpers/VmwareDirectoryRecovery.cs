@@ -52,6 +52,36 @@ internal static class VmwareDirectoryRecovery
  /// Adding the separator keeps "C:\a" from matching "C:\ab".
  /// </summary>
  private static bool IsWithin(string path,string root)=>path.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(root))+Path.DirectorySeparatorChar,PathComparison);
+ /// <summary>
+ /// Moves the finished collection with the caller's move, retrying sharing and lock violations.
+ /// When the move still fails, and the disk is not full, the files are copied to a free folder
+ /// beside the destination instead, the source is kept, and what was copied is recorded in
+ /// VMwareHandoffRecovery.json and in the result's warnings. Returns where the data now is.
+ /// </summary>
+ internal static async Task<string> FinalizeAsync(string source,string destination,ScanResult result,ILogger logger,Func<string,string,Task<string>> move,CancellationToken token)
+ { Exception failure;
+   for(var attempt=0;;attempt++)
+   { try { return await move(source,destination).ConfigureAwait(false); }
+     catch(Exception ex) when(attempt<RetryDelays.Length && IsTransient(Original(ex))) { logger.LogWarning("VMware directory move hit a transient error ({Types}); retry {Attempt}",TypeChain(ex),attempt+1); await Task.Delay(RetryDelays[attempt],token).ConfigureAwait(false); }
+     catch(Exception ex) when(!IsDiskFull(Original(ex)) && Directory.Exists(source) && !IsWithin(destination,source)) { failure=ex; break; } }
+   var original=Original(failure); var target=AvailablePath(destination); var omitted=new ConcurrentBag<string>(); var copied=0; long bytes=0; var clock=Stopwatch.StartNew();
+   logger.LogWarning(failure,"VMware directory move failed ({Types}); copying the collection to {Target} and keeping the source",TypeChain(failure),target);
+   var before=Snapshot(source,file=>new FileInfo(file).Length,(file,_)=>omitted.Add(file));
+   foreach(var file in before.Where(file=>file.Length>=0))
+   { var copy=Path.Combine(target,Path.GetRelativePath(source,file.Path)); Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+     try { await CopyFileAsync(file.Path,copy,token).ConfigureAwait(false); copied++; bytes+=file.Length; }
+     catch(Exception ex) when((ex is IOException or UnauthorizedAccessException) && !IsDiskFull(ex)) { omitted.Add(file.Path); logger.LogWarning("VMware recovery copy left out a file ({Types})",TypeChain(ex)); } }
+   // A file that changed while it was copied may be torn, so it counts as omitted; the source keeps it.
+   var after=Snapshot(source,file=>new FileInfo(file).Length).ToDictionary(file=>file.Path,StringComparer.Ordinal);
+   foreach(var file in before.Where(file=>file.Length>=0 && (!after.TryGetValue(file.Path,out var now) || now!=file))) omitted.Add(file.Path);
+   var omittedFiles=omitted.Distinct(StringComparer.Ordinal).Select(file=>Path.GetRelativePath(source,file)).Order(StringComparer.Ordinal).ToArray();
+   var evidence=new VmwareHandoffEvidence(1,result.Id,"copy",copied,bytes,omittedFiles.Length,omittedFiles.Take(10).ToArray(),original.GetType().Name,original.HResult,true);
+   await File.WriteAllTextAsync(Path.Combine(target,"VMwareHandoffRecovery.json"),JsonSerializer.Serialize(evidence,VmwareHandoffJsonContext.Default.VmwareHandoffEvidence),token).ConfigureAwait(false);
+   logger.LogInformation("VMware recovery copy finished: {Copied} files, {Bytes} bytes, {Omitted} omitted in {Elapsed}",copied,bytes,omittedFiles.Length,clock.Elapsed);
+   AddWarning(result,omittedFiles.Length>0
+     ? $"{ScanPathHelper.VmwarePartialHandoffWarningPrefix} {copied} file(s); {omittedFiles.Length} file(s) could not be copied and remain in the original folder."
+     : $"VMware directory handoff recovered by copying {copied} file(s); the original folder was kept.");
+   return target; }
  private static void AddWarning(ScanResult result,string message)
  { result.HasNonFatalWarnings=true; result.ScanMessage=string.IsNullOrWhiteSpace(result.ScanMessage)?message:result.ScanMessage+Environment.NewLine+message; }
 }

@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.XPath;
-using TeldeVia.Core.Models.Process;
 
 namespace TeldeVia.Core.Helpers;
 

@@ -365,7 +365,7 @@ public static class LoggingServiceCollectionExtensions
     private static void ApplySeqOverrides(SeqOptions seqOptions, string logDirectory)
     {
         // A missing or unreadable file leaves the configured options as they are.
-        if (!SeqSettingsFile.TryLoad(logDirectory, out var uiSettings) || uiSettings is null)
+        if (!SeqSettingsFile.TryLoad(logDirectory, out InsightsSettings? uiSettings) || uiSettings is null)
         {
             return;
         }

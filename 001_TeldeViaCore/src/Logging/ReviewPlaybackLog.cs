@@ -46,6 +46,6 @@ public static class ReviewPlaybackLog
 
         UserVisibleScan subject = UserVisibleLog.ForScanFolder(Path.Join(collectedRoot, entry));
         UserVisibleLog.Write(
-            "outcome", title, subject: subject, outcome: outcome);
+            "outcome", title, scan: subject, outcome: outcome);
     }
 }

@@ -29,7 +29,7 @@ public static partial class ScanRowPlaybackLog
         Rows.AddOrUpdate(row, state);
         row.PropertyChanged += state.OnChanged;
         UserVisibleLog.Write(
-            "outcome", "Scan started", message: row.Name, subject: ToScan(row));
+            "outcome", "Scan started", text: row.Name, scan: ToScan(row));
     }
 
     public static void Unwatch(ScanTask row)
@@ -110,8 +110,8 @@ public static partial class ScanRowPlaybackLog
     private static void WriteFinished(ScanTask row, TimeSpan? duration, string? outcome = null) => UserVisibleLog.Write(
         "outcome",
         "Scan finished",
-        message: row.Message,
-        subject: ToScan(row),
+        text: row.Message,
+        scan: ToScan(row),
         outcome: outcome ?? ShownOutcome(row.Status, row.Canceled, row.Message),
         duration: duration);
 
@@ -234,7 +234,7 @@ public static partial class ScanRowPlaybackLog
         }
 
         private void WriteRow() => UserVisibleLog.Write(
-            "status", row.Status, message: row.Message, subject: ToScan(row));
+            "status", row.Status, text: row.Message, scan: ToScan(row));
 
         private bool IsNewWording(string? status)
         {

@@ -367,6 +367,28 @@ internal sealed partial class SensitiveDataRedactingSink : ILogEventSink, IDispo
             && global::TeldeVia.Core.Helpers.Keygen.LicenseKeyHelper.IsCanonicalMaskedForLogging(maskedKey);
     }
 
+    /// <summary>
+    /// Compares the name without case, underscores, dashes, dots or spaces, so "api_key", "ApiKey"
+    /// and "X-Api-Key" read alike: a listed name, or a name ending in a listed suffix, is
+    /// sensitive. Only the first MaxPropertyNameLength characters are looked at.
+    /// </summary>
+    private static bool IsSensitivePropertyName(string? propertyName)
+    {
+        if (string.IsNullOrEmpty(propertyName))
+            return false;
+
+        var normalized = new System.Text.StringBuilder(Math.Min(propertyName.Length, MaxPropertyNameLength));
+        foreach (char c in propertyName.AsSpan(0, Math.Min(propertyName.Length, MaxPropertyNameLength)))
+        {
+            if (c is not ('_' or '-' or '.' or ' '))
+                normalized.Append(char.ToLowerInvariant(c));
+        }
+
+        string name = normalized.ToString();
+        return SensitivePropertyNames.Contains(name, StringComparer.Ordinal)
+            || SensitivePropertySuffixes.Any(suffix => name.EndsWith(suffix, StringComparison.Ordinal));
+    }
+
     private static bool IsSensitiveStructureProperty(string? typeTag, string propertyName) =>
         string.Equals(typeTag, "ScanConfig", StringComparison.Ordinal)
         && (string.Equals(propertyName, nameof(Models.ScanConfig.Hostname), StringComparison.Ordinal)

@@ -74,11 +74,15 @@ public static partial class UserVisibleLog
         Write(Navigation, screen, null);
     }
 
-    /// <summary>Writes one user-visible event with its context properties; never throws except on out of memory.</summary>
-    public static void Write(
+    /// <summary>The same event named as a notice's source, message and body.</summary>
+    public static bool Write(string source, string? message, string? body, string? severity) =>
+        Write(source, message, body, severity, buttons: null);
+
+    /// <summary>Writes one user-visible event with its context properties; never throws except on out of memory. False when it could not be written.</summary>
+    public static bool Write(
         string kind,
         string? title,
-        string? text,
+        string? text = null,
         string? severity = null,
         string? buttons = null,
         string? choice = null,
@@ -102,9 +106,11 @@ public static partial class UserVisibleLog
                     ? Math.Round(since.TotalSeconds, 1).ToString(CultureInfo.InvariantCulture)
                     : string.Empty)
                 .Information(MessageTemplate, kind, CurrentScreen, Clean(title), Clean(text));
+            return true;
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
+            return false;
         }
     }
 

@@ -204,7 +204,7 @@ public static class TlsHandshakeClassifier
         // This is the fallback for any handshake failure not placed above. It still carries a
         // native code if one was found.
         return new TlsHandshakeFailure(
-            TlsHandshakeFailureKind.ClosedBeforeCompletion,
+            TlsHandshakeFailureKind.ClosedDuringHandshake,
             nativeCode is { } closed ? Hex(closed) : null,
             null);
     }

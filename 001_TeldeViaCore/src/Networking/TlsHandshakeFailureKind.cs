@@ -12,5 +12,6 @@ public enum TlsHandshakeFailureKind
     RefusedByPeer,
     NoCommonProtocol,
     CertificateRejected,
-    ClosedDuringHandshake
+    ClosedDuringHandshake,
+    NotHandshake
 }

@@ -720,7 +720,7 @@ public class BlobService
     CancellationToken cancellationToken)
   {
     var destinationPath = await this._fileDialogService.ShowSaveFileDialogAsync(
-      fileName: blobName,
+      defaultFileName: blobName,
       defaultExtension: ".wool",
       filter: "Wool files (*.wool)|*.wool|All files (*.*)|*.*");
 

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using Serilog;
 using Microsoft.Extensions.Logging;
-using TeldeVia.Core.Configuration;
 
 namespace TeldeVia.Core.Logging.Extensions;
 

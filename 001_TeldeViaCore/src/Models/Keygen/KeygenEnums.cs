@@ -84,5 +84,6 @@ public enum ValidationCode
     /// through the same type.
     /// </summary>
     FAILED,
-    NO_INTERNET
+    NO_INTERNET,
+    SERVICE_UNAVAILABLE
 }

@@ -12,5 +12,5 @@ public interface IFileDialogService
     /// <param name="defaultExtension">Default extension.</param>
     /// <param name="filter">File type filter.</param>
     /// <returns>Selected file path.</returns>
-    ValueTask<string> ShowSaveFileDialogAsync(string defaultFileName, string defaultExtension, string filter);
+    ValueTask<string?> ShowSaveFileDialogAsync(string defaultFileName, string defaultExtension, string filter);
 }
