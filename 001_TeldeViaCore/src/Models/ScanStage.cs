@@ -15,5 +15,20 @@ public enum ScanStage
     CollectingPerformance,
     Finalizing,
     Completed,
-    Failed
+    Failed,
+    // The stages the collectors report on their way.
+    WaitingInQueue,
+    CheckingAccess,
+    Connecting,
+    DetectingModule,
+    Test,
+    Scan,
+    Collect,
+    Collecting,
+    CollectingData,
+    Parsing,
+    Writing,
+    Packaging,
+    RemoteReadyToDownload,
+    Importing
 }

@@ -11,7 +11,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 using System.Text.Json.Serialization;
 using Microsoft.Win32;
-using TeldeVia.Core.Http;
 
 namespace TeldeVia.DataCollection.Networking;
 

@@ -33,7 +33,7 @@ namespace TeldeVia.DataCollection.Storage
             _storageCancellation = storageLinkedCts;
             _storageFailure = null;
             _scanCancellation = storageLinkedCts.Token;
-            progress?.Report(new ScanProgress("NetApp", scanConfig?.Hostname ?? string.Empty, ScanStage.Start, null));
+            progress?.Report(new ScanProgress("NetApp", scanConfig?.Hostname ?? string.Empty, ScanStage.Starting, null));
             ScanTask scanStatus = new ScanTask
             {
                 Name = scanConfig?.Hostname ?? string.Empty,

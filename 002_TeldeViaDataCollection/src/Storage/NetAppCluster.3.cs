@@ -234,7 +234,7 @@ namespace TeldeVia.DataCollection.Storage;
             string logMessage)
         {
             _logger.LogInformation(logMessage);
-            progress?.Report(new ScanProgress("NetApp", scanConfig.Hostname ?? string.Empty, ScanStage.Complete, null));
+            progress?.Report(new ScanProgress("NetApp", scanConfig.Hostname ?? string.Empty, ScanStage.Completed, null));
 
             ui.Now("Finalizing", "100% - Finalizing scan data...");
 

@@ -1,0 +1,25 @@
+using System.Runtime.CompilerServices;
+using TeldeVia.Core.Helpers;
+
+namespace TeldeVia.Tests;
+
+/// <summary>
+/// Points TELDEVIA_DATA_DIR at a fresh temp folder before any test touches ApplicationPaths, so
+/// every job writes under it; NewFolder makes a scratch folder for a test's input.
+/// </summary>
+internal static class TestDataRoot
+{
+    [ModuleInitializer]
+    internal static void Initialize() =>
+        Environment.SetEnvironmentVariable("TELDEVIA_DATA_DIR",
+            Path.Combine(Path.GetTempPath(), "teldevia-tests-" + Guid.NewGuid().ToString("N")[..8]));
+
+    public static string Root => ApplicationPaths.BaseDataPath;
+
+    public static string NewFolder(string name)
+    {
+        string path = Path.Combine(Path.GetTempPath(), "teldevia-input-" + Guid.NewGuid().ToString("N")[..8], name);
+        Directory.CreateDirectory(path);
+        return path;
+    }
+}
