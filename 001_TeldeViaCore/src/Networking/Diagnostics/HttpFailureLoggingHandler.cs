@@ -5,19 +5,23 @@ namespace TeldeVia.Core.Networking.Diagnostics;
 
 /// <summary>
 /// First handler of a module client: logs each failed request (4xx/5xx, or an exception) with the
-/// method, the path without its query, the status and the response's safe header diagnostics.
-/// The host is described, never logged.
+/// method, the path without its query (left out when paths are redacted), the status and the
+/// response's safe header diagnostics. The host is described, never logged.
 /// </summary>
 public sealed class HttpFailureLoggingHandler : DelegatingHandler
 {
     private readonly ILogger _logger;
     private readonly string _clientName;
+    private readonly bool _redactPaths;
 
-    public HttpFailureLoggingHandler(ILogger logger, string clientName)
+    public HttpFailureLoggingHandler(ILogger logger, string clientName, bool redactPaths = false)
     {
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         _clientName = clientName;
+        _redactPaths = redactPaths;
     }
+
+    private string? PathOf(HttpRequestMessage request) => _redactPaths ? "(redacted)" : request.RequestUri?.AbsolutePath;
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
@@ -28,7 +32,7 @@ public sealed class HttpFailureLoggingHandler : DelegatingHandler
             {
                 _logger.LogWarning(
                     "{Client}: HTTP {Method} {Path} on {Host} returned {StatusCode}. Diagnostics={@Diagnostics}",
-                    _clientName, request.Method, request.RequestUri?.AbsolutePath, HostLogText.Describe(request.RequestUri?.Host),
+                    _clientName, request.Method, PathOf(request), HostLogText.Describe(request.RequestUri?.Host),
                     (int)response.StatusCode, SafeHttpResponseDiagnostics.Capture(response));
             }
 
@@ -38,7 +42,7 @@ public sealed class HttpFailureLoggingHandler : DelegatingHandler
         {
             _logger.LogWarning(
                 "{Client}: HTTP {Method} {Path} on {Host} failed. ExceptionType={ExceptionType}",
-                _clientName, request.Method, request.RequestUri?.AbsolutePath, HostLogText.Describe(request.RequestUri?.Host), ex.GetType().Name);
+                _clientName, request.Method, PathOf(request), HostLogText.Describe(request.RequestUri?.Host), ex.GetType().Name);
             throw;
         }
     }
