@@ -197,7 +197,7 @@ namespace TeldeVia.Core.Services
             await ScanPathHelper.DeleteDirectoryRecursiveAsync(path, maxRetries, delayMs, cancellationToken);
         }
 
-        public async Task<string> FinalizeScanDirectoryAsync(string dataCollectionPath, string dataInsightsPath, bool isSuccessful, bool moveOnSuccess)
+        public async Task<string> FinalizeScanDirectoryAsync(string dataCollectionPath, string dataInsightsPath, bool isSuccessful = true, bool moveOnSuccess = true)
         {
             return await ScanPathHelper.MoveToCollectedAsync(dataCollectionPath, dataInsightsPath, isSuccessful, moveOnSuccess);
         }
