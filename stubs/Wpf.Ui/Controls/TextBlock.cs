@@ -1,0 +1,8 @@
+// Stand-in for the WPF-UI package (Wpf.Ui), written from the calls of TeldeVia's WPF program,
+// because the package is not served here.
+namespace Wpf.Ui.Controls;
+
+/// <summary>A WPF text block.</summary>
+public class TextBlock : System.Windows.Controls.TextBlock
+{
+}
