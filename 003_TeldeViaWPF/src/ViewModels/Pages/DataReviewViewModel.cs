@@ -804,7 +804,7 @@ namespace TeldeVia.WPF.ViewModels.Pages
                 string? heldScans = null;
                 try
                 {
-                    ReviewMoveResult move = await _scanDirectoryManager.MoveReviewedScansAsync(dataInsightsPath, reviewedBasePath, ct: _lifetimeCts.Token, recentUnredacted: _unredactedFiles).ConfigureAwait(false);
+                    ReviewMoveResult move = await _scanDirectoryManager.MoveReviewedScansAsync(dataInsightsPath, reviewedBasePath, null, _lifetimeCts.Token, _unredactedFiles).ConfigureAwait(false);
 
                     ReviewPlaybackLog.Approved(move, dataInsightsPath!);
 
@@ -931,10 +931,10 @@ namespace TeldeVia.WPF.ViewModels.Pages
             using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(_lifetimeCts.Token);
 
             var options = new ScanOptions(
-                IPAddresses: false,
-                DomainNames: false,
-                CustomString: customSearch,
-                CustomRegexPattern: null
+                SearchIp: false,
+                SearchDomain: false,
+                CustomLiteral: customSearch,
+                CustomRegex: null
             );
 
             var scanPath = _scanDirectoryManager.CollectedBasePath;
