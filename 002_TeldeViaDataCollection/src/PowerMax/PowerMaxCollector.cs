@@ -3,7 +3,7 @@ using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using Microsoft.Extensions.Logging;
-using TeldeVia.Core.Constants;
+using TeldeVia.DataCollection.Storage;
 using TeldeVia.Core.Models;
 using TeldeVia.Core.Utilities;
 
