@@ -90,15 +90,15 @@ sealed class XlsxAtomicFile : IAsyncDisposable
         {
             foreach (XlsxAtomicFile file in files)
             {
-                if (File.Exists(file._finalPath))
+                if (System.IO.File.Exists(file._finalPath))
                 {
                     string backupPath = file._finalPath + ".previous-"
                         + Guid.NewGuid().ToString("N")[..8];
-                    File.Move(file._finalPath, backupPath);
+                    System.IO.File.Move(file._finalPath, backupPath);
                     replaced.Add((file._finalPath, backupPath));
                 }
 
-                File.Move(file._temporaryPath, file._finalPath);
+                System.IO.File.Move(file._temporaryPath, file._finalPath);
                 file._committed = true;
                 committed.Add(file);
             }
@@ -117,7 +117,7 @@ sealed class XlsxAtomicFile : IAsyncDisposable
                 {
                     // Restore failures are swallowed so the remaining backups are still attempted
                     // and the original exception survives.
-                    File.Move(backupPath, finalPath, overwrite: true);
+                    System.IO.File.Move(backupPath, finalPath, overwrite: true);
                 }
                 catch (Exception ex) when (
                     ex is IOException or UnauthorizedAccessException)
@@ -180,7 +180,7 @@ sealed class XlsxAtomicFile : IAsyncDisposable
     {
         try
         {
-            File.Delete(path);
+            System.IO.File.Delete(path);
         }
         catch (Exception ex) when (
             ex is IOException or UnauthorizedAccessException)

@@ -14,7 +14,9 @@ internal enum XlsxCellKind
     FormulaString,
     Boolean,
     Error,
-    IsoDate
+    IsoDate,
+    /// <summary>A cell with no type attribute is read as a number, so a blank one is of no kind.</summary>
+    None = Number
 }
 
 #pragma warning restore CA1852

@@ -4,18 +4,6 @@ using System.Runtime.CompilerServices;
 
 namespace TeldeVia.DataCollection.Workbooks;
 
-/// <summary>Classification of a worksheet cell.</summary>
-internal enum XlsxCellKind
-{
-    Blank,
-
-    Number,
-
-    Logical,
-
-    Text,
-}
-
 /// <summary>A formula attached to a cell, as written by the source system.</summary>
 internal sealed record XlsxFormula(string Text, string? Type, string? Reference, string? SharedIndex);
 
@@ -38,15 +26,6 @@ internal sealed class XlsxRow(int rowIndex, IReadOnlyList<XlsxCell> cells, bool 
     public IReadOnlyList<XlsxCell> Cells { get; } = cells;
 
     public bool Hidden { get; } = hidden;
-}
-
-/// <summary>Shape of a sheet part.</summary>
-internal enum XlsxSheetKind
-{
-    Worksheet,
-    ChartSheet,
-
-    Placeholder,
 }
 
 /// <summary>Workbook catalogue entry for one sheet.</summary>

@@ -13,5 +13,7 @@ internal enum XlsxNumberFormatKind
     Date,
     DateTime,
     Time,
-    Elapsed
+    Elapsed,
+    /// <summary>A plain number format: no date or time rendering.</summary>
+    None = Number
 }

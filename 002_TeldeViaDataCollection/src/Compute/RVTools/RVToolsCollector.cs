@@ -2,7 +2,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System.Text.Json;
 using TeldeVia.Core;
-using TeldeVia.Core.Enums;
 using TeldeVia.Core.Interfaces.Compute;
 using TeldeVia.Core.Models;
 using TeldeVia.Core.Models.Compute;
@@ -170,7 +169,7 @@ public sealed partial class RVToolsCollector(ILogger<RVToolsCollector> log) : IR
         {
             // File.Delete does nothing for a missing file, so a first publish passes through here
             // without error.
-            File.Delete(path);
+            System.IO.File.Delete(path);
         }
         var files = new List<XlsxAtomicFile>(sourcePaths.Length);
         try
@@ -213,7 +212,7 @@ public sealed partial class RVToolsCollector(ILogger<RVToolsCollector> log) : IR
             }
             // File.Copy is synchronous, so it runs on the thread pool to avoid blocking the
             // caller.
-            await Task.Run(() => File.Copy(filePath, destPath, overwrite: true), ct);
+            await Task.Run(() => System.IO.File.Copy(filePath, destPath, overwrite: true), ct);
         }
     }
 }

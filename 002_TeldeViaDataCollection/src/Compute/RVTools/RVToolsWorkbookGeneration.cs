@@ -16,5 +16,6 @@ internal enum RVToolsCellMask : byte
     /// <summary>
     /// 3 equals LicenseKey | EmbeddedLicenseKeys, so it masks both bits.
     /// </summary>
-    KeyShapedText = 3
+    KeyShapedText = 3,
+    LicenseLikeValue = 1 << 2
 }

@@ -166,7 +166,7 @@ internal static class RVToolsWorkbookParser {
         RVToolsCellLedgerWriter? ledger,
         InventoryCounts counts,
         CancellationToken ct) {
-        using IEnumerator<XlsxRow> enumerator = workbook.ReadRows(sheet, ct: ct).GetEnumerator();
+        using IEnumerator<XlsxRow> enumerator = workbook.ReadRows(sheet, cancellationToken: ct).GetEnumerator();
         // No property is written, so a completely empty sheet is absent from the JSON rather than
         // an empty array.
         if (!enumerator.MoveNext()) {
@@ -191,10 +191,10 @@ internal static class RVToolsWorkbookParser {
 
             // A header-less host sheet still masks at key shape.
             RVToolsCellMask fallback = RVToolsLicenseMasking.IsHostSheet(sheet.Name) ? RVToolsCellMask.KeyShapedText : RVToolsCellMask.None;
-            rowLedger?.WriteRow(firstRow, null, headerRow: false, licenseFallback: false, fallback);
+            rowLedger?.WriteRow(firstRow, null, isHeader: false, withholdBeyondHeader: false, fallback);
             while (enumerator.MoveNext()) {
                 ct.ThrowIfCancellationRequested();
-                rowLedger?.WriteRow(enumerator.Current, null, headerRow: false, licenseFallback: false, fallback);
+                rowLedger?.WriteRow(enumerator.Current, null, isHeader: false, withholdBeyondHeader: false, fallback);
             }
 
             return;
@@ -269,7 +269,7 @@ internal static class RVToolsWorkbookParser {
         RVToolsCellMask[]? ledgerMasks = hostSheet
             ? Array.ConvertAll(masks!, mask => mask == RVToolsCellMask.None ? RVToolsCellMask.KeyShapedText : mask)
             : masks;
-        licenseLedger?.WriteRow(firstRow, ledgerMasks, headerRow: true, licenseSheet, fallbackSentinel);
+        licenseLedger?.WriteRow(firstRow, ledgerMasks, isHeader: true, licenseSheet, fallbackSentinel);
 
         // The property name is the raw sheet name; sheet names are not masked.
         jw.WritePropertyName(sheet.Name);
@@ -281,7 +281,7 @@ internal static class RVToolsWorkbookParser {
 
             // The ledger receives the raw row with column masks before the JSON rendering for the
             // same row.
-            licenseLedger?.WriteRow(row, masks, headerRow: false, licenseSheet, fallbackSentinel);
+            licenseLedger?.WriteRow(row, masks, isHeader: false, licenseSheet, fallbackSentinel);
 
             bool allEmpty = true;
             cursor = 0;

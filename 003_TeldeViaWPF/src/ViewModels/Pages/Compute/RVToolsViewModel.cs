@@ -232,7 +232,7 @@ public partial class RVToolsViewModel : ScanPageViewModelBase
                 SiteTextEntered,
                 ProjectTextEntered,
                 licenseFileData?.License?.Key ?? "",
-                EnrichWithLicenseInformation: true);
+                MoveOnSuccess: true);
 
             // The token is cancelled only by Dispose, so leaving the page stops the conversion and
             // the error path below handles the resulting exception.
