@@ -101,7 +101,7 @@ namespace TeldeVia.Core.Scanning
         /// <summary>
         /// Creates an enhanced decision to skip with classification.
         /// </summary>
-        public static new EnhancedReparsePointDecision Skip(string reason, uint tag) => new()
+        public static new EnhancedReparsePointDecision Skip(string reason, uint tag = 0) => new()
         {
             ShouldFollow = false,
             LinkTarget = null,

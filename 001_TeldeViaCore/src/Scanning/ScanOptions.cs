@@ -16,5 +16,6 @@ public enum ReparseScope
     /// </summary>
     None,
     Local,
-    All
+    All,
+    DfsOnly
 }

@@ -50,7 +50,7 @@ public static class DefaultSafeModes
         IncludeOwnerInfo = true,
         ReparsePointOptions = new ReparsePointOptions
         {
-            Scope = ReparseScope.AllInScope,
+            Scope = ReparseScope.All,
             AllowedTags = ReparseTags.AllKnownTags,
             MaxLinkDepth = 3,
             ResolveLinks = true

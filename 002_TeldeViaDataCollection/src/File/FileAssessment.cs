@@ -232,8 +232,9 @@ public class FileAssessment : IDisposable
 
                     // 3) Create Schema - use IF NOT EXISTS to preserve existing tables
                     TaskLogger.Information("Ensuring database schema is up-to-date...");
-                    // Every CREATE is IF NOT EXISTS, so running this against an existing file
-                    // keeps its data and adds only missing tables. No columns are altered.
+                    // Every table CREATE is IF NOT EXISTS and the macros are OR REPLACE, so running
+                    // this against an existing file keeps its data and adds only missing tables.
+                    // No columns are altered.
                     CreateDatabaseSchema(command);
                 }
             }
@@ -331,6 +332,14 @@ public class FileAssessment : IDisposable
 
                 TaskLogger.Information($"Detected UNC path: {selectedDrive}. Validating path format.");
 
+                // The share connection calls exist only on Windows; elsewhere the scan fails here
+                // with the reason, before anything is connected or written.
+                if (!OperatingSystem.IsWindows())
+                {
+                    throw new PlatformNotSupportedException(
+                        $"Scanning the SMB share {selectedDrive} needs Windows. On this system, mount the share and scan the mounted folder instead.");
+                }
+
                 // The format check only requires at least two non-empty segments, for example
                 // "\\server\share". A bare "\\server" is rejected before any connection attempt.
                 if (!IsValidUncPathForShare(selectedDrive))
@@ -388,7 +397,7 @@ public class FileAssessment : IDisposable
                 connectionString,
                 scanId,
                 scanStatus,
-                driveSizeBytes: _collectedDriveInfo.UsedSpaceBytes,
+                totalDataSizeBytes: _collectedDriveInfo.UsedSpaceBytes,
                 includeRelativePath,
                 includeFileName,
                 includeOwnerInfo,
@@ -1344,9 +1353,9 @@ public class FileAssessment : IDisposable
                 properties TEXT
             )",
 
-                    @"CREATE MACRO days_since_epoch(unix_timestamp) AS unix_timestamp / 86400;",
+                    @"CREATE OR REPLACE MACRO days_since_epoch(unix_timestamp) AS unix_timestamp / 86400;",
 
-                    @"CREATE MACRO date_from_days(days) AS 
+                    @"CREATE OR REPLACE MACRO date_from_days(days) AS 
             DATE_ADD(DATE '1970-01-01', INTERVAL (days || ' days')::INTERVAL);"
                 };
 

@@ -50,14 +50,14 @@ public class FileAssessmentAdapter : IFileAssessment
         // One FileAssessment per output directory, disposed at the end of this call.
         using var fileAssessment = new FileAssessment(_scanManager, outputDirectory, _concurrencyGate);
         var finalScanResult = await fileAssessment.ScanDriveAsync(
-            server: "localhost",
+            hostname: "localhost",
+            remotePort: "",
             username: "",
             password: "",
-            databasePath: "",
-            outputDirectory: outputDirectory,
-            drive: drive,
-            groupId: 0,
-            appId: 0,
+            directoryPath: outputDirectory,
+            selectedDrive: drive,
+            scanIndex: 0,
+            scanDuration: 0,
             includeRelativePath: true,
             includeFileName: true,
             includeOwnerInfo: options.IncludeOwnerInfo,

@@ -8,8 +8,8 @@ namespace TeldeVia.DataCollection.File;
 public sealed class MacFileScanner : UnixFileScanner
 {
     /// <summary>
-    /// Adds no overrides, so all scanning behaviour comes from UnixFileScanner. Only the startup
-    /// log line sets it apart from the base.
+    /// Scanning behaviour comes from UnixFileScanner; the overrides below give no owner, skip
+    /// /dev and mark dot-names hidden.
     /// </summary>
     public MacFileScanner(
         ILogger logger,
@@ -34,4 +34,13 @@ public sealed class MacFileScanner : UnixFileScanner
     {
         _logger.Information("MacFileScanner initialized");
     }
+
+    protected override string? GetFileOwner(string fullPath) => null;
+
+    protected override bool ShouldExcludeFileSystem(string path) =>
+        path.TrimEnd('/') == "/dev" || path.StartsWith("/dev/", StringComparison.Ordinal);
+
+    protected override System.IO.FileAttributes GetExtendedAttributes(string fullPath, bool isDirectory) =>
+        (isDirectory ? System.IO.FileAttributes.Directory : System.IO.FileAttributes.Normal)
+        | (System.IO.Path.GetFileName(fullPath).StartsWith('.') ? System.IO.FileAttributes.Hidden : 0);
 }

@@ -177,7 +177,7 @@ public class ReparsePointManager : IDisposable
             // The target is classified even when the scope setting permits remote targets, because
             // IsLocal is reported in the approved decision.
             var isLocal = IsWithinScope(linkTarget);
-            if (!isLocal && _options.Scope == ReparseScope.LocalVolumeOnly)
+            if (!isLocal && _options.Scope == ReparseScope.Local)
                 return EnhancedReparsePointDecision.Skip("Target is not local", tag);
 
             var resolvedTarget = linkTarget;

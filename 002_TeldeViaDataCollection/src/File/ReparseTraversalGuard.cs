@@ -39,6 +39,9 @@ internal sealed class ReparseTraversalGuard
     private readonly record struct DirectoryIdentity(uint VolumeSerial, ulong FileIndex, string FinalPath);
 
     private readonly DirectoryIdentity? _root;
+
+    /// <summary>False when the scan root could not be opened; links are then admitted unguarded.</summary>
+    internal bool IsRootResolved => _root is not null;
     private readonly string _rootWalkPath;
     /// <summary>
     /// The span lookups let TryFindNearest probe parent prefixes as slices without allocating a

@@ -712,7 +712,7 @@ namespace TeldeVia.DataCollection.File
                 // If FileInfo reports no LinkTarget, the final target of the whole chain is
                 // resolved instead. Any failure returns null, and the caller stores that as an
                 // empty string.
-                return fi.LinkTarget ?? File.ResolveLinkTarget(path.ToString(), returnFinalTarget: true)?.FullName;
+                return fi.LinkTarget ?? System.IO.File.ResolveLinkTarget(path.ToString(), returnFinalTarget: true)?.FullName;
             }
             catch (Exception ex)
             {
@@ -855,7 +855,7 @@ namespace TeldeVia.DataCollection.File
         private void DatabaseWriterLoop(BlockingCollection<ScannedFileInfo> scannedFiles)
         {
             // The connection is opened for the writer's whole lifetime and closed in the finally
-            // block. The batch handler receives it but currently only updates counters.
+            // block.
             using var connection = new DuckDBConnection(_connectionString);
             try
             {
@@ -903,7 +903,7 @@ namespace TeldeVia.DataCollection.File
         }
 
         /// <summary>
-        /// Records one batch in the scan result counters.
+        /// Appends one batch to file_info, then records it in the scan result counters.
         /// </summary>
         private void ProcessBatchWithRetry(
             DuckDBConnection connection,
@@ -911,9 +911,10 @@ namespace TeldeVia.DataCollection.File
         {
             try
             {
+                FileInfoTable.AppendRows(connection, _scanId, System.Runtime.InteropServices.CollectionsMarshal.AsSpan(batch));
                 var successfulInserts = batch.Count;
-                // TotalInserted grows by the batch size. This is the value the monitor samples as
-                // inserted rows.
+                // TotalInserted grows by the batch size once the rows are appended. This is the
+                // value the monitor samples as inserted rows.
                 _fileScanResult.AddBatch(successfulInserts);
             }
             catch (Exception ex)

@@ -594,13 +594,13 @@ public partial class NetworkFileAssessmentViewModel : ScanPageViewModelBase, INa
 
                 return await networkFileAssessment.ScanDriveAsync(
                     hostname: Hostname,
-                    domain: null,
+                    remotePort: null,
                     username: UseWindowsAuthentication ? null : Username,
                     password: UseWindowsAuthentication ? null : Password,
-                    dataCollectionPath: dataCollectionPath,
-                    driveToScan: selectedDrive,
-                    type: indexScan,
-                    durationInMinutes: duration,
+                    directoryPath: dataCollectionPath,
+                    selectedDrive: selectedDrive,
+                    scanIndex: indexScan,
+                    scanDuration: duration,
                     includeRelativePath: IncludeRelativePath,
                     includeFileName: IncludeFileName,
                     includeOwnerInfo: IncludeOwnerInfo,
@@ -645,7 +645,7 @@ public partial class NetworkFileAssessmentViewModel : ScanPageViewModelBase, INa
             dataCollectionPath,
             dataInsightsPath,
             scanResult.IsSuccessful,
-            logRetentionEnabled: true,
+            moveOnSuccess: true,
             _logger);
 
         // The result records wherever the data actually ended up, which may still be the
