@@ -1,3 +1,5 @@
+using System.Net;
+
 namespace TeldeVia.Core.Auth;
 
 /// <summary>Authentication scheme applied by a session.</summary>
@@ -25,4 +27,10 @@ public interface IAuthSession : IAsyncDisposable
     /// Adds this session's credentials to one outgoing request; it is called once for each request.
     /// </summary>
     void Apply(HttpRequestMessage request);
+
+    /// <summary>
+    /// Tells the session how the server answered a request it decorated (e.g. 401), so a session
+    /// that can sign in again does so before the next Apply; one that can't ignores it.
+    /// </summary>
+    void Advance(HttpStatusCode status) { }
 }

@@ -150,7 +150,7 @@ internal static class PowerMaxLiveAccessPreflight
 
         // Timeouts are checked first, so a timed-out TLS handshake is reported as a timeout rather
         // than a certificate problem.
-        if (ScanError.Classify(ex) == ScanFailureKind.ConnectionSecurity)
+        if (ScanError.Classify(ex) == ScanFailureKind.TlsError)
         {
             return new PowerMaxLiveStopException(
                 PowerMaxLiveStop.Certificate,
@@ -242,6 +242,6 @@ internal static class PowerMaxLiveAccessPreflight
         // One object holds both lists, so the file always has a checks key and a gaps key, even
         // when either list is empty.
         string json = JsonSerializer.Serialize(new { checks, gaps }, JsonOptions);
-        await File.WriteAllTextAsync(Path.Join(directory, "powermax_live_access_preflight.json"), json, ct).ConfigureAwait(false);
+        await System.IO.File.WriteAllTextAsync(Path.Join(directory, "powermax_live_access_preflight.json"), json, ct).ConfigureAwait(false);
     }
 }

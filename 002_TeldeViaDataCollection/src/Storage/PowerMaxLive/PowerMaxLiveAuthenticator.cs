@@ -29,9 +29,9 @@ public sealed class PowerMaxLiveAuthenticator : IAuthenticator
         if (string.IsNullOrWhiteSpace(input.Username))
         {
             return Task.FromResult(new AuthOutcome(
-                Success: false, Session: null, Style: AuthStyle.HttpBasic,
+                Success: false, Session: null, Style: AuthStyle.Basic,
                 Message: "Username is required.",
-                SuggestedAction: UiAction.PromptCredentials,
+                UiAction: UiAction.PromptCredentials,
                 Severity: AuthSeverity.FatalForRow));
         }
 
@@ -46,9 +46,9 @@ public sealed class PowerMaxLiveAuthenticator : IAuthenticator
         return Task.FromResult(new AuthOutcome(
             Success: true,
             Session: session,
-            Style: AuthStyle.HttpBasic,
+            Style: AuthStyle.Basic,
             Message: "Basic authentication configured.",
-            SuggestedAction: UiAction.None,
+            UiAction: UiAction.None,
             Severity: AuthSeverity.Info));
     }
 }

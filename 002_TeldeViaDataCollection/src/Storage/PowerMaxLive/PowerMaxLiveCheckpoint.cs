@@ -31,9 +31,9 @@ internal sealed class PowerMaxLiveCheckpoint
         // Keys compare ordinally, so windows whose keys differ only by case count as different
         // windows.
         var done = new Dictionary<string, int>(StringComparer.Ordinal);
-        if (File.Exists(path))
+        if (System.IO.File.Exists(path))
         {
-            foreach (string line in File.ReadLines(path))
+            foreach (string line in System.IO.File.ReadLines(path))
             {
                 string[] parts = line.Split('\t');
                 // NumberStyles.None takes digits only: a sign, spaces or a malformed line are
@@ -58,6 +58,9 @@ internal sealed class PowerMaxLiveCheckpoint
         return _done.TryGetValue(key, out int rows) ? rows : null;
     }
 
+    /// <summary>Whether <paramref name="key"/> has run.</summary>
+    internal bool Contains(string key) => TryGet(key) is not null;
+
     /// <summary>Records <paramref name="key"/> and appends it so it survives a stop.</summary>
     internal void Record(string key, int rows)
     {
@@ -67,6 +70,6 @@ internal sealed class PowerMaxLiveCheckpoint
         _done[key] = rows;
         // Appending at once, rather than writing at the end, is what lets a stopped scan resume
         // from the last finished window.
-        File.AppendAllText(_path, FormattableString.Invariant($"{key}\t{rows}\n"));
+        System.IO.File.AppendAllText(_path, FormattableString.Invariant($"{key}\t{rows}\n"));
     }
 }

@@ -224,7 +224,7 @@ public sealed class PowerMaxLiveCollector : IPowerMaxLiveCollector
         var unisphere = new PowerMaxLiveUnisphere(_loggerFactory.CreateLogger<PowerMaxLiveUnisphere>());
         return await unisphere.RunAsync(
             client, log, options.Hostname, options.Port, options.Username, options.WorkingDir,
-            onAccessConfirmed: () =>
+            onSignedIn: () =>
             {
                 Report(scanProgress, options, ScanStage.Collecting);
                 SetRow(row, "Collecting", options.ScanType == PowerMaxLiveScanType.Standard

@@ -348,7 +348,7 @@ internal sealed class PowerMaxLivePerformanceCollector(ILogger logger)
                 // spend the requests on.
                 Interlocked.Increment(ref fromCheckpoint);
                 Interlocked.Increment(ref collected);
-                progress.Increment();
+                progress.Step(false);
                 // A read served from the checkpoint counts as an answer, so it breaks a run of
                 // unanswered reads just as a live answer does.
                 lock (failures) failures.UnansweredInARow = 0;
@@ -369,7 +369,7 @@ internal sealed class PowerMaxLivePerformanceCollector(ILogger logger)
 
             if (stopped)
             {
-                progress.Increment();
+                progress.Step(false);
                 return;
             }
 
@@ -382,6 +382,7 @@ internal sealed class PowerMaxLivePerformanceCollector(ILogger logger)
             if (failure is null)
             {
                 Interlocked.Increment(ref collected);
+                checkpoint?.Record(identity, sampleCount ?? 0);
                 lock (failures) failures.UnansweredInARow = 0;
             }
             else
@@ -415,7 +416,7 @@ internal sealed class PowerMaxLivePerformanceCollector(ILogger logger)
                 }
             }
 
-            progress.Increment();
+            progress.Step(failure is not null);
         }
 
         // Two at a time, not four or eight.
@@ -576,15 +577,15 @@ internal sealed class PowerMaxLivePerformanceCollector(ILogger logger)
             if (!_indexed.TryGetValue(folder, out var recorded))
             {
                 // A later scan into the same folder must not list a file twice.
-                recorded = File.Exists(index)
-                    ? File.ReadLines(index).Select(l => l.Split('\t')[0]).ToHashSet(StringComparer.OrdinalIgnoreCase)
+                recorded = System.IO.File.Exists(index)
+                    ? System.IO.File.ReadLines(index).Select(l => l.Split('\t')[0]).ToHashSet(StringComparer.OrdinalIgnoreCase)
                     : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 _indexed[folder] = recorded;
             }
 
             if (recorded.Add(file))
             {
-                File.AppendAllText(index, line);
+                System.IO.File.AppendAllText(index, line);
             }
         }
     }

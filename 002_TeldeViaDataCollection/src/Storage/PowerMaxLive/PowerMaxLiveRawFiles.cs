@@ -19,7 +19,7 @@ internal static class PowerMaxLiveRawFiles
         var path = Path.Join([.. segments]);
         // The null-forgiving operator holds as long as at least one part follows root.
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        await File.WriteAllTextAsync(path, body, ct).ConfigureAwait(false);
+        await System.IO.File.WriteAllTextAsync(path, body, ct).ConfigureAwait(false);
     }
 
     // The safe name plus a hash of the full value, so ids that sanitize alike still get

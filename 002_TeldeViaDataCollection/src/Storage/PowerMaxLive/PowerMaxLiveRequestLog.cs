@@ -100,7 +100,7 @@ internal sealed partial class PowerMaxLiveRequestLog(ILogger? logger = null)
         var trimmed = string.Join(' ', oneLine.Split(['\r', '\n', '\t'],
             StringSplitOptions.RemoveEmptyEntries)).Trim();
         // Double quotes become single ones because requests.log wraps the error in double quotes.
-        return trimmed.Replace('"', '\'').Truncate(MaxErrorLength, "...");
+        return StringUtilities.Truncate(trimmed.Replace('"', '\''), MaxErrorLength, "...");
     }
 
     // JSON text is redacted per string value: the general redactor's full-name pattern would
@@ -227,7 +227,7 @@ internal sealed partial class PowerMaxLiveRequestLog(ILogger? logger = null)
             }
             builder.Append('\n');
         }
-        await File.WriteAllTextAsync(Path.Join(directory, "requests.log"), builder.ToString(), ct)
+        await System.IO.File.WriteAllTextAsync(Path.Join(directory, "requests.log"), builder.ToString(), ct)
             .ConfigureAwait(false);
     }
 

@@ -11,6 +11,9 @@ namespace TeldeVia.DataCollection.Storage.PowerMaxLive;
 /// </remarks>
 internal sealed class PowerMaxLiveSignInRefusedException : Exception
 {
+    public PowerMaxLiveSignInRefusedException(int refusals)
+        : base($"Unisphere refused the sign-in {refusals} times in a row (HTTP 401).") => Refusals = refusals;
+
     /// <summary>The length of the run that was judged to be a lost session, for the stop's detail.</summary>
     public int Refusals { get; }
 }

@@ -46,7 +46,7 @@ internal sealed class PowerMaxLiveUnisphere
         string directory,
         Action? onSignedIn,
         CancellationToken ct,
-        PowerMaxLiveScanType scanType = PowerMaxLiveScanType.Quick
+        PowerMaxLiveScanType scanType = PowerMaxLiveScanType.QuickCheck
     )
     {
         Directory.CreateDirectory(directory);
@@ -196,7 +196,7 @@ internal sealed class PowerMaxLiveUnisphere
         // A Unisphere too busy to answer both the version read and the array list gets the Busy page, not the
         // old-version one - trying each API version under load would only have asked again.
         bool busy;
-        if (arraysAnswer is null && unexpected is { } refused && PowerMaxLiveAccessPreflight.IsBusy(refused.Answer.Status))
+        if (arraysAnswer is null && unexpected is { } odd && PowerMaxLiveAccessPreflight.IsBusy(odd.Answer.Status))
         {
             busy = PowerMaxLiveAccessPreflight.IsBusy(versionAnswer.Status);
         }

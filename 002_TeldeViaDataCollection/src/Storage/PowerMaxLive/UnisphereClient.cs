@@ -194,7 +194,8 @@ internal sealed class UnisphereClient
                 // attempt does not use up the time of the attempts after it.
                 using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 linked.CancelAfter(_attemptTimeout);
-                using var request = new HttpRequestMessage(method, new Uri(_baseUri, path));
+                using var request = new HttpRequestMessage(method, new Uri(_baseUri, "/univmax/restapi" + path));
+                _session.Apply(request);
                 request.Content = body == null
                     ? null
                     : new StringContent(
@@ -252,12 +253,15 @@ internal sealed class UnisphereClient
                         _session.Advance(HttpStatusCode.Unauthorized);
                     }
                     CountRefusal(message.StatusCode);
-                    // A 401 is retried like a transient status, so the session gets a chance to
-                    // sign in again before the second refusal stops the run.
+                    // Once the array list has answered, a 401 is retried like a transient status, so
+                    // the session gets a chance to sign in again before the second refusal stops the
+                    // run. Before that it is the answer to the sign-in itself and is returned.
                     if (attempt >= maxAttempts
-                        || !(IsTransient(message.StatusCode) || message.StatusCode == HttpStatusCode.Unauthorized))
+                        || !(IsTransient(message.StatusCode) || (message.StatusCode == HttpStatusCode.Unauthorized && _apiVersion != null)))
                     {
-                        return new UnisphereResponse(method.Method, path, message.StatusCode, text);
+                        var saved = SavedBody(message.IsSuccessStatusCode, text, out var redacted);
+                        if (redacted) lock (_redactedAnswers) _redactedAnswers.Add(method.Method + " " + path);
+                        return new UnisphereResponse(method.Method, path, message.StatusCode, saved, redacted);
                     }
                     _requestLog?.AppendRetry(message.StatusCode, attempt);
                 }
