@@ -255,11 +255,11 @@ namespace TeldeVia.WPF.ViewModels.Pages.Storage
 
             var progress = new Progress<ScanProgress>(p =>
             {
-                // Host, username and password are cleared as soon as the connection opens. Options
+                // Host, username and password are cleared once Unisphere accepts the sign-in. Options
                 // already hold copies, so the collector keeps working while the form stops showing
                 // credentials. The owner check keeps an older run's progress report from clearing
                 // the fields of a newer run.
-                if (p.Stage == ScanStage.ConnectionOpen && _formOwner == run)
+                if (p.Stage == ScanStage.Collecting && _formOwner == run)
                     ReleaseForm(clearHostAndUsername: true);
             });
 
