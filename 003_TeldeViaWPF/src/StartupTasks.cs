@@ -82,7 +82,7 @@ public class StartupTasks
 
         // Updates are checked only for a non-null licence whose code is Valid; every other outcome
         // skips the check.
-        if (license is not null && license.ValidationCode == ValidationCode.Valid)
+        if (license is not null && license.ValidationCode == ValidationCode.VALID)
         {
             var updateHelper = _serviceProvider.GetRequiredService<UpdateHelper>();
             updateHelper.CheckForUpdates(isManual: false);

@@ -16,7 +16,7 @@ public class LicenseFileData
 
     public bool IsValid { get; set; }
 
-    public ValidationCode ValidationCode { get; set; }
+    public ValidationCode? ValidationCode { get; set; }
 
     public LicenseRemoteFailureKind? RemoteFailureKind { get; set; }
 
@@ -52,7 +52,7 @@ public class LicenseFileData
         License = null;
         Entitlements = null;
         IsValid = false;
-        ValidationCode = default;
+        ValidationCode = null;
         RemoteFailureKind = null;
         Issued = null;
         SalesForceID = null;

@@ -492,13 +492,13 @@ public partial class LicensingViewModel : ObservableValidator, IDisposable
         // case with spaces.
         return licenseFileData switch
         {
-            { RemoteFailureKind: LicenseRemoteFailureKind.Unavailable, ValidationCode: not ValidationCode.Valid } =>
+            { RemoteFailureKind: LicenseRemoteFailureKind.ServiceUnavailable, ValidationCode: not ValidationCode.VALID } =>
                 "Licensing Service Unavailable",
-            { RemoteFailureKind: LicenseRemoteFailureKind.RemoteNetworkOrService } => "Remote Validation Failure",
-            { RemoteFailureKind: LicenseRemoteFailureKind.OperationBlocked } => "Online Validation Blocked",
-            { RemoteFailureKind: LicenseRemoteFailureKind.NetworkUnavailable, ValidationCode: ValidationCode.OperationBlocked } =>
+            { RemoteFailureKind: LicenseRemoteFailureKind.UnknownRemoteFailure } => "Remote Validation Failure",
+            { RemoteFailureKind: LicenseRemoteFailureKind.EndpointBlocked } => "Online Validation Blocked",
+            { RemoteFailureKind: LicenseRemoteFailureKind.Offline, ValidationCode: ValidationCode.NO_INTERNET } =>
                 "No Online Connectivity",
-            { ValidationCode: ValidationCode.OperationBlocked } => "No Internet Connection",
+            { ValidationCode: ValidationCode.NO_INTERNET } => "No Internet Connection",
             _ => licenseFileData.ValidationCode?.ToString().Replace('_', ' ').ToTitleCase() ?? string.Empty
         };
     }
@@ -507,7 +507,7 @@ public partial class LicensingViewModel : ObservableValidator, IDisposable
     {
         // A null licenseFileData makes the first test true, so the dereference of ValidationCode
         // below is reached only with non-null data.
-        if (licenseFileData?.ValidationCode is null or ValidationCode.Valid ||
+        if (licenseFileData?.ValidationCode is null or ValidationCode.VALID ||
             licenseFileData?.RemoteFailureKind is not null)
         {
             return string.Empty;
@@ -517,15 +517,15 @@ public partial class LicensingViewModel : ObservableValidator, IDisposable
         // message.
         var reason = licenseFileData.ValidationCode switch
         {
-            ValidationCode.Suspended => "the license is suspended",
-            ValidationCode.Expired => "the license has expired",
-            ValidationCode.NotFound => "the license key was not found",
-            ValidationCode.TooManyMachines or ValidationCode.TooManyCores or
-                ValidationCode.TooManyProcesses or ValidationCode.MachineLimitExceeded
+            ValidationCode.SUSPENDED => "the license is suspended",
+            ValidationCode.EXPIRED => "the license has expired",
+            ValidationCode.NOT_FOUND => "the license key was not found",
+            ValidationCode.TOO_MANY_MACHINES or ValidationCode.TOO_MANY_CORES or
+                ValidationCode.TOO_MANY_PROCESSES or ValidationCode.MACHINE_LIMIT_EXCEEDED
                 => "the license has reached its machine limit",
-            ValidationCode.NoEntitlements or ValidationCode.FingerprintScopeRequiresMachineScopeOrEntitlements
+            ValidationCode.ENTITLEMENTS_MISSING or ValidationCode.FINGERPRINT_SCOPE_REQUIRED
                 => "the license has no entitlements",
-            ValidationCode.NotActive or ValidationCode.Invalid or ValidationCode.OperationBlocked
+            ValidationCode.FAILED or ValidationCode.SERVICE_UNAVAILABLE or ValidationCode.NO_INTERNET
                 => "the license key was not accepted",
             _ => "the license does not match this product or machine"
         };
@@ -539,27 +539,27 @@ public partial class LicensingViewModel : ObservableValidator, IDisposable
         // general message would always win.
         return licenseFileData.ValidationCode switch
         {
-            ValidationCode.Valid => "License activated successfully.",
-            ValidationCode.Expired =>
+            ValidationCode.VALID => "License activated successfully.",
+            ValidationCode.EXPIRED =>
                 "The license key is expired. Please contact your sales rep or ObroLix for a new license.",
-            ValidationCode.OperationBlocked when
-                licenseFileData.RemoteFailureKind == LicenseRemoteFailureKind.OperationBlocked =>
+            ValidationCode.NO_INTERNET when
+                licenseFileData.RemoteFailureKind == LicenseRemoteFailureKind.EndpointBlocked =>
                 "Online license validation appears to be blocked by this environment's proxy, TLS inspection, " +
                 "or outbound security policy. If this machine cannot allow online validation, request a " +
                 "dark-site license file from ObroLix.",
-            ValidationCode.OperationBlocked =>
+            ValidationCode.NO_INTERNET =>
                 "This environment could not reach the online licensing service. Check internet, DNS, proxy, or " +
                 "firewall settings and try again. If this machine is intentionally isolated, request a " +
                 "dark-site license file from ObroLix.",
-            ValidationCode.NotActive when
-                licenseFileData.RemoteFailureKind == LicenseRemoteFailureKind.Unavailable =>
+            ValidationCode.FAILED or ValidationCode.SERVICE_UNAVAILABLE when
+                licenseFileData.RemoteFailureKind == LicenseRemoteFailureKind.ServiceUnavailable =>
                 "The licensing service is temporarily unavailable. Please try again later. " +
                 "If the problem persists, contact ObroLix support.",
-            ValidationCode.NotActive when
-                licenseFileData.RemoteFailureKind == LicenseRemoteFailureKind.RemoteNetworkOrService =>
+            ValidationCode.FAILED or ValidationCode.SERVICE_UNAVAILABLE when
+                licenseFileData.RemoteFailureKind == LicenseRemoteFailureKind.UnknownRemoteFailure =>
                 "Online license validation failed due to a remote network or service issue. Please try " +
                 "again later. If the problem persists, contact ObroLix support.",
-            ValidationCode.NotActive =>
+            ValidationCode.FAILED or ValidationCode.SERVICE_UNAVAILABLE =>
                 "License activation failed. Please check your license key and try again. " +
                 "If the problem persists, contact ObroLix support.",
             _ => "An unexpected error occurred."

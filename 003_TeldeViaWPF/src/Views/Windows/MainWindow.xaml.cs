@@ -283,7 +283,7 @@ public partial class MainWindow : IWindow, IDisposable
             {
                 // A null result, any type other than LicenseFileData, or any ValidationCode other
                 // than OK sends the user to licensing.
-                if (licenseFileData is not LicenseFileData { ValidationCode: ValidationCode.OK })
+                if (licenseFileData is not LicenseFileData { ValidationCode: ValidationCode.VALID })
                 {
                     if (NavigationView.IsLoaded)
                     {
