@@ -6,6 +6,7 @@ using TeldeVia.Core.Services;
 using TeldeVia.DataCollection.PowerMax;
 
 namespace TeldeVia.DataCollection.Storage;
+using File = System.IO.File;
 
 /// <summary>
 /// Collects PowerMax data from SYMCLI files: runs symcfg from the user's SYMCLI bin folder in

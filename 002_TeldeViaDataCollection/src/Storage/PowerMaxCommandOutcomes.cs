@@ -160,7 +160,7 @@ internal static class PowerMaxCommandOutcomes
 
         string path = Path.Join(directory, FileName);
         // Overwrites any earlier log in the same directory.
-        File.WriteAllText(path, JsonSerializer.Serialize(record, SerializerOptions));
+        System.IO.File.WriteAllText(path, JsonSerializer.Serialize(record, SerializerOptions));
         return path;
     }
 }

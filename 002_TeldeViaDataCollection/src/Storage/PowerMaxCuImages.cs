@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Xml;
 
 namespace TeldeVia.DataCollection.Storage;
+using File = System.IO.File;
 
 /// <summary>
 /// One subsystem image from the symcfg cuimage list: its number and SSID, used to build a show
