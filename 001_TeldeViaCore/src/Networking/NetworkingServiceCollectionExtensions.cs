@@ -144,6 +144,11 @@ public static class NetworkingServiceCollectionExtensions
                     MaxRetryAttempts = options.FastOpMaxRetries,
                     BackoffType = DelayBackoffType.Exponential,
                     Delay = TimeSpan.FromMilliseconds(500),
+                    // A request marked send-once is never repeated here.
+                    ShouldHandle = args => new ValueTask<bool>(
+                        !((args.Outcome.Result?.RequestMessage ?? args.Context.GetRequestMessage())?.Options
+                            .TryGetValue(ModuleHttpRegistrationExtensions.SendOnceRequestOption, out var once) == true && once)
+                        && HttpClientResiliencePredicates.IsTransient(args.Outcome)),
                 });
             }
         });

@@ -9,11 +9,12 @@ public sealed record EcsOptions(
     string Site,
     string Project,
     int Port = 4443,
-    EcsScanType ScanType = EcsScanType.QuickCheck,
+    EcsScanType ScanType = EcsScanType.Quick,
     string? LicenseKey = null,
     string? ScanName = null,
     bool MoveOnSuccess = true,
-    bool ValidateCertificates = false)
+    bool ValidateCertificates = false,
+    bool Quiet = false)
 {
     /// <summary>
     /// Replaces the record's generated ToString, which would print every property, Password

@@ -3,8 +3,8 @@ namespace TeldeVia.Core.Models.Storage;
 public enum EcsScanType
 {
     /// <summary>
-    /// QuickCheck and Standard choose how deep the ECS scan goes.
+    /// Quick and Standard choose how deep the ECS scan goes.
     /// </summary>
-    QuickCheck,
+    Quick,
     Standard
 }

@@ -41,5 +41,8 @@ internal enum EcsStop
     /// The position expected a JSON sign-in body but the server returned a
     /// form <c>&lt;input … name="userName" …&gt;</c> page.
     /// </summary>
-    UserNameForm
+    UserNameForm,
+    Tls,
+    Ciphers,
+    Protocol
 }

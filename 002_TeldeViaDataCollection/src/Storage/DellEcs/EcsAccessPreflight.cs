@@ -144,7 +144,7 @@ internal static class EcsAccessPreflight
 		// Anything not classed as a certificate fault, such as DNS failure or a refused
 		// connection, is reported as unreachable. The message names TLS 1.2 because a protocol
 		// mismatch can also surface this way.
-		return ScanError.Classify(ex) is ScanFailureKind.Certificate
+		return ScanError.Classify(ex) is ScanFailureKind.TlsError
 			? new EcsStopException(EcsStop.Certificate,
 				"The secure connection to " + host + ":" + port + " failed. ECS needs TLS 1.2 or " +
 				"later; if certificate checking was asked for, the certificate must be trusted by " +

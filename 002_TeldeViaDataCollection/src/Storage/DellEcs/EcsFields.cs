@@ -1,5 +1,4 @@
 using System.Text.Json;
-using TeldeVia.Core.Results;
 
 namespace TeldeVia.DataCollection.Storage.DellEcs;
 

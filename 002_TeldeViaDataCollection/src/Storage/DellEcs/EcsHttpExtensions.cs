@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Http;
 using Polly;
+using TeldeVia.Core.Interfaces.Storage;
 using TeldeVia.Core.Networking;
 
 namespace TeldeVia.DataCollection.Storage.DellEcs;
@@ -35,4 +36,8 @@ public static class EcsHttpExtensions
 
         return services;
     }
+
+    /// <summary>The ECS collector, transient like the other collectors.</summary>
+    public static IServiceCollection AddEcsCollector(this IServiceCollection services)
+        => services.AddTransient<IEcsCollector, EcsCollector>();
 }

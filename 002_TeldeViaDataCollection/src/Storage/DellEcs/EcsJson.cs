@@ -188,6 +188,18 @@ internal static class EcsJson
         return text.Length <= MaxErrorBodyLength ? text : text[..MaxErrorBodyLength] + "...";
     }
 
+    /// <summary>
+    /// Whether the field is present with the kind asked for: an array for a list, an object for an
+    /// object, a number for a number, a string for text.
+    /// </summary>
+    internal static bool HasValue(JsonElement? element, Required field) => Property(element, field.Name)?.ValueKind == field.Kind switch
+    {
+        Kind.List => JsonValueKind.Array,
+        Kind.Object => JsonValueKind.Object,
+        Kind.Number => JsonValueKind.Number,
+        _ => JsonValueKind.String,
+    };
+
     internal static Required List(string name) => new(name, Kind.List);
 
     internal static Required Object(string name) => new(name, Kind.Object);

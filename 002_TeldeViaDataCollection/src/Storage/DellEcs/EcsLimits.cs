@@ -1,4 +1,3 @@
-using TeldeVia.Core.Results;
 namespace TeldeVia.DataCollection.Storage.DellEcs;
 /// <summary>
 /// Chunking and area budgets, all defaults per Phase 1A.5. Kept in their own

@@ -22,7 +22,7 @@ internal sealed partial class EcsManagement
         ILogger<EcsManagement> logger,
         Func<string, int, CancellationToken, Task<bool>>? s3Probe = null)
     {
-        bbs = logger;
+        _logger = logger;
         _s3Probe = s3Probe ?? TcpAnswersAsync;
         _coverage = [];
         Limits = EcsLimits.Default;
@@ -107,7 +107,7 @@ internal sealed partial class EcsManagement
                 throw EcsAccessPreflight.WithBrowserStep(ex, host, client.HasSession ? client.Port : port);
             }
 
-            bbs.LogInformation("Dell ECS: signed in to {Host}:{Port} as {Username} with {SignInMethod} after {SignInAttempts} attempts",
+            _logger.LogInformation("Dell ECS: signed in to {Host}:{Port} as {Username} with {SignInMethod} after {SignInAttempts} attempts",
                 host, client.Port, username, manifest.SignIn.Method, manifest.SignIn.Attempts.Count);
             onSignedIn?.Invoke();
 
@@ -115,7 +115,7 @@ internal sealed partial class EcsManagement
             // contents, replication, configuration, identity and history.
             Progress?.Invoke("Reading configuration and capacity", 0, 0);
             var namespaces = await ReadSystemAsync(client, directory, manifest, checks, ct).ConfigureAwait(false);
-            bbs.LogInformation("Dell ECS: system read: version {SoftwareVersion} (node versions {NodeVersions}), licensed {LicenseModels}, roles {Roles}, {NodeCount} nodes, {VdcCount} VDCs, {StoragePoolCount} storage pools, {NamespaceCount} namespaces (list complete: {NamespaceListComplete}), {ProvisionedGb} GB provisioned, {FreeGb} GB free",
+            _logger.LogInformation("Dell ECS: system read: version {SoftwareVersion} (node versions {NodeVersions}), licensed {LicenseModels}, roles {Roles}, {NodeCount} nodes, {VdcCount} VDCs, {StoragePoolCount} storage pools, {NamespaceCount} namespaces (list complete: {NamespaceListComplete}), {ProvisionedGb} GB provisioned, {FreeGb} GB free",
                 manifest.SoftwareVersion, string.Join(',', manifest.NodeVersions), string.Join(',', manifest.LicenseModels), string.Join(',', manifest.Roles), manifest.NodeCount, manifest.VdcCount, manifest.StoragePoolCount, manifest.NamespaceCount, manifest.NamespaceListComplete, manifest.TotalProvisionedGb, manifest.TotalFreeGb);
 
             if (AccountAccess)
@@ -134,7 +134,7 @@ internal sealed partial class EcsManagement
                 Progress?.Invoke("Reading node, disk, pool and replication detail", 0, 0);
                 await ReadDetailAsync(client, directory, manifest, ct).ConfigureAwait(false);
                 Progress?.Invoke("Reading configuration and identity", 0, 0);
-                await ReadSettingsAndIdentityAsync(client, directory, manifest, username, ct).ConfigureAwait(false);
+                await CollectConfigurationAndIdentityAsync(client, username, directory, manifest, ct).ConfigureAwait(false);
                 await ReadItemDetailAsync(client, directory, manifest, ct).ConfigureAwait(false);
                 Progress?.Invoke("Reading audit events", 0, 0);
                 await ReadAuditEventsAsync(client, directory, manifest, ct).ConfigureAwait(false);
@@ -149,7 +149,7 @@ internal sealed partial class EcsManagement
             {
                 // The Quick check reads only the first page of namespaces: expected, not worth a
                 // gap of its own in the import log.
-                bbs.Log(EcsConstants.VerboseLevel, "Dell ECS: cap: the Quick check read the first page of namespaces ({NamespaceCount}); further pages were not read", manifest.NamespaceCount);
+                _logger.Log(EcsConstants.VerboseLevel, "Dell ECS: cap: the Quick check read the first page of namespaces ({NamespaceCount}); further pages were not read", manifest.NamespaceCount);
             }
 
             // The other sites are recorded as not read for every scan type except Standard, so the
@@ -194,9 +194,9 @@ internal sealed partial class EcsManagement
             // Each evidence file is saved on its own, so one that cannot be written does not
             // prevent the rest and the manifest from being written; a disk or permission error
             // is recorded as a gap instead of stopping the import.
-            await SaveEvidenceAsync("request log", () => requestLog.WriteAsync(directory), manifest).ConfigureAwait(false);
-            await SaveEvidenceAsync("access checks", () => EcsAccessPreflight.WriteAsync(directory, checks, manifest.Gaps), manifest).ConfigureAwait(false);
-            await SaveEvidenceAsync("endpoint coverage", () => EcsCoverage.WriteAsync(directory, _coverage), manifest).ConfigureAwait(false);
+            await SaveEvidenceAsync("request log", () => requestLog.WriteAsync(directory, CancellationToken.None), manifest).ConfigureAwait(false);
+            await SaveEvidenceAsync("access checks", () => EcsAccessPreflight.WriteAsync(directory, checks, manifest.Gaps, CancellationToken.None), manifest).ConfigureAwait(false);
+            await SaveEvidenceAsync("endpoint coverage", () => EcsCoverage.WriteAsync(directory, _coverage, CancellationToken.None), manifest).ConfigureAwait(false);
             if (AccountAccess)
             {
                 // An account file is written even when the access read never ran, with the reason
@@ -206,7 +206,7 @@ internal sealed partial class EcsManagement
             }
             // The manifest is saved last so it includes any gap added by a failed save of the
             // other evidence files. A failed manifest save is only logged.
-            await SaveEvidenceAsync("manifest", () => manifest.WriteAsync(directory), manifest).ConfigureAwait(false);
+            await SaveEvidenceAsync("manifest", () => manifest.WriteAsync(directory, CancellationToken.None), manifest).ConfigureAwait(false);
             LogEnd(host, manifest, requestLog, clock.Elapsed);
         }
     }
@@ -218,26 +218,26 @@ internal sealed partial class EcsManagement
         for (var i = 0; i < manifest.Gaps.Count && i < MaxGapsLogged; i++)
         {
             var gap = manifest.Gaps[i];
-            bbs.LogWarning("Dell ECS: gap {Index} of {GapCount}: {Area}, {Reason}{Scope}. Fix: {Fix}",
+            _logger.LogWarning("Dell ECS: gap {Index} of {GapCount}: {Area}, {Reason}{Scope}. Fix: {Fix}",
                 i + 1, manifest.Gaps.Count, gap.Area, gap.Reason, gap.Namespace == null ? string.Empty : " (in one namespace; its name is in manifest.json)", gap.Fix);
         }
 
         if (manifest.Gaps.Count > MaxGapsLogged)
         {
-            bbs.LogWarning("Dell ECS: cap: {More} more gaps are listed in manifest.json, not here", manifest.Gaps.Count - MaxGapsLogged);
+            _logger.LogWarning("Dell ECS: cap: {More} more gaps are listed in manifest.json, not here", manifest.Gaps.Count - MaxGapsLogged);
         }
 
         var skipped = manifest.EndpointCoverage.GetValueOrDefault("skipped");
         if (skipped > 0)
         {
             // The value 3 is written into the message as a literal and is not read from Limits.
-            bbs.Log(EcsConstants.VerboseLevel, "Dell ECS: cap: ECS stopped answering after {MaxReadsWithoutAnswer} reads in a row got no answer; {Skipped} reads were not sent", 3, skipped);
+            _logger.Log(EcsConstants.VerboseLevel, "Dell ECS: cap: ECS stopped answering after {MaxReadsWithoutAnswer} reads in a row got no answer; {Skipped} reads were not sent", 3, skipped);
         }
 
         // The wider-collection tallies.
         if (manifest.ScanType == EcsScanType.Standard.ToString())
         {
-            bbs.LogInformation("Dell ECS wider collection: {BucketDetailRead} buckets and {ObjectUserDetailRead} object users read in detail, {AuditEventCount} audit events (complete: {AuditEventCountComplete}), performance {PerformanceStatus}{PerformanceReason} ({PerformanceDays} days with data), {SiteCount} other sites ({SitesCollected} collected), {LeftOutCount} caps applied, {ScanFolderBytes} bytes written",
+            _logger.LogInformation("Dell ECS wider collection: {BucketDetailRead} buckets and {ObjectUserDetailRead} object users read in detail, {AuditEventCount} audit events (complete: {AuditEventCountComplete}), performance {PerformanceStatus}{PerformanceReason} ({PerformanceDays} days with data), {SiteCount} other sites ({SitesCollected} collected), {LeftOutCount} caps applied, {ScanFolderBytes} bytes written",
                 manifest.BucketDetailRead, manifest.ObjectUserDetailRead, manifest.AuditEventCount, manifest.AuditEventCountComplete, manifest.Performance?.Status ?? "not_read", manifest.Performance?.Reason is { } reason ? " (" + reason + ")" : string.Empty, manifest.Performance?.Databases.Sum(db => db.DaysWithData) ?? 0, manifest.Sites.Count, manifest.Sites.Count(site => site.Status == "collected"), manifest.LeftOut.Count, manifest.ScanFolderBytes);
         }
 
@@ -245,7 +245,7 @@ internal sealed partial class EcsManagement
         // A request counts as failed when its outcome does not begin with '2', which covers
         // non-2xx codes and named transport outcomes.
         var failedRequests = requests.Count(entry => !entry.Outcome.StartsWith('2'));
-        bbs.LogInformation("Dell ECS {ScanType} of {Host}: outcome {Outcome} in {Seconds:F1}s, signed in with {SignInMethod} on port {SignInPort} ({SignInAttempts} attempts, {ReLogins} re-logins), version {SoftwareVersion}, {NodeCount} nodes, {VdcCount} VDCs, {StoragePoolCount} storage pools, {NamespaceCount} namespaces, {ReplicationGroupCount} replication groups, {BucketCount} buckets, {ObjectUserCount} object users, metering {MeteredSizeGb} GB in {MeteredObjects} objects, {AlertCount} alerts, {GapCount} gaps, {RequestCount} requests ({FailedRequests} failed), endpoints: {Collected} collected, " +
+        _logger.LogInformation("Dell ECS {ScanType} of {Host}: outcome {Outcome} in {Seconds:F1}s, signed in with {SignInMethod} on port {SignInPort} ({SignInAttempts} attempts, {ReLogins} re-logins), version {SoftwareVersion}, {NodeCount} nodes, {VdcCount} VDCs, {StoragePoolCount} storage pools, {NamespaceCount} namespaces, {ReplicationGroupCount} replication groups, {BucketCount} buckets, {ObjectUserCount} object users, metering {MeteredSizeGb} GB in {MeteredObjects} objects, {AlertCount} alerts, {GapCount} gaps, {RequestCount} requests ({FailedRequests} failed), endpoints: {Collected} collected, " +
                 "{NotInThisVersion} not in this version, {NotPermitted} not permitted for this role, {FailedEndpoints} failed, {SkippedEndpoints} skipped, {SecretValuesRemoved} secret values removed",
             manifest.ScanType, host, manifest.Outcome, elapsed.TotalSeconds, manifest.SignIn.Method ?? "nothing", manifest.SignIn.Port, manifest.SignIn.Attempts.Count, manifest.SignIn.ReLogins, manifest.SoftwareVersion, manifest.NodeCount, manifest.VdcCount, manifest.StoragePoolCount, manifest.NamespaceCount, manifest.ReplicationGroupCount, manifest.BucketCount, manifest.ObjectUserCount, manifest.MeteredSizeGb, manifest.MeteredObjects, manifest.AlertCount, manifest.Gaps.Count, requests.Count, failedRequests, manifest.EndpointCoverage.GetValueOrDefault("collected"), manifest.EndpointCoverage.GetValueOrDefault("not_in_this_version"), manifest.EndpointCoverage.GetValueOrDefault("not_permitted_for_this_role"), manifest.EndpointCoverage.GetValueOrDefault("failed"), skipped, manifest.SecretValuesRemoved);
     }
@@ -263,7 +263,7 @@ internal sealed partial class EcsManagement
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            bbs.LogWarning("Dell ECS: the {Evidence} file could not be saved: {ErrorType}", name, ex.GetType().Name);
+            _logger.LogWarning("Dell ECS: the {Evidence} file could not be saved: {ErrorType}", name, ex.GetType().Name);
             manifest.Gaps.Add(new EcsAccessPreflight.Gap(name, "file_save",
                 "TeldeVia could not save the " + name + " file in the scan folder. Check that the disk has free space and that no other program holds the folder open, then run the scan again.", null, null));
             if (manifest.Outcome == "completed")
@@ -286,7 +286,7 @@ internal sealed partial class EcsManagement
         {
             // ECS's login API expects the plain user name, so the DOMAIN\ form is never sent.
             // Nothing is sent, and the message carries no password.
-            bbs.LogWarning("Dell ECS: the user name is in the DOMAIN\\user form, which ECS refuses; nothing was sent");
+            _logger.LogWarning("Dell ECS: the user name is in the DOMAIN\\user form, which ECS refuses; nothing was sent");
             throw EcsAccessPreflight.DomainUserForm();
         }
 
@@ -404,7 +404,7 @@ internal sealed partial class EcsManagement
         // Every attempt is recorded, including failed ones, so the manifest shows the whole port
         // and method sequence tried.
         manifest.SignIn.Attempts.Add(new EcsManifest.SignInAttempt(signInMethod, port, outcome));
-        bbs.Log(EcsConstants.VerboseLevel, "Dell ECS: sign-in attempt {SignInAttempt}: {SignInMethod} on port {Port}: {SignInOutcome} in {Milliseconds} ms",
+        _logger.Log(EcsConstants.VerboseLevel, "Dell ECS: sign-in attempt {SignInAttempt}: {SignInMethod} on port {Port}: {SignInOutcome} in {Milliseconds} ms",
             manifest.SignIn.Attempts.Count, signInMethod, port, outcome, clock.ElapsedMilliseconds);
         return (stop, outcome);
     }
@@ -503,7 +503,7 @@ internal sealed partial class EcsManagement
     /// Reads one endpoint with the given read options. Unlike <see cref="ReadAsync"/> this records
     /// no access check; the coverage row is returned with the body.
     /// </summary>
-    internal async Task<(JsonElement?, EcsCoverage.Row)> ReadWithAsync(EcsClient client, string area, string path, string root, string fileName, EcsManifest manifest, ReadOptions options, CancellationToken ct, params EcsJson.Required[] requiredFields)
+    internal async Task<(JsonElement? Body, EcsCoverage.Row Row)> ReadWithAsync(EcsClient client, string area, string path, string root, string fileName, EcsManifest manifest, ReadOptions options, CancellationToken ct, params EcsJson.Required[] requiredFields)
     {
         var (body, coverage) = await ReadOnceAsync(client, area, path, root, fileName, manifest, null, true, default, ct, requiredFields, options).ConfigureAwait(false);
         AddCoverage(coverage);
@@ -540,7 +540,7 @@ internal sealed partial class EcsManagement
             }
             manifest.LeftOut.Add(new EcsManifest.LeftOutEntry(area, setting, limit, whatWasLeftOut));
         }
-        bbs.LogInformation("Dell ECS: cap: {Area}: {Setting} ({Limit}) left out {WhatWasLeftOut}", area, setting, limit, whatWasLeftOut);
+        _logger.LogInformation("Dell ECS: cap: {Area}: {Setting} ({Limit}) left out {WhatWasLeftOut}", area, setting, limit, whatWasLeftOut);
     }
 
     /// <summary>Leaves a read out with a plain-English reason when the scan folder has reached

@@ -11,7 +11,7 @@ internal sealed partial class EcsManagement
     /// This is the time source for the history window, which lets the window's end be fixed from
     /// outside.
     /// </summary>
-    internal Func<DateTimeOffset> UtcNow { get; init; }
+    internal Func<DateTimeOffset> UtcNow { get; init; } = () => DateTimeOffset.UtcNow;
 
     // A failed or skipped area records a gap, annotated with its site. Held
     // behind the same lock as the coverage rows: a batch runs two at a time.
@@ -35,7 +35,7 @@ internal sealed partial class EcsManagement
             var reachable = await _s3Probe(host, port, ct).ConfigureAwait(false);
             manifest.S3Endpoints.Add(new EcsManifest.S3Endpoint(scheme, port, reachable));
         }
-        bbs.Log(EcsConstants.VerboseLevel, "Dell ECS: S3 ports answering: {Reachable} of {Tested}",
+        _logger.Log(EcsConstants.VerboseLevel, "Dell ECS: S3 ports answering: {Reachable} of {Tested}",
             manifest.S3Endpoints.Count(static e => e.Reachable), manifest.S3Endpoints.Count);
     }
 
@@ -123,7 +123,7 @@ internal sealed partial class EcsManagement
                 detail, $"replication_group_{EcsRawFiles.SafeName(id)}_links.json", manifest, OptionalRead, ct).ConfigureAwait(false);
             reads++;
         }
-        bbs.LogInformation("Dell ECS: node, disk, pool and replication-link detail: {Reads} reads in {Milliseconds} ms",
+        _logger.LogInformation("Dell ECS: node, disk, pool and replication-link detail: {Reads} reads in {Milliseconds} ms",
             reads, clock.ElapsedMilliseconds);
     }
 
@@ -195,8 +195,8 @@ internal sealed partial class EcsManagement
         HistoryResult? bounded;
         try
         {
-            bounded = await ReadDaysAsync(client, folderRoot, manifest, area, basePath, listField,
-                core, end, options, totals, ct).ConfigureAwait(false);
+            bounded = await ReadHistoryDaysAsync(client, area, basePath, end, folderRoot, manifest, listField,
+                options, core, totals, ct).ConfigureAwait(false);
         }
         finally
         {
@@ -221,7 +221,7 @@ internal sealed partial class EcsManagement
         {
             LeaveOut(manifest, area, nameof(Limits.HistoryPages), Limits.HistoryPages.ToString(System.Globalization.CultureInfo.InvariantCulture), $"{area} older than the {totals.Items} newest within {Limits.HistoryDays} days");
         }
-        bbs.LogInformation("Dell ECS: {Area}: {Items} read from {Pages} pages over up to {Days} days, newest first (complete: {Complete}), in {Milliseconds} ms",
+        _logger.LogInformation("Dell ECS: {Area}: {Items} read from {Pages} pages over up to {Days} days, newest first (complete: {Complete}), in {Milliseconds} ms",
             area, totals.Items, totals.Pages, Limits.HistoryDays, totals.Complete, clock.ElapsedMilliseconds);
         return new HistoryResult(totals.Items, totals.Unacknowledged, totals.Complete, totals.AnyRead);
     }
@@ -320,7 +320,7 @@ internal sealed partial class EcsManagement
             return 0;
         }
         var clock = Stopwatch.StartNew();
-        var progressLog = new EcsProgressLog(bbs, ProgressInterval);
+        var progressLog = new EcsProgressLog(_logger, ProgressInterval);
         var done = 0;
         var failed = 0;
         var namespaceIndex = 0;
@@ -372,7 +372,7 @@ internal sealed partial class EcsManagement
                 // value, not a later one.
                 var current = done;
                 progressLog.Step(current, Math.Min(total, limit), () =>
-                    bbs.LogInformation("Dell ECS: {Area}: {Done} of {Total} read, {Failed} with a failed read, {Milliseconds} ms",
+                    _logger.LogInformation("Dell ECS: {Area}: {Done} of {Total} read, {Failed} with a failed read, {Milliseconds} ms",
                         area, current, Math.Min(total, limit), failed, clock.ElapsedMilliseconds));
             }
             if (stoppedBy is not null)
@@ -391,7 +391,7 @@ internal sealed partial class EcsManagement
             };
             LeaveOut(manifest, area, stoppedBy, cap, $"{total - done} of {total} {folderName}' {leftOutWhat}");
         }
-        bbs.LogInformation("Dell ECS: {Area}: {Done} of {Total} {Items} read ({Failed} with a failed read) in {Milliseconds} ms{Cap}",
+        _logger.LogInformation("Dell ECS: {Area}: {Done} of {Total} {Items} read ({Failed} with a failed read) in {Milliseconds} ms{Cap}",
             area, done, total, folderName, failed, clock.ElapsedMilliseconds,
             stoppedBy is null ? string.Empty : "; stopped by " + stoppedBy);
         return done;

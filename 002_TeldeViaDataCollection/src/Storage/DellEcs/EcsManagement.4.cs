@@ -11,9 +11,12 @@ internal sealed partial class EcsManagement
     /// <summary>
     /// How one read is made: <see cref="Optional"/> means an answer that is
     /// missing leaves the sample bare; <see cref="NotJson"/> keeps the answer
-    /// raw and unparsed; <see cref="Headers"/> carries extra request headers.
+    /// raw and unparsed; <see cref="Headers"/> carries extra request headers; <see cref="Quiet"/>,
+    /// <see cref="GapLevel"/> and <see cref="SuppressSchemeFallback"/> say how loudly a refusal is
+    /// told.
     /// </summary>
-    internal readonly record struct ReadOptions(bool Optional = false, bool NotJson = false, IReadOnlyDictionary<string, string>? Headers = null);
+    internal readonly record struct ReadOptions(bool Optional = false, bool NotJson = false, IReadOnlyDictionary<string, string>? Headers = null,
+        bool Quiet = false, LogLevel GapLevel = LogLevel.Warning, bool SuppressSchemeFallback = false);
 
     private sealed partial record HistoryResult(int Items, int Unacknowledged, bool Complete, bool Read);
 
@@ -54,7 +57,7 @@ internal sealed partial class EcsManagement
         {
             // What failed is one Flux endpoint: every other endpoint of the
             // cluster is worth reading.
-            this.bbs.LogWarning("Dell ECS: a performance answer could not be saved: {ErrorType}", e.GetType().Name);
+            this._logger.LogWarning("Dell ECS: a performance answer could not be saved: {ErrorType}", e.GetType().Name);
             // Nothing was saved, so no bytes, removals, points or labels are recorded for this
             // answer.
             return (0, [], false);
@@ -306,7 +309,7 @@ internal sealed partial class EcsManagement
             // ReadSitesAsync uses.
             site.HowToScan = HowToScan(site, manifest.SignIn.Port ?? manifest.Port);
             manifest.Sites.Add(site);
-            this.bbs.LogInformation("Dell ECS: site {Site} of the federation was found and not read: {Reason}", site.Name, reason);
+            this._logger.LogInformation("Dell ECS: site {Site} of the federation was found and not read: {Reason}", site.Name, reason);
         }
     }
 
@@ -321,7 +324,7 @@ internal sealed partial class EcsManagement
         // The configured management port to talk to them with — the
         // same one this one is read with.
         var port = manifest.SignIn.Port ?? manifest.Port;
-        this.bbs.LogInformation("Dell ECS: federation: {SiteCount} other sites found: {Sites}", sites.Count, string.Join(", ", sites.Select(site => site.Name)));
+        this._logger.LogInformation("Dell ECS: federation: {SiteCount} other sites found: {Sites}", sites.Count, string.Join(", ", sites.Select(site => site.Name)));
         // Different site names can become the same safe folder name. This set keeps each site's
         // folder distinct across the loop.
         var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -359,8 +362,8 @@ internal sealed partial class EcsManagement
             }
 
             site.Folder = UniqueName(EcsRawFiles.SafeName(site.Name), used);
-            await this.ReadSiteAsync(Path.Join(directory, "sites", site.Folder), manifest, site, username, password, port, ct).ConfigureAwait(false);
-            this.bbs.LogInformation(
+            await this.MeasureAsync(Path.Join(directory, "sites", site.Folder), site, port, username, password, manifest, ct).ConfigureAwait(false);
+            this._logger.LogInformation(
                 "Dell ECS: site {Site}: {Status} at {Tried}{Reason}",
                 site.Name,
                 site.Status,

@@ -1,8 +1,6 @@
 using System.Diagnostics;
-using System.IO.Compression;
+using System.Globalization;
 using System.Net;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 
@@ -39,332 +37,249 @@ internal sealed partial class EcsManagement
         long Points,
         DateTimeOffset? CoveredUntil = null);
 
-    private sealed class PagingContext
+    // Health, alerts and metering: the local zone's health, the views the detail reads take
+    // their node, pool and replication group ids from, the alert history, and each namespace's
+    // metering.
+    private async Task ReadHealthAndMeteringAsync(EcsClient client, string directory,
+        EcsManifest manifest, CancellationToken ct)
     {
-        public EcsManagement Owner = null!;
-        public EcsClient client = null!;
-        public EcsManifest manifest = null!;
-        public CancellationToken ct;
-        /// <summary>
-        /// The start and end text goes into the sample query string unchanged.
-        /// </summary>
-        public string start = null!;
-        public string end = null!;
-        public int index;
-        public int total;
-    }
-    private sealed class NamespaceBillingContext
-    {
-        public EcsManifest.NamespaceEntry entry = null!;
-        /// <summary>
-        /// This value is placed into request paths unchanged, so it must already be URL-escaped.
-        /// </summary>
-        public string escaped = null!;
-        public string folder = null!;
-        public JsonElement? first;
-        public Stopwatch namespaceClock = null!;
-        public PagingContext Context = null!;
-        public Action<JsonElement?>? OnPage;
-        public Task<(int? Pages, bool Truncated)> ReadBucketBillingAsync()
+        Progress?.Invoke("Reading health and alerts", 0, 0);
+        var health = Path.Join(directory, "system", "health");
+        var (zone, _) = await ReadWithAsync(client, "health", "/dashboard/zones/localzone", health,
+            "local_zone.json", manifest, OptionalRead, ct).ConfigureAwait(false);
+        if (zone is not null)
         {
-            // The capture delegate is created on the first call and reused after that. Pages are
-            // followed through "next_marker", and each page's "bucket_billing_info" items are
-            // read.
-            return Context.Owner.ReadPagesAsync(Context.client, "metering",
+            manifest.Health = new EcsManifest.HealthEntry
+            {
+                Nodes = (int?)Dashboard(zone, EcsFields.DashboardNodes, EcsFields.DashboardCount),
+                GoodNodes = (int?)Dashboard(zone, EcsFields.DashboardGoodNodes, EcsFields.DashboardCount),
+                BadNodes = (int?)Dashboard(zone, EcsFields.DashboardBadNodes, EcsFields.DashboardCount),
+                Disks = (int?)Dashboard(zone, EcsFields.DashboardDisks, EcsFields.DashboardCount),
+                GoodDisks = (int?)Dashboard(zone, EcsFields.DashboardGoodDisks, EcsFields.DashboardCount),
+                BadDisks = (int?)Dashboard(zone, EcsFields.DashboardBadDisks, EcsFields.DashboardCount),
+                UnacknowledgedCriticalAlerts = (int?)Dashboard(zone, EcsFields.DashboardUnackCritical, EcsFields.DashboardCount),
+                UnacknowledgedErrorAlerts = (int?)Dashboard(zone, EcsFields.DashboardUnackError, EcsFields.DashboardCount),
+                UnacknowledgedWarningAlerts = (int?)Dashboard(zone, EcsFields.DashboardUnackWarning, EcsFields.DashboardCount),
+                DiskSpaceTotalBytes = Dashboard(zone, EcsFields.DashboardSpaceTotal, EcsFields.DashboardSpace),
+                DiskSpaceFreeBytes = Dashboard(zone, EcsFields.DashboardSpaceFree, EcsFields.DashboardSpace),
+            };
+        }
+
+        foreach (var view in new[] { "nodes", "storagepools", "replicationgroups" })
+        {
+            ct.ThrowIfCancellationRequested();
+            var (body, _) = await ReadWithAsync(client, view + " health", "/dashboard/zones/localzone/" + view, health,
+                view + ".json", manifest, OptionalRead, ct).ConfigureAwait(false);
+            _dashboardViews[view] = body;
+        }
+
+        await ReadAlertsAsync(client, directory, manifest, ct).ConfigureAwait(false);
+        await ReadMeteringAsync(client, directory, manifest, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// A dashboard figure, given either as a number or as a list of samples holding it under
+    /// <paramref name="inner"/>; null when absent, never zero.
+    /// </summary>
+    private static double? Dashboard(JsonElement? body, string field, string inner) =>
+        EcsJson.Number(body, field) ?? EcsJson.Objects(body, field).Select(sample => EcsJson.Number(sample, inner))
+            .FirstOrDefault(value => value.HasValue);
+
+    // Each namespace's metering: its totals (paged by next_marker, the first page carries them)
+    // and what changed over the metering window.
+    private async Task ReadMeteringAsync(EcsClient client, string directory, EcsManifest manifest, CancellationToken ct)
+    {
+        if (FolderFullFor(manifest, "metering", "the namespaces' metering"))
+        {
+            return;
+        }
+
+        // Metering is kept in quarter hours, so the window ends on one.
+        var end = UtcNow().ToUniversalTime();
+        end = new DateTimeOffset(end.Year, end.Month, end.Day, end.Hour, end.Minute - end.Minute % 15, 0, TimeSpan.Zero);
+        var to = end.ToString("yyyy-MM-ddTHH:mm", CultureInfo.InvariantCulture);
+        var from = (end - EcsConstants.MeteringWindow).ToString("yyyy-MM-ddTHH:mm", CultureInfo.InvariantCulture);
+        manifest.MeteringWindowDays = (int)EcsConstants.MeteringWindow.TotalDays;
+        var total = manifest.Namespaces.Count;
+        var index = 0;
+        var progressLog = new EcsProgressLog(_logger, ProgressInterval);
+        foreach (var entry in manifest.Namespaces)
+        {
+            ct.ThrowIfCancellationRequested();
+            Progress?.Invoke("Reading metering", index++, total);
+            var namespaceClock = Stopwatch.StartNew();
+            var folder = Path.Join(directory, "namespaces", entry.Folder);
+            var escaped = Uri.EscapeDataString(entry.Name);
+            JsonElement? first = null;
+            await ForNamespaceAsync(index, entry.Name, manifest, () => ReadAllPagesAsync(client, "metering",
                 "/object/billing/namespace/" + escaped + "/info?sizeunit=GB&include_bucket_detail=true",
-                "bucket_billing_info", folder, "billing", Context.manifest, Context.ct, OnPage ??= CaptureFirstPage, "next_marker");
-        }
-        public void CaptureFirstPage(JsonElement? page)
-        {
-            // Only the first non-null page is kept. A null page leaves the slot open for the next
-            // one.
-            first ??= page;
-        }
-        public Task<JsonElement?> ReadSampleAsync()
-        {
-            // Every namespace writes to the same file name inside its own folder. The response
-            // must carry a numeric "bytes_delta".
-            return Context.Owner.ReadAsync(Context.client, "metering history",
-                $"/object/billing/namespace/{escaped}/sample?sizeunit=GB&start_time={Context.start}&end_time={Context.end}",
-                folder, "billing_sample.json", Context.manifest, null, Context.ct, new[] { EcsJson.Numeric("bytes_delta") });
-        }
-        public void LogMeteringProgress()
-        {
-            Context.Owner.bbs.LogInformation(
+                folder, "billing", manifest, ct, EcsFields.BillingBuckets, null, page => first ??= page,
+                markerField: EcsFields.BillingNextMarker)).ConfigureAwait(false);
+            entry.MeteredSizeGb = EcsJson.Number(first, EcsFields.TotalSize);
+            entry.MeteredObjects = (long?)EcsJson.Number(first, EcsFields.TotalObjects);
+
+            var sample = await ForNamespaceAsync(index, entry.Name, manifest, () => ReadAsync(client, "metering history",
+                $"/object/billing/namespace/{escaped}/sample?sizeunit=GB&start_time={from}&end_time={to}",
+                folder, "billing_sample.json", manifest, null, ct, EcsJson.Numeric(EcsFields.BytesDelta))).ConfigureAwait(false);
+            entry.BytesDelta = EcsJson.Number(sample, EcsFields.BytesDelta);
+            entry.IngressBytes = EcsJson.Number(sample, EcsFields.Ingress);
+            entry.EgressBytes = EcsJson.Number(sample, EcsFields.Egress);
+
+            var current = index;
+            progressLog.Step(current, total, () => _logger.LogInformation(
                 "Dell ECS: metering {Index} of {Total}: {MeteredSizeGb} GB in {MeteredObjects} objects, {IngressBytes} bytes in and {EgressBytes} bytes out over {Days} days, {Milliseconds} ms",
-                Context.index, Context.total, entry.MeteredSizeGb, entry.MeteredObjects,
-                entry.IngressBytes, entry.EgressBytes, Context.manifest.MeteringWindowDays,
-                namespaceClock.ElapsedMilliseconds);
+                current, total, entry.MeteredSizeGb, entry.MeteredObjects,
+                entry.IngressBytes, entry.EgressBytes, manifest.MeteringWindowDays,
+                namespaceClock.ElapsedMilliseconds));
         }
+
+        // The totals are of the namespaces that answered; null when none did.
+        var sized = manifest.Namespaces.Where(entry => entry.MeteredSizeGb.HasValue).ToArray();
+        manifest.MeteredSizeGb = sized.Length == 0 ? null : sized.Sum(entry => entry.MeteredSizeGb);
+        var counted = manifest.Namespaces.Where(entry => entry.MeteredObjects.HasValue).ToArray();
+        manifest.MeteredObjects = counted.Length == 0 ? null : counted.Sum(entry => entry.MeteredObjects);
     }
-    [Serializable]
-    private sealed class SelectorCache
+
+    // The performance history of the active site: each Flux database a day at a time, newest
+    // day first, back to the window's horizon or until a run of empty days; a day the
+    // checkpoint holds is not asked for again.
+    private async Task ReadPerformanceAsync(EcsClient client, string directory, EcsManifest manifest, CancellationToken ct)
     {
-        /// <summary>
-        /// One shared instance holds the instance selectors, while the static delegate fields
-        /// belong to the type.
-        /// </summary>
-        public static readonly EcsManagement.SelectorCache Instance = new EcsManagement.SelectorCache();
-        public static Func<string, bool>? IsPresentText;
-        public static Func<string, bool>? IsNonBlankText;
-        public static Func<string, bool>? IsValidText;
-        public static Func<EcsAccountAccess.Access, string>? AccessToText;
-        public static Func<EcsManifest.NamespaceEntry, int?>? NamespaceSizeSelector;
-        public static Func<EcsManifest.NamespaceEntry, int?>? NamespaceObjectSelector;
-        public static Func<EcsManifest.NamespaceEntry, bool>? HasSizeFilter;
-        public static Func<EcsManifest.NamespaceEntry, bool>? HasObjectFilter;
-        public static Func<int?, bool>? HasCountValue;
-        public static Func<DateTimeOffset>? UtcNowOffset;
-        public static Func<EcsManifest.PerformanceDatabase, int>? DatabaseIndexSelector;
-        public static Func<EcsManifest.SiteEntry, bool>? IsSiteEntry;
-        public static Func<EcsRequestLog.Entry, bool>? IsLogEntry;
-        public static Func<JsonElement, string>? JsonToText;
-        public static Func<string, bool>? IsNonEmptyText;
-        public static Func<string, string>? TextIdentity;
-        public static Func<JsonElement, string>? JsonToTextAlt;
-        public static Func<string, bool>? IsNonEmptyTextAlt;
-        public static Func<string, string>? TextIdentityAlt;
-        public static Func<EcsManifest.S3Endpoint, bool>? IsS3EndpointEntry;
-        public static Func<JsonElement, string>? JsonToTextSecond;
-        public static Func<string, bool>? IsNonEmptyTextSecond;
-        public static Func<string, string>? TextIdentitySecond;
-        public static Func<EcsManifest.NamespaceEntry, List<string>>? NamespaceListSelector;
-        public static Func<EcsManifest.NamespaceEntry, List<string>>? NamespaceListSelectorAlt;
-        public static Func<EcsManifest.NamespaceEntry, bool>? HasListFilter;
-        public static Func<EcsManifest.NamespaceEntry, bool>? HasListFilterAlt;
-        public static Func<EcsManifest.NamespaceEntry, double?>? NamespaceDoubleSelector;
-        public static Func<EcsManifest.NamespaceEntry, double?>? NamespaceDoubleSelectorAlt;
-        public static Func<double?, bool>? HasDoubleValue;
-        public static Func<EcsManifest.PerformanceDatabase, bool>? HasDatabaseFilter;
-        public static Func<EcsManifest.PerformanceDatabase, int>? DatabaseIndexSelectorAlt;
-        public static Func<EcsManifest.PerformanceDatabase, int>? DatabaseIndexSelectorSecond;
-        public static Func<EcsManifest.PerformanceDatabase, long>? DatabaseLongSelector;
-        public static Func<string, bool>? IsNonBlankTextAlt;
-        public static Func<JsonElement, bool>? IsObjectElement;
-        public static Func<JsonElement, bool>? IsObjectElementAlt;
-        public static Func<char, bool>? IsSeparatorChar;
-        public static Func<EcsManifest.SiteEntry, string>? SiteNameSelector;
-        public double? MeteredSizeGbOf(EcsManifest.NamespaceEntry n)
+        var performance = new EcsManifest.PerformanceEntry
         {
-            return n.MeteredSizeGb;
+            Window = Limits.Performance.ToString(),
+            DatabasesFrom = "the databases the collector knows",
+        };
+        manifest.Performance = performance;
+        if (FolderFullFor(manifest, "performance history", "the performance history"))
+        {
+            performance.Status = "left_out";
+            return;
         }
-        public double? MeteredObjectsAsDouble(EcsManifest.NamespaceEntry n)
+
+        var folder = Path.Join(directory, EcsConstants.PerformanceFolder);
+        var checkpoint = await LoadCheckpointAsync(folder).ConfigureAwait(false);
+        var chunks = new List<PerformanceChunk>(checkpoint);
+        var now = UtcNow().ToUniversalTime();
+        var today = new DateTimeOffset(now.Year, now.Month, now.Day, 0, 0, 0, TimeSpan.Zero);
+        var days = Limits.Performance.Days ?? Limits.PerformanceMaxDays;
+        var newestDay = new Dictionary<string, string>(StringComparer.Ordinal);
+        var clock = Stopwatch.StartNew();
+        foreach (var name in EcsFields.FluxDatabases.Where(SafeDatabaseName))
         {
-            return n.MeteredObjects;
+            performance.Databases.Add(new EcsManifest.PerformanceDatabase { Name = name });
         }
-    }
-    private sealed class ChunkMatcher
-    {
-        public string database = null!;
-        public string day = null!;
-        public DateTimeOffset start;
-        public bool MatchesCoveredChunk(EcsManagement.PerformanceChunk chunk)
-        {
-            // Both database and day must match exactly, and string comparison here is
-            // case-sensitive.
-            if (chunk.Database == database && chunk.Day == day && chunk.Status != "failed")
+
+        // Databases are read side by side, up to PerformanceConcurrency at a time; each one's
+        // days one after another, since a run of empty days ends it.
+        await Parallel.ForEachAsync(performance.Databases.ToArray(),
+            new ParallelOptions { MaxDegreeOfParallelism = Limits.PerformanceConcurrency, CancellationToken = ct },
+            async (database, token) =>
             {
-                DateTimeOffset? coveredUntil = chunk.CoveredUntil;
-                if (coveredUntil.HasValue)
+                var dbFolder = Path.Join(folder, database.Name);
+                var empty = 0;
+                for (var day = 0; day < days && database.EndedBecause is null; day++)
                 {
-                    DateTimeOffset position = coveredUntil.GetValueOrDefault();
-                    // A chunk counts as already covered only if its status is not "failed" and it
-                    // is covered through at least one full day past its start. With a midnight
-                    // start, CoveredUntil must reach the next midnight or later. A null
-                    // CoveredUntil never matches.
-                    return position >= start.AddDays(1.0);
-                }
-            }
-            return false;
-        }
-        public bool MatchesDatabaseName(EcsManifest.PerformanceDatabase entry)
-        {
-            return entry.Name == database;
-        }
-    }
-    private sealed class RequestLogWriter
-    {
-        public string folder = null!;
-        public EcsRequestLog requestLog = null!;
-        public Task PrepareAndWriteLogAsync()
-        {
-            // The folder is created first so the write has a place to go. The write ignores
-            // cancellation, so the request log is still saved when the run is cancelled.
-            Directory.CreateDirectory(folder);
-            return requestLog.WriteAsync(folder, CancellationToken.None);
-        }
-    }
-    private sealed class FieldPresenceCheck
-    {
-        public JsonElement? body;
-        public bool HasField(EcsJson.Required field)
-        {
-            return EcsJson.HasValue(body, field);
-        }
-    }
-    private sealed class QueryContext
-    {
-        public EcsManagement Owner = null!;
-        public EcsClient client = null!;
-        public EcsManifest manifest = null!;
-        public CancellationToken ct;
-    }
-    private sealed class ReadContext
-    {
-        public string folder = null!;
-        public EcsManagement.ReadOptions options;
-        public EcsManagement.QueryContext Shared = null!;
-    }
-    private sealed class IamQueryRunner
-    {
-        public string action = null!;
-        public EcsManagement.ReadContext Context = null!;
-        public Task<(JsonElement? Document, EcsCoverage.Row? Row)> RunIamQueryAsync()
-        {
-            return Context.Shared.Owner.ReadWithAsync(Context.Shared.client, "IAM " + action,
-                FormattableString.Invariant($"/iam?Action={action}&MaxItems=1000"),
-                Context.folder, "iam_" + action + ".xml", Context.Shared.manifest, Context.options, Context.Shared.ct);
-        }
-    }
-    private sealed class GapFilter
-    {
-        public string area = null!;
-        public Predicate<EcsAccessPreflight.Gap> GapPredicate = null!;
-        public bool MatchesHttp400Gap(EcsAccessPreflight.Gap gap)
-        {
-            // A gap matches only when it belongs to this area and its reason is exactly
-            // "http_400".
-            return gap.Area == area && gap.Reason == "http_400";
-        }
-    }
-    [StructLayout(LayoutKind.Auto)]
-    private struct QueryFluxStateMachine : IAsyncStateMachine
-    {
-        public int state;
-        public AsyncTaskMethodBuilder<(EcsResponse Response, EcsCoverage.Row Row)> builder;
-        public EcsClient client;
-        public string query;
-        public TimeSpan timeout;
-        public CancellationToken ct;
-        public EcsManagement Owner;
-        public string area;
-        private Stopwatch stopwatch;
-        private ConfiguredTaskAwaitable<EcsResponse>.ConfiguredTaskAwaiter pendingAwaiter;
-        void IAsyncStateMachine.MoveNext()
-        {
-            int num = state;
-            EcsManagement obj = Owner;
-            (EcsResponse, EcsCoverage.Row) result;
-            try
-            {
-                // The stopwatch starts only on the first entry, not when resuming after the await,
-                // so the elapsed time covers the whole wait.
-                if (num != 0)
-                {
-                    stopwatch = Stopwatch.StartNew();
-                }
-                try
-                {
-                    EcsResponse response;
-                    ConfiguredTaskAwaitable<EcsResponse>.ConfiguredTaskAwaiter awaiter;
-                    if (num != 0)
+                    if (FolderFull)
                     {
-                        // Continuations do not return to any captured synchronization context.
-                        ConfiguredTaskAwaitable<EcsResponse> awaitable = client.QueryFluxAsync(query, timeout, ct).ConfigureAwait(continueOnCapturedContext: false);
-                        awaiter = awaitable.GetAwaiter();
-                        if (!awaiter.IsCompleted)
+                        database.EndedBecause = "the scan folder reached its size limit";
+                        break;
+                    }
+
+                    var (chunk, row) = await ReadPerformanceDayAsync(client, database.Name, today.AddDays(-day), now,
+                        dbFolder, manifest, checkpoint, token).ConfigureAwait(false);
+                    lock (_coverageGate)
+                    {
+                        if (row is not null)
                         {
-                            // State 0 marks a suspension at the query await. The awaiter is kept
-                            // in a field so the resumed call can read the same result.
-                            num = (state = 0);
-                            pendingAwaiter = awaiter;
-                            builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
-                            return;
+                            _coverage.Add(row);
+                        }
+                        chunks.RemoveAll(c => c.Database == chunk.Database && c.Day == chunk.Day);
+                        chunks.Add(chunk);
+                        if (day == 0)
+                        {
+                            newestDay[database.Name] = row?.Outcome ?? EcsCoverage.Collected;
                         }
                     }
-                    else
-                    {
-                        awaiter = pendingAwaiter;
-                        // The stored awaiter is cleared once taken, so this instance no longer
-                        // holds a reference to the finished query.
-                        pendingAwaiter = default(ConfiguredTaskAwaitable<EcsResponse>.ConfiguredTaskAwaiter);
-                        num = (state = -1);
-                    }
 
-                    response = awaiter.GetResult();
-                    // A call counts as collected only when it succeeds and its body parses to a
-                    // JSON object. An empty body, an array or unparsable text on a 2xx response is
-                    // not enough.
-                    bool flag = response.IsSuccess && EcsJson.Parse(response.Body) is JsonElement { ValueKind: JsonValueKind.Object };
-                    string text = EcsCoverage.Classify(response, flag);
-                    obj.bbs.LogDebug("Dell ECS: {Area} query: HTTP {Status} in {Milliseconds} ms, {Bytes} bytes; {Classification}", area, (int)response.Status, stopwatch.ElapsedMilliseconds, response.Bytes, text);
-                    EcsResponse item;
-                    // A 2xx response whose body is not an object is handed back as 422
-                    // Unprocessable Entity, so callers that check IsSuccess treat it as a failure.
-                    // The coverage row still records the status the server actually sent.
-                    if (!flag && response.IsSuccess)
+                    database.DaysRead++;
+                    database.Bytes += chunk.Bytes;
+                    database.Points += chunk.Points;
+                    if (chunk.Status == "failed")
                     {
-                        item = response with
+                        database.FailedDays.Add($"{chunk.Day}: {row?.Outcome ?? "failed"}");
+                        // A database whose newest day cannot be read is not asked for older ones.
+                        if (day == 0)
                         {
-                            Status = HttpStatusCode.UnprocessableEntity
-                        };
+                            database.EndedBecause = "its newest day could not be read (" + (row?.Outcome ?? "failed") + ")";
+                        }
+                        continue;
                     }
-                    else
+
+                    database.NewestDay ??= chunk.Day;
+                    database.OldestDay = chunk.Day;
+                    if (chunk.Status == "done")
                     {
-                        item = response;
+                        database.DaysWithData++;
+                        empty = 0;
                     }
-
-                    // The trimmed error body is attached only when the classification is not
-                    // "collected". Successful rows carry no body text.
-                    result = (Response: item, Row: new EcsCoverage.Row(area, "POST", "/flux/api/external/v2/query", null, text, (int?)response.Status, response.Attempts, stopwatch.ElapsedMilliseconds, response.Bytes, 1, (text == "collected") ? null : EcsJson.TrimmedErrorBody(response.Body), obj._site));
+                    else if (++empty >= Limits.PerformanceEmptyDaysToStop)
+                    {
+                        database.EndedBecause = $"no data for {empty} days in a row";
+                    }
                 }
-                catch (Exception ex) when (!(ex is OperationCanceledException) || !ct.IsCancellationRequested)
-                {
-                    obj.bbs.LogDebug("Dell ECS: {Area} query got no answer after {Milliseconds} ms: {ErrorType}", area, stopwatch.ElapsedMilliseconds, ex.GetType().Name);
-                    // With no response there is no status or size to record. Attempts are recorded
-                    // as 0 when the server stopped answering and 3 otherwise, and bytes as 0.
-                    result = (Response: null, Row: new EcsCoverage.Row(area, "POST", "/flux/api/external/v2/query", null, EcsCoverage.Classify(ex), null, (ex is EcsStoppedAnsweringException) ? 0 : 3, stopwatch.ElapsedMilliseconds, 0L, 1, null, obj._site));
-                }
-            }
-            catch (Exception exception)
-            {
-                // State -2 marks the machine as finished, whether it ended in an exception or a
-                // result.
-                state = -2;
-                stopwatch = null;
-                builder.SetException(exception);
-                return;
-            }
 
-            state = -2;
-            stopwatch = null;
-            builder.SetResult(result);
-        }
-        [DebuggerHidden]
-        void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+                database.EndedBecause ??= $"the window ends at {days} days";
+                _logger.LogInformation(
+                    "Dell ECS: performance {Database}: {DaysRead} days read, {DaysWithData} with data, {FailedDays} failed, {Points} points, {Bytes} bytes; ended because {EndedBecause}",
+                    database.Name, database.DaysRead, database.DaysWithData, database.FailedDays.Count, database.Points,
+                    database.Bytes, database.EndedBecause);
+            }).ConfigureAwait(false);
+
+        await SaveCheckpointAsync(folder, chunks, manifest).ConfigureAwait(false);
+
+        // No database answered its newest day: the history is not there for this account or
+        // this system.
+        var outcomes = newestDay.Values.ToArray();
+        if (outcomes.Length > 0 && outcomes.All(outcome => outcome != EcsCoverage.Collected))
         {
-            builder.SetStateMachine(stateMachine);
+            performance.Status = outcomes.Contains(EcsCoverage.NotPermitted) ? EcsCoverage.NotPermitted : "not_available";
+            performance.Reason = outcomes[0];
         }
+        else
+        {
+            performance.Status = performance.Databases.Any(db => db.FailedDays.Count > 0) ? "partial" : "collected";
+        }
+
+        _logger.LogInformation("Dell ECS: performance history {Status}: {Days} days with data from {Databases} databases in {Milliseconds} ms",
+            performance.Status, performance.Databases.Sum(db => db.DaysWithData), performance.Databases.Count, clock.ElapsedMilliseconds);
     }
-    [StructLayout(LayoutKind.Auto)]
-    private partial struct PerformanceChunkStateMachine : IAsyncStateMachine
+
+    // One Flux query. The answer counts as collected only when it is a JSON object.
+    private async Task<(EcsResponse? Response, EcsCoverage.Row Row)> QueryAsync(EcsClient client, string area,
+        string query, TimeSpan timeout, CancellationToken ct)
     {
-        public int state;
-        public AsyncTaskMethodBuilder<(PerformanceChunk Chunk, EcsCoverage.Row Row)> builder;
-        public string database;
-        public DateTimeOffset start;
-        public EcsManagement Owner;
-        public IReadOnlyList<PerformanceChunk> checkpoint;
-        public DateTimeOffset now;
-        public EcsClient client;
-        public CancellationToken ct;
-        private ChunkMatcher matcher;
-        public string dbFolder;
-        public EcsManifest manifest;
-        private DateTimeOffset timestamp;
-        private EcsResponse response;
-        private EcsCoverage.Row row;
-        private ConfiguredTaskAwaitable<(EcsResponse Response, EcsCoverage.Row Row)>.ConfiguredTaskAwaiter queryAwaiter;
-        private ConfiguredTaskAwaitable<(long Bytes, IReadOnlyCollection<string> Serials, bool Verified)>.ConfiguredTaskAwaiter volumeAwaiter;
+        var stopwatch = Stopwatch.StartNew();
+        try
+        {
+            var response = await client.QueryFluxAsync(query, timeout, ct).ConfigureAwait(false);
+            var readable = response.IsSuccess && EcsJson.Parse(response.Body) is { ValueKind: JsonValueKind.Object };
+            var classification = EcsCoverage.Classify(response, readable);
+            _logger.LogDebug("Dell ECS: {Area} query: HTTP {Status} in {Milliseconds} ms, {Bytes} bytes; {Classification}",
+                area, (int)response.Status, stopwatch.ElapsedMilliseconds, response.Bytes, classification);
+            // A 2xx whose body is no JSON object is handed on as 422, so a caller that checks
+            // IsSuccess treats it as failed; the row keeps the status ECS sent.
+            return (!readable && response.IsSuccess ? response with { Status = HttpStatusCode.UnprocessableEntity } : response,
+                new EcsCoverage.Row(area, "POST", EcsConstants.FluxQueryPath, null, classification, (int)response.Status,
+                    response.Attempts, stopwatch.ElapsedMilliseconds, response.Bytes, 1,
+                    classification == EcsCoverage.Collected ? null : EcsJson.TrimmedErrorBody(response.Body), _site));
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
+        {
+            _logger.LogDebug("Dell ECS: {Area} query got no answer after {Milliseconds} ms: {ErrorType}",
+                area, stopwatch.ElapsedMilliseconds, ex.GetType().Name);
+            return (null, new EcsCoverage.Row(area, "POST", EcsConstants.FluxQueryPath, null, EcsCoverage.Classify(ex), null,
+                ex is EcsStoppedAnsweringException ? 0 : 3, stopwatch.ElapsedMilliseconds, 0, 1, null, _site));
+        }
     }
 }

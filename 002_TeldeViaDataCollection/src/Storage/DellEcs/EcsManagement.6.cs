@@ -39,17 +39,17 @@ internal sealed partial class EcsManagement
         }
         catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
-            var classification = EcsCoverage.Classify(ex);
+            var unanswered = EcsCoverage.Classify(ex);
             _logger.Log(level,
                 "Dell ECS: {Area} read{Page} got no answer after {Milliseconds} ms: {ErrorType}; {PathTemplate} is {Classification}",
-                area, pageNote, speed.ElapsedMilliseconds, ex.GetType().Name, template, classification);
+                area, pageNote, speed.ElapsedMilliseconds, ex.GetType().Name, template, unanswered);
             if (keepsGaps)
                 AddGap(manifest, EcsAccessPreflight.GapFor(area, ex));
             if (options.Optional)
                 Interlocked.Increment(ref _optionalFailed);
             // No answer means 0 bytes and one read; the tries column is 0 when ECS stopped
             // answering, otherwise 3.
-            return (null, new EcsCoverage.Row(area, "GET", template, _namespaceIndex, classification, null,
+            return (null, new EcsCoverage.Row(area, "GET", template, _namespaceIndex, unanswered, null,
                 ex is EcsStoppedAnsweringException ? 0 : 3, speed.ElapsedMilliseconds, 0, 1, null, _site));
         }
         // Quiet mode records no access checks; a null checks list falls back to the shared
@@ -79,7 +79,7 @@ internal sealed partial class EcsManagement
         // NotJson endpoints (for example, text files) have no parsed shape to validate.
         var parsed = options.NotJson
             ? response.IsSuccess
-            : body is { ValueKind: JsonValueKind.Object } && requiredFields.All(body.Value.HasProperty);
+            : body is { ValueKind: JsonValueKind.Object } && requiredFields.All(field => EcsJson.HasValue(body, field));
         // A read that could not be saved did not give the promised evidence, whatever the server's answer.
         if (saveFailed && options.Optional)
             parsed = false;
@@ -250,7 +250,7 @@ internal sealed partial class EcsManagement
                 // iam_listusers.json.
                 if ((await ForNamespaceAsync(namespaceIndex, ns.Name, manifest, () => ReadWithAsync(client,
                         $"IAM {action} in namespace {ns.Name}",
-                        $"/?Action={action}&Limit={EcsFolderLimit.MaxItemsPerArea:D}",
+                        $"/?Action={action}&Limit={EcsConstants.PageSize:D}",
                         nsFolder, $"iam_{action.ToLowerInvariant()}.json", manifest, iamOptions, ct, [])).ConfigureAwait(false))
                     .Item2.Outcome == "collected")
                     collectedIam++;

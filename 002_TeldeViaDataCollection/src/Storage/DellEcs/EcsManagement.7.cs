@@ -127,7 +127,11 @@ internal sealed partial class EcsManagement
             }
 
             // Saved last, after logouts, so the log holds the logout requests too.
-            await SaveEvidenceAsync(string.Concat("request log of site ", site.Name), () => requestLog.WriteAsync(folder), manifest).ConfigureAwait(false);
+            await SaveEvidenceAsync(string.Concat("request log of site ", site.Name), () =>
+            {
+                Directory.CreateDirectory(folder);
+                return requestLog.WriteAsync(folder, CancellationToken.None);
+            }, manifest).ConfigureAwait(false);
         }
     }
 }

@@ -19,9 +19,11 @@ internal sealed partial class EcsManagement
         lock (_coverageGate)
         {
             // The checkpoint is shared with other readers, so it is searched under the coverage
-            // lock; matching is exact on database and day.
+            // lock; matching is exact on database and day. A failed day, or one read before the
+            // day was over, is read again.
             existing = checkpoint.FirstOrDefault(c => string.Equals(c.Database, database, StringComparison.Ordinal)
-                                                      && string.Equals(c.Day, day, StringComparison.Ordinal));
+                                                      && string.Equals(c.Day, day, StringComparison.Ordinal)
+                                                      && c.Status != "failed" && c.CoveredUntil >= start.AddDays(1));
         }
         if (existing is not null)
         {

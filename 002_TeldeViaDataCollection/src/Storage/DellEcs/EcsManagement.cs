@@ -5,8 +5,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
-using TeldeVia.DataCollection.Classes;
-using TeldeVia.DataCollection.Persistence;
 
 namespace TeldeVia.DataCollection.Storage.DellEcs;
 
@@ -45,14 +43,39 @@ internal sealed partial class EcsManagement
 
     private JsonElement? _storagePools, _localVdc, _vdcs;
 
-    private static readonly (string, string, string)[] ConfigurationReads;
-    private static readonly (string, string, string)[] IdentityReads;
-    private static readonly string[] IamActions;
-    private static readonly (string, string, string, bool)[] BucketReads;
+    // The system settings read into system/config (area, path, file; a .txt file is kept as text).
+    private static readonly (string, string, string)[] ConfigurationReads =
+    [
+        ("SNMP targets", "/vdc/snmp-config", "snmp_targets.json"),
+        ("syslog servers", "/vdc/syslog-config", "syslog_servers.json"),
+        ("management certificate", "/vdc/keystore", "keystore.txt"),
+    ];
+    // The identity settings read into system/identity.
+    private static readonly (string, string, string)[] IdentityReads =
+    [
+        ("authentication providers", "/vdc/admin/authnproviders", "authentication_providers.json"),
+    ];
+    private static readonly string[] IamActions = ["ListUsers", "ListGroups", "ListRoles", "ListPolicies"];
+    // A bucket's own settings (area, path suffix, file, whether every bucket has one): policy and
+    // object lock exist only where they were set.
+    private static readonly (string, string, string, bool)[] BucketReads =
+    [
+        ("bucket ACL", "/acl", "acl.json", true),
+        ("bucket policy", "/policy", "policy.json", false),
+        ("bucket versioning", "/versioning", "versioning.json", true),
+        ("bucket object lock", "/object-lock", "object_lock.json", false),
+        ("bucket info", "/info", "info.json", true),
+    ];
     private const string CheckpointFile = "checkpoint.json";
-    private static readonly JsonSerializerOptions CheckpointJson;
+    private static readonly JsonSerializerOptions CheckpointJson = new(JsonSerializerDefaults.Web) { WriteIndented = true };
     private EcsSignInMethod _signInMethod;
-    private static readonly (string, string, string, EcsJson.Required?)[] SiteReads;
+    // What is read from another site of a federation: nodes, capacity and alerts.
+    private static readonly (string, string, string, EcsJson.Required?)[] SiteReads =
+    [
+        ("nodes", "/vdc/nodes", "nodes.json", EcsJson.List("node")),
+        ("capacity", "/object/capacity", "capacity.json", EcsJson.Numeric("totalProvisioned_gb")),
+        ("alerts", "/vdc/alerts?limit=1000", "alerts.json", EcsJson.List("alert")),
+    ];
 
     private async Task<EcsAccountAccess.Summary> ReadAccountAccessAsync(
         EcsClient client,
@@ -145,7 +168,8 @@ internal sealed partial class EcsManagement
                     null,
                     false,
                     null,
-                    budget.Token)
+                    budget.Token,
+                    [])
                 .ConfigureAwait(false);
             _coverage.Add(row);
             return body is null
@@ -350,30 +374,30 @@ internal sealed partial class EcsManagement
                     ct,
                     EcsJson.Numeric("blockSize"))).ConfigureAwait(false);
 
-            (entry.BucketCount, entry.BucketsComplete) = await ForNamespaceAsync(index, name, manifest, () => ReadPagesAsync(
+            (entry.BucketCount, entry.BucketsComplete) = await ForNamespaceAsync(index, name, manifest, () => ReadAllPagesAsync(
                     client,
                     "buckets",
                     Paged("/object/bucket?namespace=" + escaped),
-                    "object_bucket",
                     folder,
                     "buckets",
                     manifest,
                     ct,
-                    page => CollectBuckets(page, entry, manifest),
-                    idField: "name"))
+                    "object_bucket",
+                    "name",
+                    page => CollectBuckets(page, entry, manifest)))
                 .ConfigureAwait(false);
 
-            (entry.ObjectUserCount, entry.ObjectUsersComplete) = await ForNamespaceAsync(index, name, manifest, () => ReadPagesAsync(
+            (entry.ObjectUserCount, entry.ObjectUsersComplete) = await ForNamespaceAsync(index, name, manifest, () => ReadAllPagesAsync(
                     client,
                     "object users",
                     Paged("/object/users/" + escaped),
-                    "blobuser",
                     folder,
                     "object_users",
                     manifest,
                     ct,
-                    page => CollectUsers(page, entry),
-                    idField: "userid"))
+                    "blobuser",
+                    "userid",
+                    page => CollectUsers(page, entry)))
                 .ConfigureAwait(false);
 
             progressLog.Step(index, total, () => _logger.LogInformation(
@@ -443,15 +467,16 @@ internal sealed partial class EcsManagement
         {
             // Paging resumes from the first page's marker, so the first page, which was read
             // earlier, is not fetched again.
-            var (_, complete) = await ReadPagesAsync(
+            var (_, complete) = await ReadAllPagesAsync(
                     client,
                     "namespaces",
                     "/object/namespaces",
-                    "namespace",
                     system,
                     "namespaces_more",
                     manifest,
                     ct,
+                    "namespace",
+                    null,
                     page => unnamed += AddNames(page, names),
                     startMarker: marker)
                 .ConfigureAwait(false);

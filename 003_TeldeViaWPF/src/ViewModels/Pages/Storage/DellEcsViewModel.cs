@@ -271,9 +271,9 @@ public partial class DellEcsViewModel : ScanPageViewModelBase
         // keeps a beat from a run already replaced by the user's next click from reopening it.
         void OnStage(ScanProgress p)
         {
-            // Only the Connected stage matters here. The collector already holds the credentials
-            // in options, so clearing the form does not affect the run in progress.
-            if (p.Stage == ScanStage.Connected && _formOwner == run)
+            // Only the stage reported once signed in matters here. The collector already holds the
+            // credentials in options, so clearing the form does not affect the run in progress.
+            if (p.Stage == ScanStage.CollectingData && _formOwner == run)
                 ReleaseForm(clearHostAndUsername: true);
         }
         // The Progress is built on the UI thread, since every await above resumes there. It posts
