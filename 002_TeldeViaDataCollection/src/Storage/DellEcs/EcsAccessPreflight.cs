@@ -191,7 +191,7 @@ internal static class EcsAccessPreflight
 		// The file is overwritten on each run, so only the latest preflight is kept in the scan
 		// folder.
 		var json = JsonSerializer.Serialize(new { checks, gaps }, JsonOptions);
-		await File.WriteAllTextAsync(Path.Join(directory, "ecs_access_preflight.json"), json, ct)
+		await System.IO.File.WriteAllTextAsync(Path.Join(directory, "ecs_access_preflight.json"), json, ct)
 			.ConfigureAwait(false);
 	}
 }

@@ -127,7 +127,7 @@ internal static class EcsCoverage
         string json = JsonSerializer.Serialize(
             new { SchemaVersion = LedgerSchemaVersion, Rows = rows }, JsonOptions);
         // Overwrites any existing ledger in the directory rather than appending.
-        await File.WriteAllTextAsync(Path.Join(directory, "endpoint_coverage.json"), json, ct)
+        await System.IO.File.WriteAllTextAsync(Path.Join(directory, "endpoint_coverage.json"), json, ct)
             .ConfigureAwait(false);
     }
 

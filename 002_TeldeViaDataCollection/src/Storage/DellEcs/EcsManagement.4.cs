@@ -1,4 +1,5 @@
 namespace TeldeVia.DataCollection.Storage.DellEcs;
+using File = System.IO.File;
 
 using System.Collections.Concurrent;
 using System.Security.Cryptography;

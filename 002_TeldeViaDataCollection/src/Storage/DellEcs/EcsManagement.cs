@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 
 namespace TeldeVia.DataCollection.Storage.DellEcs;
+using File = System.IO.File;
 
 /// <summary>
 /// Reads an ECS cluster through its management API: where the cluster is as a

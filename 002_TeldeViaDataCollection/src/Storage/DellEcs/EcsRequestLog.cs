@@ -102,7 +102,7 @@ internal sealed class EcsRequestLog
             text.Append('\n');
         }
         // Any existing requests.log in the directory is replaced.
-        await File.WriteAllTextAsync(Path.Join(directory, "requests.log"), text.ToString(), ct).ConfigureAwait(false);
+        await System.IO.File.WriteAllTextAsync(Path.Join(directory, "requests.log"), text.ToString(), ct).ConfigureAwait(false);
     }
 
     /// <summary>
