@@ -21,6 +21,7 @@ public enum AuthSeverity
     Connectivity,
     Tls,
     Auth,
+    Error,
 }
 
 /// <summary>UI follow-up requested by an authenticator step.</summary>
@@ -32,4 +33,5 @@ public enum UiAction
     /// </summary>
     None,
     ClearPassword,
+    RetryCredentials,
 }

@@ -144,6 +144,9 @@ public static class NetworkingServiceCollectionExtensions
                     MaxRetryAttempts = options.FastOpMaxRetries,
                     BackoffType = DelayBackoffType.Exponential,
                     Delay = TimeSpan.FromMilliseconds(500),
+                    ShouldHandle = args => ValueTask.FromResult(
+                        !(args.Context.GetRequestMessage()?.Options.TryGetValue(ModuleHttpRegistrationExtensions.SendOnceRequestOption, out var once) == true && once)
+                        && HttpClientResiliencePredicates.IsTransient(args.Outcome)),
                 });
             }
         });

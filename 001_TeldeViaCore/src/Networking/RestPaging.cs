@@ -6,7 +6,7 @@ namespace TeldeVia.Core.Networking;
 /// <summary>
 /// Shared REST API pagination utilities.
 /// </summary>
-public static class RestPaging
+public static partial class RestPaging
 {
     /// <summary>
     /// Appends max_records and return_timeout query parameters to a URL if not already present.

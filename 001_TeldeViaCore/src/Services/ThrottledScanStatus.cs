@@ -22,5 +22,11 @@ namespace TeldeVia.Core.Services
                   minIntervalMs: minIntervalMs)
         {
         }
+
+        /// <summary>Publishes a new message (throttled).</summary>
+        public void Update(string message) => Message(message);
+
+        /// <summary>Publishes a count of items done, out of the total when it is known (throttled).</summary>
+        public void Tick(int done, int? total) => Message(total is int all ? $"{done}/{all} processed" : $"{done} processed");
     }
 }

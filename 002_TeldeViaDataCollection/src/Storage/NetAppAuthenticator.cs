@@ -23,10 +23,10 @@ public sealed class NetAppAuthenticator : IAuthenticator
         // credentials.
         if (string.IsNullOrWhiteSpace(input.Username))
             return Task.FromResult(new AuthOutcome(
-                Ok: false,
+                Success: false,
                 Session: null,
                 Style: AuthStyle.Basic,
-                Reason: "Username is empty.",
+                Message: "Username is empty.",
                 UiAction: UiAction.RetryCredentials,
                 Severity: AuthSeverity.Error));
 
@@ -37,9 +37,9 @@ public sealed class NetAppAuthenticator : IAuthenticator
         _logger.LogDebug("NetAppAuthenticator: created Basic session for {Host}:{Port}", input.Host, input.Port);
 
         return Task.FromResult(new AuthOutcome(
-            Ok: true,
+            Success: true,
             Session: session,
             Style: AuthStyle.Basic,
-            Reason: "Basic authentication session established."));
+            Message: "Basic authentication session established."));
     }
 }

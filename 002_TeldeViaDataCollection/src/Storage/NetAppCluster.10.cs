@@ -8,7 +8,6 @@ using System.Text.Json;
 using TeldeVia.Core;
 using TeldeVia.Core.Models;
 using TeldeVia.Core.Services;
-using TeldeVia.Core.Services.IO;
 using TeldeVia.DataCollection.Storage.Netapp;
 
 namespace TeldeVia.DataCollection.Storage

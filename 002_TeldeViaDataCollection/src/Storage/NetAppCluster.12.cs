@@ -195,6 +195,25 @@ namespace TeldeVia.DataCollection.Storage
             }
         }
 
+        // True when a manifest URL is a request of the given kind, so only those entries follow
+        // their pages out of scratch.
+        private static bool IsEmbeddedInContour6Page(string url, string kind) =>
+            kind == "local-group-members"
+            && url.Contains("/protocols/cifs/local-groups/", StringComparison.Ordinal)
+            && url.Contains("/members", StringComparison.Ordinal);
+
+        // Member records do not name their group, so each is stamped with the route it was read
+        // from; returns the number of records stamped.
+        private static int ConsumeCifsGroupMembersPage(JsonObject record, string groupPath)
+        {
+            record["group_path"] = groupPath;
+            return 1;
+        }
+
+        // A reason as the ledger keeps it: without the scratch folder the pages passed through.
+        private static string PageLocalReason(string reason) =>
+            System.Text.RegularExpressions.Regex.Replace(reason, @"\S*" + System.Text.RegularExpressions.Regex.Escape(CifsScratchDirectoryName) + @"[\\/]", string.Empty);
+
         #endregion Coverage funnel — interior file sets (CifsLocalGroupMembers)
     }
 }

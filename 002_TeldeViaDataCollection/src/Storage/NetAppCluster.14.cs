@@ -44,8 +44,8 @@ namespace TeldeVia.DataCollection.Storage
             // Audit messages have their own bounded writer
             if (IsAuditMessagesUrl(baseApiUrl))
             {
-                await this.WriteAuditCollectionAsync(client, scanConfig, baseApiUrl, baseFilePath,
-                    perPageTimeout ?? NormalTimeout, null, AuditHistoryMaxBytes).ConfigureAwait(false);
+                await this.CollectAuditLogHistoryAsync(client, scanConfig, baseApiUrl, baseFilePath,
+                    perPageTimeout ?? NormalTimeout, AuditHistoryMaxBytes).ConfigureAwait(false);
                 return true;
             }
 
@@ -136,7 +136,6 @@ namespace TeldeVia.DataCollection.Storage
                 return false;
             }
         }
-    }
 
     public class Root
     {
@@ -156,5 +155,6 @@ namespace TeldeVia.DataCollection.Storage
         public int generation { get; set; }
         public int major { get; set; }
         public int minor { get; set; }
+    }
     }
 }

@@ -70,7 +70,7 @@ namespace TeldeVia.DataCollection.Storage;
 
             // Capability probing and the endpoint sweep both record into the "general" manifest;
             // it is flushed when the block ends, before the volume pass starts.
-            await using (BeginManifest(scanConfig.DirectoryPath, category: "general", fileLabel: "rest-general"))
+            await using (BeginManifest(scanConfig.DirectoryPath, "general", "rest-general"))
             {
                 // When the probe fails or returns null, every capability is set to false, so later
                 // feature checks fall back to the most limited behaviour instead of reading a
@@ -83,7 +83,7 @@ namespace TeldeVia.DataCollection.Storage;
 
             // GuardAsync returns null when the pass fails, so the pattern match below tells a
             // skipped volume pass apart from one that finished with zero volumes.
-            var fetchedVolumes = await GuardAsync(() => HandleVolumesWithParallelismAsync(client, scanConfig, scanStatus, ui, parallelism: 5), "Volumes pass");
+            var fetchedVolumes = await GuardAsync(() => HandleVolumesWithParallelismAsync(client, scanConfig, scanStatus, ui, maxVolumesInFlight: 5), "Volumes pass");
             // volTotal can be null when no total count is known; the message then shows only the
             // number done, e.g. "(12)" rather than "(12/40)".
             if (fetchedVolumes is var (volDone, volTotal))

@@ -160,8 +160,8 @@ namespace TeldeVia.DataCollection.Storage
                 var finalizedPath = await _scanDirectoryManager.FinalizeScanDirectoryAsync(
                     currentDirectoryPath,
                     collectedPath,
-                    success: scanResult.IsSuccessful,
-                    compressIfEnabled: true);
+                    isSuccessful: scanResult.IsSuccessful,
+                    moveOnSuccess: true);
 
                 scanResult.DirectoryPath = finalizedPath;
 
@@ -196,7 +196,7 @@ namespace TeldeVia.DataCollection.Storage
             }
 
             var input = new AuthInput(
-                Hostname: cfg.Hostname ?? string.Empty,
+                Host: cfg.Hostname ?? string.Empty,
                 Port: ScanPort(cfg),
                 Username: cfg.Username ?? string.Empty,
                 Password: cfg.Password ?? string.Empty
@@ -268,7 +268,7 @@ namespace TeldeVia.DataCollection.Storage
 
                             // The comparison is lexicographic on (generation, major), so 10.0
                             // ranks above 9.14.
-                            if (gen > _clusterVersion.generation || (gen == _clusterVersion.generation && major > _clusterVersion.major))
+                            if (gen > _clusterVersion.Major || (gen == _clusterVersion.Major && major > _clusterVersion.Minor))
                             {
                                 _clusterVersion = (gen, major);
                             }
@@ -345,7 +345,7 @@ namespace TeldeVia.DataCollection.Storage
         {
             var url = $"https://{cfg.Hostname}:{cfg.RemotePort}/api/storage/volumes/{uuid}/capacity-analytics";
             var file = Path.Combine(cfg.DirectoryPath, "api_storage_volume_capacity_analytics_" + uuid + ".json");
-            await MakeApiCallWithRetryAsync(client, url, file, cfg, perPageTimeout: NormalTimeout);
+            await MakeApiCallWithRetryAsync(client, url, file, cfg, perRequestTimeout: NormalTimeout);
         }
 
         /// <summary>
@@ -386,7 +386,7 @@ namespace TeldeVia.DataCollection.Storage
             var resolvedUuid = Path.GetFileName(uuid);
             var url = $"https://{cfg.Hostname}:{cfg.RemotePort}/api/storage/volumes/{resolvedUuid}?fields=snapshots";
             var file = Path.Combine(cfg.DirectoryPath, "api_storage_volumes_snapshots_legacy_" + resolvedUuid + ".json");
-            await MakeApiCallWithRetryAsync(client, url, file, cfg, perPageTimeout: NormalTimeout);
+            await MakeApiCallWithRetryAsync(client, url, file, cfg, perRequestTimeout: NormalTimeout);
         }
 
 
@@ -610,8 +610,8 @@ namespace TeldeVia.DataCollection.Storage
                         apiUrl,
                         filePath,
                         perPageTimeout: overrides?.PerPageTimeout ?? NormalTimeout,
-                        maxRecords: overrides?.MaxRecords,
-                        returnTimeout: overrides?.ReturnTimeout);
+                        maxRecordsOverride: overrides?.MaxRecords,
+                        returnTimeoutOverride: overrides?.ReturnTimeout);
 
                     processed++;
                     // The percentage starts at DefaultMaxConcurrentRest and adds up to 13 points
@@ -689,8 +689,8 @@ namespace TeldeVia.DataCollection.Storage
             // Route the response through the shared helper: a REST 404 "API not found" here is the expected
             // version-gated case, so it is captured as benign instead of thrown.
             await MakeApiCallWithRetryCoreAsync(
-                client, apiUrl, filePath, scanConfig, retryDelaySeconds: 3, throwOnFailure: false,
-                recordBenign: ex => benign = ex).ConfigureAwait(false);
+                client, apiUrl, filePath, scanConfig, "GET", null, false, false, 3, null, false, false,
+                null, ex => benign = ex, null).ConfigureAwait(false);
 
             // Only a benign 404 whose ONTAP message contains "API not found" marks the family
             // unsupported. Other failures leave it eligible, so every later resource still tries

@@ -8,12 +8,10 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using TeldeVia.Core.Http;
 using Microsoft.Extensions.Logging;
 using TeldeVia.Core.Models;
 using TeldeVia.Core.Networking;
 using TeldeVia.Core.Services;
-using TeldeVia.Core.Storage;
 
 namespace TeldeVia.DataCollection.Storage;
 
@@ -101,7 +99,7 @@ public partial class NetAppCluster : IDisposable
         {
             var url = $"https://{cfg.Hostname}:{cfg.RemotePort}/api/storage/{endpointType}/{uuid}/metrics?fields=**&interval={interval}";
             var file = Path.Combine(cfg.DirectoryPath, $"api_storage_{endpointType}_metrics_{uuid}_{interval}.json");
-            await MakeApiCallWithRetryAsync(client, url, file, cfg, timeout: NormalTimeout);
+            await MakeApiCallWithRetryAsync(client, url, file, cfg, perRequestTimeout: NormalTimeout);
         }
     }
 
@@ -116,7 +114,7 @@ public partial class NetAppCluster : IDisposable
         }
     }
 
-    private async Task<bool> WritePagedCollectionAsync(
+    private Task<bool> WritePagedCollectionAsync(
         HttpClient client,
         ScanConfig scanConfig,
         string baseApiUrl,
@@ -126,22 +124,9 @@ public partial class NetAppCluster : IDisposable
         int? returnTimeoutOverride = null,
         int? maxAttemptsOverride = null,
         Action<string, bool>? onUnavailable = null)
-    {
-        // Reports whether at least one record was written, so an empty collection can be told
-        // apart from one that wrote files.
-        var any = false;
-
-        await ProcessCollectionPagesAsync(client, scanConfig, "collection_pages", baseApiUrl, async element =>
-        {
-            // A GUID in each file name keeps records from overwriting each other when pages repeat
-            // or several collections share a base path.
-            var path = Path.Combine(scanConfig.DirectoryPath, $"{baseFilePath}.{Guid.NewGuid():N}.json");
-            any = true;
-            await RestRecords.WriteSingleRecordPageAsync(path, element).ConfigureAwait(false);
-        }).ConfigureAwait(false);
-
-        return any;
-    }
+        // The numbered pages (file, file_2, ...) and markers every reader of these files expects.
+        => CollectRestPagesAsync(client, baseApiUrl, baseFilePath, scanConfig, perPageTimeout,
+            maxRecordsOverride, returnTimeoutOverride, maxAttemptsOverride, onUnavailable);
 
     private async Task RecordIncompletePaginationAsync(string file, int pages, string endpoint, string reason)
     {
@@ -172,14 +157,14 @@ public partial class NetAppCluster : IDisposable
                 // Each page reply gets its own GUID-named file, so pages of the same endpoint
                 // never overwrite one another.
                 var filePath = Path.Combine(scanConfig.DirectoryPath, $"api_storage_{endpointType}_pages.{Guid.NewGuid():N}.json");
-                var apiResult = await MakeApiCallWithRetryAsync(client, baseApiUrl, filePath, scanConfig, "GET", null, true);
+                var apiResult = await MakeApiCallWithRetryAsync(client, baseApiUrl, filePath, scanConfig, "GET", null, true, alsoReturnBody: true);
                 // A null reply ends paging with no document instead of throwing.
                 // JsonDocument.Parse throws on malformed JSON.
                 return apiResult is null ? null : System.Text.Json.JsonDocument.Parse(apiResult);
             },
             perRecordAsync,
             ct: _scanCancellation,
-            onPaginationIncomplete: (pages, reason) => RecordIncompleteAsync(baseApiUrl, pages, reason)).ConfigureAwait(false);
+            onPaginationIncomplete: (pages, reason) => RecordIncompletePaginationAsync(Path.Combine(scanConfig.DirectoryPath, $"api_storage_{endpointType}_pages.json"), pages, baseApiUrl, reason)).ConfigureAwait(false);
 
         _logger.LogDebug("[ProcessCollectionPagesAsync] Complete: {Records} records, {Pages} pages", collection.Records, collection.Pages);
     }
@@ -234,7 +219,7 @@ public partial class NetAppCluster : IDisposable
             // is still returned.
             var countUrl = baseApiUrl + "&return_records=false";
             var countFile = Path.Combine(cfg.DirectoryPath, "api_storage_volumes_count.json");
-            var json = await MakeApiCallWithRetryAsync(client, countUrl, countFile, cfg, recordApiSchema: true, benignApiException: true);
+            var json = await MakeApiCallWithRetryAsync(client, countUrl, countFile, cfg, alsoReturnBody: true);
             if (json is null) return null;
             using var doc = System.Text.Json.JsonDocument.Parse(json);
             // TryGetInt32 rejects values outside the int range or with fractions, so such a count
@@ -439,7 +424,7 @@ public partial class NetAppCluster : IDisposable
         {
             var url = $"https://{cfg.Hostname}:{cfg.RemotePort}/api/storage/volumes/{uuid}?fields={ep.field}";
             var file = Path.Combine(cfg.DirectoryPath, string.Format(ep.format, uuid));
-            await MakeApiCallWithRetryAsync(client, url, file, cfg, timeout: NormalTimeout);
+            await MakeApiCallWithRetryAsync(client, url, file, cfg, perRequestTimeout: NormalTimeout);
         }));
     }
 
@@ -480,7 +465,7 @@ public partial class NetAppCluster : IDisposable
     {
         _logger.LogInformation("Starting ZAPI scan for " + scanConfig.Hostname);
 
-        var ontapVersionNumber = await GetOntapiVersion(client, scanConfig, strictContentType: true);
+        var ontapVersionNumber = await GetOntapiVersion(client, scanConfig, isCanaryCall: true);
         // A failed canary drops only the ZAPI part. The notice depends on whether REST bootstrap
         // succeeded.
         if (ontapVersionNumber == null)
@@ -512,7 +497,7 @@ public partial class NetAppCluster : IDisposable
         var versionNumber = ExtractOntapDisplayVersion(ontapVersionString);
         foreach (var node in nodeInfo)
         {
-            nodeInfoSb.AppendLine($"Node: {node.name} {versionNumber} Serial Number: {node.serial}");
+            nodeInfoSb.AppendLine($"Node: {node.Name} {versionNumber} Serial Number: {node.Serial}");
         }
 
         // The device version and node records are only set when nodes were found. With none found,
@@ -523,9 +508,9 @@ public partial class NetAppCluster : IDisposable
             scanResult.DeviceVersion = versionNumber;
             EnsureScanState().RecordClusterNodes(nodeInfo.Select(node => new TeldeVia.DataCollection.Storage.Netapp.NetAppNodeInfo
             {
-                Name = node.name,
-                Uuid = node.uuid,
-                SerialNumber = node.serial,
+                Name = node.Name,
+                Uuid = node.SystemId,
+                SerialNumber = node.Serial,
                 Version = versionNumber,
                 Source = "Zapi"
             }));
@@ -556,7 +541,7 @@ public partial class NetAppCluster : IDisposable
                     zapiFilePath,
                     (fullXmlBody, currentFilePath) => MakeZAPICall(
                         client, scanConfig, fullXmlBody, currentFilePath,
-                        throwOnError: false, quarantineReplyOnInvalidSyntax: true),
+                        isCanaryCall: false, alsoReturnBody: true),
                     _logger,
                     _scanCancellation,
                     warnAtPage: WarnAtPage).ConfigureAwait(false);
@@ -573,7 +558,7 @@ public partial class NetAppCluster : IDisposable
                 <netapp xmlns='http://www.netapp.com/filer/admin' version='1.21'>
                     {xmlBody}
                 </netapp>";
-                await MakeZAPICall(client, scanConfig, defaultXmlBody, zapiFilePath, throwOnError: false)
+                await MakeZAPICall(client, scanConfig, defaultXmlBody, zapiFilePath, isCanaryCall: false)
                     .ConfigureAwait(false);
             }
         }
@@ -613,7 +598,7 @@ public partial class NetAppCluster : IDisposable
             {
                 var zapiFilePath = Path.Combine(scanConfig.DirectoryPath, $"zapi_{name}_{nodeSuffix}.xml");
                 var xmlBody = BuildNodeScopedZapiBody(body, nodeName);
-                await MakeZAPICall(client, scanConfig, xmlBody, zapiFilePath, throwOnError: false)
+                await MakeZAPICall(client, scanConfig, xmlBody, zapiFilePath, isCanaryCall: false)
                     .ConfigureAwait(false);
             }
         }
@@ -632,7 +617,7 @@ public partial class NetAppCluster : IDisposable
             </netapp>";
 
         var zapiFilePath = Path.Combine(scanConfig.DirectoryPath, "zapi_system_performance.xml");
-            await MakeZAPICall(client, scanConfig, xmlBody, zapiFilePath, throwOnError: false);
+            await MakeZAPICall(client, scanConfig, xmlBody, zapiFilePath, isCanaryCall: false);
     }
 
     private async Task HandleZapiVolumePerformance(HttpClient client, ScanConfig scanConfig)
@@ -648,7 +633,7 @@ public partial class NetAppCluster : IDisposable
             </netapp>";
 
         var zapiFilePath = Path.Combine(scanConfig.DirectoryPath, "zapi_volume_performance.xml");
-            await MakeZAPICall(client, scanConfig, xmlBody, zapiFilePath, throwOnError: false);
+            await MakeZAPICall(client, scanConfig, xmlBody, zapiFilePath, isCanaryCall: false);
     }
 
     private async Task HandleZapiPerformanceData(HttpClient client, ScanConfig scanConfig)

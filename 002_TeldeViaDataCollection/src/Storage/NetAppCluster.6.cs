@@ -78,10 +78,10 @@ namespace TeldeVia.DataCollection.Storage
 				"POST",
 				body,
 				isCanaryCall,
-				isNonCriticalWrite: false,
-				maxAttempts: 3,
-				throttleDelay: null,
-				bypassSafetyGuard: false,
+				isEphemeralProbe: false,
+				maxRetries: 3,
+				perRequestTimeout: null,
+				disablePerRequestTimeout: false,
 				alsoReturnBody: alsoReturnBody).ConfigureAwait(false);
 		}
 
@@ -256,14 +256,16 @@ namespace TeldeVia.DataCollection.Storage
 				filePath: null,
 				scanConfig: scanConfig,
 				method: "POST",
-				xmlRequestBody: requestBody,
+				content: requestBody,
 				isCanaryCall: isCanaryCall,
-				isNonCriticalWrite: false,
-				maxAttempts: 3,
-				throttleDelay: null,
-				bypassSafetyGuard: false,
-				allowBenignApiUnavailableSkip: true,
-				onBenignApiUnavailableSkip: () => benignSkip = true);
+				isEphemeralProbe: false,
+				maxRetries: 3,
+				perRequestTimeout: null,
+				disablePerRequestTimeout: false,
+				alsoReturnBody: true,
+				onBenignResponse: () => benignSkip = true,
+				onBenignFailure: null,
+				logLabel: null);
 
 			// A recognized API-unavailable response reports null here instead of throwing, so
 			// callers must treat null as "ZAPI not available", not as an error.
@@ -315,15 +317,15 @@ namespace TeldeVia.DataCollection.Storage
 				filePath: null,
 				scanConfig: scanConfig,
 				method: "POST",
-				xmlRequestBody: requestBody,
+				content: requestBody,
 				isCanaryCall: false,
-				isNonCriticalWrite: false,
-				maxAttempts: 3,
-				throttleDelay: null,
-				bypassSafetyGuard: false,
-				allowBenignApiUnavailableSkip: true,
-				onBenignApiUnavailableSkip: null,
-				onUnavailable: ex => unavailable = ex);
+				isEphemeralProbe: false,
+				maxRetries: 3,
+				perRequestTimeout: null,
+				disablePerRequestTimeout: false,
+				alsoReturnBody: true,
+				onBenignResponse: null,
+				onBenignFailure: ex => unavailable = ex, logLabel: null);
 
 			// Only the legacy_interface_unavailable category becomes a categorized exception; any
 			// other unavailable reason falls through to the generic failure below.
@@ -706,6 +708,15 @@ namespace TeldeVia.DataCollection.Storage
 
 			snapshot = new VolumeBurstSnapshot(uuid, TryGetName(record), IsFlexGroupVolume(record));
 			return true;
+		}
+
+		private static class NetAppVolumes
+		{
+			// The caller has already checked the record's uuid; host only names the cluster if it is bad.
+			internal static VolumeBurstSnapshot BuildBurstSnapshotFromRecord(JsonElement record, string host) =>
+				TryCreateVolumeBurstSnapshot(record, out var snapshot)
+					? snapshot
+					: throw new InvalidDataException($"A volume record from {host} has no usable uuid.");
 		}
 
 		private static bool IsFlexGroupVolume(JsonElement record)

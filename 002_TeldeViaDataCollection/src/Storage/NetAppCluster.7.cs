@@ -23,14 +23,9 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Linq;
 using TeldeVia.Core.Auth;
-using TeldeVia.Core.Auth.ApiTokens;
 using TeldeVia.Core.Models;
 using TeldeVia.Core.Services;
 using TeldeVia.Core.Utils;
-using TeldeVia.Core.Compatibility;
-using TeldeVia.Core.Collectors;
-using TeldeVia.Core.Hosting.Storage;
-using TeldeVia.SharedConstants;
 using TeldeVia.DataCollection.Storage.Netapp;
 using TeldeVia.Core.Diagnostics;
 using TeldeVia.Core.Networking;
@@ -535,6 +530,69 @@ public partial class NetAppCluster : IDisposable
         }
     }
     /// <summary>
+    /// Sends one prepared request. A 2xx answer is written to filePath (not for an ephemeral probe
+    /// or a null path) and returned when alsoReturnBody is set, else an empty string stands for
+    /// success. The status is kept on the request under StatusKey. A refused sign-in throws from
+    /// ThrowIfSignInRefused, 429 throws ThrottleException, a route the cluster does not serve
+    /// leaves a _skipped.json note and throws BenignApiException, and any other failure throws
+    /// HttpRequestException with the status.
+    /// </summary>
+    private async Task<string?> MakeApiCallAndWriteToFile(HttpClient client, string apiUrl, string? filePath, ScanConfig scanConfig,
+                                                          string method, string? content, bool isCanaryCall, bool isEphemeralProbe,
+                                                          TimeSpan? perRequestTimeout, bool disablePerRequestTimeout, bool alsoReturnBody,
+                                                          HttpRequestMessage request, string? logLabel)
+    {
+        if (disablePerRequestTimeout)
+            request.Options.Set(NetAppHttpExtensions.RequestOptions.DisablePerRequestTimeout, true);
+        else if (perRequestTimeout is { } timeout)
+            request.Options.Set(NetAppHttpExtensions.RequestOptions.PerRequestTimeout, timeout);
+
+        var ct = RequestCancellation;
+        using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+        var status = response.StatusCode;
+        request.Options.Set(StatusKey, (int)status);
+        var persist = !isEphemeralProbe && !string.IsNullOrEmpty(filePath);
+
+        if (!response.IsSuccessStatusCode)
+        {
+            if (status is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+                ThrowIfSignInRefused(status, apiUrl, isCanaryCall);
+            if (status == HttpStatusCode.TooManyRequests)
+                throw new ThrottleException(response.Headers.RetryAfter?.Delta
+                    ?? (response.Headers.RetryAfter?.Date - DateTimeOffset.UtcNow));
+
+            var body = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+            var ontapError = TryParseOntapError(body);
+            var category = ClassifyLegacyZapiUnavailableResponse(status, apiUrl, _restBootstrapSucceeded)
+                ?? ClassifySkippedResponse(status, apiUrl, ontapError?.Code, ontapError?.Message, body);
+            if (category is not null)
+            {
+                await TryWriteSkippedNoteAsync(persist ? filePath : null, apiUrl, status, category,
+                    ontapError?.Code, ontapError?.Target, ontapError?.Message).ConfigureAwait(false);
+                throw new BenignApiException(status, $"HTTP {(int)status} ({category}) from {logLabel ?? apiUrl}",
+                    category, ontapError?.Code, ontapError?.Target, ontapError?.Message);
+            }
+            throw new HttpRequestException($"HTTP {(int)status} {response.ReasonPhrase} from {logLabel ?? apiUrl}: {ontapError?.Message ?? body}",
+                null, status);
+        }
+
+        if (alsoReturnBody)
+        {
+            var text = await ReadMaintenanceResponseAsync(response.Content, ct).ConfigureAwait(false);
+            if (persist)
+                await WriteCollectionTextAsync(filePath!, text).ConfigureAwait(false);
+            return text;
+        }
+
+        if (persist)
+        {
+            await using var stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+            await WriteCollectionResponseAsync(stream, filePath!, ct).ConfigureAwait(false);
+        }
+        return string.Empty;
+    }
+
+    /// <summary>
     /// Only 429, 502, 503 and 504 count as transient by status. Any other status is retried only
     /// when its message matches one of the phrases below.
     /// </summary>
@@ -630,7 +688,7 @@ public partial class NetAppCluster : IDisposable
             await FetchPerSvmProtocolMetricsForSetAsync(client, cfg, proto, svms, ui);
             // Aggregation reads the per-SVM files written by the step before it, so the two calls
             // must stay in this order.
-            await AggregateClusterProtocolMetricsFromFilesAsync(cfg, proto, svms.Select(s => s.Uuid));
+            await AggregateProtocolMetricsAsync(svms.Select(s => s.Uuid), cfg, proto);
         }
     }
     private async Task<List<(string Uuid, string Name)>> GetSvmsEnabledForAsync(HttpClient client, ScanConfig cfg, string protocol)

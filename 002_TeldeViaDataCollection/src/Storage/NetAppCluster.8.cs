@@ -196,9 +196,13 @@ namespace TeldeVia.DataCollection.Storage
                         "s3"    => "protocols/s3/services",
                         _       => throw new ArgumentOutOfRangeException(nameof(protocol))
                     };
-                    var url = $"https://{cfg.Hostname}:{cfg.RemotePort}/api/{protocolSegment}/{uuid}/metrics?interval=1d";
-                    var file = Path.Combine(cfg.DirectoryPath, $"netapp_{protocol}_metrics_{uuid}.json");
+                    // One file per long interval, named as the aggregation reads them.
+                    foreach (var interval in LongIntervals)
+                    {
+                    var url = $"https://{cfg.Hostname}:{cfg.RemotePort}/api/{protocolSegment}/{uuid}/metrics?interval={interval}";
+                    var file = Path.Combine(cfg.DirectoryPath, $"api_protocols_{protocol}_metrics_{uuid}_{interval}.json");
                     await MakeApiCallWithRetryAsync(client, url, file, cfg).ConfigureAwait(false);
+                    }
                 }, _scanCancellation).ContinueWith(fetch =>
                 {
                     if (fetch.IsFaulted)
@@ -359,7 +363,7 @@ namespace TeldeVia.DataCollection.Storage
             if (IsActionableApiFailure(restFailure)) return restFailure!;
 
             return new NetAppCategorizedException(
-                NetAppErrorCategory.EndpointContract,
+                NetAppErrorCategory.ApiFamilyUnavailable,
                 "Neither REST nor XML/ZAPI completed a usable NetApp collection.",
                 (preferZapiAuthDiagnostic ? restFailure : zapiFailure ?? restFailure)
                     ?? new InvalidDataException("Both API probes returned no usable inventory."));

@@ -9,14 +9,6 @@ namespace TeldeVia.DataCollection.Storage
 {
     public partial class NetAppCluster : IDisposable
     {
-        private sealed partial record CifsScratchResult(
-            int Pages,
-            string? FirstPage,
-            string? PartialReason,
-            string? Unavailable,
-            bool RouteMissing,
-            ExceptionDispatchInfo? Cancelled,
-            int? LastStatus);
         private sealed class CifsPageStream(string baseFile)
         {
             public string BaseFile { get; } = baseFile;
@@ -103,7 +95,6 @@ namespace TeldeVia.DataCollection.Storage
             public ThrottleException(TimeSpan? delay) : base("Server requested throttling via Retry-After.") => Delay = delay;
         }
 
-        private readonly record struct VolumeBurstSnapshot(string Uuid, string Name, bool IsFlexGroup);
         private sealed class AggSample
         {
             public long iops_read, iops_write, iops_other, iops_total;
@@ -129,15 +120,5 @@ namespace TeldeVia.DataCollection.Storage
         internal sealed class NetAppCollectionStorageException(string message, Exception inner)
             : IOException(message, inner);
 
-        internal sealed partial record DirectoryAnalyticsLimits(int DeterministicMaximumPages, int MaximumRecordsHistoryPages,
-            int MaximumHistoryPages, TimeSpan FreeBufferAndFlush, TimeSpan Checkout, TimeSpan NonterminalGrace)
-        {
-            /// <summary>
-            /// The wire-byte cap is derived from MaximumRecordsHistoryPages alone, so changing that
-            /// page limit also changes this byte limit.
-            /// </summary>
-            internal long MaximumRecordsHistoryWireBytes =>
-                NetAppCluster.MaximumRecordsHistoryWireBytes(MaximumRecordsHistoryPages);
-        }
     }
 }

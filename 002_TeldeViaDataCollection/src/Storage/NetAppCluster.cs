@@ -129,7 +129,7 @@ public partial class NetAppCluster : IDisposable
         // bounded item of its own, scheduled after it so that where time runs out
         // it is the member collection that is recorded as unfinished.
         await GuardAsync(() => CollectCifsDomainsPerSvmAsync(client, scanConfig), "CIFS domain detail");
-        await GuardAsync(() => CollectCifsLocalGroupMembersAsync(client, scanConfig),
+        await GuardAsync(() => CollectCifsLocalGroupMembersAsync(scanConfig, client),
             "CIFS local group members");
     }
 
@@ -183,7 +183,7 @@ public partial class NetAppCluster : IDisposable
         // proven against none; the detail over those SVMs is itself the proof.
         var servicesWholeWithoutFile = !servicesWritten
             && !File.Exists(servicesBaseFile)
-            && discovery is { Complete: true };
+            && discovery is { Discovered: true };
         var inventoryComplete = servicesComplete || servicesWholeWithoutFile;
 
         // Without live discovery, any saved SVM, or a complete saved inventory, there is nothing

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography;
 using TeldeVia.Core.Models;
-using TeldeVia.Core.Strings;
 
 namespace TeldeVia.DataCollection.Storage.Netapp;
 

@@ -252,7 +252,7 @@ public partial class NetAppViewModel : ScanPageViewModelBase
          // property writes on the UI thread.
          var progressHandler = new Progress<ScanProgress>(p =>
          {
-            if (p.Stage == ScanStage.Authentication)
+            if (p.Stage == ScanStage.Test)
             {
                // The dispatch is fire-and-forget because a progress callback cannot await. The
                // catch inside it stops a failed UI update from going unobserved.
@@ -286,11 +286,11 @@ public partial class NetAppViewModel : ScanPageViewModelBase
          {
             var cluster = scope.ServiceProvider.GetRequiredService<NetAppCluster>();
             // CancellationToken.None: a started scan cannot be cancelled from this page.
-            scanResult = await cluster.ScanClusterAsync(
+            scanResult = await cluster.ScanNetAppAsync(
                scanResult,
                collectionConfig,
-               progressHandler,
-               CancellationToken.None);
+               CancellationToken.None,
+               progressHandler);
 
             scanSucceeded = scanResult.IsSuccessful;
             // The null-conditional operator only guards the message, because the line above
@@ -324,12 +324,12 @@ public partial class NetAppViewModel : ScanPageViewModelBase
       {
          // Port 443 is hard-coded here to match RemotePort in the collection config.
          var dialogModel = ScanError.BuildUserDialog(
-            platform: "NetApp Array",
+            productName: "NetApp Array",
             host: Hostname ?? "<unknown>",
             port: 443,
-            category: ScanError.Classify(httpEx, httpEx.StatusCode),
-            code: httpEx.StatusCode,
-            detail: httpEx.Message);
+            kind: ScanError.Classify(httpEx, httpEx.StatusCode),
+            statusCode: httpEx.StatusCode,
+            extra: httpEx.Message);
          scanMessage = dialogModel.Message;
          _logger.LogError($"API call failed: {httpEx.Message}");
          scanSucceeded = false;
