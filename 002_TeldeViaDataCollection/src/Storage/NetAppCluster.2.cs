@@ -219,7 +219,7 @@ namespace TeldeVia.DataCollection.Storage
         }
 
         /// <summary>
-        /// A marker that is unreadable, not valid JSON, or lacks a string "partial_reason" all fall
+        /// A marker that is unreadable, not valid JSON, or lacks a string "reason" all fall
         /// back to "partial".
         /// </summary>
         private static string ReadPartialReason(string markerPath)
@@ -227,7 +227,7 @@ namespace TeldeVia.DataCollection.Storage
             try
             {
                 using var document = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(markerPath));
-                if (!document.RootElement.TryGetProperty("partial_reason", out var reason) ||
+                if (!document.RootElement.TryGetProperty("reason", out var reason) ||
                     reason.ValueKind != System.Text.Json.JsonValueKind.String)
                 {
                     return "partial";

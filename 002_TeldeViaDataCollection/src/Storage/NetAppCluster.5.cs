@@ -292,6 +292,7 @@ public partial class NetAppCluster : IDisposable
                 return;
             }
 
+            CaptureAnalyticsVolume(element);
             var volumeSnapshot = NetAppVolumes.BuildBurstSnapshotFromRecord(element, cfg.Hostname);
             inFlight.Add(FetchVolumeSpecificDataBurst(client, cfg, volumeSnapshot));
 

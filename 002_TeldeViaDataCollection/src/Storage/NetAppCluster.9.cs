@@ -119,6 +119,5 @@ namespace TeldeVia.DataCollection.Storage
 
         internal sealed class NetAppCollectionStorageException(string message, Exception inner)
             : IOException(message, inner);
-
     }
 }

@@ -486,7 +486,7 @@ internal static class NetAppQtreeCounterReconciliation
             if (source.Status != "failed")
             {
                 source.Status = "partial";
-                source.Reason = source.Reason ?? Str(partial?["partial_reason"]) ?? "partial_marker";
+                source.Reason = source.Reason ?? Str(partial?["reason"]) ?? "partial_marker";
             }
         }
 
