@@ -23,6 +23,7 @@ public enum AuthSeverity
     Auth,
     FatalForRow,
     Info,
+    Error,
 }
 
 /// <summary>UI follow-up requested by an authenticator step.</summary>
@@ -35,4 +36,5 @@ public enum UiAction
     None,
     ClearPassword,
     PromptCredentials,
+    RetryCredentials,
 }
