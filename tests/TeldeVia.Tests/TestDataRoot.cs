@@ -1,6 +1,10 @@
 using System.Runtime.CompilerServices;
 using TeldeVia.Core.Helpers;
 
+// The jobs share process-wide state (the data root, the global Serilog logger and its per-scan
+// file sink), so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TeldeVia.Tests;
 
 /// <summary>

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using TeldeVia.Core.Models;
 
 namespace TeldeVia.DataCollection.Storage;
+using File = System.IO.File;
 
 public partial class NetAppCluster : IDisposable
 {

@@ -12,6 +12,7 @@ using TeldeVia.DataCollection.Storage.Netapp;
 
 namespace TeldeVia.DataCollection.Storage
 {
+    using File = System.IO.File;
     public partial class NetAppCluster : IDisposable
     {
         #region Coverage funnel — interior file sets (CifsLocalGroupMembers)

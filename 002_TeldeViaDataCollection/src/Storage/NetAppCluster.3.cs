@@ -478,7 +478,7 @@ namespace TeldeVia.DataCollection.Storage;
 
                 // The file is UTF-8 without a byte order mark, and the write can be cancelled with
                 // the scan.
-                await File.WriteAllTextAsync(outputPath, json, new UTF8Encoding(false), _scanCancellation).ConfigureAwait(false);
+                await System.IO.File.WriteAllTextAsync(outputPath, json, new UTF8Encoding(false), _scanCancellation).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {

@@ -640,7 +640,7 @@ namespace TeldeVia.DataCollection.Storage
                             scanConfig.DirectoryPath,
                             PathHelpers.GenerateFileNameFromEndpoint(endpoint) + "_failed.json");
 
-                        await File.WriteAllTextAsync(
+                        await System.IO.File.WriteAllTextAsync(
                             errPath,
                             JsonSerializer.Serialize(new { failed_error = ex.Message, failed = true }, new JsonSerializerOptions { WriteIndented = true }),
                             Encoding.UTF8,

@@ -14,6 +14,7 @@ using TeldeVia.Core.Networking;
 using TeldeVia.Core.Services;
 
 namespace TeldeVia.DataCollection.Storage;
+using File = System.IO.File;
 
 public partial class NetAppCluster : IDisposable
 {

@@ -861,7 +861,7 @@ namespace TeldeVia.DataCollection.Storage
 			});
 
 			// Written as UTF-8 without a byte order mark.
-			await File.WriteAllTextAsync(skippedFilePath, payload, new UTF8Encoding(false), ct).ConfigureAwait(false);
+			await System.IO.File.WriteAllTextAsync(skippedFilePath, payload, new UTF8Encoding(false), ct).ConfigureAwait(false);
 		}
 
 		private async Task TryWriteSkippedNoteAsync(

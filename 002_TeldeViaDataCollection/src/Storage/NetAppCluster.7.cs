@@ -241,7 +241,7 @@ public partial class NetAppCluster : IDisposable
             var capsFile = Path.Combine(cfg.DirectoryPath, "cluster_capabilities.json");
             var capsJson = JsonSerializer.Serialize(caps, new JsonSerializerOptions { WriteIndented = true });
             // Written as UTF-8 without a BOM.
-            await File.WriteAllTextAsync(capsFile, capsJson, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
+            await System.IO.File.WriteAllTextAsync(capsFile, capsJson, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
         }
         catch { /* best-effort observability file */ }
         _logger.LogInformation(

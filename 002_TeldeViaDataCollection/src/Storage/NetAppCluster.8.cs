@@ -307,7 +307,7 @@ namespace TeldeVia.DataCollection.Storage
             for (int i = 2; ; i++)
             {
                 var candidate = Path.Combine(dir, $"{name}_{i}{ext}");
-                if (!File.Exists(candidate)) yield break;
+                if (!System.IO.File.Exists(candidate)) yield break;
                 yield return candidate;
             }
         }

@@ -29,7 +29,7 @@ namespace TeldeVia.DataCollection.Storage
             {
                 string path;
                 do { path = NumberedPagePath(BaseFile, ++Pages); }
-                while (File.Exists(path));
+                while (System.IO.File.Exists(path));
                 return path;
             }
         }

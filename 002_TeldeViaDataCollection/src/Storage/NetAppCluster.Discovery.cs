@@ -330,7 +330,7 @@ public partial class NetAppCluster
                 pages,
                 reason,
             };
-            await File.WriteAllTextAsync(coveragePath, JsonSerializer.Serialize(coverage))
+            await System.IO.File.WriteAllTextAsync(coveragePath, JsonSerializer.Serialize(coverage))
                 .ConfigureAwait(false);
         }
         catch (Exception ex)

@@ -16,6 +16,7 @@ using TeldeVia.Core.Utilities;
 using TeldeVia.DataCollection.Storage.Netapp;
 
 namespace TeldeVia.DataCollection.Storage;
+using File = System.IO.File;
 
 public partial class NetAppCluster : IDisposable
 {

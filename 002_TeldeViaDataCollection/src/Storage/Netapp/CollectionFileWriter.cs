@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.IO;
 
 namespace TeldeVia.DataCollection.Storage.Netapp;
+using File = System.IO.File;
 
 internal sealed class CollectionFileWriter
 {

@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace TeldeVia.DataCollection.Storage.Netapp;
+using File = System.IO.File;
 
 /// <summary>
 /// Reconciles the ONTAP performance counter rows for qtrees
