@@ -21,6 +21,8 @@ public enum AuthSeverity
     Connectivity,
     Tls,
     Auth,
+    Error,
+    Info,
 }
 
 /// <summary>UI follow-up requested by an authenticator step.</summary>
@@ -32,4 +34,5 @@ public enum UiAction
     /// </summary>
     None,
     ClearPassword,
+    Retype,
 }

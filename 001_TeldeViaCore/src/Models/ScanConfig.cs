@@ -143,4 +143,14 @@ public class ScanConfig
         // means histograms stay enabled unless a bool false is stored.
         return defaultValue;
     }
+
+    /// <summary>
+    /// Whether supported modules collect File System Analytics results; null leaves it to the module.
+    /// </summary>
+    public bool? IncludeFSA { get; set; }
+
+    /// <summary>
+    /// Limits for File System Analytics collection.
+    /// </summary>
+    public FsaScanOptions Fsa { get; set; } = new();
 }

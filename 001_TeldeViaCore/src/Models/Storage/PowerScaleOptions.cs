@@ -16,7 +16,7 @@ public sealed record PowerScaleOptions(
     string ScanName,
     bool MoveOnSuccess,
     bool LatestApiOnly,
-    string? PinnedApiVersion,
+    int? PinnedApiVersion,
     bool OnlyPerformance,
     bool IncludePerformance,
     bool EnableFSASSH,

@@ -12,7 +12,6 @@ using TeldeVia.Core.Utils;
 using TeldeVia.Core.Interfaces;
 using TeldeVia.Core.Models;
 using TeldeVia.Core;
-using TeldeVia.DataCollection.Local;
 using Serilog;
 using Renci.SshNet;
 using System.Net.Sockets;
@@ -58,7 +57,7 @@ public partial class PowerScaleCluster
 
                 // ToDictionary throws on a duplicate Path, which would send the whole method to
                 // the static fallback.
-                var staticFileMap = EndpointCatalog.ToDictionary(ep => ep.Path, ep => (ep.File, ep.Desc));
+                var staticFileMap = EndpointCatalog.ToDictionary(ep => ep.Path, ep => (File: ep.FileName, Desc: ep.CollectionKey));
                 // Computed once from the full discovered list, before any filtering in the loop
                 // below.
                 bool nodeSubresourcesDiscovered = HasReadableNodeHardware(discovered);
@@ -393,7 +392,7 @@ public partial class PowerScaleCluster
                         if (!content.TrimStart().StartsWith('{'))
                         {
                             var nonJsonPath = Path.Combine(dir, "nonjson_" + SafeFilename.FromPath(endpoint).Replace(".json", ".txt"));
-                            await File.WriteAllTextAsync(nonJsonPath, content.Length > 2048 ? content[..2048] + "…" : content, cancellationToken);
+                            await System.IO.File.WriteAllTextAsync(nonJsonPath, content.Length > 2048 ? content[..2048] + "…" : content, cancellationToken);
                             await LogFailureAsync(
                                 dir,
                                 endpoint,
@@ -455,7 +454,7 @@ public partial class PowerScaleCluster
                             }
                         }
 
-                        await File.WriteAllTextAsync(path, content, cancellationToken).ConfigureAwait(false);
+                        await System.IO.File.WriteAllTextAsync(path, content, cancellationToken).ConfigureAwait(false);
                         _logger.LogDebug("PowerScale: Wrote file: {Path} ({FileSize} bytes)", path,
                             new FileInfo(path).Length);
                         _logger.LogDebug("PowerScale: Successfully collected data from {Endpoint}", endpoint);

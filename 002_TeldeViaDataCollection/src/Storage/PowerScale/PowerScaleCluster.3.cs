@@ -1,6 +1,6 @@
 using TeldeVia.Core.Models;
 using TeldeVia.Core.Models.Storage;
-using TeldeVia.DataCollection.Storage.PowerScale.Helpers;
+using TeldeVia.Core.Networking;
 
 using Microsoft.Extensions.Logging;
 using System.Net;
@@ -75,13 +75,14 @@ public partial class PowerScaleCluster
         CancellationToken ct = default
     )
     {
-        // HttpRequestMessage factory for OneFsPaginator — the paginator supplies the page query
-        HttpRequestMessage HttpRequestFactory(string query)
+        // HttpRequestMessage factory for OneFsPaginator — the paginator supplies the resume token
+        HttpRequestMessage HttpRequestFactory(string? resumeToken)
         {
-            // The paginator appends its own page query (first page or resume token) to this fixed
-            // base, so the factory is called once per page and must build a fresh request each
+            // The first page has no token; each later page asks for the resume token the previous
+            // page returned. The factory is called once per page and builds a fresh request each
             // time.
-            string url = BaseUrl(hostname, port) + $"/platform/{apiVersion}{baseEndpoint}" + query;
+            string url = BaseUrl(hostname, port) + $"/platform/{apiVersion}{baseEndpoint}"
+                + (resumeToken is null ? string.Empty : "?resume=" + Uri.EscapeDataString(resumeToken));
             HttpRequestMessage req = CreateRequest(HttpMethod.Get, url, session, hostname);
             return req;
         }
@@ -250,7 +251,7 @@ public partial class PowerScaleCluster
     {
         try
         {
-            if (File.Exists(path)) File.Delete(path);
+            if (System.IO.File.Exists(path)) System.IO.File.Delete(path);
         }
         catch
         {
@@ -307,586 +308,157 @@ public partial class PowerScaleCluster
         CancellationToken cancellationToken = default
     )
     {
-        // The client is created before the try block; if it is invalid the method returns early
-        // and the finally block that disposes it never runs.
-        PowerScaleClient httpClient = PowerScaleClient.CreateStandalone(
-            _logger,
-            options,
-            out HttpClient? client);
-        if (!httpClient.IsValid)
-        {
-            string errorMessage = $"PowerScale scan failed: {httpClient.ErrorMessage}";
-            _logger.LogError(errorMessage);
-            scanResult.ErrorSummary = errorMessage;
-            scanResult.AddConnectionFailure("Invalid parameters: not a valid run");
-            return scanResult;
-        }
+        string host = options.Hostname;
+        string scanDirectory = scanConfig.DirectoryPath;
+        // The collector passes the remote port as text; without one the OneFS default applies.
+        int? port = int.TryParse(scanConfig.RemotePort, out int remotePort) ? remotePort : scanConfig.Port;
+        scanConfig.Port ??= port;
+        _logger.LogInformation("Starting PowerScale cluster scan for {Host}", HostLogText.Describe(host));
 
-        string scanDirectory = scanConfig.TempDirectory;
-        _logger.LogInformation("Starting PowerScale cluster scan for {hostname}", options.Hostname);
-
-        // Reset run state (typed fields, not magic dict keys)
-        _state = new PowerScaleRunState();
+        // Reset run state
         _accessGaps = new PowerScaleAccessGaps(_logger);
-        scanResult.ErrorSummary = null!;
-
-        List<LogGroup> lggroups = [];
+        _notCollected.Clear();
+        _deniedEndpointTasks = 0;
+        TlsStop = null;
+        SignInStop = null;
+        CurrentTarget = null;
+        SessionInfo? sessionInfo = null;
+        HttpClient? client = null;
 
         try
         {
-            progress?.Report(5.0);
+            UpdateScanProgress(scanStatus, "Connecting", "5% - Connecting to the PowerScale cluster", 0.05, progress);
+            int? unauthenticatedLatest = await ConnectAsync(scanConfig, cancellationToken).ConfigureAwait(false);
+            client = _http;
 
-            List<int> ports = scanConfig.RestHttpPort.ToList();
-            // An empty port list is shown as "443" in the message only; it does not change which
-            // ports are probed.
-            string portsDisplay = ports.Count == 0 ? "443" : string.Join(',', ports);
-
-            (bool anyPortAnswered, int _) = await PowerScaleClient.ProbePortsAsync(
-                client,
-                options.Hostname,
-                ports,
-                cancellationToken
-            );
-
-            if (!anyPortAnswered)
-            {
-                string message =
-                    $"The host '{options.Hostname}' is reachable but did not answer on the configured REST port(s) " +
-                    $"{portsDisplay}. Is the OneFS API service (isi_papi_d) running and the port reachable from this agent?";
-
-                _logger.LogWarning(message);
-                scanResult.ErrorSummary = message;
-                scanResult.AddConnectionFailure("The server could not be found");
-                return scanResult;
-            }
-
-            scanStatus.UpdateProgress("Starting PowerScale scan...");
-
-            string host = options.Hostname;
-            string user = options.Username;
-            string pass = options.Password;
-
-            if (string.IsNullOrWhiteSpace(host))
-                throw new InvalidOperationException("Hostname missing");
-            if (string.IsNullOrWhiteSpace(user) || string.IsNullOrWhiteSpace(pass))
-            {
-                throw new UnauthorizedAccessException(
-                    $"Missing username or password for Hostname: {host}"
-                );
-            }
-
-            // Set scan context
-            scanResult.Target = host;
-            scanResult.System = new SystemDetails { System = SystemInfoCollector.GetLocalHostname() };
-
-            // With no configured port the first port falls back to 80, and portOpt is then always
-            // set because an int is never null.
-            int  port = scanConfig.RestHttpPort.FirstOrDefault(80);
-            int? portOpt = port != null ? port : null;
-
-            // Try all APIs free from deprecation flags (auto-detected, highest to lowest)
-            int latestApiVer = await DetectLatestSupportedApiVersionAsync(host, httpClient.Http, portOpt, cancellationToken);
-
-            _logger.LogInformation("PowerScale:  Attempting sessions for APIv{apiVer}", latestApiVer);
+            LogPhaseBoundary(1, "Signing in");
             AuthResult authResult = await AuthenticateSmartAsync(
-                httpClient.Http,
-                host,
-                user,
-                pass,
-                latestApiVer,
-                portOpt,
-                cancellationToken
-            );
-
-            // A null result is turned into an exception; a non-null result with SignInFailure set
-            // is handled by the reporter below, which returns false to stop the scan.
-            if (authResult == null)
-            {
-                throw new UnauthorizedAccessException(
-                    $"Authentication failed against {host}. Check credentials and account privileges."
-                );
-            }
-            if (authResult.SignInFailure is null)
-            {
-                _state.AuthSucceeded = true;
-            }
-            SignInFailureReporter signInReporter = new(_logger);
-            if (!signInReporter.Report(scanResult, authResult.SignInFailure, host))
-            {
-                return scanResult;
-            }
-
-            SessionInfo? sessionInfo = authResult.Session;
-            scanResult.AddPipelineStage(
-                nameof(AuthenticateSmartAsync),
-                ScanPipelineStatus.Completed);
-
-            _state.AuthApiVersion = latestApiVer;
-            string detectedApiVersionLabel = latestApiVer >= 1 ? $"v{latestApiVer}" : "none";
-            _logger.LogInformation(
-                "PowerScale: Successfully authenticated to {host} using API {apiVersion}",
-                host,
-                detectedApiVersionLabel);
-            progress?.Report(10.0);
-
-            // Read cluster build version from posted_data.json (written by DiscoverClusterMetadataAsync).
-            // Populates both OperatingSystem and OperatingSystemVersion.
-            string pdPath = Path.Join(scanConfig.TempDirectory, "posted_data.json");
-            if (File.Exists(pdPath) && new FileInfo(pdPath).Length > 0)
-            {
-                try
-                {
-                    using JsonDocument pd = JsonDocument.Parse(await File.ReadAllTextAsync(pdPath, cancellationToken));
-
-                    // Assessment timestamps: discovered_at_utc and discovered_at_local
-                    string? localTs = pd.RootElement.TryGetProperty("discovered_at_local", out var localProp)
-                        ? localProp.GetString() : null;
-                    // StartTime prefers the UTC timestamp, then the local one, then empty; EndTime
-                    // prefers the local one and otherwise copies StartTime.
-                    scanResult.StartTime = (pd.RootElement.TryGetProperty("discovered_at_utc", out var utcProp)
-                        ? utcProp.GetString() : null) ?? localTs ?? string.Empty;
-                    scanResult.EndTime = localTs ?? scanResult.StartTime;
-
-                    if (pd.RootElement.TryGetProperty("cluster_version", out var verProp)
-                        && verProp.ValueKind == JsonValueKind.String)
-                    {
-                        string? buildVer = verProp.GetString();
-                        if (!string.IsNullOrWhiteSpace(buildVer))
-                        {
-                            // Full string "9.7.0.3 Build 4.737" goes into OperatingSystemVersion.
-                            scanResult.System.OperatingSystemVersion = buildVer;
-
-                            // Extract "X.Y.Z" detailed build pattern for OperatingSystem
-                            var buildMatch = System.Text.RegularExpressions.Regex.Match(
-                                buildVer, @"(\d+\.\d+\.\d+)");
-                            scanResult.System.OperatingSystem = buildMatch.Success ? buildMatch.Groups[1].Value : buildVer;
-                        }
-                    }
-                    else if (pd.RootElement.TryGetProperty("version", out var versionProp)
-                             && versionProp.TryGetProperty("release", out var relProp))
-                    {
-                        // Fallback: odata version (e.g. "v9") — store raw release name only.
-                        string? release = relProp.GetString();
-                        scanResult.System.OperatingSystem = "";
-                        scanResult.System.OperatingSystemVersion = release ?? "";
-                    }
-                }
-                catch
-                {
-                    // Unreadable or malformed discovery data blanks the version and timestamps
-                    // rather than failing the scan.
-                    scanResult.System.OperatingSystem = "";
-                    scanResult.System.OperatingSystemVersion = string.Empty;
-                    scanResult.StartTime = string.Empty;
-                    scanResult.EndTime = string.Empty;
-                }
-            }
-            else
-            {
-                scanResult.System.OperatingSystem = "";
-                scanResult.StartTime = string.Empty;
-                scanResult.EndTime = string.Empty;
-            }
-
-            // Every path above can leave the version empty, so a placeholder keeps later steps
-            // from receiving an empty version.
-            if (string.IsNullOrEmpty(scanResult.System.OperatingSystemVersion))
-            {
-                scanResult.System.OperatingSystemVersion = "Unknown";
-            }
-
-            // Discovery captures version/build only. Resolve human-readable platform
-            // details from Dell's documented compatibility tables during analysis.
-            await LogProgress("Resolving OneFS platform details for storage visibility...");
-            await DiscoverOneFsReportingDetailsAsync(
-                scanDirectory,
-                scanResult.System.OperatingSystemVersion,
-                cancellationToken);
-
-            // Full version string = version:build from /platform/3/upgrade/cluster
-            string versionInfo = scanResult.System.OperatingSystemVersion;
-
-            // Shared retry budget passed to every DoActionRetry call below.
-            const int maxRetryLoops = 3;
-
-            // Show discovery progress
-            await LogProgress("Discovering PowerScale cluster information...");
-
-            // Write AIOps JSON schema files — best-effort legacy context only.
-            // The relationship report is the current, rich storage-visibility view.
-            _state.AioPsIllegalDir = false;
-            await DoActionRetry(async () =>
-            {
-                await WriteAiOpsJsonSchemaFilesAsync(client, host, scanResult, versionInfo, scanConfig);
-                return true;
-            }, $"({Path.Join(scanConfig.TempDirectory, "_aiops_raw_.json")},{Path.Join(scanConfig.TempDirectory, "posted_data.json")})", "AIOps Write Json Schemas", maxRetryLoops, cancellationToken);
-
-            // Issue data collection commands with RAW output
-            await LogProgress("Collecting PowerScale performance metrics...");
-
-            _ = await DoActionRetry(async () =>
-            {
-                return await SengdConfigurationCommands(host, version: "2", provider: "REST_API", port, ports, client, sessionInfo, new Progress<(int Current, int Total, string Description)>(_ =>
-                {
-                }), cancellationToken);
-            }, ScanPipeline.Optional, "Configuration Commands", maxRetryLoops, cancellationToken);
-
-            // ------------------------------------------------------------------
-            // Performance collection: runs after core data is available.
-            // Uses Node Statistics (insights/system-stats) as primary source for
-            // both hardware health and performance — all node metrics in one request.
-            // ------------------------------------------------------------------
-            _ = await DoActionRetry(async () =>
-                await SengdPerformanceCommandsAsync(host, "2", scanResult,
-                    port, ports, client, sessionInfo, scanStatus, options,
-                    scanConfig.TempDirectory, cancellationToken)
-            , ScanPipeline.PerformanceMetrics, "Node Performance Statistics", maxRetryLoops, cancellationToken);
-
-            _ = await DoActionRetry(async () =>
-            {
-                return await SengdNetworkCommands(host, version: "1", provider: "REST_API", port, ports, client, sessionInfo, new Progress<(int Current, int Total, string Description)>(_ =>
-                {
-                }), cancellationToken);
-            }, ScanPipeline.Optional, "Hardware Health & Network Infrastructure", maxRetryLoops, cancellationToken);
-
-            // ------------------------------------------------------------------
-            // Node hardware disk inventory (all site-critical sizing data).
-            // Sequential HW drive commands collect current SSD and HDD body
-            // wear for replacement analysis.
-            // ------------------------------------------------------------------
-            _ = await DoActionRetry(async () =>
-            {
-                // The drive fallback always runs first; only the result of the drive inventory
-                // decides the retry outcome.
-                await SengdNodeHwDriveFallbackAsync(
-                    host,
-                    port,
-                    ports,
-                    client,
-                    sessionInfo,
-                    cancellationToken);
-                return await SengdNodeDriveInventoryAsync(
-                    host,
-                    port,
-                    ports,
-                    client,
-                    sessionInfo,
-                    cancellationToken);
-            }, ScanPipeline.DiskInventory, "Node Hardware Disk Inventory", maxRetryLoops, cancellationToken);
-
-            // Signal discovery complete — all raw data written to temp dir
-            scanResult.AddPipelineStage(
-                nameof(SengdPerformanceCommandsAsync),
-                ScanPipelineStatus.Completed);
-            progress?.Report(85.0);
-
-            // ------------------------------------------------------------------
-            // Consumed space reconciliation: te_node_part_hdd_errors provides per-node
-            // total disk space via the checksum key, which outperforms /platform/3/storagepool/nodepools
-            // (returns tier-level names that don't correlate to individual drives).
-            // ------------------------------------------------------------------
-            {
-                // The drive-count summary only runs when the capacity summary reports failure.
-                bool te_ok = await Task.Run(
-                    () => SengdDriveCapacitySummaryAsync(host, port, ports, client, sessionInfo, cancellationToken),
-                    cancellationToken
-                );
-                if (!te_ok)
-                {
-                    // Fall back to node drive counts and HW drive fields
-                    bool drv_ok = await Task.Run(() => SengdNodeDriveCountSummaryAsync(
-                        scanConfig.TempDirectory,
-                        host,
-                        port,
-                        ports,
-                        client,
-                        sessionInfo,
-                        cancellationToken), cancellationToken);
-                    // If all failed, consumed_space.json stays empty and analysis falls back
-                }
-            }
-
-            // OPTIONAL CALLS.
-            await DoActionRetry(async () =>
-            {
-                await RegisterPowerScaleCoreAsync(
-                    LogGroup.Cluster,
-                    LogType.Config,
-                    $"/platform/{latestApiVer}/cluster/nodes",
-                    $"v{latestApiVer}_nodes.json",
-                    scanConfig.TempDirectory,
-                    host,
-                    version: latestApiVer,
-                    client,
-                    sessionInfo,
-                    cancellationToken: cancellationToken
-                );
-
-                await RegisterPowerScaleCoreAsync(
-                    LogGroup.Cluster,
-                    LogType.Config,
-                    $"/platform/{latestApiVer}/cluster/identity",
-                    $"v{latestApiVer}_cluster_identity.json",
-                    scanConfig.TempDirectory,
-                    host,
-                    version: latestApiVer,
-                    client,
-                    sessionInfo,
-                    counter: 31,
-                    cancellationToken: cancellationToken
-                );
-
-                await RegisterPowerScaleCoreAsync(
-                    LogGroup.Cluster,
-                    LogType.Config,
-                    $"/platform/{latestApiVer}/cluster/internal-networks",
-                    $"v{latestApiVer}_internal-networks.json",
-                    scanConfig.TempDirectory,
-                    host,
-                    version: latestApiVer,
-                    client,
-                    sessionInfo,
-                    counter: 31,
-                    cancellationToken: cancellationToken
-                );
-
-                await RegisterPowerScaleCoreAsync(
-                    LogGroup.Ocfs,
-                    LogType.Config,
-                    $"/platform/{latestApiVer}/cluster/time",
-                    $"v{latestApiVer}_time.json",
-                    scanConfig.TempDirectory,
-                    host,
-                    version: latestApiVer,
-                    client,
-                    sessionInfo,
-                    counter: 25,
-                    cancellationToken: cancellationToken
-                );
-
-                await RegisterPowerScaleCoreAsync(
-                    LogGroup.Cluster,
-                    LogType.Config,
-                    $"/platform/{latestApiVer}/event/eventlist",
-                    $"v{latestApiVer}_eventlist.json",
-                    scanConfig.TempDirectory,
-                    host,
-                    version: latestApiVer,
-                    client,
-                    sessionInfo,
-                    counter: 26,
-                    cancellationToken: cancellationToken
-                );
-
-                await RegisterPowerScaleCoreAsync(
-                    LogGroup.Cluster,
-                    LogType.Config,
-                    $"/platform/{latestApiVer}/event/events",
-                    $"v{latestApiVer}_events.json",
-                    scanConfig.TempDirectory,
-                    host,
-                    version: latestApiVer,
-                    client,
-                    sessionInfo,
-                    counter: 30,
-                    cancellationToken: cancellationToken
-                );
-
-                await RegisterPowerScaleCoreAsync(
-                    LogGroup.Cluster,
-                    LogType.Config,
-                    $"/platform/{latestApiVer}/onefs/version",
-                    $"v{latestApiVer}_onefs_version.json",
-                    scanConfig.TempDirectory,
-                    host,
-                    version: latestApiVer,
-                    client,
-                    sessionInfo,
-                    counter: 30,
-                    cancellationToken: cancellationToken
-                );
-                return true;
-            }, ScanPipeline.Optional, "Cluster API Call", maxRetryLoops, cancellationToken);
-
-            // Running cluster patch version (the actual patch revision, not the installed install-file
-            // version). The installed-version endpoint /platform/1/upgrade/cluster/version returned 404
-            // on OneFS 9.x and a POST-only sibling hung the connection, stalling the scan. This GET
-            // sibling is the current release indicator; OneFS 9.11+ WebUI only loads it for cluster view.
-            await RegisterPowerScaleCoreAsync(
-                LogGroup.Health,
-                LogType.Config,
-                $"/platform/{latestApiVer}/upgrade/cluster/current-version",
-                $"v{latestApiVer}_current_version.json",
-                scanConfig.TempDirectory,
-                host,
-                version: latestApiVer,
                 client,
-                sessionInfo,
-                counter: 37,
-                cancellationToken: cancellationToken);
-
-            // Optional SMB/NFS protocol metadata used by OneFS Storage Visibility to
-            // explain mounted-export/share-to-path relationships and protocol context.
-            await RegisterPowerScaleCoreAsync(
-                LogGroup.StorageNfs,
-                LogType.Config,
-                $"/platform/{latestApiVer}/protocols/smb/shares/summary",
-                $"v{latestApiVer}_smb_shares_summary.json",
-                scanConfig.TempDirectory,
                 host,
-                version: latestApiVer,
-                client,
-                sessionInfo,
-                counter: 32,
-                cancellationToken: cancellationToken);
-
-            await RegisterPowerScaleCoreAsync(
-                LogGroup.StorageNfs,
-                LogType.Config,
-                $"/platform/{latestApiVer}/protocols/nfs/exports-summary",
-                $"v{latestApiVer}_nfs_exports.json",
-                scanConfig.TempDirectory,
-                host,
-                version: latestApiVer,
-                client,
-                sessionInfo,
-                counter: 33,
-                cancellationToken: cancellationToken);
-
-            // Access zones expose the authentication/zone namespace used by OneFS
-            // Storage Visibility relationship correlation. The platform endpoint is
-            // paginated; a small response is normal and must still be marked complete.
-            if (!scanConfig.IsSkippedTarget("zones"))
-            {
-                // The zones list is paginated; an empty list is reported as complete and writes no
-                // file.
-                _ = await DoActionRetry(async () =>
-                {
-                    return await FetchPaginatedCollectionAsync(
-                        client,
-                        host,
-                        sessionInfo,
-                        scanConfig.TempDirectory,
-                        latestApiVer,
-                        "/protocols/smb/zones",
-                        "zones",
-                        "zones.json",
-                        port,
-                        ct: cancellationToken);
-                }, ScanPipeline.Optional, "Access Zones", maxRetryLoops, cancellationToken);
-            }
-
-            // Paginated: SyncIQ policies can range from tens to thousands per cluster
-            _ = await DoActionRetry(async () =>
-            {
-                return await FetchPaginatedCollectionAsync(
-                    client,
-                    host,
-                    sessionInfo,
-                    scanConfig.TempDirectory,
-                    latestApiVer,
-                    "/sync/policies",
-                    "policies",
-                    "syncpolicies.json",
-                    port,
-                    ct: cancellationToken
-                );
-            }, ScanPipeline.Optional, "SyncIQ Policies", maxRetryLoops, cancellationToken);
-
-            // Paginated for consistency — CloudPools policy counts scale with
-            // tiered object inventory and must not fall back to the short OneFS default.
-            _ = await DoActionRetry(async () =>
-            {
-                return await FetchPaginatedCollectionAsync(
-                    client,
-                    host,
-                    sessionInfo,
-                    scanConfig.TempDirectory,
-                    latestApiVer,
-                    "/cloud/policies",
-                    "policies",
-                    "cloudpolicies.json",
-                    port,
-                    ct: cancellationToken
-                );
-            }, ScanPipeline.Optional, "CloudPools Policies", maxRetryLoops, cancellationToken);
-
-            // ------------------------------------------------------------------
-            // Quota inventory: free function in PowerScaleRelationships.cs.
-            // Hydrates every quota via /platform/<apiver>/quota/quotas/<id>; the
-            // enriched file is consumed by both the HTML quota section and the
-            // Storage Visibility relationship report. Soft-fails when the list
-            // endpoint returns nothing usable.
-            // ------------------------------------------------------------------
-            await WriteQuotasJsonAsync(
-                scanConfig.TempDirectory,
-                host,
-                latestApiVer,
-                client,
-                sessionInfo,
+                options.Username,
+                options.Password,
+                unauthenticatedLatest ?? PowerScaleConstants.JwtSupportedApiVersion,
                 port,
                 cancellationToken);
-
-            // Runs after the quota file is written, since it reads its inputs from the temp
-            // directory.
-            SmartQuotasStateCollector.TryApply(_state, scanConfig.TempDirectory, _logger);
-
-            scanStatus.UpdateProgress("Creating AI Narrative for quicker Analysis...");
-            if (!scanConfig.IsSkippedTarget("narrative"))
+            if (authResult.Failure is not null)
             {
-                await DoActionRetry(
-                    action: () => PowerScaleNarrativeBuilder.BuildAsync(scanConfig.TempDirectory, latestApiVer),
-                    pipeline: ScanPipeline.Optional,
-                    actionName: "AI Narrative Pack (optional)",
-                    maxRetries: maxRetryLoops,
-                    cancellationToken
-                );
-            }
-            else
-            {
-                _logger.LogDebug("PowerScale: skipping AI narrative pack by user request");
+                throw SignInStop = new PowerScaleSignInException(
+                    authResult.Failure,
+                    PowerScaleSignInMessages.For(authResult.Failure, port ?? PowerScaleConstants.DefaultPort, ConnectionStageBrowserCheck()))
+                {
+                    CorrelationId = TlsCorrelationId
+                };
             }
 
-            // The access-gap CSV is written before files are moved into the zip so it is included.
-            AccessGapCsvWriter.TryWrite(_accessGaps, scanConfig.TempDirectory, _logger);
+            sessionInfo = authResult.Session;
+            CurrentTarget = new ScanTarget(host, sessionInfo, port);
+            UpdateScanProgress(scanStatus, "Authenticated", "10% - Selecting the API version", 0.1, progress);
 
-            scanResult.MoveFilesToZip(scanDirectory, scanConfig.OutputDirectory, "");
+            LogPhaseBoundary(2, "Selecting the API version");
+            int detectedApiVersion = await GetLatestApiVersionAsync(client, host, sessionInfo, port, cancellationToken).ConfigureAwait(false);
+            var compatibility = await GenerateCompatibilityReportAsync(
+                client, host, sessionInfo, scanDirectory, detectedApiVersion, unauthenticatedLatest,
+                persistReport: true, secondPass: false, pinnedVersion: options.PinnedApiVersion, port: port, ct: cancellationToken).ConfigureAwait(false);
+            int effectiveVersion = compatibility.EffectiveCollectionVersion;
+            var versions = GetSelectedCompatibilityVersions(
+                compatibility.OfferedVersions, effectiveVersion, options.PinnedApiVersion, options.LatestApiOnly);
 
-            // Create the logs group
-            int totalSuccess = scanResult.GetSuccessfulCollectorCount();
-            int totalDetailedMetrics = _state.PerformanceMetricsCollected;
+            int totalSuccess = 0;
+            foreach (int apiVersion in versions)
+            {
+                LogPhaseBoundary(3, $"Collecting the endpoint catalogue and discovered tree for API v{apiVersion}");
+                UpdateScanProgress(scanStatus, "Collecting", $"30% - Discovering API v{apiVersion}", 0.3, progress);
+                // Discovery runs at the collection version; older compatibility versions take the catalogue only.
+                var (coreEndpoints, dynamicEndpoints) = await BuildEndpointListAsync(
+                    client, sessionInfo, host, apiVersion, port, onlyPerformance: false,
+                    enableDynamicDiscovery: apiVersion == effectiveVersion, scanDirectory, scanStatus, progress, cancellationToken).ConfigureAwait(false);
 
-            // lggroups is never filled in this method, so the computed group comes from an empty
-            // list.
-            LogGroup allLogs = ComputeLogGroup.Compute(lggroups, logGroup => logGroup);
-            scanResult.PopulateLogFileList(allLogs);
+                totalSuccess += await CollectEndpointsAsync(client, host, sessionInfo, scanDirectory, apiVersion, coreEndpoints,
+                    "Collecting cluster configuration", scanStatus, progress, 0.4, 0.7, cancellationToken, port).ConfigureAwait(false);
+                totalSuccess += await CollectEndpointsAsync(client, host, sessionInfo, scanDirectory, apiVersion, dynamicEndpoints,
+                    "Collecting discovered endpoints", scanStatus, progress, 0.7, 0.8, cancellationToken, port).ConfigureAwait(false);
 
-            scanResult.ErrorSummary = BuildScanCompletionMessage(
+                // Zone-scoped protocol endpoints once more for every access zone besides System.
+                var zones = await ReadAccessZoneNamesAsync(client, host, sessionInfo, apiVersion, port, cancellationToken).ConfigureAwait(false);
+                var zoneEndpoints = BuildAccessZoneProtocolEndpoints(
+                        coreEndpoints.Select(endpoint => (endpoint.Endpoint, endpoint.Filename, "GET")).ToList(), zones, apiVersion)
+                    .Select(variant => (variant.Path, variant.File, (string?)null))
+                    .ToList();
+                totalSuccess += await CollectEndpointsAsync(client, host, sessionInfo, scanDirectory, apiVersion, zoneEndpoints,
+                    "Collecting access zone endpoints", scanStatus, progress, 0.8, 0.85, cancellationToken, port).ConfigureAwait(false);
+
+                if (apiVersion == effectiveVersion
+                    && _discoveryCache.TryGetValue($"{host}:{port}:v{apiVersion}", out var discovered)
+                    && _lastDiscoveryMetrics != null)
+                {
+                    await WriteDiscoveryResultsToFileAsync(discovered, _lastDiscoveryMetrics, scanDirectory, apiVersion, cancellationToken).ConfigureAwait(false);
+                }
+                LogNotCollectedSummary(apiVersion);
+            }
+
+            LogPhaseBoundary(4, "Collecting File System Analytics");
+            UpdateScanProgress(scanStatus, "Collecting", "85% - Collecting File System Analytics", 0.85, progress);
+            var fsaWarnings = new List<string>();
+            // The FSA files themselves are fetched over SSH only when the options ask for it.
+            using (HttpClient? fsaClient = options.EnableFSASSH
+                ? new FsaHttpClient(client, options.SshTargetNode ?? host, options.Username, options.Password,
+                    scanDirectory, fsaWarnings, cancellationToken)
+                : null)
+            {
+                totalSuccess += await _fsaHelper.CollectCompleteFSADataAsync(
+                    fsaClient ?? client, host, sessionInfo, scanDirectory, effectiveVersion, port, cancellationToken,
+                    scanConfig, fsaWarnings).ConfigureAwait(false);
+            }
+
+            LogPhaseBoundary(5, "Writing reports");
+            await WriteDiscoverySummaryReportAsync(scanDirectory, versions.ToList(), true, cancellationToken).ConfigureAwait(false);
+
+            bool hasCoreInventory = HasAnyCoreInventory(scanDirectory, effectiveVersion);
+            string discoveryInfo = _lastDiscoveryMetrics == null
+                ? string.Empty
+                : $" Dynamic discovery found {_lastDiscoveryMetrics.TotalDiscovered} endpoints.";
+            scanResult.Device = host;
+            scanResult.IsSuccessful = totalSuccess > 0 && hasCoreInventory;
+            scanResult.ScanMessage = BuildScanCompletionMessage(
                 totalSuccess, _accessGaps.IncompleteEndpointCount,
-                totalDetailedMetrics, _state.LastDiscoveryInfo,
-                HasAnyCoreInventory(scanDirectory, _state.AuthApiVersion));
-            // Only session teardown and the final return are inside this catch; errors from
-            // earlier steps propagate past it, with the client still disposed by the finally
-            // block.
-            try
-            {
-                await TryDeleteSessionAsync(client, host, sessionInfo, portOpt);
-                progress?.Report(100.0);
-                return scanResult;
-            }
-            catch (Exception ex)
-            {
-                string errorMessage = $"PowerScale data collection failed: {ex.Message}";
-                _logger.LogError(ex, "Critical error during PowerScale data collection phase");
-                scanResult.ErrorSummary = errorMessage;
-                scanResult.AddConnectionFailure("Invalid parameters: not a valid run");
-                return scanResult;
-            }
+                _lastDiscoveryMetrics?.PerformanceEndpoints ?? 0, discoveryInfo, hasCoreInventory);
+            ApplyFsaWarnings(scanResult, fsaWarnings);
+            UpdateScanProgress(scanStatus, "Collected", "95% - Signing out", 0.95, progress);
+        }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            throw;
+        }
+        catch (Exception ex)
+        {
+            await HandleScanExceptionAsync(scanResult, scanStatus, ex).ConfigureAwait(false);
         }
         finally
         {
-            client?.Dispose();
+            if (client != null && sessionInfo != null)
+            {
+                await TryDeleteSessionAsync(client, host, sessionInfo, port).ConfigureAwait(false);
+            }
         }
+
+        progress?.Report(1.0);
+        return scanResult;
+    }
+
+    /// <summary>The access zone names from /zones; none when the list can't be read.</summary>
+    private async Task<IReadOnlyList<string>> ReadAccessZoneNamesAsync(HttpClient client, string hostname, SessionInfo session, int apiVersion, int? port, CancellationToken ct)
+    {
+        using JsonDocument? zones = await ReadDiscoveryJsonAsync(client, hostname, session, $"/platform/{apiVersion}/zones", port, ct).ConfigureAwait(false);
+        if (zones == null || zones.RootElement.ValueKind != JsonValueKind.Object
+            || !zones.RootElement.TryGetProperty("zones", out JsonElement list) || list.ValueKind != JsonValueKind.Array)
+        {
+            return [];
+        }
+
+        return list.EnumerateArray()
+            .Where(zone => zone.ValueKind == JsonValueKind.Object && zone.TryGetProperty("name", out JsonElement name) && name.ValueKind == JsonValueKind.String)
+            .Select(zone => zone.GetProperty("name").GetString()!)
+            .ToList();
     }
 
     /// <summary>
@@ -946,7 +518,7 @@ public partial class PowerScaleCluster
     {
         string path = Path.Join(scanDirectory, fileName);
         // Files of two bytes or less (such as "{}" or "[]") are treated as having no content.
-        return File.Exists(path) && new FileInfo(path).Length > 2;
+        return System.IO.File.Exists(path) && new FileInfo(path).Length > 2;
     }
 
     internal async Task TryDeleteSessionAsync(
@@ -1006,7 +578,7 @@ public partial class PowerScaleCluster
         string loginEndpoint = BaseUrl(hostname, port) + "/session/1/session";
         var payload = new { username, password, services = new[] { "platform" } };
         string jsonPayload = JsonSerializer.Serialize(payload, JsonOpts);
-        using HttpRequestMessage request = CreateRequest(HttpMethod.Post, loginEndpoint, hostname: hostname);
+        using HttpRequestMessage request = CreateRequest(HttpMethod.Post, loginEndpoint, null, hostname);
         request.Content = new StringContent(jsonPayload, Encoding.UTF8, "application/json");
 
         using HttpResponseMessage response = await client.SendAsync(request, cancellationToken).ConfigureAwait(false);
@@ -1071,7 +643,7 @@ public partial class PowerScaleCluster
         string endpoint = BaseUrl(host, port) + "/session/1/login-jwt";
         var payload = new { username = user, password = pass, services = new[] { "platform" } };
 
-        using HttpRequestMessage req = CreateRequest(HttpMethod.Post, endpoint, hostname: host);
+        using HttpRequestMessage req = CreateRequest(HttpMethod.Post, endpoint, null, host);
         req.Content = new StringContent(
             JsonSerializer.Serialize(payload, JsonOpts),
             Encoding.UTF8, "application/json");

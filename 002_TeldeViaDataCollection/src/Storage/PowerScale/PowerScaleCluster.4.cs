@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 using TeldeVia.Core.Networking;
 using TeldeVia.Core.Security;
-using TeldeVia.Core.Storage;
 using TeldeVia.Core.UI;
 using TeldeVia.Core.Models;
 using TeldeVia.Core;
@@ -442,15 +441,4 @@ namespace TeldeVia.DataCollection.Storage.PowerScale;
         private static readonly Regex CompositeNodePath = new("^/platform/\\d+/cluster/nodes/\\d+(/state)?$", RegexOptions.CultureInvariant);
 
         private static readonly Regex AggregateNodeInventoryPath = new("^(/platform/\\d+)?/cluster/nodes(\\?.*)?$", RegexOptions.CultureInvariant);
-
-        internal sealed partial record ApiDiscoveryDecision(
-            int? ReportedLatest,
-            IReadOnlyList<int> OfferedVersions,
-            IReadOnlyList<string> OneFsReleases,
-            int? CompatibilityBaseline,
-            int CollectionVersion,
-            string Reason)
-        {
-            public IReadOnlyList<string> OneFsBuilds { get; init; } = [];
-        }
     }

@@ -11,13 +11,10 @@ using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Diagnostics;
 using System.Linq;
-using TeldeVia.Core.Models.Sentinel;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using TeldeVia.Core.Interfaces;
-using TeldeVia.Core.Services.Serial;
-using TeldeVia.Core.Storage.PowerScale;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using Microsoft.Extensions.Caching.Memory;
@@ -38,7 +35,7 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
         /// and performance endpoints at runtime and records discovery metrics
         /// across different PowerScale host versions.
         /// </summary>
-        public async Task<IReadOnlyList<DiscoveredEndpoint>> DiscoverEndpointsAsync(ScanTask scanStatus, int apiVersion, IProgress<double>? progress, double baseProgress, double progressRange, string hostname, int? port, SessionInfo session, HttpClient client, CancellationToken ct)
+        internal async Task<IReadOnlyList<DiscoveredEndpoint>> DiscoverEndpointsAsync(ScanTask scanStatus, int apiVersion, IProgress<double>? progress, double baseProgress, double progressRange, string hostname, int? port, SessionInfo session, HttpClient client, CancellationToken ct)
         {
             _logger.LogInformation("PowerScale: Starting dynamic API discovery for v{ApiVersion}", apiVersion);
             var sw = Stopwatch.StartNew();

@@ -18,15 +18,10 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Polly.Timeout;
 using Renci.SshNet;
-using TeldeVia.Core.Persistence;
-using TeldeVia.Core.Database;
 using TeldeVia.Core.Services;
 using TeldeVia.Core.Interfaces;
 using TeldeVia.Core.Models;
 using TeldeVia.Core.Networking;
-using TeldeVia.Core.Rest;
-using TeldeVia.Core.Utilities;
-using TeldeVia.DataCollection.Hardware;
 using TeldeVia.DataCollection.Networking;
 
 namespace TeldeVia.DataCollection.Storage.PowerScale
@@ -357,7 +352,7 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
                 };
 
                 var json = JsonSerializer.Serialize(discoveryData, options);
-                await File.WriteAllTextAsync(filePath, json, ct);
+                await System.IO.File.WriteAllTextAsync(filePath, json, ct);
                 _logger.LogInformation("PowerScale: Dynamic discovery report written to {FilePath}", filePath);
 
                 // Minimal OpenAPI document listing every discovered path.
@@ -376,7 +371,7 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
 
                 var openApiFilename = "openapi_stub.json";
                 var openApiPath = Path.Combine(outputDirectory, openApiFilename);
-                await File.WriteAllTextAsync(openApiPath, JsonSerializer.Serialize(openApiSpec, new JsonSerializerOptions { WriteIndented = true }), ct);
+                await System.IO.File.WriteAllTextAsync(openApiPath, JsonSerializer.Serialize(openApiSpec, new JsonSerializerOptions { WriteIndented = true }), ct);
                 _logger.LogInformation("PowerScale: OpenAPI stub written to {FilePath}", openApiPath);
 
                 // Create a CSV version for easier analysis
@@ -399,7 +394,7 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
                     csvBuilder.AppendLine($"\"{endpoint.Path}\",\"{endpoint.Method}\",{endpoint.IsPerformanceRelated},\"{category}\",\"{escapedDescription}\",\"{filename}\"");
                 }
                 
-                await File.WriteAllTextAsync(csvFilePath, csvBuilder.ToString(), ct);
+                await System.IO.File.WriteAllTextAsync(csvFilePath, csvBuilder.ToString(), ct);
                 _logger.LogInformation("PowerScale: Discovery CSV report written to {FilePath}", csvFilePath);
                 
             }

@@ -18,7 +18,7 @@ namespace TeldeVia.DataCollection.Storage.PowerScale;
 internal class PowerScaleFSASSHService
 {
     private readonly ILogger<PowerScaleFSASSHService> _logger;
-    private const string FSA_DIRECTORY_PATH = "/ifs/.ifsvar/modules/fsa/pub/latest";
+    internal const string FSA_DIRECTORY_PATH = "/ifs/.ifsvar/modules/fsa/pub/latest";
     private const int SSH_PORT = 22;
     private const int CONNECTION_TIMEOUT_SECONDS = 30;
     private const int OPERATION_TIMEOUT_SECONDS = 300; // 5 minutes
@@ -395,8 +395,10 @@ internal class PowerScaleFSASSHService
 
             using var sshClient = new SshClient(connectionInfo);
 
-            using var scpClient = new ScpClient(connectionInfo,
-                RemotePathTransformation.ShellQuote);
+            using var scpClient = new ScpClient(connectionInfo)
+            {
+                RemotePathTransformation = RemotePathTransformation.ShellQuote
+            };
 
             // This raises the timeout after both clients were built from the shared
             // ConnectionInfo; ConnectWithTimeoutAsync still bounds the connect itself at
@@ -733,7 +735,7 @@ internal class PowerScaleFSASSHService
                 {
                     // ScpClient uses blocking stream operations, so execute it on the thread pool
                     // and let the linked cancellation token bound the whole transfer.
-                    using var fileStream = File.Create(localPath);
+                    using var fileStream = System.IO.File.Create(localPath);
                     scpClient.Download(remotePath, fileStream);
                 }, combinedCts.Token);
 

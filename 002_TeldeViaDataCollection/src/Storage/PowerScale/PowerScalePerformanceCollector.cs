@@ -187,7 +187,7 @@ public class PowerScalePerformanceCollector
                 options.Hostname,
                 options.Username,
                 options.Password,
-                apiVersion: 23, // Fallback version for auth probe
+                latestApiVer: 23, // Fallback version for auth probe
                 port: config.Port,
                 ct);
 
@@ -704,7 +704,7 @@ public class PowerScalePerformanceCollector
             options.Hostname,
             options.Username,
             options.Password,
-            apiVersion: 23,
+            latestApiVer: 23,
             port: config.Port,
             ct);
 
@@ -916,7 +916,7 @@ public class PowerScalePerformanceCollector
         {
             var stamp = DateTime.UtcNow.ToString("yyyyMMdd_HHmmss");
             var filePath = WritePathBuilder.SafeUnder(workingDir, $"statistics_keys_{stamp}.json");
-            await File.WriteAllTextAsync(filePath, json, ct).ConfigureAwait(false);
+            await System.IO.File.WriteAllTextAsync(filePath, json, ct).ConfigureAwait(false);
             _logger.LogInformation("PowerScale: [Phase 0] Persisted statistics keys catalog to {FileName}", Path.GetFileName(filePath));
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -1097,7 +1097,7 @@ public class PowerScalePerformanceCollector
                             var fallbackIterSuffix = iterationCounter > 0 ? $"_iter{iterationCounter:D3}" : "";
                             var fallbackFilename = WritePathBuilder.SafeUnder(options.WorkingDir, $"perf_history_{fallbackSafeGroupName}{fallbackBatchSuffix}{fallbackIterSuffix}_{fallbackTimestamp}.json");
 
-                            await File.WriteAllTextAsync(fallbackFilename, fallbackJson, ct);
+                            await System.IO.File.WriteAllTextAsync(fallbackFilename, fallbackJson, ct);
                             var fallbackInfo = new FileInfo(fallbackFilename);
                             _logger.LogInformation("PowerScale: WROTE FILE: {FileName} ({FileSize:N0} bytes, {DataPoints:N0} value samples)",
                                 fallbackFilename, fallbackInfo.Length, fallbackValueCount);
@@ -1139,7 +1139,7 @@ public class PowerScalePerformanceCollector
                 var filename = $"perf_history_{safeGroupName}{batchSuffix}{iterSuffix}_{timestamp}.json";
                 var filePath = WritePathBuilder.SafeUnder(options.WorkingDir, filename);
 
-                await File.WriteAllTextAsync(filePath, json, ct);
+                await System.IO.File.WriteAllTextAsync(filePath, json, ct);
                 var fileInfo = new FileInfo(filePath);
 
                 _logger.LogInformation("PowerScale: WROTE FILE: {FileName} ({FileSize:N0} bytes, {DataPoints:N0} value samples)",
@@ -1328,7 +1328,7 @@ public class PowerScalePerformanceCollector
 
             var iterSuffix = iterationCounter > 0 ? $"_iter{iterationCounter:D3}" : "";
             var fileName = $"cluster_protocols_snapshot_{DateTime.UtcNow:yyyyMMdd_HHmmss}{iterSuffix}.json";
-            await File.WriteAllTextAsync(WritePathBuilder.SafeUnder(options.WorkingDir, fileName), json, ct);
+            await System.IO.File.WriteAllTextAsync(WritePathBuilder.SafeUnder(options.WorkingDir, fileName), json, ct);
             _logger.LogInformation("PowerScale: Saved protocol snapshot to {FileName}", fileName);
         }
         catch (Exception ex)
@@ -1357,7 +1357,7 @@ public class PowerScalePerformanceCollector
 
             var iterSuffix = iterationCounter > 0 ? $"_iter{iterationCounter:D3}" : "";
             var fileName = $"top_clients_{DateTime.UtcNow:yyyyMMdd_HHmmss}{iterSuffix}.json";
-            await File.WriteAllTextAsync(WritePathBuilder.SafeUnder(options.WorkingDir, fileName), json, ct);
+            await System.IO.File.WriteAllTextAsync(WritePathBuilder.SafeUnder(options.WorkingDir, fileName), json, ct);
             _logger.LogInformation("PowerScale: Saved top clients summary to {FileName}", fileName);
         }
         catch (Exception ex)
@@ -1389,7 +1389,7 @@ public class PowerScalePerformanceCollector
                 var iterSuffix = iterationCounter > 0 ? $"_iter{iterationCounter:D3}" : string.Empty;
                 var fileName = $"client_snapshot_{safeEndpoint}_{timestamp}{iterSuffix}.json";
 
-                await File.WriteAllTextAsync(WritePathBuilder.SafeUnder(options.WorkingDir, fileName), json, ct);
+                await System.IO.File.WriteAllTextAsync(WritePathBuilder.SafeUnder(options.WorkingDir, fileName), json, ct);
                 _logger.LogInformation("PowerScale: Saved client snapshot to {FileName}", fileName);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -1442,7 +1442,7 @@ public class PowerScalePerformanceCollector
                 var fileName = BuildRealtimeSnapshotFileName(endpoint, timestamp, iterationCounter);
                 var filePath = WritePathBuilder.SafeUnder(options.WorkingDir, fileName);
 
-                await File.WriteAllTextAsync(filePath, json, ct);
+                await System.IO.File.WriteAllTextAsync(filePath, json, ct);
                 writtenFiles.Add(filePath);
                 _logger.LogInformation("PowerScale: Saved realtime operational snapshot to {FileName}", fileName);
             }
@@ -1563,7 +1563,7 @@ public class PowerScalePerformanceCollector
             _logger.LogInformation("PowerScale: Downloading performance database to {LocalPath}", fileName);
 
             // Download the performance database file using SCP
-            using (var fileStream = File.Create(localPath))
+            using (var fileStream = System.IO.File.Create(localPath))
             {
                 // Download with timeout protection
                 using (var downloadCts = CancellationTokenSource.CreateLinkedTokenSource(ct))
@@ -1578,11 +1578,11 @@ public class PowerScalePerformanceCollector
                     catch (OperationCanceledException)
                     {
                         _logger.LogWarning("PowerScale: Download timeout while collecting performance database");
-                        // The stream is closed before File.Delete, because the open handle would
+                        // The stream is closed before System.IO.File.Delete, because the open handle would
                         // otherwise keep the partial file locked on Windows.
                         fileStream.Close();
                         // Delete incomplete file
-                        try { File.Delete(localPath); } catch { }
+                        try { System.IO.File.Delete(localPath); } catch { }
                         return;
                     }
                 }
@@ -1600,7 +1600,7 @@ public class PowerScalePerformanceCollector
             else
             {
                 _logger.LogWarning("PowerScale: Performance database file was empty or not created");
-                try { File.Delete(localPath); } catch { }
+                try { System.IO.File.Delete(localPath); } catch { }
             }
         }
         catch (Renci.SshNet.Common.SshAuthenticationException authEx)
@@ -2005,7 +2005,7 @@ public class PowerScalePerformanceCollector
                 // Success - save results
                 if (!string.IsNullOrWhiteSpace(result))
                 {
-                    await File.WriteAllTextAsync(localPath, result, ct);
+                    await System.IO.File.WriteAllTextAsync(localPath, result, ct);
                     var fileInfo = new FileInfo(localPath);
                     
                     if (fileInfo.Exists && fileInfo.Length > 0)
@@ -2239,7 +2239,7 @@ public class PowerScalePerformanceCollector
             }
 
             // Save result to file
-            await File.WriteAllTextAsync(localPath, result, ct);
+            await System.IO.File.WriteAllTextAsync(localPath, result, ct);
             var fileInfo = new FileInfo(localPath);
             
             // An empty stdout produces an empty file here, which is then deleted, so zero-byte
@@ -2252,7 +2252,7 @@ public class PowerScalePerformanceCollector
             else
             {
                 _logger.LogWarning("PowerScale: {Description} file was empty or not created", description);
-                try { File.Delete(localPath); } catch { }
+                try { System.IO.File.Delete(localPath); } catch { }
             }
 
             return result ?? string.Empty;

@@ -13,6 +13,12 @@ namespace TeldeVia.DataCollection.Storage.PowerScale;
 /// </remarks>
 internal sealed class PowerScaleSignInException : HttpRequestException
 {
+    public PowerScaleSignInException(PowerScaleSignInFailure failure, string message)
+        : base(message, null, failure.HttpStatus is { } status ? (System.Net.HttpStatusCode)status : null)
+    {
+        Failure = failure;
+    }
+
     /// <summary>
     /// What stopped the sign-in, as far as the exchange can tell.
     /// </summary>

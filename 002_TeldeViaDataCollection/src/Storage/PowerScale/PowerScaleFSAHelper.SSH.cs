@@ -1,0 +1,24 @@
+using Microsoft.Extensions.Logging;
+
+namespace TeldeVia.DataCollection.Storage.PowerScale
+{
+    internal partial class PowerScaleFSAHelper
+    {
+        /// <summary>
+        /// Fetches the published FSA files over SSH into the scan folder. A failed collection
+        /// throws, so the caller logs it as such; the plan's warnings go to the scan's warnings.
+        /// </summary>
+        private async Task CollectViaSSHAsync(FsaHttpClient client)
+        {
+            var result = await _sshService.CollectFSAFilesAsync(
+                client.Hostname, client.Username, client.Password, client.LocalDirectory,
+                PowerScaleFSASSHService.FSA_DIRECTORY_PATH, null, client.CancellationToken).ConfigureAwait(false);
+            if (!result.IsSuccessful)
+                throw new InvalidOperationException(result.ErrorMessage ?? "FSA SSH collection failed");
+
+            _logger.LogInformation("PowerScale: Collected {Files}/{Total} FSA files over SSH", result.FilesCollected, result.TotalFiles);
+            foreach (var warning in result.UserWarnings)
+                client.Warnings.Add(warning);
+        }
+    }
+}
