@@ -28,9 +28,24 @@ internal sealed class FsaHttpClient : HttpClient
     internal ICollection<string> Warnings { get; }
     internal CancellationToken CancellationToken { get; }
 
+    /// <summary>
+    /// Sends a copy of each request through the wrapped client, which takes a request only once.
+    /// </summary>
     private sealed class ForwardingHandler(HttpClient inner) : HttpMessageHandler
     {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
-            inner.SendAsync(request, cancellationToken);
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            var copy = new HttpRequestMessage(request.Method, request.RequestUri)
+            {
+                Content = request.Content,
+                Version = request.Version,
+                VersionPolicy = request.VersionPolicy
+            };
+            foreach (var header in request.Headers)
+                copy.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            foreach (var option in request.Options)
+                ((IDictionary<string, object?>)copy.Options)[option.Key] = option.Value;
+            return inner.SendAsync(copy, cancellationToken);
+        }
     }
 }

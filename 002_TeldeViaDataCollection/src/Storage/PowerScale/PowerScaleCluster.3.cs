@@ -78,11 +78,12 @@ public partial class PowerScaleCluster
         // HttpRequestMessage factory for OneFsPaginator — the paginator supplies the resume token
         HttpRequestMessage HttpRequestFactory(string? resumeToken)
         {
-            // The first page has no token; each later page asks for the resume token the previous
-            // page returned. The factory is called once per page and builds a fresh request each
-            // time.
-            string url = BaseUrl(hostname, port) + $"/platform/{apiVersion}{baseEndpoint}"
-                + (resumeToken is null ? string.Empty : "?resume=" + Uri.EscapeDataString(resumeToken));
+            // The first page has no token; each later page asks only for the resume token the
+            // previous page returned, which carries the first page's query. The factory is called
+            // once per page and builds a fresh request each time.
+            string url = BaseUrl(hostname, port) + $"/platform/{apiVersion}{baseEndpoint}";
+            if (resumeToken is not null)
+                url = url.Split('?', 2)[0] + "?resume=" + Uri.EscapeDataString(resumeToken);
             HttpRequestMessage req = CreateRequest(HttpMethod.Get, url, session, hostname);
             return req;
         }
@@ -378,11 +379,13 @@ public partial class PowerScaleCluster
                 totalSuccess += await CollectEndpointsAsync(client, host, sessionInfo, scanDirectory, apiVersion, dynamicEndpoints,
                     "Collecting discovered endpoints", scanStatus, progress, 0.7, 0.8, cancellationToken, port).ConfigureAwait(false);
 
-                // Zone-scoped protocol endpoints once more for every access zone besides System.
+                // Zone-scoped protocol endpoints once more for every access zone besides System,
+                // paged like the endpoint they vary.
                 var zones = await ReadAccessZoneNamesAsync(client, host, sessionInfo, apiVersion, port, cancellationToken).ConfigureAwait(false);
+                var itemKeys = coreEndpoints.GroupBy(endpoint => endpoint.Endpoint).ToDictionary(group => group.Key, group => group.First().TimestampParam);
                 var zoneEndpoints = BuildAccessZoneProtocolEndpoints(
                         coreEndpoints.Select(endpoint => (endpoint.Endpoint, endpoint.Filename, "GET")).ToList(), zones, apiVersion)
-                    .Select(variant => (variant.Path, variant.File, (string?)null))
+                    .Select(variant => (variant.Path, variant.File, itemKeys.GetValueOrDefault(variant.Path.Split('?', 2)[0])))
                     .ToList();
                 totalSuccess += await CollectEndpointsAsync(client, host, sessionInfo, scanDirectory, apiVersion, zoneEndpoints,
                     "Collecting access zone endpoints", scanStatus, progress, 0.8, 0.85, cancellationToken, port).ConfigureAwait(false);

@@ -75,10 +75,11 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
                 try
                 {
                     using var doc = JsonDocument.Parse(json);
-                    // linksEl is taken from a document that is disposed when this iteration ends,
-                    // yet it is enumerated later, after the loop has exited.
+                    // The document is disposed when this iteration ends, so linksEl is cloned to
+                    // outlive it; it is enumerated after the loop has exited.
                     if (doc.RootElement.TryGetProperty("links", out linksEl))
                     {
+                        linksEl = linksEl.Clone();
                         baseRoot = root;
                         methodUsed = "describe";
                         _logger.LogDebug("Successfully found FSA histogram links using {Root}", root);

@@ -1,0 +1,197 @@
+using System.Text.Json;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using TeldeVia.Core.Helpers;
+using TeldeVia.Core.Interfaces;
+using TeldeVia.Core.Interfaces.Storage;
+using TeldeVia.Core.Logging;
+using TeldeVia.Core.Models;
+using TeldeVia.Core.Models.Storage;
+using TeldeVia.Core.Networking;
+using TeldeVia.Core.Services;
+using TeldeVia.DataCollection.Storage.PowerScale;
+using TeldeVia.StandIns;
+
+namespace TeldeVia.Tests;
+
+/// <summary>J8: DellPowerScaleViewModel -> PowerScaleCollector -> OneFS (the stand-in, on the port the code fixes).</summary>
+[Collection("FixedPorts")]
+public class PowerScaleTests
+{
+    private static readonly string[] IfsKeys = ["ifs.bytes.in.rate", "ifs.ops.rate"];
+
+    [Fact]
+    public async Task StandardScanCollectsTheCatalogueTreeAndPerformanceAndMovesTheFolderToCollected()
+    {
+        await using var oneFs = await StandInHost.StartAsync(new OneFsStandIn(), 8080);
+        var (result, paths, stages) = await RunAsync(realtime: false);
+
+        Assert.True(result.IsSuccessful, result.ScanMessage);
+        Assert.StartsWith("PowerScale assessment completed", result.ScanMessage);
+        Assert.EndsWith("Performance collection completed successfully.", result.ScanMessage);
+        Assert.Equal(paths.DataInsightsPath, result.DirectoryPath);
+        Assert.Contains(Path.Combine("Collected", "PowerScale"), result.DirectoryPath);
+        Assert.False(Directory.Exists(paths.DataCollectionPath));
+        Assert.Equal(ScanStage.Completed, stages[^1]);
+        string folder = result.DirectoryPath!;
+
+        // Lists come one item a page; the files hold every item across the pages.
+        Assert.Equal(["/ifs/data", "/ifs/data/projects"], Items(folder, "v16_nfs_exports.json").Select(e => e.GetProperty("paths")[0].GetString()));
+        Assert.Equal(["home", "scratch"], Items(folder, "v16_smb_shares.json").Select(s => s.GetProperty("name").GetString()));
+        Assert.Equal(2, Items(folder, "v16_quotas.json").Length);
+        using (var identity = ReadJson(folder, "v16_cluster_identity.json"))
+            Assert.Equal(OneFsStandIn.ClusterName, identity.RootElement.GetProperty("name").GetString());
+
+        // The discovered tree: node drives per node from the catalogue's name, the rest as dyn_ files.
+        Assert.All(new[] { 1, 2, 3 }, lnn => Assert.True(File.Exists(Path.Combine(folder, $"v16_node_{lnn}_drives.json"))));
+        Assert.True(File.Exists(Path.Combine(folder, "dyn_zones.json")));
+        Assert.True(File.Exists(Path.Combine(folder, "v16_dynamic_discovery_report.json")));
+        Assert.True(File.Exists(Path.Combine(folder, "v16_fsa_1_directories.json")));
+        Assert.True(File.Exists(Path.Combine(folder, "v16_fsa_histogram_1_log_size.json")));
+        using (var report = ReadJson(folder, "api_version_access_report.json"))
+            Assert.Equal(16, report.RootElement.GetProperty("session").GetProperty("effectiveCollectionVersion").GetInt32());
+
+        // The performance pass: a day of history for the requested keys, all devices for node keys.
+        Assert.Single(Directory.GetFiles(folder, "statistics_keys_*.json"));
+        var ifs = History(folder, "perf_history_ifs_2*.json");
+        Assert.Equal(IfsKeys, ifs.Select(s => s.Key).Distinct().Order());
+        Assert.All(ifs, s => Assert.InRange(s.Values.Length, 288, 289));
+        Assert.Equal([1, 2, 3], History(folder, "perf_history_node_load_2*.json").Select(s => s.Devid).Distinct().Order());
+        Assert.Single(Directory.GetFiles(folder, "performance_rollup_*.json"));
+        Assert.True(File.Exists(Path.Combine(folder, "crawl_manifest.json")));
+    }
+
+    [Fact]
+    public async Task RealtimeScanCollectsTwentyMinuteWindowsEachIterationAndHourlyGroupsOnTheHour()
+    {
+        await using var oneFs = await StandInHost.StartAsync(new OneFsStandIn(), 8080);
+        var (result, paths, _) = await RunAsync(realtime: true);
+
+        Assert.True(result.IsSuccessful, result.ScanMessage);
+        Assert.EndsWith("Realtime performance collection completed.", result.ScanMessage);
+        Assert.Equal(paths.DataInsightsPath, result.DirectoryPath);
+        string folder = result.DirectoryPath!;
+
+        // One hour at five-minute intervals is twelve iterations of twenty-minute windows.
+        for (int iteration = 1; iteration <= 12; iteration++)
+        {
+            var window = History(folder, $"perf_history_ifs_iter{iteration:D3}_*.json");
+            Assert.Equal(IfsKeys, window.Select(s => s.Key).Distinct().Order());
+            Assert.All(window, s => Assert.InRange(s.Values.Length, 4, 5));
+        }
+        // Hourly-only groups run on the twelfth iteration only.
+        Assert.Single(Directory.GetFiles(folder, "perf_history_cluster_cpu_iter*.json"));
+        Assert.Single(Directory.GetFiles(folder, "perf_history_cluster_cpu_iter012_*.json"));
+        Assert.True(File.Exists(Path.Combine(folder, "crawl_manifest.json")));
+    }
+
+    [Fact]
+    public async Task AWrongPasswordStopsWithTheRefusedSignIn()
+    {
+        await using var oneFs = await StandInHost.StartAsync(new OneFsStandIn(), 8080);
+        var (result, paths, _) = await RunAsync(realtime: false, password: "wrong");
+
+        Assert.False(result.IsSuccessful);
+        Assert.Equal(
+            "The PowerScale cluster refused the user name or password. Check the credentials and that the account may use the OneFS API, then scan again. "
+            + "To check the connection, open https://127.0.0.1:8080 in a browser on this computer and see whether the PowerScale cluster answers.",
+            result.ScanMessage);
+        Assert.Equal(paths.DataCollectionPath, result.DirectoryPath);
+        Assert.Empty(Directory.GetFiles(paths.DataCollectionPath, "*.json"));
+    }
+
+    [Fact]
+    public void ApiFourteenAndFifteenAreHeldAtThirteenUnlessAnOfferedVersionIsPinned()
+    {
+        int[] offered = Enumerable.Range(1, 15).ToArray();
+
+        var held = PowerScaleCluster.SelectDiscoveredApiVersion(15, offered, [], 12, null);
+        Assert.Equal((13, "api-14-15-compatibility-baseline"), (held.CollectionVersion, held.Reason));
+
+        var pinned = PowerScaleCluster.SelectDiscoveredApiVersion(15, offered, [], 12, 15);
+        Assert.Equal((15, "explicit-api-pin"), (pinned.CollectionVersion, pinned.Reason));
+
+        Assert.Equal(16, PowerScaleCluster.SelectDiscoveredApiVersion(16, [.. offered, 16], [], 12, null).CollectionVersion);
+        Assert.Throws<InvalidOperationException>(() => PowerScaleCluster.SelectDiscoveredApiVersion(15, offered, [], 12, 17));
+    }
+
+    /// <summary>A scan as DellPowerScaleViewModel starts one (Standard, or Real-time for one hour), through the program's registrations.</summary>
+    private static async Task<(ScanResult Result, ScanPathInfo Paths, List<ScanStage> Stages)> RunAsync(bool realtime, string password = OneFsStandIn.Password)
+    {
+        var paths = new ScanDirectoryManager(Microsoft.Extensions.Logging.Abstractions.NullLogger<ScanDirectoryManager>.Instance)
+            .PrepareScanPaths(ApplicationPaths.CollectBasePath, Guid.NewGuid().ToString("N"), "PowerScale", null, "Site", "Project");
+        await using var services = Services();
+        using var scope = services.CreateScope();
+        var options = new PowerScaleOptions(
+            "127.0.0.1", OneFsStandIn.Username, password, paths.DataCollectionPath, paths.DataInsightsPath, "Site", "Project",
+            string.Empty, Path.GetFileName(paths.DataInsightsPath), true, true, null, false, true, true, true, true,
+            realtime, 1, 5, true, true, 300, false, false, null);
+        var stages = new List<ScanStage>();
+        var progress = new SynchronousProgress(p => stages.Add(p.Stage));
+        var result = await ((PowerScaleCollector)scope.ServiceProvider.GetRequiredService<IPowerScaleCollector>())
+            .CollectAsync(options, null, progress, CancellationToken.None);
+        return (result, paths, stages);
+    }
+
+    private static ServiceProvider Services()
+    {
+        var services = new ServiceCollection();
+        // The stand-in's self-signed certificate is taken through the module's own setting.
+        services.AddSingleton<IConfiguration>(new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["Modules:PowerScale:UseInsecure"] = "true" })
+            .Build());
+        services.AddTeldeViaCliLogging();
+        services.AddWoolNetworking();
+        services.AddDefaultModuleHttpClients();
+        services.ConfigurePowerScaleHttpClients();
+        services.AddSingleton<IUIDispatcher, InlineDispatcher>();
+        services.AddSingleton<IScanManager, ScanManager>();
+        services.AddSingleton<ScanDirectoryManager>();
+        services.AddTransient<PowerScaleCluster>();
+        services.AddPowerScaleCollector();
+        // The real-time waits between iterations are the collector's own hook for replacing them.
+        services.AddTransient<PowerScalePerformanceCollector, NoWaitPerformanceCollector>();
+        return services.BuildServiceProvider();
+    }
+
+    private static JsonDocument ReadJson(string folder, string file) => JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, file)));
+
+    private static JsonElement[] Items(string folder, string file)
+    {
+        using var document = ReadJson(folder, file);
+        Assert.Equal(document.RootElement.GetProperty("items").GetArrayLength(), document.RootElement.GetProperty("total").GetInt32());
+        return document.RootElement.GetProperty("items").EnumerateArray().Select(item => item.Clone()).ToArray();
+    }
+
+    /// <summary>The stats of the one history file matching the pattern: key, device and the times of its values.</summary>
+    private static (string Key, int Devid, long[] Values)[] History(string folder, string pattern)
+    {
+        using var document = ReadJson(folder, Path.GetFileName(Assert.Single(Directory.GetFiles(folder, pattern))));
+        return document.RootElement.GetProperty("stats").EnumerateArray()
+            .Select(stat => (stat.GetProperty("key").GetString()!, stat.GetProperty("devid").GetInt32(),
+                stat.GetProperty("values").EnumerateArray().Select(v => v.GetProperty("time").GetInt64()).ToArray()))
+            .ToArray();
+    }
+
+    private sealed class NoWaitPerformanceCollector(
+        ILogger<PowerScalePerformanceCollector> logger, PowerScaleCluster cluster, IModuleHttpClientResolver httpResolver)
+        : PowerScalePerformanceCollector(logger, cluster, httpResolver)
+    {
+        internal override Task DelayRealtimeAsync(TimeSpan delay, CancellationToken ct) => Task.CompletedTask;
+    }
+
+    private sealed class SynchronousProgress(Action<ScanProgress> report) : IProgress<ScanProgress>
+    {
+        public void Report(ScanProgress value) => report(value);
+    }
+
+    private sealed class InlineDispatcher : IUIDispatcher
+    {
+        public void Invoke(Action action) => action();
+
+        public Task InvokeAsync(Func<Task> action) => action();
+
+        public void PostToUI(Action action) => action();
+    }
+}
