@@ -102,6 +102,29 @@ public class PowerScaleTests
     }
 
     [Fact]
+    public async Task NoClusterOnThePortEndsInTheConnectionMessage()
+    {
+        var (result, paths, _) = await RunAsync(realtime: false);
+
+        Assert.False(result.IsSuccessful);
+        Assert.StartsWith("The app could not connect to the PowerScale cluster. Check the address and port", result.ScanMessage);
+        Assert.Equal(paths.DataCollectionPath, result.DirectoryPath);
+    }
+
+    [Fact]
+    public async Task APortWithoutTlsStopsTheScanAtTheConnectionCheckWithItsEvidence()
+    {
+        await using var plain = await StandInHost.StartAsync(new WithoutTls(new OneFsStandIn()), 8080);
+        var (result, paths, _) = await RunAsync(realtime: false);
+
+        Assert.False(result.IsSuccessful);
+        Assert.StartsWith("The PowerScale cluster refused the TLS connection on port 8080.", result.ScanMessage);
+        Assert.Equal(paths.DataCollectionPath, result.DirectoryPath);
+        using var evidence = ReadJson(paths.DataCollectionPath, "tls_check_powerscale.json");
+        Assert.Equal("stopped", evidence.RootElement.GetProperty("Action").GetString());
+    }
+
+    [Fact]
     public void ApiFourteenAndFifteenAreHeldAtThirteenUnlessAnOfferedVersionIsPinned()
     {
         int[] offered = Enumerable.Range(1, 15).ToArray();
@@ -179,6 +202,18 @@ public class PowerScaleTests
         : PowerScalePerformanceCollector(logger, cluster, httpResolver)
     {
         internal override Task DelayRealtimeAsync(TimeSpan delay, CancellationToken ct) => Task.CompletedTask;
+    }
+
+    /// <summary>The same cluster answering plain HTTP on its HTTPS port.</summary>
+    private sealed class WithoutTls(IStandIn standIn) : IStandIn
+    {
+        public string Name => standIn.Name;
+
+        public int DefaultPort => standIn.DefaultPort;
+
+        public bool UseHttps => false;
+
+        public void Map(Microsoft.AspNetCore.Builder.WebApplication app) => standIn.Map(app);
     }
 
     private sealed class SynchronousProgress(Action<ScanProgress> report) : IProgress<ScanProgress>

@@ -30,5 +30,6 @@ public enum ScanStage
     Writing,
     Packaging,
     RemoteReadyToDownload,
-    Importing
+    Importing,
+    PreparingData
 }
