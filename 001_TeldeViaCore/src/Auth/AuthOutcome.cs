@@ -37,4 +37,5 @@ public enum UiAction
     ClearPassword,
     PromptCredentials,
     RetryCredentials,
+    Retype,
 }

@@ -31,5 +31,6 @@ public enum ScanStage
     Packaging,
     RemoteReadyToDownload,
     Importing,
-    Processing
+    Processing,
+    PreparingData
 }
