@@ -9,7 +9,15 @@ public sealed record AuthOutcome(
     AuthStyle Style,
     string? Message = null,
     UiAction UiAction = UiAction.None,
-    AuthSeverity Severity = AuthSeverity.Unknown);
+    AuthSeverity Severity = AuthSeverity.Unknown)
+{
+    /// <summary>The same outcome with the style first and the rest named as they are read out.</summary>
+    public AuthOutcome(bool success, AuthStyle style, IAuthSession? session = null, string? reason = null,
+        UiAction action = UiAction.None, AuthSeverity severity = AuthSeverity.Unknown)
+        : this(success, session!, style, reason, action, severity)
+    {
+    }
+}
 
 /// <summary>
 /// Classifies probe failures so the user can be routed to the right
@@ -21,6 +29,9 @@ public enum AuthSeverity
     Connectivity,
     Tls,
     Auth,
+    Failure,
+    Warning,
+    Error,
 }
 
 /// <summary>UI follow-up requested by an authenticator step.</summary>
@@ -32,4 +43,5 @@ public enum UiAction
     /// </summary>
     None,
     ClearPassword,
+    CheckSignInDetails,
 }

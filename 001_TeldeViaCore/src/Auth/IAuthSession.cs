@@ -8,6 +8,7 @@ public enum AuthStyle
     BearerJwt,
     Cookie,
     ModuleSession,
+    Vmware,
 }
 
 /// <summary>An authenticated session that decorates outgoing requests.</summary>

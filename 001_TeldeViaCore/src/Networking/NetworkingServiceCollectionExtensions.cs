@@ -139,12 +139,17 @@ public static class NetworkingServiceCollectionExtensions
             pipeline.AddTimeout(options.FastOpTotalTimeout);
             if (options.FastOpMaxRetries > 0)
             {
-                pipeline.AddRetry(new HttpRetryStrategyOptions
+                var retry = new HttpRetryStrategyOptions
                 {
                     MaxRetryAttempts = options.FastOpMaxRetries,
                     BackoffType = DelayBackoffType.Exponential,
                     Delay = TimeSpan.FromMilliseconds(500),
-                });
+                };
+                var transient = retry.ShouldHandle;
+                retry.ShouldHandle = args => ModuleHttpRegistrationExtensions.IsSendOnce(args.Context.GetRequestMessage())
+                    ? PredicateResult.False()
+                    : transient(args);
+                pipeline.AddRetry(retry);
             }
         });
     }

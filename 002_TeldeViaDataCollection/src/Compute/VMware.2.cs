@@ -198,7 +198,7 @@ namespace TeldeVia.DataCollection.Compute
                 {
                     await System.Text.Json.JsonSerializer.SerializeAsync(stream, evidence, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
                 }
-                File.Move(temporary, Path.Combine(directory, filename), overwrite: true);
+                System.IO.File.Move(temporary, Path.Combine(directory, filename), overwrite: true);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
@@ -206,10 +206,10 @@ namespace TeldeVia.DataCollection.Compute
             }
             finally
             {
-                // After a successful move the temporary file no longer exists, and File.Delete
+                // After a successful move the temporary file no longer exists, and System.IO.File.Delete
                 // does not throw for a missing file, so this cleanup only matters when
                 // serialization or the move failed.
-                try { File.Delete(temporary); }
+                try { System.IO.File.Delete(temporary); }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 { _logger.LogWarning("VMware: Could not remove temporary evidence file {Filename}: {ErrorType}", filename, ex.GetType().Name); }
             }

@@ -282,7 +282,7 @@ namespace TeldeVia.DataCollection.Compute
                         return;
                     // A cluster is probed only when its first hourly cluster-family file was
                     // already saved, which shows that the regular collection reached it.
-                    if (!File.Exists(Path.Combine(vsanDirectoryPath, $"cluster-domclient_{clusterId}_1_1.xml")))
+                    if (!System.IO.File.Exists(Path.Combine(vsanDirectoryPath, $"cluster-domclient_{clusterId}_1_1.xml")))
                         continue;
                     probed++;
 
@@ -297,7 +297,7 @@ namespace TeldeVia.DataCollection.Compute
                     // the host-family limit and when its own first hourly file exists.
                     if (cluster.Outcome == "ok"
                         && cluster.ResponseBytes <= VsanWindowProbeHostFamilyMaxBytes
-                        && File.Exists(Path.Combine(vsanDirectoryPath, $"host-domclient_{clusterId}_1_1.xml")))
+                        && System.IO.File.Exists(Path.Combine(vsanDirectoryPath, $"host-domclient_{clusterId}_1_1.xml")))
                     {
                         await ProbeVsanWindowAsync(
                             client, vsanSessionConfig, serverConfig, clusterId, ordinal, "host-domclient",
@@ -357,7 +357,7 @@ namespace TeldeVia.DataCollection.Compute
                 hourlyBytes += file.Length;
                 // The shared set dedupes entity ids across the four files, so HourlyEntities
                 // counts distinct entities over the window, not a per-file sum.
-                string body = await File.ReadAllTextAsync(file.FullName, cancellationToken).ConfigureAwait(false);
+                string body = await System.IO.File.ReadAllTextAsync(file.FullName, cancellationToken).ConfigureAwait(false);
                 (int bandSamples, _) = CountVsanSamples(body, hourlyEntities);
                 hourlySamples += bandSamples;
             }
@@ -669,7 +669,7 @@ namespace TeldeVia.DataCollection.Compute
             string filePath = Path.Combine(directoryPath, "PerformanceInterval.json");
             _scanDirectoryManager.EnsureCollectionDirectoryExists(directoryPath);
             // UTF-8 is written without a byte-order mark.
-            await File.WriteAllTextAsync(filePath, json, new UTF8Encoding(false));
+            await System.IO.File.WriteAllTextAsync(filePath, json, new UTF8Encoding(false));
 
             // The bag is emptied only after the file is written, so a failed write leaves the
             // collected data in place; items added during the write are removed too.

@@ -17,7 +17,7 @@ using TeldeVia.Core.Logging;
 using TeldeVia.Core.Models;
 using TeldeVia.Core.Networking;
 using TeldeVia.DataCollection.Exceptions;
-using TeldeVia.DataCollection.Parsing;
+using TeldeVia.DataCollection.Models.Compute;
 
 namespace TeldeVia.DataCollection.Compute
 {
@@ -389,7 +389,7 @@ namespace TeldeVia.DataCollection.Compute
                     {
                         await JsonSerializer.SerializeAsync(stream, report, new JsonSerializerOptions { WriteIndented = true }).ConfigureAwait(false);
                     }
-                    File.Move(temporary, Path.Combine(directory, PerformanceTelemetryFilename), overwrite: true);
+                    System.IO.File.Move(temporary, Path.Combine(directory, PerformanceTelemetryFilename), overwrite: true);
                 }
                 finally
                 {
@@ -398,7 +398,7 @@ namespace TeldeVia.DataCollection.Compute
                         // After a successful move the temporary file no longer exists, and
                         // deleting a missing file does nothing, so this only cleans up after a
                         // failure.
-                        File.Delete(temporary);
+                        System.IO.File.Delete(temporary);
                     }
                     catch (Exception)
                     {
@@ -587,7 +587,7 @@ namespace TeldeVia.DataCollection.Compute
                 };
                 // CancellationToken.None lets the summary be written even when the scan was
                 // cancelled. The encoding is UTF-8 without a byte order mark.
-                await File.WriteAllTextAsync(Path.Join(directoryPath, ConnectivitySummaryFileName), JsonSerializer.Serialize(payload, ConnectivityJsonOptions), new UTF8Encoding(false), CancellationToken.None).ConfigureAwait(false);
+                await System.IO.File.WriteAllTextAsync(Path.Join(directoryPath, ConnectivitySummaryFileName), JsonSerializer.Serialize(payload, ConnectivityJsonOptions), new UTF8Encoding(false), CancellationToken.None).ConfigureAwait(false);
             }
             catch (Exception exception)
             {

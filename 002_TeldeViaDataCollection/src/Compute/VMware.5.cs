@@ -452,7 +452,7 @@ public partial class VMware : IDisposable, IAsyncDisposable
             AuthCredential? credential = null;
             try
             {
-                await _sessionLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+                await _authGate.WaitAsync(cancellationToken).ConfigureAwait(false);
                 exclusiveLockTaken = true;
 
                 // Another caller refreshed the session while this one waited on the lock. The
@@ -553,7 +553,7 @@ public partial class VMware : IDisposable, IAsyncDisposable
                 credential?.Dispose();
                 if (exclusiveLockTaken)
                 {
-                    _sessionLock.Release();
+                    _authGate.Release();
                 }
             }
         }

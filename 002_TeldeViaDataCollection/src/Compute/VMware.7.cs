@@ -6,10 +6,6 @@ using System.Net.Security;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
-using TeldeVia.DataCollection.Discovery;
-using TeldeVia.DataCollection.Infrastructure;
-using TeldeVia.DataCollection.Vcf;
-using TeldeVia.DataCollection.Vms;
 
 namespace TeldeVia.DataCollection.Compute;
 
@@ -166,5 +162,6 @@ public partial class VMware : IDisposable, IAsyncDisposable
 		ScanResult ScanResult,
 		string ServerType,
 		Version Version,
-		bool UsedDirectRoute);
+		bool UsedDirectRoute = false,
+		bool PrecheckFailureIsFinal = false);
 }

@@ -22,16 +22,12 @@ using System.Xml;
 using System.Xml.Linq;
 using Microsoft.Extensions.Logging;
 using TeldeVia.Core.Auth;
-using TeldeVia.Core.Constants;
 using TeldeVia.Core.Helpers;
 using TeldeVia.Core.Interfaces;
 using TeldeVia.Core.Logging;
 using TeldeVia.Core.Networking;
 using TeldeVia.Core.Services;
-using TeldeVia.DataCollection.Constants;
-using TeldeVia.DataCollection.Infrastructure;
 using TeldeVia.DataCollection.Models.Compute;
-using TeldeVia.DataCollection.Services;
 #pragma warning disable DBGEN008
 
 namespace TeldeVia.DataCollection.Compute;
@@ -452,7 +448,7 @@ public partial class VMware : IDisposable, IAsyncDisposable
             }
 
             // overwrite: true lets a later run replace an earlier summary instead of failing.
-            File.Move(
+            System.IO.File.Move(
                 temp_path,
                 Path.Combine(directory, AccountAccessSummaryFilename),
                 overwrite: true);
@@ -466,7 +462,7 @@ public partial class VMware : IDisposable, IAsyncDisposable
             // exception for the caller.
             try
             {
-                File.Delete(temp_path);
+                System.IO.File.Delete(temp_path);
             }
             catch (Exception)
             {

@@ -13,6 +13,7 @@ using TeldeVia.Core.Auth;
 using TeldeVia.Core.Logging;
 using TeldeVia.Core.Networking;
 using TeldeVia.Core.UI;
+using TeldeVia.DataCollection.Models.Compute;
 
 namespace TeldeVia.DataCollection.Compute;
 
@@ -53,7 +54,7 @@ public sealed class VMwareAuthenticator : IAuthenticator
     /// <summary>The whole sign-in round plus the machine-readable failure reason beside the outcome.</summary>
     internal async Task<(AuthOutcome Outcome, VMwareSignInFailure Failure)> SignInAsync(AuthInput input, CancellationToken ct = default)
     {
-        var client = _httpResolver.GetOrCreateClient(input);
+        var client = _httpResolver.Get(Module);
         // Only the base URL, mode and credentials are taken from the resolved target; the fourth
         // item is not used here.
         var (baseUrl, mode, userPass, _) = VmwareVimRuntimeDataProvider.ResolveVcenterTarget(input);
@@ -166,7 +167,7 @@ public sealed class VMwareAuthenticator : IAuthenticator
         // cookie name.
         var cookieName = separator > 0 ? cookiePair[..separator].Trim() : "vmware_soap_session";
         var cookieValue = separator > 0 ? cookiePair[(separator + 1)..].Trim() : string.Empty;
-        _logger.LogInfoSafe(
+        _logger.LogInformationSafe(
             "VMwareAuthenticator: Signed in. Endpoint={EndpointUrl} ({EndpointFingerprint}) CookieName={CookieName} Fingerprint={Fingerprint} ({ElapsedMs}ms)",
             baseUrl,
             baseUrl.ToString().GetFingerprint(),
@@ -304,6 +305,14 @@ public sealed class VMwareAuthenticator : IAuthenticator
 
     private readonly record struct SessionManagerMor(string Value, string Type);
 
+    /// <summary>Puts a signed-in session's id, endpoint and cookie into the collector's session settings.</summary>
+    internal static void ApplyToWoolTalkerConfig(SessionConfig config, VmwareSession session)
+    {
+        config.SessionId = session.SessionId;
+        config.Url = session.BaseUrl;
+        config.SessionCookie = new Cookie(session.CookieName, session.CookieValue);
+    }
+
     public sealed class VmwareSession : IAuthSession, IAsyncDisposable
     {
         private readonly ILogger _logger;
@@ -333,7 +342,21 @@ public sealed class VMwareAuthenticator : IAuthenticator
         public string CookieName { get; }
         public string CookieValue { get; }
         public string SessionId { get; }
+        internal string BaseUrl => _baseUrl;
         public AuthStyle Style => AuthStyle.Vmware;
+
+        /// <summary>
+        /// Set once the collector has taken over the server session: from then on the collector
+        /// ends it, and this object's logout and disposal leave it open.
+        /// </summary>
+        private int _ownershipTransferred;
+
+        internal Task TransferRenewalOwnershipAsync(CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            Interlocked.Exchange(ref _ownershipTransferred, 1);
+            return Task.CompletedTask;
+        }
         /// <summary>
         /// A SOAP session has no client-side expiry signal: the idle timeout is server state.
         /// </summary>
@@ -361,6 +384,8 @@ public sealed class VMwareAuthenticator : IAuthenticator
         /// </summary>
         private async Task LogoutSafe(CancellationToken cancellationToken)
         {
+            if (Volatile.Read(ref _ownershipTransferred) != 0)
+                return;
             try
             {
                 var logoutBody = $@"<Envelope xmlns='{Soap11Ns}'>

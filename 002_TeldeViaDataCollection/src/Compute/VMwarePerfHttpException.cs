@@ -24,5 +24,7 @@ internal enum VmwarePerfTimeoutKind
     PerRequest = 1,
     HttpClient = 2,
     Resilience = 3,
-    Budget = 4
+    Budget = 4,
+    PerAttempt = 5,
+    CallerOrUnknown = 6
 }

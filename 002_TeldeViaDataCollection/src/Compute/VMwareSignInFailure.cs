@@ -23,6 +23,9 @@ internal sealed record VMwareSignInFailure(
     /// codes, so IsTransient is never true here. The HTTP status and fault type are passed through
     /// unchanged; the HTTP status may be null.
     /// </summary>
+    /// <summary>The sign-in succeeded; no failure to report.</summary>
+    internal static VMwareSignInFailure Ok { get; } = new("ok", "Authenticated", null, "none");
+
     internal static VMwareSignInFailure Rejected(int? httpStatus, string faultType)
         => new(
             Code: "sign_in_rejected",

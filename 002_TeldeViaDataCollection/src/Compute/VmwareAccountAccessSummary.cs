@@ -7,8 +7,8 @@ namespace TeldeVia.DataCollection.Compute;
 /// can hold more than two states.
 /// </summary>
 internal sealed record VmwareAccountAccessSummary(
-    int SchemaVersion,
-    DateTime CollectedAtUtc,
+    int SummaryVersion,
+    DateTime UtcGeneratedAt,
     string Outcome,
     string Step,
     string? LoginUser,
@@ -16,6 +16,6 @@ internal sealed record VmwareAccountAccessSummary(
     string LoginUserMatchesSession,
     string ApiType,
     string RootEntityType,
-    string[] Granted,
-    string[] Denied,
+    string[]? Granted,
+    string[]? Denied,
     VmwareAccountAccessStep[] Steps);

@@ -408,6 +408,8 @@ internal sealed class VmwarePerformanceTelemetry : IDisposable
         VmwarePerfTimeoutKind.HttpClient => "http-client",
         VmwarePerfTimeoutKind.Resilience => "resilience",
         VmwarePerfTimeoutKind.Budget => "budget",
+        VmwarePerfTimeoutKind.PerAttempt => "per-attempt",
+        VmwarePerfTimeoutKind.CallerOrUnknown => "caller-or-unknown",
         _ => "none",
     };
 

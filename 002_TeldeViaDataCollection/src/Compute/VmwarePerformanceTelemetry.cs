@@ -1,5 +1,4 @@
 using System.Threading;
-using TeldeVia.DataCollection.Progress;
 
 namespace TeldeVia.DataCollection.Compute;
 
@@ -63,7 +62,7 @@ internal sealed class VmwarePerfAttempt
     internal required int Attempt { get; init; }
     internal required bool AuthenticationRetry { get; init; }
     internal required long StartTimestamp { get; init; }
-    internal required double? QueueWaitSeconds { get; init; }
+    internal double? QueueWaitSeconds { get; set; }
     internal required int InFlightAtSend { get; init; }
     internal required VmwarePerformanceTelemetry.ConcurrentState State { get; init; }
     /// <summary>

@@ -10,29 +10,7 @@ using TeldeVia.Core.Security;
 
 namespace TeldeVia.DataCollection.Compute;
 
-internal sealed record VmwareVsanFailure(
-    string Cluster, string Entity, string Operation, string FaultType,
-    string Discriminator, int HttpStatus, string Message, string SoapAction,
-    string VersionId, string FirstStartTime, string FirstEndTime,
-    string LastStartTime, string LastEndTime, string SanitizedFaultXml,
-    bool PmemNotMonitored, int Attempts, int SkippedWindows)
-{
-    public string InvalidProperty { get; set; } = "";
-}
-
-internal sealed record VmwareVsanHealthFinding(string Cluster, string Section, string Status, string Test, string Message);
-internal sealed record VmwareVsanCoverage(string Cluster, string Section, string Status);
-
-internal sealed record VmwareVsanExpectedGap(
-    string Cluster,
-    string Family,
-    string FaultType,
-    string Discriminator,
-    int HttpStatus,
-    string FirstStartTime,
-    string FirstEndTime,
-    int Attempts,
-    int SkippedWindows);
+internal sealed record VmwareVsanCoverage(string Cluster, string PerfServiceHealth, int? VsanHosts, int? HostDomclientEntities, int HostDomclientWindows, int Findings);
 
 /// <summary>Thread-safe bounded diagnostics for SOAP faults returned by vSAN Query Service.</summary>
 internal sealed class VmwareVsanDiagnostics

@@ -55,6 +55,10 @@ namespace TeldeVia.DataCollection.Models.Compute
         public string SessionId { get; set; }
         public string Url { get; set; }
         public System.Net.Cookie SessionCookie { get; set; }
+        /// <summary>The vSAN API version of the session, when it was read.</summary>
+        public string VsanVersion { get; set; } = "";
+
+        public SessionConfig() : this("", "", new System.Net.Cookie("vmware_soap_session", "")) { }
 
         public SessionConfig(string sessionId, string url, System.Net.Cookie sessionCookie)
         {
