@@ -129,9 +129,9 @@ public sealed class VMwareTests : IAsyncLifetime
     public async Task AnExpiredSessionIsRenewedOnceAndTheScanCarriesOn()
     {
         // The session idles out while the Real-Time scan waits for its second pass.
-        _vcenter.SessionIdleTimeout = TimeSpan.FromSeconds(1);
+        _vcenter.SessionIdleTimeout = TimeSpan.FromSeconds(2);
         var (result, _, _) = await ScanAsync("Renewed", scanIndex: 2, hours: 1,
-            configure: vmware => vmware.RealTimePassInterval = TimeSpan.FromSeconds(1.5));
+            configure: vmware => vmware.RealTimePassInterval = TimeSpan.FromSeconds(2.5));
 
         Assert.True(result.IsSuccessful, result.ScanMessage);
         Assert.Equal(VMware.CustomerScanCompleteMessage, VMware.BuildCustomerScanMessage(result));
@@ -147,8 +147,8 @@ public sealed class VMwareTests : IAsyncLifetime
         Assert.StartsWith("vCenter refused the user name or password.", error.Message);
         Assert.True(error.ClearPassword);
         Assert.Equal("sign_in_rejected", error.Code);
-        Assert.False(Directory.Exists(Path.Combine(ApplicationPaths.CollectBasePath, "VMware")) &&
-                     Directory.EnumerateDirectories(Path.Combine(ApplicationPaths.CollectBasePath, "VMware"), "*WrongPassword*").Any());
+        var collect = Path.Combine(ApplicationPaths.CollectBasePath, "VMware");
+        Assert.Empty(Directory.Exists(collect) ? Directory.GetDirectories(collect, "*WrongPassword*") : []);
         Assert.DoesNotContain("Logout", _vcenter.Calls);
     }
 
