@@ -9,7 +9,15 @@ public sealed record AuthOutcome(
     AuthStyle Style,
     string? Message = null,
     UiAction UiAction = UiAction.None,
-    AuthSeverity Severity = AuthSeverity.Unknown);
+    AuthSeverity Severity = AuthSeverity.Unknown)
+{
+    /// <summary>The same outcome with the style first and the rest named as they are read out.</summary>
+    public AuthOutcome(bool success, AuthStyle style, IAuthSession? session = null, string? reason = null,
+        UiAction action = UiAction.None, AuthSeverity severity = AuthSeverity.Unknown)
+        : this(success, session!, style, reason, action, severity)
+    {
+    }
+}
 
 /// <summary>
 /// Classifies probe failures so the user can be routed to the right
@@ -23,6 +31,8 @@ public enum AuthSeverity
     Auth,
     FatalForRow,
     Info,
+    Failure,
+    Warning,
     Error,
 }
 
@@ -38,4 +48,5 @@ public enum UiAction
     PromptCredentials,
     RetryCredentials,
     Retype,
+    CheckSignInDetails,
 }

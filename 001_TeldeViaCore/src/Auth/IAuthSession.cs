@@ -10,6 +10,7 @@ public enum AuthStyle
     BearerJwt,
     Cookie,
     ModuleSession,
+    Vmware,
 }
 
 /// <summary>An authenticated session that decorates outgoing requests.</summary>
