@@ -58,7 +58,7 @@ namespace TeldeVia.WPF
          {
 
              // Logging is registered first, so services added afterward can resolve it.
-             services.AddTeldeViaLogging(context.Configuration, TeldeViaHostType.DesktopApp);
+             services.AddTeldeViaLogging(context.Configuration, TeldeViaHostType.WPF);
              services.AddHostedService<ApplicationHostService>();
              services.AddHostedService<StartupTasksService>();
              services.AddTransient<StartupTasks>();

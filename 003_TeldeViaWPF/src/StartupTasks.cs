@@ -85,7 +85,7 @@ public class StartupTasks
         if (license is not null && license.ValidationCode == ValidationCode.VALID)
         {
             var updateHelper = _serviceProvider.GetRequiredService<UpdateHelper>();
-            updateHelper.CheckForUpdates(isManual: false);
+            updateHelper.CheckForUpdates(ignoreLabCheck: false);
         }
 
         return license;

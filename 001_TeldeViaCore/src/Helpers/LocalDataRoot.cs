@@ -17,12 +17,12 @@ public enum LocalDataRootState
 public enum LocalDataRootDeletionStatus
 {
     Deleted,
-    NotFound,
+    AlreadyAbsent,
     /// <summary>
     /// Unsafe is kept apart from Incomplete, so a deletion that was refused can be told from one
     /// that stopped partway.
     /// </summary>
-    Unsafe,
+    UnsafePath,
     Incomplete,
 }
 

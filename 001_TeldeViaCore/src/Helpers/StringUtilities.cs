@@ -6,7 +6,7 @@ namespace TeldeVia.Core.Helpers;
 
 public static class StringUtilities
 {
-    public static string ToTitleCase(string text)
+    public static string ToTitleCase(this string text)
     {
         if (string.IsNullOrWhiteSpace(text))
             return text ?? string.Empty;

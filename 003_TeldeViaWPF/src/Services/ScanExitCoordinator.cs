@@ -121,7 +121,7 @@ public sealed class ScanExitCoordinator
             result = await _dialogService.ShowMessageBoxAsync(
                 prompt.Message,
                 prompt.Title,
-                MessageBoxButtons.OKCancel,
+                MessageBoxButtons.Ok,
                 MessageBoxIcon.Warning,
                 cancellationToken: cancellationToken);
         }

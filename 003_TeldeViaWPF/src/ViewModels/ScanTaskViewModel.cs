@@ -3,7 +3,6 @@ using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TeldeVia.Core.Models;
-using IAssessmentService = TeldeVia.Core.Services.Interfaces.IAssessmentService;
 
 namespace TeldeVia.WPF.ViewModels;
 

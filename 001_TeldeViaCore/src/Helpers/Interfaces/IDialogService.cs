@@ -70,7 +70,13 @@ public enum MessageBoxButtons
     /// <summary>Yes, No, and Cancel buttons.</summary>
     YesNoCancel,
     /// <summary>A single Acknowledge button (for error review flows).</summary>
-    Acknowledge
+    Acknowledge,
+    /// <summary>A single OK button that closes the dialog.</summary>
+    None,
+    /// <summary>A single Close button.</summary>
+    Hint,
+    /// <summary>OK and Cancel buttons, as the WPF dialog service shows them.</summary>
+    Ok
 }
 
 /// <summary>
@@ -87,5 +93,7 @@ public enum MessageBoxIcon
     /// <summary>Error icon.</summary>
     Error,
     /// <summary>Question icon.</summary>
-    Question
+    Question,
+    /// <summary>Success icon.</summary>
+    Success
 }

@@ -5,7 +5,6 @@ using System.Text;
 using System.ComponentModel;
 using Wpf.Ui;
 using TeldeVia.Core.Services;
-using TeldeVia.WPF.ViewModels.Pages.Custom;
 using TeldeVia.WPF.Helpers.Converters;
 
 namespace TeldeVia.WPF.ViewModels.Controls;

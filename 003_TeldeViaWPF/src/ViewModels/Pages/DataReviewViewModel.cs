@@ -33,7 +33,7 @@ namespace TeldeVia.WPF.ViewModels.Pages
     /// <summary>
     /// ViewModel for the data review page.
     /// </summary>
-    public class DataReviewViewModel : ObservableObject, IDisposable, IAsyncDisposable, INavigationAware
+    public partial class DataReviewViewModel : ObservableObject, IDisposable, IAsyncDisposable, INavigationAware
     {
         #region Private fields (in order: services, per-instance, state)
         // 1) Services (init in ctor)
@@ -1290,7 +1290,7 @@ namespace TeldeVia.WPF.ViewModels.Pages
 
         public Task OnNavigatedToAsync()
         {
-            return Task.CompletedTask;
+            return Initialization;
         }
 
         public async Task OnNavigatedFromAsync()

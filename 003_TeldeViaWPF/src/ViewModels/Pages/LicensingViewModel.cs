@@ -1,4 +1,5 @@
 using System.Data;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;

@@ -6,11 +6,9 @@ using System.Windows;
 using System.Windows.Threading;
 using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;
-using TeldeVia.Core.Constants;
 using TeldeVia.Core.Helpers;
 using TeldeVia.Core.Models.Keygen;
 using TeldeVia.Core.Repositories.Keygen;
-using TeldeVia.Core.Scanners;
 using TeldeVia.Core.Services;
 using TeldeVia.WPF.Controls;
 using TeldeVia.WPF.Helpers;
@@ -22,7 +20,6 @@ using TeldeVia.WPF.Views.Pages.Compute;
 using TeldeVia.WPF.Views.Pages.Database;
 using TeldeVia.WPF.Views.Pages.Storage;
 using TeldeVia.WPF.Views.Pages.File;
-using TeldeVia.WPF.Messages.ScanMessages;
 
 namespace TeldeVia.WPF.ViewModels.Windows;
 

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using Wpf.Ui.Abstractions.Controls;
 using Wpf.Ui.Controls;
 using TeldeVia.WPF.ViewModels.Pages;
-using TeldeVia.WPF.ViewModels.Services;
 
 namespace TeldeVia.WPF.Views.Pages;
 

@@ -29,11 +29,11 @@ public partial class DataReviewPage : Page, INavigableView<DataReviewViewModel>,
 
     /// <summary>
     /// Loaded can fire more than once, for example each time the page is shown again, so
-    /// OnNavigatedTo can run repeatedly for the same view model.
+    /// OnNavigatedToAsync can run repeatedly for the same view model; it loads the data once.
     /// </summary>
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
-        await ViewModel.OnNavigatedTo();
+        await ViewModel.OnNavigatedToAsync();
     }
 
     public void Dispose()

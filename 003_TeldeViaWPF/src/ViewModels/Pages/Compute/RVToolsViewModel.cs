@@ -289,7 +289,7 @@ public partial class RVToolsViewModel : ScanPageViewModelBase
                 "RV Tools Input",
                 MessageBoxButtons.OK,
                 result.IsSuccessful ? MessageBoxIcon.Information : MessageBoxIcon.Error,
-                maxWidth: 300);
+                width: 300);
         }
         catch (Exception ex)
         {
@@ -312,7 +312,7 @@ public partial class RVToolsViewModel : ScanPageViewModelBase
                 "RV Tools Input",
                 MessageBoxButtons.OK,
                 MessageBoxIcon.Error,
-                maxWidth: 300);
+                width: 300);
         }
         finally
         {
@@ -356,7 +356,7 @@ public partial class RVToolsViewModel : ScanPageViewModelBase
         // Valid only for an existing file with an .xlsx extension in any letter case; a path typed
         // or bound from elsewhere is checked here, not in the dialog.
         PathValid = !string.IsNullOrWhiteSpace(value) &&
-                    File.Exists(value) &&
+                    System.IO.File.Exists(value) &&
                     string.Equals(Path.GetExtension(value), ".xlsx", StringComparison.OrdinalIgnoreCase);
     }
 

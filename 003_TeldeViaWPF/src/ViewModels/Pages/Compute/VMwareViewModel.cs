@@ -1,5 +1,7 @@
 using System.ComponentModel.DataAnnotations;
+using ValidationResult = System.ComponentModel.DataAnnotations.ValidationResult;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Http;
 using Microsoft.Extensions.DependencyInjection;
@@ -19,7 +21,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using TeldeVia.Core.Exceptions;
 using TeldeVia.DataCollection.Compute;
 using TeldeVia.DataCollection.Exceptions;
-using TeldeVia.DataCollection.Validation;
 using TeldeVia.Core.Services;
 using TeldeVia.Core.Services.Contracts;
 using TeldeVia.Core.Validation;

@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
 using TeldeVia.WPF.Models;
 using TeldeVia.WPF.ViewModels.Controls;
-using TeldeVia.WPF.ViewModels.Pages.General;
 using TeldeVia.WPF.Views.Pages;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

@@ -14,7 +14,6 @@ using Wpf.Ui;
 using TeldeVia.Core.Models;
 using TeldeVia.Core.Models.ArtifactIntake;
 using TeldeVia.Core.Models.Keygen;
-using TeldeVia.Core.Enums;
 using TeldeVia.Core.Helpers;
 using TeldeVia.Core.Helpers.Interfaces;
 using TeldeVia.Core.Interfaces;

@@ -70,9 +70,9 @@ namespace TeldeVia.WPF.ViewModels.Pages.File
 
         /// <summary>
         /// Gets the scan mode chosen through the Safe Mode switch:
-        /// Off = FullScan, On = SafeScan.
+        /// Off = Balanced, On = Robust.
         /// </summary>
-        public ScanMode SelectedScanMode => SafeModeEnabled ? ScanMode.SafeScan : ScanMode.FullScan;
+        public ScanMode SelectedScanMode => SafeModeEnabled ? ScanMode.Robust : ScanMode.Balanced;
 
         /// <summary>
         /// Gets or sets the collection of selected drives.

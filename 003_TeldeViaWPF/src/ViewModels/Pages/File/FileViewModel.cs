@@ -9,7 +9,6 @@ using TeldeVia.WPF.Helpers.Converters;
 using TeldeVia.Core.Services;
 using TeldeVia.WPF.Models;
 using TeldeVia.WPF.ViewModels.Controls;
-using TeldeVia.WPF.ViewModels.Pages.Dashboard;
 using Wpf.Ui;
 
 namespace TeldeVia.WPF.ViewModels.Pages.File;

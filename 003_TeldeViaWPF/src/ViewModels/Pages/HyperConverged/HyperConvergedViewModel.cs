@@ -74,7 +74,7 @@ namespace TeldeVia.WPF.ViewModels.Pages.HyperConverged
             // A null or blank parameter from the view is ignored.
             if (string.IsNullOrWhiteSpace(parameter)) return;
                 
-            Type? pageType = Converters.NameToPageTypeConverter.Convert(parameter);
+            Type? pageType = Helpers.Converters.NameToPageTypeConverter.Convert(parameter);
             // Unresolvable names are dropped without navigating or logging.
             if (pageType == null) return;
                 

@@ -98,7 +98,7 @@ namespace TeldeVia.WPF.ViewModels.Pages.Storage
             // happens rather than throwing.
             if (string.IsNullOrWhiteSpace(parameter)) return;
                 
-            Type? pageType = Converters.NameToPageTypeConverter.Convert(parameter);
+            Type? pageType = Helpers.Converters.NameToPageTypeConverter.Convert(parameter);
             // An unknown name yields no page type, and the click is dropped without navigating.
             if (pageType == null) return;
                 
