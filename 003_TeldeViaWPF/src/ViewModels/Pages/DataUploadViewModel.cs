@@ -83,7 +83,12 @@ public partial class DataUploadViewModel : ObservableObject, INavigationAware, I
 
     public Task OnNavigatedToAsync() => LoadFoldersAsync();
 
-    public Task OnNavigatedFromAsync() => Task.CompletedTask;
+    /// <summary>The page is made anew on each visit, so leaving it lets go of the folder watcher's event.</summary>
+    public Task OnNavigatedFromAsync()
+    {
+        Dispose();
+        return Task.CompletedTask;
+    }
 
     private bool CanUpload() => CommandState.UploadEnabled;
 
