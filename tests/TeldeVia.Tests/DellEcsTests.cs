@@ -2,6 +2,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using TeldeVia.Core.Concurrency;
 using TeldeVia.Core.Helpers;
 using TeldeVia.Core.Interfaces;
 using TeldeVia.Core.Interfaces.Storage;
@@ -30,7 +31,7 @@ public sealed class DellEcsTests : IAsyncLifetime
         var services = new ServiceCollection();
         services.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
         services.AddTeldeViaCliLogging();
-        services.AddSingleton<IUIDispatcher, InlineDispatcher>();
+        DispatcherDefaults.EnsureDispatcherRegistered(services);
         services.AddSingleton<IScanManager, ScanManager>();
         services.AddSingleton<ScanDirectoryManager>();
         services.ConfigureEcsHttpClients();
@@ -159,14 +160,5 @@ public sealed class DellEcsTests : IAsyncLifetime
     private sealed class Recorder(Action<ScanProgress> report) : IProgress<ScanProgress>
     {
         public void Report(ScanProgress value) => report(value);
-    }
-
-    private sealed class InlineDispatcher : IUIDispatcher
-    {
-        public void Invoke(Action action) => action();
-
-        public Task InvokeAsync(Func<Task> action) => action();
-
-        public void PostToUI(Action action) => action();
     }
 }

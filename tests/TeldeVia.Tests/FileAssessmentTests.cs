@@ -1,5 +1,6 @@
 using DuckDB.NET.Data;
 using Microsoft.Extensions.Logging.Abstractions;
+using TeldeVia.Core.Concurrency;
 using TeldeVia.Core.Helpers;
 using TeldeVia.Core.Interfaces;
 using TeldeVia.Core.Models;
@@ -12,14 +13,8 @@ namespace TeldeVia.Tests;
 /// <summary>J3 (local folder) and J4 (SMB share) file assessment, run as the two view models run them.</summary>
 public class FileAssessmentTests
 {
-    private sealed class InlineDispatcher : IUIDispatcher
-    {
-        public void Invoke(Action action) => action();
-        public Task InvokeAsync(Func<Task> action) => action();
-        public void PostToUI(Action action) => action();
-    }
 
-    private static readonly ScanManager Scans = new(NullLogger<ScanManager>.Instance, new InlineDispatcher());
+    private static readonly ScanManager Scans = new(NullLogger<ScanManager>.Instance, new NullUIDispatcher());
     private static readonly FileAssessmentConcurrencyGate Gate = new();
 
     private static async Task<ScanResult> ScanAsync(string hostname, string username, string collectPath, string drive)

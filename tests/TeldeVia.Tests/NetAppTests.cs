@@ -3,6 +3,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using TeldeVia.Core.Concurrency;
 using TeldeVia.Core.Auth;
 using TeldeVia.Core.Helpers;
 using TeldeVia.Core.Interfaces;
@@ -39,7 +40,7 @@ public sealed class NetAppTests : IAsyncLifetime
         services.ConfigureNetAppHttpClients();
         services.AddTeldeViaAuth();
         services.AddSingleton<IAuthenticator, NetAppAuthenticator>();
-        services.AddSingleton<IUIDispatcher, InlineDispatcher>();
+        DispatcherDefaults.EnsureDispatcherRegistered(services);
         services.AddSingleton<IScanManager, ScanManager>();
         services.AddSingleton<ScanDirectoryManager>();
         services.AddTransient<NetAppCluster>();
@@ -156,12 +157,5 @@ public sealed class NetAppTests : IAsyncLifetime
         private readonly ConcurrentQueue<ScanStage> _stages = new();
         public IReadOnlyList<ScanStage> Stages => _stages.ToList();
         public void Report(ScanProgress value) => _stages.Enqueue(value.Stage);
-    }
-
-    private sealed class InlineDispatcher : IUIDispatcher
-    {
-        public void Invoke(Action action) => action();
-        public Task InvokeAsync(Func<Task> action) => action();
-        public void PostToUI(Action action) => action();
     }
 }

@@ -2,6 +2,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using TeldeVia.Core.Concurrency;
 using TeldeVia.Core.Auth;
 using TeldeVia.Core.Helpers;
 using TeldeVia.Core.Interfaces;
@@ -162,7 +163,7 @@ public class PowerMaxLiveTests
         services.ConfigurePowerMaxLiveHttpClients();
         services.AddTeldeViaAuth();
         services.AddSingleton<IAuthenticator, PowerMaxLiveAuthenticator>();
-        services.AddSingleton<IUIDispatcher, InlineDispatcher>();
+        DispatcherDefaults.EnsureDispatcherRegistered(services);
         services.AddSingleton<IScanManager, ScanManager>();
         services.AddSingleton<ScanDirectoryManager>();
         services.AddPowerMaxLiveCollector();
@@ -187,13 +188,4 @@ public class PowerMaxLiveTests
 
     private static string[] MetricsQueries(string scanFolder) =>
         File.ReadAllLines(Path.Combine(scanFolder, "requests.log")).Where(line => line.Contains(" POST ") && line.Contains("/metrics ")).ToArray();
-
-    private sealed class InlineDispatcher : IUIDispatcher
-    {
-        public void Invoke(Action action) => action();
-
-        public Task InvokeAsync(Func<Task> action) => action();
-
-        public void PostToUI(Action action) => action();
-    }
 }

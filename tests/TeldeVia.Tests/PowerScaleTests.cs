@@ -2,6 +2,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using TeldeVia.Core.Concurrency;
 using TeldeVia.Core.Helpers;
 using TeldeVia.Core.Interfaces;
 using TeldeVia.Core.Interfaces.Storage;
@@ -168,7 +169,7 @@ public class PowerScaleTests
         services.AddWoolNetworking();
         services.AddDefaultModuleHttpClients();
         services.ConfigurePowerScaleHttpClients();
-        services.AddSingleton<IUIDispatcher, InlineDispatcher>();
+        DispatcherDefaults.EnsureDispatcherRegistered(services);
         services.AddSingleton<IScanManager, ScanManager>();
         services.AddSingleton<ScanDirectoryManager>();
         services.AddTransient<PowerScaleCluster>();
@@ -219,14 +220,5 @@ public class PowerScaleTests
     private sealed class SynchronousProgress(Action<ScanProgress> report) : IProgress<ScanProgress>
     {
         public void Report(ScanProgress value) => report(value);
-    }
-
-    private sealed class InlineDispatcher : IUIDispatcher
-    {
-        public void Invoke(Action action) => action();
-
-        public Task InvokeAsync(Func<Task> action) => action();
-
-        public void PostToUI(Action action) => action();
     }
 }

@@ -2,6 +2,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using TeldeVia.Core.Concurrency;
 using TeldeVia.Core.Auth;
 using TeldeVia.Core.Helpers;
 using TeldeVia.Core.Interfaces;
@@ -35,7 +36,7 @@ public sealed class VMwareTests : IAsyncLifetime
         services.ConfigureVMwareHttpClients();
         services.AddTeldeViaAuth();
         services.AddSingleton<IAuthenticator, VMwareAuthenticator>();
-        services.AddSingleton<IUIDispatcher, InlineDispatcher>();
+        DispatcherDefaults.EnsureDispatcherRegistered(services);
         services.AddSingleton<IScanManager, ScanManager>();
         services.AddSingleton<ScanDirectoryManager>();
         services.AddTransient<VMware>();
@@ -189,12 +190,5 @@ public sealed class VMwareTests : IAsyncLifetime
             lock (stages)
                 stages.Add(value.Stage);
         }
-    }
-
-    private sealed class InlineDispatcher : IUIDispatcher
-    {
-        public void Invoke(Action action) => action();
-        public Task InvokeAsync(Func<Task> action) => action();
-        public void PostToUI(Action action) => action();
     }
 }
