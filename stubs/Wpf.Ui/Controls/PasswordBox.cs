@@ -6,8 +6,9 @@ using System.Windows.Controls;
 namespace Wpf.Ui.Controls;
 
 /// <summary>
-/// A password input: a WPF password box in a control whose <see cref="Password" /> can be read
-/// and set from code. <see cref="PasswordChanged" /> is the inner box's event, bubbled up.
+/// A password input: a WPF password box in a control whose <see cref="Password" /> is a dependency
+/// property, so a view can bind it (two-way by default) and code can read and set it.
+/// <see cref="PasswordChanged" /> is the inner box's event, bubbled up.
 /// </summary>
 [TemplatePart(Name = InputPartName, Type = typeof(System.Windows.Controls.PasswordBox))]
 public class PasswordBox : Control
@@ -15,12 +16,18 @@ public class PasswordBox : Control
     public static readonly RoutedEvent PasswordChangedEvent =
         System.Windows.Controls.PasswordBox.PasswordChangedEvent.AddOwner(typeof(PasswordBox));
 
+    public static readonly DependencyProperty PasswordProperty = DependencyProperty.Register(
+        nameof(Password),
+        typeof(string),
+        typeof(PasswordBox),
+        new FrameworkPropertyMetadata(
+            string.Empty,
+            FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
+            OnPasswordPropertyChanged));
+
     private const string InputPartName = "PART_PasswordBox";
 
     private System.Windows.Controls.PasswordBox? _input;
-
-    // Holds a password set before the template has made the inner box.
-    private string _pendingPassword = string.Empty;
 
     static PasswordBox()
     {
@@ -35,33 +42,39 @@ public class PasswordBox : Control
 
     public string Password
     {
-        get => _input?.Password ?? _pendingPassword;
-        set
-        {
-            if (_input is null)
-            {
-                _pendingPassword = value ?? string.Empty;
-            }
-            else
-            {
-                _input.Password = value;
-            }
-        }
+        get => (string)GetValue(PasswordProperty);
+        set => SetValue(PasswordProperty, value ?? string.Empty);
     }
 
     public override void OnApplyTemplate()
     {
-        var password = Password;
         base.OnApplyTemplate();
 
-        _input = GetTemplateChild(InputPartName) as System.Windows.Controls.PasswordBox;
-        if (_input is null)
+        if (_input is not null)
         {
-            _pendingPassword = password;
+            _input.PasswordChanged -= OnInputPasswordChanged;
         }
-        else
+
+        _input = GetTemplateChild(InputPartName) as System.Windows.Controls.PasswordBox;
+        if (_input is not null)
         {
-            _input.Password = password;
+            _input.Password = Password;
+            _input.PasswordChanged += OnInputPasswordChanged;
+        }
+    }
+
+    // What is typed goes to the property (and so to its binding's source).
+    private void OnInputPasswordChanged(object sender, RoutedEventArgs e) =>
+        SetCurrentValue(PasswordProperty, _input!.Password);
+
+    // A value set from code or a binding goes to the inner box; the check stops the echo.
+    private static void OnPasswordPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+    {
+        var box = (PasswordBox)d;
+        var value = (string?)e.NewValue ?? string.Empty;
+        if (box._input is not null && box._input.Password != value)
+        {
+            box._input.Password = value;
         }
     }
 }
