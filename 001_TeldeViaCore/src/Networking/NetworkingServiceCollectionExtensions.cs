@@ -20,6 +20,10 @@ public static class NetworkingServiceCollectionExtensions
     /// <summary>The TLS policy, the client identity, the module resolver and the general clients.</summary>
     public static IServiceCollection AddWoolNetworking(this IServiceCollection services)
     {
+        // Each module registration asks for these too; the general clients are added only once.
+        if (services.Any(descriptor => descriptor.ServiceType == typeof(IModuleHttpClientResolver)))
+            return services;
+
         services.TryAddSingleton<IBadSslPolicy, BadSslPolicy>();
         services.TryAddSingleton(WoolApiClientIdentity.ForBrand(null));
         services.TryAddSingleton<IModuleHttpClientResolver, ModuleHttpClientResolver>();
