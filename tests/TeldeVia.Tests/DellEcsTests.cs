@@ -1,12 +1,8 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using TeldeVia.Core.Concurrency;
 using TeldeVia.Core.Helpers;
-using TeldeVia.Core.Interfaces;
 using TeldeVia.Core.Interfaces.Storage;
-using TeldeVia.Core.Logging;
 using TeldeVia.Core.Models;
 using TeldeVia.Core.Models.Storage;
 using TeldeVia.Core.Networking;
@@ -28,15 +24,11 @@ public sealed class DellEcsTests : IAsyncLifetime
         _standIn = await StandInHost.StartAsync(new EcsStandIn(), 0);
 
         // Joined as 003's ServicesExtensions joins them, with a headless dispatcher.
-        var services = new ServiceCollection();
-        services.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
-        services.AddTeldeViaCliLogging();
-        DispatcherDefaults.EnsureDispatcherRegistered(services);
-        services.AddSingleton<IScanManager, ScanManager>();
-        services.AddSingleton<ScanDirectoryManager>();
-        services.ConfigureEcsHttpClients();
-        services.AddEcsCollector();
-        _services = services.BuildServiceProvider();
+        _services = CollectorServices.Build(null, services =>
+        {
+            services.ConfigureEcsHttpClients();
+            services.AddEcsCollector();
+        });
         // The page's "accept self-signed certificates" switch.
         _services.GetRequiredService<IBadSslPolicy>().AllowInsecure = true;
     }

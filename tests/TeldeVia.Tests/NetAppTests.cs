@@ -1,14 +1,10 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using TeldeVia.Core.Concurrency;
 using TeldeVia.Core.Auth;
 using TeldeVia.Core.Helpers;
-using TeldeVia.Core.Interfaces;
 using TeldeVia.Core.Models;
-using TeldeVia.Core.Networking;
 using TeldeVia.Core.Services;
 using TeldeVia.DataCollection.Storage;
 using TeldeVia.DataCollection.Storage.Netapp;
@@ -27,24 +23,12 @@ public sealed class NetAppTests : IAsyncLifetime
     {
         _app = await StandInHost.StartAsync(_ontap, 0);
 
-        // Registered as ServicesExtensions registers them; the stand-in's self-signed certificate
-        // is accepted through the module's own UseInsecure setting.
-        var configuration = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["Modules:NetApp:UseInsecure"] = "true" })
-            .Build();
-        var services = new ServiceCollection();
-        services.AddSingleton<IConfiguration>(configuration);
-        services.AddLogging();
-        services.AddWoolNetworking();
-        services.AddDefaultModuleHttpClients();
-        services.ConfigureNetAppHttpClients();
-        services.AddTeldeViaAuth();
-        services.AddSingleton<IAuthenticator, NetAppAuthenticator>();
-        DispatcherDefaults.EnsureDispatcherRegistered(services);
-        services.AddSingleton<IScanManager, ScanManager>();
-        services.AddSingleton<ScanDirectoryManager>();
-        services.AddTransient<NetAppCluster>();
-        _services = services.BuildServiceProvider();
+        _services = CollectorServices.Build("NetApp", services =>
+        {
+            services.ConfigureNetAppHttpClients();
+            services.AddSingleton<IAuthenticator, NetAppAuthenticator>();
+            services.AddTransient<NetAppCluster>();
+        });
     }
 
     public async Task DisposeAsync()

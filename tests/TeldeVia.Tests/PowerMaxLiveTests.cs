@@ -1,16 +1,11 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using TeldeVia.Core.Concurrency;
 using TeldeVia.Core.Auth;
 using TeldeVia.Core.Helpers;
-using TeldeVia.Core.Interfaces;
 using TeldeVia.Core.Interfaces.Storage;
-using TeldeVia.Core.Logging;
 using TeldeVia.Core.Models;
 using TeldeVia.Core.Models.Storage;
-using TeldeVia.Core.Networking;
 using TeldeVia.Core.Services;
 using TeldeVia.DataCollection.Storage.PowerMaxLive;
 using TeldeVia.StandIns;
@@ -151,24 +146,12 @@ public class PowerMaxLiveTests
     private static ScanPathInfo NewScanPaths() => new ScanDirectoryManager(Microsoft.Extensions.Logging.Abstractions.NullLogger<ScanDirectoryManager>.Instance)
         .PrepareScanPaths(ApplicationPaths.CollectBasePath, Guid.NewGuid().ToString("N"), "PowerMaxLive", null, "Site", "Project");
 
-    private static ServiceProvider Services()
+    private static ServiceProvider Services() => CollectorServices.Build("PowerMaxLive", services =>
     {
-        var services = new ServiceCollection();
-        // The stand-in's self-signed certificate is taken through the module's own setting.
-        services.AddSingleton<IConfiguration>(new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["Modules:PowerMaxLive:UseInsecure"] = "true" })
-            .Build());
-        services.AddTeldeViaCliLogging();
-        services.AddWoolNetworking();
         services.ConfigurePowerMaxLiveHttpClients();
-        services.AddTeldeViaAuth();
         services.AddSingleton<IAuthenticator, PowerMaxLiveAuthenticator>();
-        DispatcherDefaults.EnsureDispatcherRegistered(services);
-        services.AddSingleton<IScanManager, ScanManager>();
-        services.AddSingleton<ScanDirectoryManager>();
         services.AddPowerMaxLiveCollector();
-        return services.BuildServiceProvider();
-    }
+    });
 
     private static JsonDocument ReadJson(string folder, string file) => JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, file)));
 

@@ -1,12 +1,8 @@
 using System.Text.Json;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using TeldeVia.Core.Concurrency;
 using TeldeVia.Core.Helpers;
-using TeldeVia.Core.Interfaces;
 using TeldeVia.Core.Interfaces.Storage;
-using TeldeVia.Core.Logging;
 using TeldeVia.Core.Models;
 using TeldeVia.Core.Models.Storage;
 using TeldeVia.Core.Networking;
@@ -158,26 +154,14 @@ public class PowerScaleTests
         return (result, paths, stages);
     }
 
-    private static ServiceProvider Services()
+    private static ServiceProvider Services() => CollectorServices.Build("PowerScale", services =>
     {
-        var services = new ServiceCollection();
-        // The stand-in's self-signed certificate is taken through the module's own setting.
-        services.AddSingleton<IConfiguration>(new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["Modules:PowerScale:UseInsecure"] = "true" })
-            .Build());
-        services.AddTeldeViaCliLogging();
-        services.AddWoolNetworking();
-        services.AddDefaultModuleHttpClients();
         services.ConfigurePowerScaleHttpClients();
-        DispatcherDefaults.EnsureDispatcherRegistered(services);
-        services.AddSingleton<IScanManager, ScanManager>();
-        services.AddSingleton<ScanDirectoryManager>();
         services.AddTransient<PowerScaleCluster>();
         services.AddPowerScaleCollector();
         // The real-time waits between iterations are the collector's own hook for replacing them.
         services.AddTransient<PowerScalePerformanceCollector, NoWaitPerformanceCollector>();
-        return services.BuildServiceProvider();
-    }
+    });
 
     private static JsonDocument ReadJson(string folder, string file) => JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, file)));
 

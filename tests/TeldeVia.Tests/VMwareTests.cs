@@ -1,13 +1,9 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using TeldeVia.Core.Concurrency;
 using TeldeVia.Core.Auth;
 using TeldeVia.Core.Helpers;
-using TeldeVia.Core.Interfaces;
 using TeldeVia.Core.Models;
-using TeldeVia.Core.Networking;
 using TeldeVia.Core.Services;
 using TeldeVia.DataCollection.Compute;
 using TeldeVia.StandIns;
@@ -24,23 +20,13 @@ public sealed class VMwareTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         _app = await StandInHost.StartAsync(_vcenter, 0);
-        var configuration = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["Modules:Vmware:UseInsecure"] = "true" })
-            .Build();
         // The registrations the program makes for this job (003 ServicesExtensions).
-        var services = new ServiceCollection();
-        services.AddSingleton<IConfiguration>(configuration);
-        services.AddLogging();
-        services.AddWoolNetworking();
-        services.AddDefaultModuleHttpClients();
-        services.ConfigureVMwareHttpClients();
-        services.AddTeldeViaAuth();
-        services.AddSingleton<IAuthenticator, VMwareAuthenticator>();
-        DispatcherDefaults.EnsureDispatcherRegistered(services);
-        services.AddSingleton<IScanManager, ScanManager>();
-        services.AddSingleton<ScanDirectoryManager>();
-        services.AddTransient<VMware>();
-        _services = services.BuildServiceProvider();
+        _services = CollectorServices.Build("Vmware", services =>
+        {
+            services.ConfigureVMwareHttpClients();
+            services.AddSingleton<IAuthenticator, VMwareAuthenticator>();
+            services.AddTransient<VMware>();
+        });
     }
 
     public async Task DisposeAsync()
