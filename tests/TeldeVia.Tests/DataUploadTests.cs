@@ -35,10 +35,7 @@ public sealed class AzuriteFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(root.FullName, "TeldeVia.sln")))
-            root = root.Parent!;
-        string azurite = Path.Combine(root.FullName, ".azurite", "node_modules", ".bin", "azurite-blob");
+        string azurite = Path.Combine(TestDataRoot.Repository, ".azurite", "node_modules", ".bin", "azurite-blob");
         Assert.True(File.Exists(azurite), "Azurite is not installed: run .ci/run or see README.md");
         _azurite = Process.Start(new ProcessStartInfo(azurite,
             ["--blobHost", "127.0.0.1", "--blobPort", Port.ToString(), "--location", TestDataRoot.NewFolder("azurite"),

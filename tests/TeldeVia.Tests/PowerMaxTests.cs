@@ -15,10 +15,7 @@ public class PowerMaxTests
     {
         string testBin = AppContext.BaseDirectory;
         string configuration = new DirectoryInfo(testBin).Parent!.Name;
-        var root = new DirectoryInfo(testBin);
-        while (!File.Exists(Path.Combine(root.FullName, "TeldeVia.sln")))
-            root = root.Parent!;
-        return Path.Combine(root.FullName, "stubs", "symcli", "bin", configuration, "net10.0");
+        return Path.Combine(TestDataRoot.Repository, "stubs", "symcli", "bin", configuration, "net10.0");
     }
 
     private static async Task<ScanResult> ScanAsync(string binDir, string dbFile)

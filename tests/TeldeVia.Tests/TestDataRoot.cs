@@ -20,6 +20,18 @@ internal static class TestDataRoot
 
     public static string Root => ApplicationPaths.BaseDataPath;
 
+    /// <summary>The checkout this test build belongs to (the folder holding TeldeVia.sln).</summary>
+    public static string Repository
+    {
+        get
+        {
+            var folder = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(folder.FullName, "TeldeVia.sln")))
+                folder = folder.Parent!;
+            return folder.FullName;
+        }
+    }
+
     public static string NewFolder(string name)
     {
         string path = Path.Combine(Path.GetTempPath(), "teldevia-input-" + Guid.NewGuid().ToString("N")[..8], name);
