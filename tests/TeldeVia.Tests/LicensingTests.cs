@@ -77,21 +77,37 @@ public class LicensingTests
     }
 
     [Fact]
-    public async Task WithTheServerDownTheFailureIsOffline()
+    public async Task WithTheServerDownNothingPassesAsValid()
     {
         Uri address;
         await using (WebApplication app = await StandInHost.StartAsync(new LicenseServer(), 0))
         {
             address = StandInHost.BaseAddress(app);
         }
-        using ServiceProvider provider = BuildLicensing(address);
+        string storedPath = Path.Combine(ApplicationPaths.LogsPath, "licenseFileData.json");
+        string licenceFile = WriteHandWrittenLicence(Path.Combine(TestDataRoot.NewFolder("licence"), "customer.lic"));
 
-        LicenseFileData activated = await provider.GetRequiredService<ILicenseManager>().ActivateKeyAsync(OtherKey);
+        // A refused connection is no offline case: no stored or imported licence may stand in.
+        using (ServiceProvider provider = BuildLicensing(address))
+        {
+            var manager = provider.GetRequiredService<ILicenseManager>();
 
-        Assert.Equal(LicenseRemoteFailureKind.Offline, activated.RemoteFailureKind);
-        Assert.Equal(ValidationCode.NO_INTERNET, activated.ValidationCode);
-        Assert.False(LicenseManager.IsValidLicense(activated));
-        AssertNoValidLicenceStored();
+            LicenseFileData activated = await manager.ActivateKeyAsync(OtherKey);
+            Assert.Equal(ValidationCode.FAILED, activated.ValidationCode);
+            AssertNoValidLicenceStored();
+
+            LicenseFileData imported = await manager.ImportFileAsync(licenceFile, storedPath);
+            Assert.Equal(ValidationCode.FAILED, imported.ValidationCode);
+            AssertNoValidLicenceStored();
+        }
+
+        File.Copy(licenceFile, storedPath, overwrite: true);
+        using (ServiceProvider provider = BuildLicensing(address))
+        {
+            LicenseFileData? atStart = await provider.GetRequiredService<ILicenseManager>().ValidateLicenseAsync();
+            Assert.Equal(ValidationCode.FAILED, atStart?.ValidationCode);
+            AssertNoValidLicenceStored();
+        }
     }
 
     [Fact]
@@ -102,13 +118,7 @@ public class LicensingTests
         using ServiceProvider provider = BuildLicensing(StandInHost.BaseAddress(app));
 
         // A file that claims to be a valid licence: only the server's verdict counts.
-        string licenceFile = Path.Combine(TestDataRoot.NewFolder("licence"), "customer.lic");
-        await File.WriteAllTextAsync(licenceFile, JsonSerializer.Serialize(new LicenseFileData
-        {
-            License = new License { Key = Key, Expiry = DateTime.UtcNow.AddYears(1), LastValidated = DateTime.UtcNow },
-            IsValid = true,
-            ValidationCode = ValidationCode.VALID,
-        }));
+        string licenceFile = WriteHandWrittenLicence(Path.Combine(TestDataRoot.NewFolder("licence"), "customer.lic"));
 
         LicenseFileData imported = await provider.GetRequiredService<ILicenseManager>()
             .ImportFileAsync(licenceFile, Path.Combine(ApplicationPaths.LogsPath, "licenseFileData.json"));
@@ -147,6 +157,18 @@ public class LicensingTests
         // Disposing the provider flushed the sinks; the choice is what the next start reads.
         Assert.DoesNotContain("Seq switch off", File.ReadAllText(seq.EventsPath));
         Assert.False(TeldeVia.Core.Logging.LoggingServiceCollectionExtensions.LoadSeqSettingForStartup(ApplicationPaths.LogsPath));
+    }
+
+    /// <summary>A licence file written by hand that claims VALID, with an expiry ahead.</summary>
+    private static string WriteHandWrittenLicence(string path)
+    {
+        File.WriteAllText(path, JsonSerializer.Serialize(new LicenseFileData
+        {
+            License = new License { Key = Key, Expiry = DateTime.UtcNow.AddYears(1), LastValidated = DateTime.UtcNow },
+            IsValid = true,
+            ValidationCode = ValidationCode.VALID,
+        }));
+        return path;
     }
 
     private static void AssertNoValidLicenceStored()

@@ -1337,7 +1337,6 @@ public class LicenseService : ILicenseService
                 switch (socketException.SocketErrorCode)
                 {
                     case SocketError.NetworkUnreachable:
-                    case SocketError.ConnectionRefused:
                     case SocketError.NetworkReset:
                     case SocketError.ConnectionAborted:
                     case SocketError.ConnectionReset:
