@@ -22,7 +22,7 @@ public class PowerScaleTests
     public async Task StandardScanCollectsTheCatalogueTreeAndPerformanceAndMovesTheFolderToCollected()
     {
         await using var oneFs = await StandInHost.StartAsync(new OneFsStandIn(), 8080);
-        var (result, paths, stages) = await RunAsync(realtime: false);
+        var (result, paths, stages, _) = await RunAsync(realtime: false);
 
         Assert.True(result.IsSuccessful, result.ScanMessage);
         Assert.StartsWith("PowerScale assessment completed", result.ScanMessage);
@@ -31,6 +31,8 @@ public class PowerScaleTests
         Assert.Contains(Path.Combine("Collected", "PowerScale"), result.DirectoryPath);
         Assert.False(Directory.Exists(paths.DataCollectionPath));
         Assert.Equal(ScanStage.Completed, stages[^1]);
+        // The page clears its inputs on PreparingData, once the sign-in has succeeded.
+        Assert.Contains(ScanStage.PreparingData, stages);
         string folder = result.DirectoryPath!;
 
         // Lists come one item a page; the files hold every item across the pages.
@@ -63,7 +65,7 @@ public class PowerScaleTests
     public async Task RealtimeScanCollectsTwentyMinuteWindowsEachIterationAndHourlyGroupsOnTheHour()
     {
         await using var oneFs = await StandInHost.StartAsync(new OneFsStandIn(), 8080);
-        var (result, paths, _) = await RunAsync(realtime: true);
+        var (result, paths, _, _) = await RunAsync(realtime: true);
 
         Assert.True(result.IsSuccessful, result.ScanMessage);
         Assert.EndsWith("Realtime performance collection completed.", result.ScanMessage);
@@ -81,13 +83,20 @@ public class PowerScaleTests
         Assert.Single(Directory.GetFiles(folder, "perf_history_cluster_cpu_iter*.json"));
         Assert.Single(Directory.GetFiles(folder, "perf_history_cluster_cpu_iter012_*.json"));
         Assert.True(File.Exists(Path.Combine(folder, "crawl_manifest.json")));
+
+        // Abort on the scan's row in the task manager ends the scan after the third iteration.
+        var (aborted, abortedPaths, _, row) = await RunAsync(realtime: true, abortAfterWaits: 3);
+        Assert.False(aborted.IsSuccessful);
+        Assert.Equal("The PowerScale scan was stopped before it finished.", aborted.ScanMessage);
+        Assert.Equal(3, Directory.GetFiles(abortedPaths.DataCollectionPath, "perf_history_ifs_iter*.json").Length);
+        Assert.Equal(("Canceled", true, true), (row.Status, row.Canceled, row.Completed));
     }
 
     [Fact]
     public async Task AWrongPasswordStopsWithTheRefusedSignIn()
     {
         await using var oneFs = await StandInHost.StartAsync(new OneFsStandIn(), 8080);
-        var (result, paths, _) = await RunAsync(realtime: false, password: "wrong");
+        var (result, paths, stages, _) = await RunAsync(realtime: false, password: "wrong");
 
         Assert.False(result.IsSuccessful);
         Assert.Equal(
@@ -96,12 +105,13 @@ public class PowerScaleTests
             result.ScanMessage);
         Assert.Equal(paths.DataCollectionPath, result.DirectoryPath);
         Assert.Empty(Directory.GetFiles(paths.DataCollectionPath, "*.json"));
+        Assert.DoesNotContain(ScanStage.PreparingData, stages);
     }
 
     [Fact]
     public async Task NoClusterOnThePortEndsInTheConnectionMessage()
     {
-        var (result, paths, _) = await RunAsync(realtime: false);
+        var (result, paths, _, _) = await RunAsync(realtime: false);
 
         Assert.False(result.IsSuccessful);
         Assert.StartsWith("The app could not connect to the PowerScale cluster. Check the address and port", result.ScanMessage);
@@ -112,7 +122,7 @@ public class PowerScaleTests
     public async Task APortWithoutTlsStopsTheScanAtTheConnectionCheckWithItsEvidence()
     {
         await using var plain = await StandInHost.StartAsync(new WithoutTls(new OneFsStandIn()), 8080);
-        var (result, paths, _) = await RunAsync(realtime: false);
+        var (result, paths, _, _) = await RunAsync(realtime: false);
 
         Assert.False(result.IsSuccessful);
         Assert.StartsWith("The PowerScale cluster refused the TLS connection on port 8080.", result.ScanMessage);
@@ -137,11 +147,14 @@ public class PowerScaleTests
     }
 
     /// <summary>A scan as DellPowerScaleViewModel starts one (Standard, or Real-time for one hour), through the program's registrations.</summary>
-    private static async Task<(ScanResult Result, ScanPathInfo Paths, List<ScanStage> Stages)> RunAsync(bool realtime, string password = OneFsStandIn.Password)
+    private static async Task<(ScanResult Result, ScanPathInfo Paths, List<ScanStage> Stages, ScanTask Row)> RunAsync(
+        bool realtime, string password = OneFsStandIn.Password, int abortAfterWaits = 0)
     {
         var paths = new ScanDirectoryManager(Microsoft.Extensions.Logging.Abstractions.NullLogger<ScanDirectoryManager>.Instance)
             .PrepareScanPaths(ApplicationPaths.CollectBasePath, Guid.NewGuid().ToString("N"), "PowerScale", null, "Site", "Project");
-        await using var services = Services();
+        await using var services = Services(abortAfterWaits);
+        var scanManager = services.GetRequiredService<IScanManager>();
+        await scanManager.Initialization;
         using var scope = services.CreateScope();
         var options = new PowerScaleOptions(
             "127.0.0.1", OneFsStandIn.Username, password, paths.DataCollectionPath, paths.DataInsightsPath, "Site", "Project",
@@ -151,16 +164,18 @@ public class PowerScaleTests
         var progress = new SynchronousProgress(p => stages.Add(p.Stage));
         var result = await ((PowerScaleCollector)scope.ServiceProvider.GetRequiredService<IPowerScaleCollector>())
             .CollectAsync(options, null, progress, CancellationToken.None);
-        return (result, paths, stages);
+        return (result, paths, stages, scanManager.Scans.Last(row => row.Module == "Dell PowerScale"));
     }
 
-    private static ServiceProvider Services() => CollectorServices.Build("PowerScale", services =>
+    private static ServiceProvider Services(int abortAfterWaits) => CollectorServices.Build("PowerScale", services =>
     {
         services.ConfigurePowerScaleHttpClients();
         services.AddTransient<PowerScaleCluster>();
         services.AddPowerScaleCollector();
         // The real-time waits between iterations are the collector's own hook for replacing them.
-        services.AddTransient<PowerScalePerformanceCollector, NoWaitPerformanceCollector>();
+        services.AddTransient<PowerScalePerformanceCollector>(provider => new NoWaitPerformanceCollector(
+            provider.GetRequiredService<ILogger<PowerScalePerformanceCollector>>(), provider.GetRequiredService<PowerScaleCluster>(),
+            provider.GetRequiredService<IModuleHttpClientResolver>(), provider.GetRequiredService<IScanManager>(), abortAfterWaits));
     });
 
     private static JsonDocument ReadJson(string folder, string file) => JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, file)));
@@ -183,10 +198,21 @@ public class PowerScaleTests
     }
 
     private sealed class NoWaitPerformanceCollector(
-        ILogger<PowerScalePerformanceCollector> logger, PowerScaleCluster cluster, IModuleHttpClientResolver httpResolver)
+        ILogger<PowerScalePerformanceCollector> logger, PowerScaleCluster cluster, IModuleHttpClientResolver httpResolver,
+        IScanManager scanManager, int abortAfterWaits)
         : PowerScalePerformanceCollector(logger, cluster, httpResolver)
     {
-        internal override Task DelayRealtimeAsync(TimeSpan delay, CancellationToken ct) => Task.CompletedTask;
+        private int _waits;
+
+        internal override Task DelayRealtimeAsync(TimeSpan delay, CancellationToken ct)
+        {
+            // The task manager's Abort on the scan's row, at the given wait.
+            if (++_waits == abortAfterWaits)
+            {
+                scanManager.Scans.Last(row => row.Module == "Dell PowerScale").RequestAbort();
+            }
+            return Task.CompletedTask;
+        }
     }
 
     /// <summary>The same cluster answering plain HTTP on its HTTPS port.</summary>

@@ -354,6 +354,7 @@ public partial class PowerScaleCluster
             sessionInfo = authResult.Session;
             CurrentTarget = new ScanTarget(host, sessionInfo, port);
             UpdateScanProgress(scanStatus, "Authenticated", "10% - Selecting the API version", 0.1, progress);
+            SignedIn?.Invoke();
 
             LogPhaseBoundary(2, "Selecting the API version");
             int detectedApiVersion = await GetLatestApiVersionAsync(client, host, sessionInfo, port, cancellationToken).ConfigureAwait(false);

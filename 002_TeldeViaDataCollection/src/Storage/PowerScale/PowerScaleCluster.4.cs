@@ -23,6 +23,9 @@ namespace TeldeVia.DataCollection.Storage.PowerScale;
 
         internal PowerScaleSignInException SignInStop { get; private set; }
 
+        /// <summary>Called once a scan has signed in, before it reads any data.</summary>
+        internal Action? SignedIn { get; set; }
+
         internal static IReadOnlyList<string> ReadRequiredGetArguments(JsonElement description)
         {
             var names = new HashSet<string>(StringComparer.Ordinal);

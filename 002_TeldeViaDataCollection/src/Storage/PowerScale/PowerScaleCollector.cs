@@ -62,6 +62,10 @@ public class PowerScaleCollector : IPowerScaleCollector
         _scanManager.AddScan(scanStatus);
         Log.Information($"PowerScale: Created scan task for {opts.Hostname}");
 
+        // One token for both stops: the caller's token and an abort of the row.
+        using var stop = CancellationTokenSource.CreateLinkedTokenSource(ct, scanStatus.CancellationTokenSource.Token);
+        ct = stop.Token;
+
 
         // The first 8 hex characters of a dashless GUID, e.g. "3f9a0c1b", are enough to tell scans
         // apart in the log scope.
@@ -177,6 +181,8 @@ public class PowerScaleCollector : IPowerScaleCollector
                 scanConfig.AddParameter("IntervalMinutes", opts.IntervalMinutes);
 
                 scanProgress?.Report(new ScanProgress("PowerScale", opts.Hostname, ScanStage.Connecting));
+                // The engine signs in first; the data is read from then on.
+                engine.SignedIn = () => scanProgress?.Report(new ScanProgress("PowerScale", opts.Hostname, ScanStage.PreparingData));
 
                 // The engine returns the result it fills in, so the reassignment keeps any object
                 // it swaps in.
@@ -275,6 +281,9 @@ public class PowerScaleCollector : IPowerScaleCollector
                     }
                 }
             }
+
+            // A stop during collection may have ended it early with a partial result.
+            ct.ThrowIfCancellationRequested();
 
             // Check the result after all collection operations are complete
             if (!result.IsSuccessful)
@@ -384,7 +393,7 @@ public class PowerScaleCollector : IPowerScaleCollector
                     scanStatus.Completed = true;
                 }
             }
-            else
+            else if (!scanStatus.Canceled)
             {
                 Log.Information(
                     $"PowerScale: Setting scan task status to Completed for {scanStatus.Name}");

@@ -487,6 +487,10 @@ public class PowerScalePerformanceCollector
         };
         scanManager.AddScan(realtimeTask);
 
+        // One token for both stops: the caller's token and an abort of this row.
+        using var stop = CancellationTokenSource.CreateLinkedTokenSource(ct, realtimeTask.CancellationTokenSource.Token);
+        ct = stop.Token;
+
         var result = new ScanResult
         {
             Id = Guid.TryParse(scanId, out var g) ? g : Guid.NewGuid(),
@@ -638,6 +642,13 @@ public class PowerScalePerformanceCollector
                     }
                     // Continue with next iteration for other errors
                 }
+            }
+
+            // A stopped scan is no success, and its row keeps the status the stop gave it.
+            if (ct.IsCancellationRequested)
+            {
+                result.ScanMessage = "Realtime scan cancelled by user";
+                return result;
             }
 
             // One successful iteration is enough to mark the whole realtime scan successful.

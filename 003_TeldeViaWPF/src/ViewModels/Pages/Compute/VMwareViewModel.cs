@@ -55,7 +55,7 @@ namespace TeldeVia.WPF.ViewModels.Pages.Compute
         /// collection is still running.
         /// </summary>
         [ObservableProperty]
-        [property: NotifyCanExecuteChangedFor(nameof(VMwareScanCommand))]
+        [NotifyCanExecuteChangedFor(nameof(VMwareScanCommand))]
         private bool _isScanning = false;
 
         private const bool ClearHostAndUsernameOnSuccess = true;
@@ -90,7 +90,7 @@ namespace TeldeVia.WPF.ViewModels.Pages.Compute
         [CustomValidation(typeof(VMwareViewModel), nameof(ValidateHost))]
         [ObservableProperty]
         [NotifyDataErrorInfo]
-        [property: NotifyCanExecuteChangedFor(nameof(VMwareScanCommand))]
+        [NotifyCanExecuteChangedFor(nameof(VMwareScanCommand))]
         private string _hostname = string.Empty;
 
         [Required(ErrorMessage = "Username is required")]
@@ -99,7 +99,7 @@ namespace TeldeVia.WPF.ViewModels.Pages.Compute
         [CustomValidation(typeof(VMwareViewModel), nameof(ValidateUsername))]
         [ObservableProperty]
         [NotifyDataErrorInfo]
-        [property: NotifyCanExecuteChangedFor(nameof(VMwareScanCommand))]
+        [NotifyCanExecuteChangedFor(nameof(VMwareScanCommand))]
         private string _username = string.Empty;
 
         [Required(ErrorMessage = "Password is required")]
@@ -108,23 +108,23 @@ namespace TeldeVia.WPF.ViewModels.Pages.Compute
         [CustomValidation(typeof(VMwareViewModel), nameof(ValidatePassword))]
         [ObservableProperty]
         [NotifyDataErrorInfo]
-        [property: NotifyCanExecuteChangedFor(nameof(VMwareScanCommand))]
+        [NotifyCanExecuteChangedFor(nameof(VMwareScanCommand))]
         private string _password = string.Empty;
 
         [CustomValidation(typeof(VMwareViewModel), nameof(ValidateDurationIfNeeded))]
         [ObservableProperty]
         [NotifyDataErrorInfo]
-        [property: NotifyCanExecuteChangedFor(nameof(VMwareScanCommand))]
+        [NotifyCanExecuteChangedFor(nameof(VMwareScanCommand))]
         private string _scanDurationStr = string.Empty;
 
         [CustomValidation(typeof(VMwareViewModel), nameof(ValidateThreadsIfNeeded))]
         [ObservableProperty]
         [NotifyDataErrorInfo]
-        [property: NotifyCanExecuteChangedFor(nameof(VMwareScanCommand))]
+        [NotifyCanExecuteChangedFor(nameof(VMwareScanCommand))]
         private string _scanThreadsStr = string.Empty;
 
         [ObservableProperty]
-        [property: NotifyCanExecuteChangedFor(nameof(VMwareScanCommand))]
+        [NotifyCanExecuteChangedFor(nameof(VMwareScanCommand))]
         private int _scanIndex = 1;
 
         [ObservableProperty]
