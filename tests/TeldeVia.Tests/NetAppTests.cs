@@ -44,11 +44,14 @@ public sealed class NetAppTests : IAsyncLifetime
         var (result, collectPath) = await ScanAsync("e2e", _ontap.Password, progress);
 
         Assert.True(result.IsSuccessful, result.ScanMessage);
+        // The page's dialog shows this message.
+        Assert.Equal("Scan completed successfully", result.ScanMessage);
         Assert.Equal("NetApp", result.ScanType);
         Assert.Equal("9.14", result.DeviceVersion);
         Assert.False(Directory.Exists(collectPath));
         Assert.StartsWith(Path.Combine(ApplicationPaths.CollectedPath, "NetApp") + Path.DirectorySeparatorChar, result.DirectoryPath);
-        Assert.Contains(ScanStage.Test, progress.Stages);
+        // The page clears its inputs on Scan, reported right after the sign-in.
+        Assert.Contains(ScanStage.Scan, progress.Stages);
         Assert.Equal(ScanStage.Completed, progress.Stages.Last());
         var dir = result.DirectoryPath!;
 

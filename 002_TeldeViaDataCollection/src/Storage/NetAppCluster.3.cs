@@ -242,6 +242,11 @@ namespace TeldeVia.DataCollection.Storage;
             // state, the earlier message is kept and no warnings are reported.
             scanResult.IsSuccessful = true;
             scanResult.HasNonFatalWarnings = _scanState?.HasUserVisibleWarnings ?? false;
+            // The port check leaves an empty message; the completion text leads the warnings.
+            if (string.IsNullOrWhiteSpace(scanResult.ScanMessage))
+            {
+                scanResult.ScanMessage = completedProgressMessage;
+            }
             scanResult.ScanMessage = _scanState?.RenderScanMessage(scanResult.ScanMessage) ?? scanResult.ScanMessage;
 
             // The diagnosis file and the "Completed" status are only written once the results are

@@ -247,13 +247,13 @@ public partial class NetAppViewModel : ScanPageViewModelBase
             Timestamp = timestamp
          };
 
-         // Reports at the authentication stage clear all three inputs and drop IsScanning while
+         // Reports at the stage after authentication clear all three inputs and drop IsScanning while
          // the cluster scan is still running, so the form resets as soon as the credentials have
          // been used. Progress<T> posts to the captured context, and the dispatcher call keeps the
          // property writes on the UI thread.
          var progressHandler = new Progress<ScanProgress>(p =>
          {
-            if (p.Stage == ScanStage.Test)
+            if (p.Stage == ScanStage.Scan)
             {
                // The dispatch is fire-and-forget because a progress callback cannot await. The
                // catch inside it stops a failed UI update from going unobserved.
