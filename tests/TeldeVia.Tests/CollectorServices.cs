@@ -15,12 +15,15 @@ namespace TeldeVia.Tests;
 /// </summary>
 internal static class CollectorServices
 {
-    public static ServiceProvider Build(string? insecureModule, Action<IServiceCollection> addJob)
+    public static ServiceProvider Build(string? insecureModule, Action<IServiceCollection> addJob, bool allowInsecure = false)
     {
         var settings = new Dictionary<string, string?>();
         if (insecureModule is not null)
             // The stand-in's self-signed certificate, through the module's own setting.
             settings[$"Modules:{insecureModule}:UseInsecure"] = "true";
+        if (allowInsecure)
+            // The general setting that IBadSslPolicy starts from.
+            settings["Networking:AllowInsecure"] = "true";
         var services = new ServiceCollection();
         services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(settings).Build());
         services.AddTeldeViaCliLogging();

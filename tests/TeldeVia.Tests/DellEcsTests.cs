@@ -23,14 +23,13 @@ public sealed class DellEcsTests : IAsyncLifetime
         // A free port: the collector takes the port from its options.
         _standIn = await StandInHost.StartAsync(new EcsStandIn(), 0);
 
-        // Joined as 003's ServicesExtensions joins them, with a headless dispatcher.
+        // Joined as 003's ServicesExtensions joins them, with a headless dispatcher; the page
+        // takes certificate checking from IBadSslPolicy, which reads Networking:AllowInsecure.
         _services = CollectorServices.Build(null, services =>
         {
             services.ConfigureEcsHttpClients();
             services.AddEcsCollector();
-        });
-        // The page's "accept self-signed certificates" switch.
-        _services.GetRequiredService<IBadSslPolicy>().AllowInsecure = true;
+        }, allowInsecure: true);
     }
 
     public async Task DisposeAsync()
