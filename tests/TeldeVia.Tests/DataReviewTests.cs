@@ -53,7 +53,7 @@ public class DataReviewTests
         string text = Path.Combine(scan, "hosts.txt");
         string json = Path.Combine(scan, "inventory.json");
         string database = Path.Combine(scan, "inventory.duckdb");
-        File.WriteAllText(text, "esx01 at 10.20.30.40 serves vcenter.corp-example.com\n");
+        File.WriteAllText(text, "esx01 at 10.20.30.40 serves vcenter.corp-example.com\nesx02 at 10.44.0.21\n");
         File.WriteAllText(json, "{\"mgmt\": \"10.20.30.40\", \"backup\": \"172.16.5.9\"}\n");
         using (var connection = new DuckDBConnection($"DataSource={database}"))
         {
@@ -68,8 +68,11 @@ public class DataReviewTests
         var directories = services.GetRequiredService<ScanDirectoryManager>();
         directories.CaptureReviewSnapshot(collected);
 
-        var found = await services.GetRequiredService<IFolderScanOrchestrator>()
-            .ScanFolderAsync(collected, new ScanOptions(true, true, string.Empty, string.Empty));
+        var orchestrator = services.GetRequiredService<IFolderScanOrchestrator>();
+        // The IP search alone finds an address with a 0 octet.
+        var ipOnly = await orchestrator.ScanFolderAsync(collected, new ScanOptions(true, false, string.Empty, string.Empty));
+        Assert.Contains(ipOnly, r => r.SensitiveInfo == "10.44.0.21");
+        var found = await orchestrator.ScanFolderAsync(collected, new ScanOptions(true, true, string.Empty, string.Empty));
 
         var ip = Assert.Single(found, r => r.SensitiveInfo == "10.20.30.40");
         Assert.Equal(new[] { "hosts.txt", "inventory.duckdb", "inventory.json" },
@@ -89,6 +92,7 @@ public class DataReviewTests
 
         Assert.Equal(0, outcome.ErrorFiles);
         Assert.DoesNotContain("10.20.30.40", File.ReadAllText(text));
+        Assert.DoesNotContain("10.44.0.21", File.ReadAllText(text));
         Assert.DoesNotContain("172.16.5.9", File.ReadAllText(json));
         using (var connection = new DuckDBConnection($"DataSource={database};ACCESS_MODE=READ_ONLY"))
         {

@@ -22,7 +22,7 @@ internal static class SensitiveInfoPatternFactory
         List<(Regex regex, bool isCustom)> list = [];
         if (options.SearchIp)
         {
-            list.Add((new Regex(@"(?:(?:25[0-5]|2[0-4][0-9]|1[0-9][0-9]|[1-9][0-9]?)\.){3}(?:25[0-5]|2[0-4][0-9]|1[0-9][0-9]|[1-9][0-9]?)", RegexOptions.Compiled), false));
+            list.Add((new Regex(@"(?:(?:25[0-5]|2[0-4][0-9]|1[0-9][0-9]|[1-9]?[0-9])\.){3}(?:25[0-5]|2[0-4][0-9]|1[0-9][0-9]|[1-9]?[0-9])", RegexOptions.Compiled), false));
         }
 
         if (options.SearchDomain)
