@@ -17,9 +17,9 @@ public sealed record ScanExitPrompt(int ActiveScanCount, string Title, string Me
         string pronoun = singular ? "it" : "them";
         string outcome = singular ? "it is recorded as canceled and keeps what it saved so far"
             : "they are recorded as canceled and keep what they saved so far";
-        string message = $"{countText}. Keep TeldeVia open so {(singular ? "it" : "they")} can finish? "
-            + $"Choose Yes to stay and review {pronoun} in Task Manager. "
-            + $"Choose No to stop {pronoun} and exit; {outcome}. "
+        string message = $"{countText}. Stop {pronoun} and exit TeldeVia? "
+            + $"Choose OK to stop {pronoun} and exit; {outcome}. "
+            + $"Choose Cancel to stay and review {pronoun} in Task Manager. "
             + "Stopping can take up to a minute.";
 
         return new ScanExitPrompt(activeScanCount, "Scans are still running", message);

@@ -146,7 +146,7 @@ public partial class NetworkFileAssessmentViewModel : ScanPageViewModelBase, INa
     private bool _safeModeEnabled;
 
     public bool IsCustomAuthenticationEnabled => !UseWindowsAuthentication;
-    public ScanMode SelectedScanMode => SafeModeEnabled ? ScanMode.Turbo : ScanMode.Balanced;
+    public ScanMode SelectedScanMode => SafeModeEnabled ? ScanMode.Robust : ScanMode.Balanced;
 
     private string _scanIndex = string.Empty;
     public ObservableCollection<string> SelectedDrives { get; set; }
