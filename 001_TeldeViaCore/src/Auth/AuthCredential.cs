@@ -16,6 +16,8 @@ public sealed class AuthCredential : IDisposable
     public void Dispose()
     {
         if (Interlocked.Exchange(ref _secret, null) is { } secret)
+        {
             Array.Clear(secret);
+        }
     }
 }

@@ -9,7 +9,9 @@ public static class LocalDataRootDeletion
     public static bool IsSafeToDelete(string? dataRoot)
     {
         if (string.IsNullOrWhiteSpace(dataRoot) || !Path.IsPathFullyQualified(dataRoot))
+        {
             return false;
+        }
 
         // A drive root has no folder name, so it never passes.
         var fullPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(dataRoot));
@@ -19,7 +21,9 @@ public static class LocalDataRootDeletion
     public static LocalDataRootState GetRootState(string dataRoot)
     {
         if (!Directory.Exists(dataRoot))
+        {
             return LocalDataRootState.Missing;
+        }
 
         try
         {
@@ -36,10 +40,14 @@ public static class LocalDataRootDeletion
     public static LocalDataRootDeletionStatus Delete(string dataRoot)
     {
         if (!IsSafeToDelete(dataRoot))
+        {
             return LocalDataRootDeletionStatus.UnsafePath;
+        }
 
         if (!Directory.Exists(dataRoot))
+        {
             return LocalDataRootDeletionStatus.AlreadyAbsent;
+        }
 
         try
         {

@@ -375,13 +375,17 @@ internal sealed partial class SensitiveDataRedactingSink : ILogEventSink, IDispo
     private static bool IsSensitivePropertyName(string? propertyName)
     {
         if (string.IsNullOrEmpty(propertyName))
+        {
             return false;
+        }
 
         var normalized = new System.Text.StringBuilder(Math.Min(propertyName.Length, MaxPropertyNameLength));
         foreach (char c in propertyName.AsSpan(0, Math.Min(propertyName.Length, MaxPropertyNameLength)))
         {
             if (c is not ('_' or '-' or '.' or ' '))
+            {
                 normalized.Append(char.ToLowerInvariant(c));
+            }
         }
 
         string name = normalized.ToString();

@@ -14,7 +14,9 @@ public static class HostLogText
     public static string Describe(string? host)
     {
         if (string.IsNullOrWhiteSpace(host))
+        {
             return "none";
+        }
 
         string trimmed = host.Trim();
         string kind = IPAddress.TryParse(trimmed.Trim('[', ']'), out var address)
@@ -28,7 +30,9 @@ public static class HostLogText
     public static string? Scrub(string? text, string? host)
     {
         if (string.IsNullOrEmpty(text) || string.IsNullOrWhiteSpace(host))
+        {
             return text;
+        }
 
         return text.Replace(host.Trim(), Describe(host), StringComparison.OrdinalIgnoreCase);
     }

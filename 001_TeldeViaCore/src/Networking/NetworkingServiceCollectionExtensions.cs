@@ -22,7 +22,9 @@ public static class NetworkingServiceCollectionExtensions
     {
         // Each module registration asks for these too; the general clients are added only once.
         if (services.Any(descriptor => descriptor.ServiceType == typeof(IModuleHttpClientResolver)))
+        {
             return services;
+        }
 
         services.TryAddSingleton<IBadSslPolicy, BadSslPolicy>();
         services.TryAddSingleton(WoolApiClientIdentity.ForBrand(null));
@@ -65,26 +67,38 @@ public static class NetworkingServiceCollectionExtensions
 
         var routes = new List<(string Name, bool Insecure)>();
         if (options.RegisterSecure)
+        {
             routes.Add((ModuleHttpClientNames.SecureName(moduleName), false));
+        }
         if (options.RegisterInsecure)
+        {
             routes.Add((ModuleHttpClientNames.InsecureName(moduleName), true));
+        }
 
         foreach (var (name, insecure) in routes)
         {
             AddModuleClient(services, moduleName, name, insecure, options, null, direct: false);
             if (options.RegisterDirectRoute)
+            {
                 AddModuleClient(services, moduleName, ModuleHttpClientNames.DirectName(name), insecure, options, null, direct: true);
+            }
             if (options.RegisterTlsVersionVariants)
             {
                 foreach (var protocol in ModuleTlsVariantRegistration.Protocols)
+                {
                     AddModuleClient(services, moduleName, ModuleHttpClientNames.TlsName(name, protocol), insecure, options, protocol, direct: false);
+                }
             }
         }
 
         if (options.RegisterDirectRoute)
+        {
             services.AddSingleton(new ModuleDirectRouteRegistration(moduleName));
+        }
         if (options.RegisterTlsVersionVariants)
+        {
             services.AddSingleton(new ModuleTlsVariantRegistration(moduleName));
+        }
         return services;
     }
 
@@ -94,9 +108,13 @@ public static class NetworkingServiceCollectionExtensions
             .ConfigurePrimaryHttpMessageHandler(sp => HttpHandlerFactory.BuildWithScope(sp, name))
             .AddHttpMessageHandler(sp => new HttpFailureLoggingHandler(sp.GetRequiredService<ILoggerFactory>().CreateLogger("Http." + name), name));
         if (timeout is { } limit)
+        {
             builder.ConfigureHttpClient(client => client.Timeout = limit);
+        }
         if (resilient)
+        {
             builder.AddStandardResilienceHandler();
+        }
     }
 
     private static void AddModuleClient(IServiceCollection services, string moduleName, string name, bool insecure,
@@ -117,16 +135,24 @@ public static class NetworkingServiceCollectionExtensions
                 handler.PooledConnectionLifetime = options.PooledConnectionLifetime;
                 handler.MaxConnectionsPerServer = options.MaxConnectionsPerServer;
                 if (options.AllowAutoRedirect is { } redirect)
+                {
                     handler.AllowAutoRedirect = redirect;
+                }
                 if ((protocol ?? options.EnabledSslProtocols) is { } protocols)
+                {
                     handler.SslOptions.EnabledSslProtocols = protocols;
+                }
                 if (direct)
+                {
                     handler.UseProxy = false;
+                }
                 if (options.LogNegotiatedTls)
+                {
                     handler.SslOptions.RemoteCertificateValidationCallback = TlsConnectionBaseline.Wrap(
                         handler.SslOptions.RemoteCertificateValidationCallback!,
                         sp.GetRequiredService<ILoggerFactory>().CreateLogger("Http." + moduleName),
                         moduleName);
+                }
                 return handler;
             })
             .AddHttpMessageHandler(sp => new HttpFailureLoggingHandler(

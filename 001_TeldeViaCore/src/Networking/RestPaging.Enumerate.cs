@@ -19,7 +19,9 @@ public static partial class RestPaging
         ct.ThrowIfCancellationRequested();
         using var page = await fetchPage().ConfigureAwait(false);
         if (page is null)
+        {
             return (0, 0);
+        }
 
         int records = 0;
         if (page.RootElement.ValueKind == JsonValueKind.Object
@@ -35,7 +37,9 @@ public static partial class RestPaging
         }
 
         if (TryGetNextHref(page.RootElement, out _) && onPaginationIncomplete is not null)
+        {
             await onPaginationIncomplete(1, "next page not followed").ConfigureAwait(false);
+        }
 
         return (records, 1);
     }

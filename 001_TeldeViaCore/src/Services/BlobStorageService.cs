@@ -61,7 +61,9 @@ public class BlobStorageService : IBlobStorageService
         using var document = JsonDocument.Parse(body);
         string? sasUrl = document.RootElement.TryGetProperty("sasUrl", out var url) ? url.GetString() : null;
         if (string.IsNullOrWhiteSpace(sasUrl))
+        {
             throw new HttpRequestException("The upload-credential service answered without an upload URL.");
+        }
         return sasUrl;
     }
 }

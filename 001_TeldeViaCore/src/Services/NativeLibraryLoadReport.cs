@@ -46,9 +46,13 @@ internal sealed class NativeLibraryLoadReport
             .Append(candidate.Label).Append(" (").Append(MaskUserProfile(candidate.Directory)).Append("): ")
             .Append(outcome);
         if (win32Error is { } error)
+        {
             text.Append(" win32=").Append(error);
+        }
         if (!string.IsNullOrEmpty(detail))
+        {
             text.Append(" - ").Append(MaskUserProfileText(detail));
+        }
 
         lock (_sync)
             _attempts.Add(text.ToString());
@@ -71,7 +75,9 @@ internal sealed class NativeLibraryLoadReport
     public static string? MaskUserProfile(string? path)
     {
         if (string.IsNullOrEmpty(path))
+        {
             return path;
+        }
 
         var profile = UserProfile;
         return profile.Length > 0 && path.StartsWith(profile, StringComparison.OrdinalIgnoreCase)
@@ -83,7 +89,9 @@ internal sealed class NativeLibraryLoadReport
     public static string? MaskUserProfileText(string? text)
     {
         if (string.IsNullOrEmpty(text))
+        {
             return text;
+        }
 
         var profile = UserProfile;
         return profile.Length > 0 ? text.Replace(profile, ProfileMask, StringComparison.OrdinalIgnoreCase) : text;

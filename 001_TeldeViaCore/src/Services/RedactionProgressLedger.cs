@@ -24,7 +24,9 @@ public sealed class RedactionProgressLedger
                 _applied.TryGetValue(file, out var done);
                 var left = rules.Where(rule => done is null || !done.Contains(KeyOf(rule))).ToList();
                 if (left.Count > 0)
+                {
                     toApply[file] = left;
+                }
             }
         }
 
@@ -41,9 +43,13 @@ public sealed class RedactionProgressLedger
             foreach (var (file, rules) in plan.ToApply)
             {
                 if (failed.Contains(file))
+                {
                     continue;
+                }
                 if (!_applied.TryGetValue(file, out var done))
+                {
                     _applied[file] = done = [];
+                }
                 done.UnionWith(rules.Select(KeyOf));
             }
         }

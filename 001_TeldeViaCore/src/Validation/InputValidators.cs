@@ -15,10 +15,14 @@ public static class InputValidators
     {
         var normalized = InputNormalization.NormalizeHost(host);
         if (normalized is null)
+        {
             return false;
+        }
 
         if (normalized.All(c => char.IsAsciiDigit(c) || c == '.'))
+        {
             return normalized.Split('.').Length == 4 && IPAddress.TryParse(normalized, out _);
+        }
 
         return InputValidator.IsValidHost(normalized);
     }

@@ -30,7 +30,9 @@ public static class SensitiveInfoConversions
         // Set after the dependents, so their saved replacements are not recomputed from this one.
         result.ReplacementValue = record.ReplacementValue;
         foreach (var (dependent, saved) in result.DependentResults.Zip(record.DependentResults ?? []))
+        {
             dependent.ReplacementValue = saved.ReplacementValue;
+        }
         return result;
     }
 }

@@ -108,23 +108,37 @@ public sealed class ArtifactIntakeService : IArtifactIntakeService
         var file = new FileInfo(path);
         string extension = file.Extension;
         if (!file.Exists)
+        {
             return "The file was not found.";
+        }
         if (string.Equals(file.Name, profile.ManifestFileName, StringComparison.OrdinalIgnoreCase))
+        {
             return "The name is reserved for the import manifest.";
+        }
         if (!allowedExtensions.Contains(extension))
+        {
             return $"Files of type '{extension}' are not accepted.";
+        }
         if (file.Length == 0)
+        {
             return "The file is empty.";
+        }
         if (file.Length > profile.MaxFileSizeBytes)
+        {
             return $"The file is larger than {profile.MaxFileSizeBytes / (1024 * 1024)} MB.";
+        }
         if (kind == ImportedArtifactKind.Archive)
+        {
             return null;
+        }
 
         foreach (var validator in _validators.Where(v => v.CanValidate(scanType, extension)))
         {
             var validation = await validator.ValidateAsync(path, ct).ConfigureAwait(false);
             if (!validation.IsValid)
+            {
                 return validation.Reason ?? "The file did not pass validation.";
+            }
         }
 
         return null;
@@ -135,7 +149,9 @@ public sealed class ArtifactIntakeService : IArtifactIntakeService
     {
         string candidate = path;
         for (int n = 2; File.Exists(candidate); n++)
+        {
             candidate = Path.Combine(Path.GetDirectoryName(path)!, $"{Path.GetFileNameWithoutExtension(path)} ({n}){Path.GetExtension(path)}");
+        }
         return candidate;
     }
 }
