@@ -99,7 +99,9 @@ public partial class VMware
         var portNumber = int.TryParse(port, NumberStyles.None, CultureInfo.InvariantCulture, out var parsedPort) ? parsedPort : VmwareVimRuntimeDataProvider.DefaultPort;
         var getPerformance = scanIndex != 0;
         if (scanIndex is 3 or 4 && scanThreads > 0)
+        {
             MaxThreads = scanThreads;
+        }
         _limitedScanActive = scanIndex == 4;
         _enhancedScanActive = scanIndex == 5;
         _vmwareDiagnosticScanId = result.Id.ToString("D");
@@ -124,7 +126,10 @@ public partial class VMware
             progress?.Report(new ScanProgress("VMware", host, stage, message));
             _scanManager.InvokeOnUI(() =>
             {
-                if (row.Canceled) return;
+                if (row.Canceled)
+                {
+                    return;
+                }
                 row.Status = status;
                 row.Message = message;
                 row.Completed = stage is ScanStage.Completed or ScanStage.Failed;
@@ -149,7 +154,9 @@ public partial class VMware
             // A first request that only worked directly keeps the direct route for the whole scan.
             using var directRoute = contact.UsedDirectRoute ? _httpResolver.UseDirectRoute(ModuleNames.Vmware) : null;
             if (directRoute is not null)
+            {
                 client = _httpResolver.Get(ModuleNames.Vmware);
+            }
             _serverConfig = contact.ServerType == "HostAgent" ? new ESXServerConfig() : new VCenterServerConfig();
             result.DeviceModel = contact.ServerType;
             result.DeviceVersion = contact.Version?.ToString();
@@ -301,7 +308,9 @@ public partial class VMware
         request.Options.Set(VMwareHttpExtensions.RequestOptions.SoapAction, soapAction);
         var cookie = (session ?? SessionConfig).SessionCookie;
         if (!string.IsNullOrEmpty(cookie?.Value))
+        {
             request.Headers.TryAddWithoutValidation("Cookie", cookie.Name + "=" + cookie.Value);
+        }
         return request;
     }
 
@@ -318,7 +327,9 @@ public partial class VMware
             using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, limit.Token).ConfigureAwait(false);
             var (text, total) = await ReadBoundedProbeResponseAsync(response.Content, DiagnosticProbeMaxResponseBytes, limit.Token).ConfigureAwait(false);
             if (text is null)
+            {
                 return new VmwareProbeResult("too-large", (int)response.StatusCode, "none", clock.Elapsed.TotalMilliseconds, total, false, null);
+            }
             var fault = TryReadSoapFaultDetails(text);
             var outcome = fault is not null ? "fault" : response.IsSuccessStatusCode ? "ok" : "http-error";
             return new VmwareProbeResult(outcome, (int)response.StatusCode, fault?.Type ?? "none", clock.Elapsed.TotalMilliseconds, total,
@@ -352,7 +363,9 @@ public partial class VMware
             if (!TryReadServiceReferences(soap, out var references) || references.ApiType is not ("VirtualCenter" or "HostAgent"))
             {
                 if (!silent)
+                {
                     _logger.LogWarning("VMware: The endpoint answered, but not as the vSphere API. HttpStatus={HttpStatus} ViaProxy={ViaProxy}", (int)response.StatusCode, viaProxy);
+                }
                 scanResult.ScanMessage = Core.UI.UiMessages.VcenterNotVcenterApi;
                 return (scanResult, "Unknown", null);
             }
@@ -361,14 +374,18 @@ public partial class VMware
                 ?.Elements().FirstOrDefault(element => element.Name.LocalName == "version")?.Value.Trim();
             Version.TryParse(versionText, out var version);
             if (!silent)
+            {
                 _logger.LogInformation("VMware: Service content read. ApiType={ApiType} Version={Version} ViaProxy={ViaProxy}", references.ApiType, version, viaProxy);
+            }
             return (scanResult, references.ApiType, version);
         }
         catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             failure.Value = exception;
             if (!silent)
+            {
                 _logger.LogWarning("VMware: The first request failed. ExceptionType={ExceptionType} ViaProxy={ViaProxy}", exception.GetType().Name, viaProxy);
+            }
             return (scanResult, "Unknown", null);
         }
     }
@@ -415,14 +432,18 @@ public partial class VMware
                 var vsanFailure = vsan && !expired ? VsanDiagnostics.Observe(request, soapAction, response.StatusCode, soap) : null;
                 CompletePerformanceAttempt(perfAttempt, response, expired, vsanFailure, expired ? null : TryReadSoapFaultDetails(soap));
                 if (scope is not null)
+                {
                     ObservePerformanceBatchResponse(scope, response.StatusCode, soap);
+                }
 
                 if (expired && attempt == 1 && !IsAuthenticationFailedBatchStopped(vsan)
                     && !(sessionId == _lastFailedRefreshSessionId && cookieValue == _lastFailedRefreshCookieValue)
                     && await TryRefreshAuthenticationAfterExpiredSessionAsync(sessionConfig, sessionId, cookieValue, cancellationToken).ConfigureAwait(false))
                 {
                     if (!ReferenceEquals(SessionConfig, sessionConfig))
+                    {
                         CopySessionAuthentication(SessionConfig, sessionConfig);
+                    }
                     request = RewriteSessionIdInSoapEnvelope(request, sessionId, sessionConfig.SessionId);
                     continue;
                 }
@@ -439,10 +460,14 @@ public partial class VMware
                 }
 
                 if (vsanFailure is not null && TryRecordExpectedVsanGap(request, soap, response))
+                {
                     return new SoapReply(soap, null, false);
+                }
 
                 if (!response.IsSuccessStatusCode && IsMaxQueryMetricsFault(soap))
+                {
                     return new SoapReply(soap, null, true);
+                }
 
                 try
                 {
@@ -482,7 +507,9 @@ public partial class VMware
             var filename = page == 1 ? name + ".xml" : $"{name}_{page}.xml";
             var reply = await SendCollectionRequestAsync(client, sessionConfig, request, filename, false, null, 0, cancellationToken).ConfigureAwait(false);
             if (reply.Document is null)
+            {
                 break;
+            }
             await SaveReplyAsync(directory, filename, reply.Soap!, cancellationToken).ConfigureAwait(false);
             pages.Add(reply.Document);
             var nextToken = reply.Document.Descendants(XName.Get("token", Namespace)).FirstOrDefault()?.Value.Trim();
@@ -528,7 +555,9 @@ public partial class VMware
         var managerRequest = returnXMLrequest(VMwareXMLRequests.requestHistoricalInterval, sessionConfig, _serverConfig);
         var manager = await SendCollectionRequestAsync(client, sessionConfig, managerRequest, "HistoricalInterval.xml", false, null, 0, cancellationToken).ConfigureAwait(false);
         if (manager.Document is null)
+        {
             return;
+        }
         await SaveReplyAsync(directory, "HistoricalInterval.xml", manager.Soap!, cancellationToken).ConfigureAwait(false);
         var intervalLevels = GetIntervalAndLevelPairs(manager.Soap!);
         var counterLevels = ParseMetricsLevel(manager.Soap!);
@@ -558,7 +587,9 @@ public partial class VMware
         for (var counter = 0; counter <= passes && !IsAuthenticationFailedBatchStopped(false); counter++)
         {
             if (counter > 0)
+            {
                 await Task.Delay(RealTimePassInterval, cancellationToken).ConfigureAwait(false);
+            }
             var requests = new List<PerformanceRequestData>();
             foreach (var (type, id) in entities)
             {
@@ -590,7 +621,9 @@ public partial class VMware
             for (var index = 0; index < requests.Count; index++)
             {
                 if (AuthStoppedScheduling(requests, index))
+                {
                     break;
+                }
                 var requestData = requests[index];
                 var scheduled = SchedulePerformanceRequest("QueryAvailablePerfMetric");
                 await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
@@ -632,7 +665,9 @@ public partial class VMware
         if (available is not { Document: { } document })
         {
             if (IsAuthenticationFailedBatchStopped(false))
+            {
                 AuthStoppedDiscovery(requestData);
+            }
             return;
         }
 
@@ -642,7 +677,9 @@ public partial class VMware
             .Where(metric => metric.counterId > 0 && IsWantedCounter(metric.counterId, requestData))
             .ToList();
         if (series.Count == 0)
+        {
             return;
+        }
 
         var entityXml = $"<entity type=\"{requestData.EntityType}\">{SecurityElement.Escape(requestData.EntityId)}</entity>";
         var chunkIndex = 0;
@@ -677,9 +714,13 @@ public partial class VMware
         }
 
         if (reply.TooManyMetrics)
+        {
             CollectionOutcome.Failed(filename);
+        }
         if (reply.Document is null)
+        {
             return;
+        }
         await SaveReplyAsync(requestData.DirectoryPath, filename, reply.Soap!, cancellationToken).ConfigureAwait(false);
         UpdatePerformanceDataJson(reply.Soap!, samples, requestData.EntityId, requestData.Interval.ToString(CultureInfo.InvariantCulture));
     }
@@ -692,11 +733,17 @@ public partial class VMware
     private bool IsWantedCounter(int counterId, PerformanceRequestData requestData)
     {
         if (_limitedScanActive)
+        {
             return _labelToIdLimited.Contains(counterId);
+        }
         if (_enhancedScanActive)
+        {
             return _labelToIdEnhanced.Contains(counterId);
+        }
         if (requestData.Interval == 20)
+        {
             return !(REALTIME_FILTER_TO_ESSENTIAL && RealtimeEssentialFilterEnabled && _labelToIdLimited.Count > 0) || _labelToIdLimited.Contains(counterId);
+        }
         return !requestData.MetricsLevel.TryGetValue(counterId, out var level) || level <= requestData.Level;
     }
 
@@ -719,12 +766,16 @@ public partial class VMware
             .ToList();
         var vsanClusters = clusters.Where(cluster => cluster.HasVsan).ToList();
         if (vsanClusters.Count == 0)
+        {
             return;
+        }
 
         await CollectionHttpClient!.InitializeComponents(ComponentInitializationOptions.RefreshVsanVersion).ConfigureAwait(false);
         RecordVsanVersionOutcome(true, _serverConfig.VsanVersion);
         if (string.IsNullOrWhiteSpace(_serverConfig.VsanVersion))
+        {
             return;
+        }
 
         var vsanUrl = new UriBuilder(Uri.UriSchemeHttps, host, port, VsanEndpointPath).Uri.ToString();
         var vsanSession = new SessionConfig(SessionConfig.SessionId, vsanUrl, new Cookie(SessionConfig.SessionCookie.Name, SessionConfig.SessionCookie.Value)) { VsanVersion = _serverConfig.VsanVersion };
@@ -735,7 +786,9 @@ public partial class VMware
         var supported = await SendCollectionRequestAsync(client, vsanSession, returnXMLrequest(VMwareXMLRequests.requestVsanPerformanceManager, vsanSession, _serverConfig),
             "VsanPerformanceManager.xml", true, null, 0, cancellationToken).ConfigureAwait(false);
         if (supported.Document is not null)
+        {
             await SaveReplyAsync(directory, "VsanPerformanceManager.xml", supported.Soap!, cancellationToken).ConfigureAwait(false);
+        }
         var families = supported.Document?.Descendants().Where(element => element.Name.LocalName == "name").Select(element => element.Value.Trim())
             .Where(ValidVsanEntityPrefixes.Contains).Distinct(StringComparer.Ordinal).ToList() ?? [];
 
@@ -756,7 +809,9 @@ public partial class VMware
                     var reply = await SendCollectionRequestAsync(client, vsanSession, returnXMLrequest(template, vsanSession, _serverConfig, cluster: cluster.Id),
                         filename, true, null, 0, cancellationToken).ConfigureAwait(false);
                     if (reply.Document is not null)
+                    {
                         await SaveReplyAsync(directory, filename, reply.Soap!, cancellationToken).ConfigureAwait(false);
+                    }
                 }
 
                 using var gate = new SemaphoreSlim(MaxThreads, MaxThreads);
@@ -814,7 +869,9 @@ public partial class VMware
             // A known gap or an unmonitored PMem family answers the same for every window.
             if (VsanDiagnostics.SkipRemainingExpectedGapWindows(clusterId, family, remaining - 1)
                 || VsanDiagnostics.SkipRemainingPmemWindows(clusterId, family, remaining - 1))
+            {
                 break;
+            }
         }
         CompletePerformanceFaultBatch(batch);
     }
@@ -823,7 +880,9 @@ public partial class VMware
     private async Task<string?> GetVsanVersion(HttpClient? client, string sdkUrl, CancellationToken cancellationToken)
     {
         if (client is null)
+        {
             return null;
+        }
         try
         {
             using var request = new HttpRequestMessage(HttpMethod.Get, sdkUrl.TrimEnd('/') + "/vsanServiceVersions.xml");
@@ -847,7 +906,9 @@ public partial class VMware
     private async Task<bool> AuthenticateAsync(ComponentInitializationOptions options)
     {
         if (_reauthenticationContext is not { } context || CollectionHttpClient is null)
+        {
             return false;
+        }
         var body = string.Format(CultureInfo.InvariantCulture, VMwareXMLRequests.requestAuthenticate, Namespace,
             SecurityElement.Escape(_serverConfig.SessionManager), SecurityElement.Escape(context.Username),
             SecurityElement.Escape(SecureStringHelper.ConvertToString(context.Password)));
@@ -860,7 +921,9 @@ public partial class VMware
             ? values.FirstOrDefault(value => value.StartsWith("vmware_soap_session", StringComparison.OrdinalIgnoreCase))?.Split(';')[0]
             : null;
         if (!response.IsSuccessStatusCode || string.IsNullOrEmpty(key) || cookie?.IndexOf('=') is not > 0)
+        {
             return false;
+        }
         SessionConfig.Url = context.SessionConfig.Url;
         SessionConfig.SessionId = key;
         SessionConfig.SessionCookie = new Cookie(cookie[..cookie.IndexOf('=')], cookie[(cookie.IndexOf('=') + 1)..]);
@@ -872,7 +935,9 @@ public partial class VMware
     private async Task LogOffAsync(HttpClient client, CancellationToken cancellationToken)
     {
         if (Interlocked.Exchange(ref _authSession, null) is null)
+        {
             return;
+        }
         try
         {
             var body = string.Format(CultureInfo.InvariantCulture, VMwareXMLRequests.requestLogOff, Namespace, SecurityElement.Escape(_serverConfig.SessionManager));
@@ -892,7 +957,9 @@ public partial class VMware
     public void Dispose()
     {
         if (Interlocked.Exchange(ref _disposed, 1) != 0)
+        {
             return;
+        }
         _reauthenticationContext?.Dispose();
         _performanceTelemetry?.Dispose();
         _authGate.Dispose();
@@ -902,7 +969,9 @@ public partial class VMware
     public async ValueTask DisposeAsync()
     {
         if (CollectionHttpClient is { } collection && Volatile.Read(ref _disposed) == 0)
+        {
             await LogOffAsync(collection.Client, CancellationToken.None).ConfigureAwait(false);
+        }
         Dispose();
     }
 
@@ -917,7 +986,9 @@ public partial class VMware
             SessionConfig = sessionConfig;
             Password = new SecureString();
             foreach (var character in password)
+            {
                 Password.AppendChar(character);
+            }
             Password.MakeReadOnly();
         }
 

@@ -385,7 +385,9 @@ public sealed class VMwareAuthenticator : IAuthenticator
         private async Task LogoutSafe(CancellationToken cancellationToken)
         {
             if (Volatile.Read(ref _ownershipTransferred) != 0)
+            {
                 return;
+            }
             try
             {
                 var logoutBody = $@"<Envelope xmlns='{Soap11Ns}'>

@@ -54,7 +54,9 @@ internal static class VMwarePreSignIn
     internal static string FormatExceptionChain(Exception? exception, string host)
     {
         if (exception is null)
+        {
             return "none";
+        }
         var parts = new List<string>();
         for (var current = exception; current is not null && parts.Count < 8; current = current.InnerException)
         {
@@ -77,22 +79,36 @@ internal static class VMwarePreSignIn
     internal static VMwarePreSignInFailure Classify(Exception exception, bool preAccepted, VMwareEndpointProbe? probe = null)
     {
         if (IsCertificateRejection(exception))
+        {
             return VMwarePreSignInFailure.CertificateRejected;
+        }
         if (TlsHandshakeClassifier.Classify(exception) is not null)
+        {
             return VMwarePreSignInFailure.TlsNotCompleted;
+        }
         for (var current = exception; current is not null; current = current.InnerException)
         {
             if (current is TimeoutException or TimeoutRejectedException or TaskCanceledException)
+            {
                 return VMwarePreSignInFailure.NoReply;
+            }
             if (current is HttpRequestException { HttpRequestError: HttpRequestError.ProxyTunnelError })
+            {
                 return VMwarePreSignInFailure.ProxyBlocked;
+            }
         }
         if (preAccepted)
+        {
             return VMwarePreSignInFailure.ProxyBlocked;
+        }
         if (probe is { TcpConnected: true, TlsCompleted: false })
+        {
             return VMwarePreSignInFailure.TlsNotCompleted;
+        }
         if (probe is { TcpConnected: true, TlsCompleted: true })
+        {
             return VMwarePreSignInFailure.NoReply;
+        }
         return VMwarePreSignInFailure.Unreachable;
     }
 
@@ -180,7 +196,9 @@ internal static class VMwarePreSignIn
             tlsProtocol = tls.SslProtocol.ToString();
             tlsMs = clock.ElapsedMilliseconds;
             if (certificate is not null)
+            {
                 certificate = certificate with { NameMatches = (nameErrors & SslPolicyErrors.RemoteCertificateNameMismatch) == 0 };
+            }
         }
         catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
@@ -189,7 +207,9 @@ internal static class VMwarePreSignIn
 
         var http = new List<VMwareHttpProbe> { await ProbeApiAsync(endpoint, "direct", null, limit.Token).ConfigureAwait(false) };
         if (route.ViaProxy && route.Proxy is not null)
+        {
             http.Add(await ProbeApiAsync(endpoint, "proxy", new WebProxy(route.Proxy), limit.Token).ConfigureAwait(false));
+        }
 
         return new VMwareEndpointProbe(addressCount, addressFamily, dnsMs, dnsError, pingAnswered, pingMs, ports,
             tcpConnected, tlsCompleted, tlsProtocol, tlsMs, tlsError, certificate, http, total.ElapsedMilliseconds);

@@ -31,7 +31,9 @@ internal static partial class VmwareVsanSafeTelemetry
     internal static string Family(string? entityRefId)
     {
         if (string.IsNullOrWhiteSpace(entityRefId))
+        {
             return "n/a";
+        }
         var family = entityRefId.Trim().Split(':')[0];
         return Token().IsMatch(family) ? family : "Other";
     }
@@ -51,7 +53,9 @@ internal static partial class VmwareVsanSafeTelemetry
     internal static string Window(string? value)
     {
         if (string.IsNullOrWhiteSpace(value) || value == "Unknown")
+        {
             return "n/a";
+        }
         return DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var time)
             ? time.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)
             : "unparsed";
@@ -65,9 +69,13 @@ internal static partial class VmwareVsanSafeTelemetry
     {
         var property = fault.Descendants().FirstOrDefault(element => element.Name.LocalName == "invalidProperty")?.Value.Trim();
         if (string.IsNullOrEmpty(property))
+        {
             return "none";
+        }
         if (property.EndsWith(":*", StringComparison.Ordinal))
+        {
             return "entityRefId";
+        }
         return Token().IsMatch(property) ? property : "other";
     }
 }

@@ -236,8 +236,14 @@ public sealed class FileScanResult
     public void AddReparsePoint(bool resolutionSucceeded, bool wouldTriggerRecall)
     {
         Interlocked.Increment(ref _reparsePoints);
-        if (resolutionSucceeded) Interlocked.Increment(ref _reparseResolved);
-        if (wouldTriggerRecall) Interlocked.Increment(ref _reparseRecallRisk);
+        if (resolutionSucceeded)
+        {
+            Interlocked.Increment(ref _reparseResolved);
+        }
+        if (wouldTriggerRecall)
+        {
+            Interlocked.Increment(ref _reparseRecallRisk);
+        }
     }
 
     public void AddLinkDirectoryRow() => Interlocked.Increment(ref _linkDirectoryRows);

@@ -54,7 +54,9 @@ internal static class NetworkShareInterop
         var share = ShareRoot(uncPath);
         int resume = 0;
         if (NetUseEnum(null, 0, out var buffer, MAX_PREFERRED_LENGTH, out var read, out _, ref resume) != 0)
+        {
             return false;
+        }
         try
         {
             var size = Marshal.SizeOf<USE_INFO_0>();
@@ -62,7 +64,9 @@ internal static class NetworkShareInterop
             {
                 var use = Marshal.PtrToStructure<USE_INFO_0>(buffer + i * size);
                 if (string.Equals(use.ui0_remote?.TrimEnd('\\'), share, StringComparison.OrdinalIgnoreCase))
+                {
                     return true;
+                }
             }
             return false;
         }

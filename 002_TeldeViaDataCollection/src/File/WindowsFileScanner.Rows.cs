@@ -32,11 +32,15 @@ public partial class WindowsFileScanner
         {
             // ERROR_INSUFFICIENT_BUFFER: the lengths now hold the sizes needed.
             if (Marshal.GetLastWin32Error() != 122)
+            {
                 throw new Win32Exception(Marshal.GetLastWin32Error());
+            }
             name = new StringBuilder((int)nameLength);
             domain = new StringBuilder((int)domainLength);
             if (!LookupAccountSid(systemName, binary, name, ref nameLength, domain, ref domainLength, out _))
+            {
                 throw new Win32Exception(Marshal.GetLastWin32Error());
+            }
         }
 
         return domain.Length > 0 ? $"{domain}\\{name}" : name.ToString();

@@ -45,20 +45,28 @@ public sealed class DellPowerMax
         try
         {
             if (environment.UnavailableTools.Contains("symcfg"))
+            {
                 throw new PowerMaxScanException("Error: symcfg was not found in the selected SYMCLI bin folder.");
+            }
             if (!File.Exists(symapiDbPath))
+            {
                 throw new PowerMaxScanException("Error: the SYMAPI database file was not found.");
+            }
 
             Directory.CreateDirectory(dataCollectionPath);
             var run = new CommandRunner(symcliBinDir, symapiDbPath, redactions, row.CancellationTokenSource.Token);
             var (list, listOutcome) = await run.Async(ListArraysCommand, "text", Path.Join(dataCollectionPath, "symcfg_list.txt")).ConfigureAwait(false);
             PowerMaxCommandOutcomes.Write(dataCollectionPath, null, [listOutcome]);
             if (list.State != PowerMaxCommandState.Succeeded)
+            {
                 throw new PowerMaxScanException($"Error: symcfg could not read the SYMAPI database: {listOutcome.Stderr ?? "no reason given"}");
+            }
 
             var ids = list.Output.Split('\n').Select(line => SymmetrixIdLine.Match(line)).Where(m => m.Success).Select(m => m.Groups[1].Value).Distinct().ToList();
             if (ids.Count == 0)
+            {
                 throw new PowerMaxScanException("Error: the SYMAPI database file holds no arrays.");
+            }
 
             foreach (var (sid, index) in ids.Select((sid, index) => (sid, index)))
             {
@@ -179,7 +187,9 @@ public sealed class DellPowerMax
                 WorkingDirectory = binDir,
             };
             foreach (string argument in command.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1))
+            {
                 start.ArgumentList.Add(argument);
+            }
             if (format == "xml")
             {
                 start.ArgumentList.Add("-output");
@@ -206,7 +216,9 @@ public sealed class DellPowerMax
             bool succeeded = process.ExitCode == 0;
             bool notApplicable = !succeeded && NotApplicableText.IsMatch(error);
             if (succeeded)
+            {
                 await File.WriteAllTextAsync(outputPath, output, ct).ConfigureAwait(false);
+            }
 
             var state = succeeded ? PowerMaxCommandState.Succeeded : notApplicable ? PowerMaxCommandState.NotApplicable : PowerMaxCommandState.Failed;
             var outcome = PowerMaxCommandOutcomes.Create(command, format, succeeded ? outputPath : null, error, succeeded ? null : notApplicable ? "not_applicable" : "exit_code",

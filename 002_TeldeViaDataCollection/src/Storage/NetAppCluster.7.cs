@@ -543,9 +543,13 @@ public partial class NetAppCluster : IDisposable
                                                           HttpRequestMessage request, string? logLabel)
     {
         if (disablePerRequestTimeout)
+        {
             request.Options.Set(NetAppHttpExtensions.RequestOptions.DisablePerRequestTimeout, true);
+        }
         else if (perRequestTimeout is { } timeout)
+        {
             request.Options.Set(NetAppHttpExtensions.RequestOptions.PerRequestTimeout, timeout);
+        }
 
         var ct = RequestCancellation;
         using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
@@ -556,10 +560,14 @@ public partial class NetAppCluster : IDisposable
         if (!response.IsSuccessStatusCode)
         {
             if (status is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+            {
                 ThrowIfSignInRefused(status, apiUrl, isCanaryCall);
+            }
             if (status == HttpStatusCode.TooManyRequests)
+            {
                 throw new ThrottleException(response.Headers.RetryAfter?.Delta
                     ?? (response.Headers.RetryAfter?.Date - DateTimeOffset.UtcNow));
+            }
 
             var body = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
             var ontapError = TryParseOntapError(body);
@@ -580,7 +588,9 @@ public partial class NetAppCluster : IDisposable
         {
             var text = await ReadMaintenanceResponseAsync(response.Content, ct).ConfigureAwait(false);
             if (persist)
+            {
                 await WriteCollectionTextAsync(filePath!, text).ConfigureAwait(false);
+            }
             return text;
         }
 

@@ -37,35 +37,51 @@ internal static class XlsxNumberFormats
             };
         }
         if (string.IsNullOrEmpty(code))
+        {
             return XlsxNumberFormatKind.Number;
+        }
         var tokens = new StringBuilder();
         for (var i = 0; i < code.Length; i++)
         {
             var ch = code[i];
             if (ch == ';')
+            {
                 break;
+            }
             if (ch is '\\' or '_' or '*')
+            {
                 i++;
+            }
             else if (ch == '"')
+            {
                 i = code.IndexOf('"', i + 1) is var close and >= 0 ? close : code.Length;
+            }
             else if (ch == '[')
             {
                 var close = code.IndexOf(']', i + 1);
                 var inner = close < 0 ? string.Empty : code[(i + 1)..close].ToLowerInvariant();
                 if (inner.Length > 0 && inner.All(c => c == inner[0]) && inner[0] is 'h' or 'm' or 's')
+                {
                     return XlsxNumberFormatKind.Elapsed;
+                }
                 i = close < 0 ? code.Length : close;
             }
             else
+            {
                 tokens.Append(char.ToLowerInvariant(ch));
+            }
         }
         var text = tokens.ToString().Replace("am/pm", string.Empty).Replace("a/p", string.Empty);
         var date = text.IndexOfAny(['y', 'd']) >= 0;
         var time = text.IndexOfAny(['h', 's']) >= 0;
         if (date)
+        {
             return time ? XlsxNumberFormatKind.DateTime : XlsxNumberFormatKind.Date;
+        }
         if (time)
+        {
             return XlsxNumberFormatKind.Time;
+        }
         return text.Contains('m') ? XlsxNumberFormatKind.Date : XlsxNumberFormatKind.Number;
     }
 }

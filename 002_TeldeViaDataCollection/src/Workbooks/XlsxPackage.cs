@@ -37,17 +37,27 @@ internal sealed class XlsxPackage : IDisposable
         foreach (var entry in archive.Entries)
         {
             if (entry.FullName.EndsWith('/'))
+            {
                 continue;
+            }
             if (_entries.Count >= limits.MaxParts)
+            {
                 throw XlsxReadException.Limit("parts", "The workbook has more parts than the allowed maximum.");
+            }
             if (entry.Length > limits.MaxPartBytes)
+            {
                 throw XlsxReadException.Limit("part-bytes", "A workbook part is larger than the allowed size.");
+            }
             // A part that inflates far beyond its compressed size is refused once it is big enough to matter.
             if (entry.Length > limits.CompressionRatioFloorBytes && entry.Length > (long)limits.MaxCompressionRatio * Math.Max(1, entry.CompressedLength))
+            {
                 throw XlsxReadException.Limit("compression-ratio", "A workbook part is compressed more than the allowed ratio.");
+            }
             declared += entry.Length;
             if (declared > limits.MaxTotalPartBytes)
+            {
                 throw XlsxReadException.Limit("total-part-bytes", "The workbook's parts are larger together than the allowed size.");
+            }
             _entries.TryAdd(entry.FullName.TrimStart('/'), entry);
         }
     }
@@ -64,7 +74,9 @@ internal sealed class XlsxPackage : IDisposable
         ArgumentNullException.ThrowIfNull(stream);
         ArgumentNullException.ThrowIfNull(limits);
         if (stream.CanSeek && stream.Length > limits.MaxArchiveBytes)
+        {
             throw XlsxReadException.Limit("archive-bytes", "The workbook file is larger than the allowed size.");
+        }
         ZipArchive archive;
         try
         {
@@ -101,7 +113,9 @@ internal sealed class XlsxPackage : IDisposable
     public XmlReader OpenXml(string part)
     {
         if (!_entries.TryGetValue(part, out var entry))
+        {
             throw new XlsxReadException("package:missing-part", "A workbook part is missing from the package; the file may be damaged.");
+        }
         var settings = new XmlReaderSettings
         {
             NameTable = NameTable,
@@ -126,16 +140,22 @@ internal sealed class XlsxPackage : IDisposable
         var relsPart = DirectoryOf(part) + "_rels/" + part[(part.LastIndexOf('/') + 1)..] + ".rels";
         var result = new List<XlsxRelationship>();
         if (!Contains(relsPart))
+        {
             return result;
+        }
         using var reader = OpenXml(relsPart);
         try
         {
             while (Read(reader, relsPart))
             {
                 if (reader.NodeType != XmlNodeType.Element || reader.LocalName != "Relationship" || reader.NamespaceURI != RelationshipsNamespace)
+                {
                     continue;
+                }
                 if (result.Count >= Limits.MaxMetadataItems)
+                {
                     throw XlsxReadException.Limit("metadata-items", "A part declares more relationships than the allowed maximum.");
+                }
                 var target = reader.GetAttribute("Target") ?? string.Empty;
                 var external = string.Equals(reader.GetAttribute("TargetMode"), "External", StringComparison.OrdinalIgnoreCase);
                 result.Add(new XlsxRelationship(reader.GetAttribute("Id") ?? string.Empty, reader.GetAttribute("Type") ?? string.Empty,
@@ -156,19 +176,27 @@ internal sealed class XlsxPackage : IDisposable
         var overrides = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var defaults = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         if (!Contains(part))
+        {
             return (overrides, defaults);
+        }
         using var reader = OpenXml(part);
         try
         {
             while (Read(reader, part))
             {
                 if (reader.NodeType != XmlNodeType.Element || reader.NamespaceURI != ContentTypesNamespace)
+                {
                     continue;
+                }
                 var type = reader.GetAttribute("ContentType") ?? string.Empty;
                 if (reader.LocalName == "Override" && reader.GetAttribute("PartName") is { } name)
+                {
                     overrides[Uri.UnescapeDataString(name).TrimStart('/')] = type;
+                }
                 else if (reader.LocalName == "Default" && reader.GetAttribute("Extension") is { } extension)
+                {
                     defaults[extension] = type;
+                }
             }
         }
         catch (XmlException exception)
@@ -189,11 +217,15 @@ internal sealed class XlsxPackage : IDisposable
         foreach (var segment in path.Split('/'))
         {
             if (segment is "" or ".")
+            {
                 continue;
+            }
             if (segment == "..")
             {
                 if (segments.Count > 0)
+                {
                     segments.RemoveAt(segments.Count - 1);
+                }
                 continue;
             }
             segments.Add(segment);
@@ -215,16 +247,22 @@ internal sealed class XlsxPackage : IDisposable
             _read += read;
             owner._totalBytesRead += read;
             if (_read > owner.Limits.MaxPartBytes)
+            {
                 throw XlsxReadException.Limit("part-bytes", "A workbook part is larger than the allowed size.");
+            }
             if (owner._totalBytesRead > owner.Limits.MaxTotalPartBytes)
+            {
                 throw XlsxReadException.Limit("total-part-bytes", "The workbook's parts are larger together than the allowed size.");
+            }
             return read;
         }
 
         protected override void Dispose(bool disposing)
         {
             if (disposing)
+            {
                 inner.Dispose();
+            }
             base.Dispose(disposing);
         }
 

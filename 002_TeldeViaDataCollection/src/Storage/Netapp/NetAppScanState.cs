@@ -87,13 +87,17 @@ internal sealed class NetAppScanState
                     continue;
                 }
                 if (!string.Equals(known.Source, node.Source, StringComparison.OrdinalIgnoreCase))
+                {
                     known.Source = "Both";
+                }
                 known.Uuid ??= node.Uuid;
                 known.SerialNumber ??= node.SerialNumber;
                 known.Version ??= node.Version;
             }
             if (_nodes.Count > 0)
+            {
                 OntapIdentified = ClusterIdentityConfirmed = true;
+            }
         }
     }
 
@@ -118,7 +122,9 @@ internal sealed class NetAppScanState
     {
         var lines = Warnings.Where(w => w.DisplayToUser).Select(w => w.Message).Distinct().ToList();
         if (!string.IsNullOrWhiteSpace(message))
+        {
             lines.Insert(0, message);
+        }
         return lines.Count == 0 ? null : string.Join(Environment.NewLine, lines);
     }
 }

@@ -56,10 +56,16 @@ internal sealed class NetAppVolumeCoverage
     {
         lock (_gate) Calls++;
         if (success)
+        {
             return;
+        }
         if (benign && IsExpectedUnavailableCategory(category))
+        {
             RecordUnavailable(category!);
+        }
         else
+        {
             RecordFailure(statusCode is int status ? $"http_{status}" : category ?? "no_response");
+        }
     }
 }

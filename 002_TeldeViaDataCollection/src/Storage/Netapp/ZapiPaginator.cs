@@ -46,7 +46,9 @@ internal static class ZapiPaginator
             ct.ThrowIfCancellationRequested();
             request.Elements().Where(e => e.Name.LocalName == "tag").Remove();
             if (nextTag is not null)
+            {
                 request.Add(new XElement("tag", nextTag));
+            }
 
             string pageFile = pages == 0
                 ? originalFilePath
@@ -70,9 +72,13 @@ internal static class ZapiPaginator
 
             pages++;
             if (onPageSuccess is not null)
+            {
                 await onPageSuccess(root!).ConfigureAwait(false);
+            }
             if (pages == warnAtPage)
+            {
                 logger.LogWarning("ZAPI {Operation} has reached {Pages} pages", operationName, pages);
+            }
 
             nextTag = results.Elements().FirstOrDefault(e => e.Name.LocalName == "next-tag")?.Value;
             if (!string.IsNullOrEmpty(nextTag) && !seenTags.Add(nextTag))

@@ -260,7 +260,13 @@ internal sealed class UnisphereClient
                         || !(IsTransient(message.StatusCode) || (message.StatusCode == HttpStatusCode.Unauthorized && _apiVersion != null)))
                     {
                         var saved = SavedBody(message.IsSuccessStatusCode, text, out var redacted);
-                        if (redacted) lock (_redactedAnswers) _redactedAnswers.Add(method.Method + " " + path);
+                        if (redacted)
+                        {
+                            lock (_redactedAnswers)
+                            {
+                                _redactedAnswers.Add(method.Method + " " + path);
+                            }
+                        }
                         return new UnisphereResponse(method.Method, path, message.StatusCode, saved, redacted);
                     }
                     _requestLog?.AppendRetry(message.StatusCode, attempt);

@@ -42,9 +42,13 @@ internal sealed class FsaHttpClient : HttpClient
                 VersionPolicy = request.VersionPolicy
             };
             foreach (var header in request.Headers)
+            {
                 copy.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            }
             foreach (var option in request.Options)
+            {
                 ((IDictionary<string, object?>)copy.Options)[option.Key] = option.Value;
+            }
             return inner.SendAsync(copy, cancellationToken);
         }
     }

@@ -39,7 +39,9 @@ internal sealed class PowerScaleAccessGaps
     {
         string reason = timedOut ? "timed out" : httpStatus is { } status ? $"HTTP {status}" : "no answer";
         if (expandedChain)
+        {
             reason += " (expanded chain)";
+        }
         _gaps[endpoint] = reason;
         _logger?.LogInformation("PowerScale: Unreadable endpoint {Endpoint} (template {Template}): {Reason}", endpoint, TemplateOf(endpoint), reason);
     }
@@ -50,9 +52,13 @@ internal sealed class PowerScaleAccessGaps
         for (Exception? ex = exception; ex != null; ex = ex.InnerException)
         {
             if (ex is TimeoutRejectedException or TimeoutException)
+            {
                 return true;
+            }
             if (ex is OperationCanceledException && !cancellationToken.IsCancellationRequested)
+            {
                 return true;
+            }
         }
         return false;
     }

@@ -83,7 +83,9 @@ public partial class PowerScaleCluster
             // once per page and builds a fresh request each time.
             string url = BaseUrl(hostname, port) + $"/platform/{apiVersion}{baseEndpoint}";
             if (resumeToken is not null)
+            {
                 url = url.Split('?', 2)[0] + "?resume=" + Uri.EscapeDataString(resumeToken);
+            }
             HttpRequestMessage req = CreateRequest(HttpMethod.Get, url, session, hostname);
             return req;
         }

@@ -101,7 +101,9 @@ public partial class PowerScaleCluster
             foreach (string value in response?.versions ?? [])
             {
                 if (int.TryParse(value, out int version) && version > 0)
+                {
                     versions.Add(version);
+                }
             }
         }
         catch (JsonException)
@@ -126,7 +128,9 @@ public partial class PowerScaleCluster
         int effective = decision.CollectionVersion;
         var report = new ApiCompatibilityReport(effective, decision.OfferedVersions, decision);
         if (!persistReport)
+        {
             return report;
+        }
 
         var versionProbes = new List<ApiVersionAccessProbe>();
         foreach (int version in decision.OfferedVersions)
@@ -166,7 +170,9 @@ public partial class PowerScaleCluster
         if (_discoveryCache.TryGetValue(key, out var cached))
         {
             if (_lastDiscoveryMetrics != null)
+            {
                 _lastDiscoveryMetrics.UsedCache = true;
+            }
             return cached;
         }
 
@@ -187,7 +193,9 @@ public partial class PowerScaleCluster
         {
             var step = await attempt().ConfigureAwait(false);
             if (step.Session != null)
+            {
                 return (step, null);
+            }
             _logger.LogInformation("PowerScale: Sign-in method {Method} answered HTTP {Status} without a session. Host={Host}",
                 method, step.Status, TeldeVia.Core.Networking.HostLogText.Describe(host));
             return (step, StopsSignIn(method, step.Status));

@@ -14,11 +14,15 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
                 client.Hostname, client.Username, client.Password, client.LocalDirectory,
                 PowerScaleFSASSHService.FSA_DIRECTORY_PATH, null, client.CancellationToken).ConfigureAwait(false);
             if (!result.IsSuccessful)
+            {
                 throw new InvalidOperationException(result.ErrorMessage ?? "FSA SSH collection failed");
+            }
 
             _logger.LogInformation("PowerScale: Collected {Files}/{Total} FSA files over SSH", result.FilesCollected, result.TotalFiles);
             foreach (var warning in result.UserWarnings)
+            {
                 client.Warnings.Add(warning);
+            }
         }
     }
 }

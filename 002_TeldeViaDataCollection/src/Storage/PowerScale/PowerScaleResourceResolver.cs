@@ -36,7 +36,9 @@ internal sealed partial class PowerScaleResourceResolver
     internal async Task<IEnumerable<string>> ExpandPlaceholdersAsync(string template)
     {
         if (!template.Contains(NodePlaceholder, StringComparison.Ordinal))
+        {
             return [template];
+        }
 
         _nodeNumbers ??= await ReadNodeNumbersAsync(template).ConfigureAwait(false);
         return _nodeNumbers.Select(lnn => template.Replace(NodePlaceholder, lnn.ToString(), StringComparison.Ordinal)).ToList();
@@ -58,7 +60,9 @@ internal sealed partial class PowerScaleResourceResolver
         var target = _cluster.CurrentTarget;
         var version = VersionPrefix().Match(template);
         if (target is null || !version.Success)
+        {
             return [];
+        }
 
         try
         {
@@ -66,7 +70,9 @@ internal sealed partial class PowerScaleResourceResolver
             using var request = _cluster.CreateRequest(HttpMethod.Get, url, target.Session, target.Host);
             using var response = await _client.SendAsync(request).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
+            {
                 return [];
+            }
             using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
             return document.RootElement.TryGetProperty("nodes", out var nodes) && nodes.ValueKind == JsonValueKind.Array
                 ? nodes.EnumerateArray()

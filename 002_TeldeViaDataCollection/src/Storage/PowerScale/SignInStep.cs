@@ -21,7 +21,9 @@ internal sealed record SignInStep(PowerScaleCluster.SessionInfo? Session, int? S
     internal static bool IsJsonObject(string? body)
     {
         if (string.IsNullOrWhiteSpace(body) || !body.TrimStart().StartsWith('{'))
+        {
             return false;
+        }
         try
         {
             using var document = JsonDocument.Parse(body);
