@@ -102,7 +102,9 @@ public partial class DataUploadViewModel : ObservableObject, INavigationAware, I
     private async Task LoadFoldersAsync()
     {
         if (CommandState.IsBatchRunning)
+        {
             return;
+        }
 
         try
         {
@@ -110,7 +112,9 @@ public partial class DataUploadViewModel : ObservableObject, INavigationAware, I
             await _dispatcher.RunAsync(() =>
             {
                 foreach (var old in ReviewedFolders)
+                {
                     old.Dispose();
+                }
                 ReviewedFolders.Clear();
 
                 foreach (var folder in folders)
@@ -136,7 +140,9 @@ public partial class DataUploadViewModel : ObservableObject, INavigationAware, I
     private async Task RunBatchAsync(bool isLocal)
     {
         if (!CommandState.TryBeginBatch())
+        {
             return;
+        }
 
         // Watching is paused so the packaging of a folder doesn't trigger rescans meanwhile.
         _folderWatcherService.PauseWatching();
@@ -152,7 +158,9 @@ public partial class DataUploadViewModel : ObservableObject, INavigationAware, I
             {
                 // Once the service has refused the licence, the rest of the batch is not sent.
                 if (gate.TrySkip())
+                {
                     continue;
+                }
 
                 var folder = folders[i];
                 var index = i;
@@ -177,9 +185,13 @@ public partial class DataUploadViewModel : ObservableObject, INavigationAware, I
                 }
 
                 if (result.FailureKind == UploadFailureKind.LicenseRejected)
+                {
                     gate.Reject(result.Message);
+                }
                 else if (result.FailureKind == UploadFailureKind.TransferOutcomeUnknown)
+                {
                     UnconfirmedUploadMarker.Write(folder.FolderPath, result.BlobName ?? string.Empty, DateTimeOffset.UtcNow);
+                }
 
                 failures.Add($"{folder.FolderDisplayName}: {result.Message}");
             }
@@ -228,7 +240,9 @@ public partial class DataUploadViewModel : ObservableObject, INavigationAware, I
         var lines = new List<string> { $"{delivered} {(delivered == 1 ? "scan was" : "scans were")} {(isLocal ? "saved" : "uploaded")}." };
         lines.AddRange(failures);
         if (skippedSummary is not null)
+        {
             lines.Add(skippedSummary);
+        }
 
         var icon = failures.Count == 0 ? MessageBoxIcon.Information : MessageBoxIcon.Warning;
         _messenger.Send(new ShowDialogMessage(isLocal ? "Save Locally" : "Data Upload", string.Join("\n\n", lines), icon), DialogToken);
@@ -240,7 +254,9 @@ public partial class DataUploadViewModel : ObservableObject, INavigationAware, I
             UploadCommand.NotifyCanExecuteChanged();
             SaveLocallyCommand.NotifyCanExecuteChanged();
             foreach (var folder in ReviewedFolders)
+            {
                 folder.NotifyBatchStateChanged();
+            }
         });
 
     private void OnFolderChanged(object? sender, EventArgs e) => _ = LoadFoldersAsync();
@@ -250,7 +266,9 @@ public partial class DataUploadViewModel : ObservableObject, INavigationAware, I
         CommandState.Changed -= OnCommandStateChanged;
         _folderWatcherService.FolderChanged -= OnFolderChanged;
         foreach (var folder in ReviewedFolders)
+        {
             folder.Dispose();
+        }
         CardActionsControlViewModel.Dispose();
         OngoingScansControlViewModel.Dispose();
     }

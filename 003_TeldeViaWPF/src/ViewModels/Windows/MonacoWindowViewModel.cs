@@ -58,7 +58,9 @@ public partial class MonacoWindowViewModel : ObservableObject
     private async void OnNavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
     {
         if (!e.IsSuccess || _webView is null)
+        {
             return;
+        }
 
         _pageLoaded = true;
         await _webView.ExecuteScriptAsync(
@@ -69,6 +71,8 @@ public partial class MonacoWindowViewModel : ObservableObject
     private async Task ApplyThemeAsync(bool dark)
     {
         if (_pageLoaded && _webView is not null)
+        {
             await _webView.ExecuteScriptAsync($"setTheme({(dark ? "true" : "false")})");
+        }
     }
 }
