@@ -48,7 +48,9 @@ public sealed class LicenseServer : IStandIn
         }
 
         if (body?["meta"]?["key"]?.GetValueKind() != JsonValueKind.String)
+        {
             return Errors(StatusCodes.Status400BadRequest, "Bad request", "meta.key must be a string", "PARAMETER_MISSING");
+        }
 
         // No key exists here, so every key is unknown.
         var answer = new JsonObject

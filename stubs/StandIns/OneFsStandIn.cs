@@ -118,7 +118,9 @@ public sealed class OneFsStandIn : IStandIn
         app.MapPost("/session/1/login-jwt", async (HttpContext c) =>
         {
             if (!await ValidLoginAsync(c))
+            {
                 return Error(401, "AEC_UNAUTHORIZED", "Unable to authenticate user");
+            }
             string token = Convert.ToBase64String(Guid.NewGuid().ToByteArray());
             _tokens[token] = 0;
             return Json(201, new JsonObject { ["token"] = token });
@@ -126,7 +128,9 @@ public sealed class OneFsStandIn : IStandIn
         app.MapPost("/session/1/session", async (HttpContext c) =>
         {
             if (!await ValidLoginAsync(c))
+            {
                 return Error(401, "AEC_UNAUTHORIZED", "Unable to authenticate user");
+            }
             string id = Guid.NewGuid().ToString("N"), csrf = Guid.NewGuid().ToString("N");
             _sessions[id] = csrf;
             c.Response.Headers.Append("Set-Cookie", $"isisessid={id}; path=/; HttpOnly; Secure");
@@ -147,27 +151,41 @@ public sealed class OneFsStandIn : IStandIn
     private IResult Platform(HttpContext c, string path)
     {
         if (!Authorized(c))
+        {
             return Error(401, "AEC_UNAUTHORIZED", "Authorization required");
+        }
 
         string[] segments = path.Trim('/').Split('/', StringSplitOptions.RemoveEmptyEntries);
         if (segments is ["latest"])
+        {
             return Json(200, new JsonObject { ["latest"] = LatestApi.ToString() });
+        }
         if (segments is ["versions"])
+        {
             return Json(200, new JsonObject { ["versions"] = Array(Enumerable.Range(1, LatestApi).Select(v => JsonValue.Create(v.ToString()))) });
+        }
         if (segments.Length == 0 || !int.TryParse(segments[0], out int version) || version < 1 || version > LatestApi)
+        {
             return Error(404, "AEC_NOT_FOUND", "Path not found: /platform/" + path);
+        }
 
         string rest = string.Join('/', segments.Skip(1));
         var query = c.Request.Query;
         if (query.ContainsKey("describe"))
+        {
             return Describe(version, rest, query.ContainsKey("list"));
+        }
 
         foreach (var resource in _resources)
         {
             if (Match(resource.Template, rest) is not { } arguments)
+            {
                 continue;
+            }
             if (resource.RequiredArgument is { } required && string.IsNullOrEmpty(query[required]))
+            {
                 return Error(400, "AEC_BAD_REQUEST", $"Field: {required} required");
+            }
             try
             {
                 var body = resource.Get(c, arguments);
@@ -198,7 +216,9 @@ public sealed class OneFsStandIn : IStandIn
 
         var resource = _resources.FirstOrDefault(r => r.Template == rest) ?? _resources.FirstOrDefault(r => Match(r.Template, rest) is not null);
         if (resource is null)
+        {
             return Error(404, "AEC_NOT_FOUND", "Path not found: " + rest);
+        }
         var description = new JsonObject
         {
             ["description"] = $"Read {resource.Template} of the cluster.",
@@ -232,7 +252,9 @@ public sealed class OneFsStandIn : IStandIn
             try { parts = Encoding.UTF8.GetString(Convert.FromBase64String(resume)).Split('|'); }
             catch (FormatException) { throw new ArgumentException("Invalid resume token"); }
             if (parts.Length != 3 || parts[0] != listKey || parts[1] != Zone(c) || !int.TryParse(parts[2], out offset) || offset < 0 || offset >= items.Count)
+            {
                 throw new ArgumentException("Invalid resume token");
+            }
         }
         var page = new JsonObject { [listKey] = Array(items.Skip(offset).Take(PageSize)), ["total"] = items.Count };
         page["resume"] = offset + PageSize < items.Count
@@ -275,7 +297,9 @@ public sealed class OneFsStandIn : IStandIn
         long begin = Epoch(c.Request.Query["begin"].FirstOrDefault(), end - 3600);
         int interval = int.TryParse(c.Request.Query["interval"].FirstOrDefault(), out int i) && i > 0 ? i : 300;
         if (begin > end)
+        {
             throw new ArgumentException("begin is after end");
+        }
         return new JsonObject
         {
             ["stats"] = Array(keys.SelectMany(k => Devices(k, c)).Select(s => new JsonObject
@@ -302,10 +326,14 @@ public sealed class OneFsStandIn : IStandIn
     private static IEnumerable<(StatKey Key, int Devid)> Devices(StatKey key, HttpContext c)
     {
         if (key.Scope != "node")
+        {
             return [(key, 0)];
+        }
         string devid = c.Request.Query["devid"].FirstOrDefault() ?? "all";
         if (devid == "all")
+        {
             return Nodes.Select(n => (key, n));
+        }
         return int.TryParse(devid, out int d) && Nodes.Contains(d) ? [(key, d)] : [];
     }
 
@@ -373,14 +401,20 @@ public sealed class OneFsStandIn : IStandIn
     {
         string[] t = template.Split('/'), p = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
         if (t.Length != p.Length)
+        {
             return null;
+        }
         var values = new List<string>();
         for (int i = 0; i < t.Length; i++)
         {
             if (t[i].StartsWith('<'))
+            {
                 values.Add(p[i]);
+            }
             else if (t[i] != p[i])
+            {
                 return null;
+            }
         }
         return values.ToArray();
     }
@@ -404,7 +438,9 @@ public sealed class OneFsStandIn : IStandIn
         if (auth is not null && AuthenticationHeaderValue.TryParse(auth, out var header))
         {
             if (header.Scheme == "Bearer")
+            {
                 return header.Parameter is { } token && _tokens.ContainsKey(token);
+            }
             if (header.Scheme == "Basic" && header.Parameter is { } basic)
             {
                 try { return Encoding.UTF8.GetString(Convert.FromBase64String(basic)) == $"{Username}:{Password}"; }

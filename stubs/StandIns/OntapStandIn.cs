@@ -84,12 +84,18 @@ public sealed class OntapStandIn : IStandIn
     public void Map(WebApplication app) => app.MapMethods("/{**path}", ["GET", "POST"], (HttpContext context, string? path) =>
     {
         if (!SignedIn(context.Request))
+        {
             return Error(401, "User is not authorized.", "6");
+        }
         path = (path ?? string.Empty).Trim('/');
         if (path.StartsWith("servlets/", StringComparison.OrdinalIgnoreCase))
+        {
             return Results.NotFound();
+        }
         if (!path.StartsWith("api/", StringComparison.OrdinalIgnoreCase) || context.Request.Method != "GET")
+        {
             return Error(404, "API not found", "3");
+        }
         return Answer(path[4..], context.Request.Query);
     });
 
@@ -97,7 +103,9 @@ public sealed class OntapStandIn : IStandIn
     {
         var header = request.Headers.Authorization.ToString();
         if (!header.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
+        {
             return false;
+        }
         try
         {
             return Encoding.UTF8.GetString(Convert.FromBase64String(header[6..].Trim())) == $"{Username}:{Password}";
@@ -123,14 +131,20 @@ public sealed class OntapStandIn : IStandIn
             };
         }
         if (path.Length == key.Length)
+        {
             return List(path, _collections[key].OfType<JsonObject>().Where(r => Matches(r, query)).ToList(), query);
+        }
 
         var rest = path[(key.Length + 1)..].Split('/', 2);
         var record = _collections[key].OfType<JsonObject>().FirstOrDefault(r => string.Equals(Id(r), Uri.UnescapeDataString(rest[0]), StringComparison.OrdinalIgnoreCase));
         if (record is null)
+        {
             return Error(404, "entry doesn't exist", "4");
+        }
         if (rest.Length == 1)
+        {
             return Json(Select(record, query));
+        }
 
         return rest[1].ToLowerInvariant() switch
         {
@@ -160,14 +174,18 @@ public sealed class OntapStandIn : IStandIn
     private static JsonNode? At(JsonNode? node, string dotted)
     {
         foreach (var part in dotted.Split('.'))
+        {
             node = node is JsonObject obj ? obj[part] : null;
+        }
         return node;
     }
 
     private IResult List(string path, List<JsonObject> records, IQueryCollection query)
     {
         if (string.Equals(query["return_records"], "false", StringComparison.OrdinalIgnoreCase))
+        {
             return Json(new JsonObject { ["num_records"] = records.Count });
+        }
 
         int start = int.TryParse(query["start"], out var s) ? Math.Max(0, s) : 0;
         int size = int.TryParse(query["max_records"], out var max) ? Math.Max(1, Math.Min(max, PageLimit)) : int.MaxValue;
@@ -177,7 +195,9 @@ public sealed class OntapStandIn : IStandIn
 
         var links = new JsonObject { ["self"] = new JsonObject { ["href"] = Href(start) } };
         if (start + page.Count < records.Count)
+        {
             links["next"] = new JsonObject { ["href"] = Href(start + page.Count) };
+        }
         return Json(new JsonObject
         {
             ["records"] = new JsonArray(page.Select(r => (JsonNode)Select(r, query)).ToArray()),
@@ -192,16 +212,22 @@ public sealed class OntapStandIn : IStandIn
     {
         var fields = query["fields"].ToString().Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         if (fields.Length == 0 || fields.Any(f => f is "*" or "**"))
+        {
             return (JsonObject)record.DeepClone();
+        }
         var result = new JsonObject();
         foreach (var field in fields.Concat(["uuid", "name"]).Distinct())
         {
             if (At(record, field) is not { } value)
+            {
                 continue;
+            }
             var parts = field.Split('.');
             var target = result;
             foreach (var part in parts[..^1])
+            {
                 target = target[part] as JsonObject ?? (JsonObject)(target[part] = new JsonObject());
+            }
             target[parts[^1]] = value.DeepClone();
         }
         return result;

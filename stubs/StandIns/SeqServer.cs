@@ -21,7 +21,9 @@ public sealed class SeqServer : IStandIn
         {
             string events = await new StreamReader(request.Body).ReadToEndAsync();
             if (events.Length > 0 && !events.EndsWith('\n'))
+            {
                 events += "\n";
+            }
             lock (_gate)
                 File.AppendAllText(EventsPath, events);
             return Results.Text("{\"MinimumLevelAccepted\":null}", "application/json", statusCode: StatusCodes.Status201Created);

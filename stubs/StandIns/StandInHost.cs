@@ -15,7 +15,9 @@ public static class StandInHost
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port, listen =>
         {
             if (standIn.UseHttps)
+            {
                 listen.UseHttps(CreateCertificate());
+            }
         }));
 
         var app = builder.Build();

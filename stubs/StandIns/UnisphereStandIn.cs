@@ -93,7 +93,9 @@ public sealed class UnisphereStandIn : IStandIn
                 {
                 }
                 if (body is null)
+                {
                     return Answer(400, Message("The request body is not a JSON object."));
+                }
             }
             return post ? Post(path.Split('/'), body!) : Get(path.Split('/'), context.Request.Query);
         });
@@ -103,7 +105,9 @@ public sealed class UnisphereStandIn : IStandIn
     {
         if (!AuthenticationHeaderValue.TryParse(request.Headers.Authorization, out var header)
             || !string.Equals(header.Scheme, "Basic", StringComparison.OrdinalIgnoreCase) || header.Parameter is null)
+        {
             return false;
+        }
         try
         {
             return Encoding.UTF8.GetString(Convert.FromBase64String(header.Parameter)) == $"{Username}:{Password}";
@@ -207,12 +211,18 @@ public sealed class UnisphereStandIn : IStandIn
     private IResult Post(string[] path, JsonObject body)
     {
         if (path is not ["performance", var category, "keys" or "metrics"] || !Metrics.ContainsKey(category))
+        {
             return NotFound($"No resource /{string.Join('/', path)} to POST to.");
+        }
         string? array = (string?)body["symmetrixId"];
         if (array != ArrayId)
+        {
             return Answer(400, Message($"symmetrixId {array} is not a known array."));
+        }
         if (path[2] == "keys")
+        {
             return Keys(category, body);
+        }
 
         // The object the metrics are asked for, named by the category's id field(s).
         string? objectName = category switch
@@ -225,14 +235,20 @@ public sealed class UnisphereStandIn : IStandIn
             _ => Known((string?)body["srpId"], Provisioning["srp"].Ids),
         };
         if (objectName is null)
+        {
             return Answer(400, Message($"The {category} object asked for is not on array {array}."));
+        }
         if (body["startDate"] is not JsonValue startValue || !startValue.TryGetValue(out long start)
             || body["endDate"] is not JsonValue endValue || !endValue.TryGetValue(out long end) || start >= end)
+        {
             return Answer(400, Message("startDate and endDate must be epoch milliseconds with startDate before endDate."));
+        }
         string[] asked = body["metrics"] is JsonArray metrics ? [.. metrics.Select(metric => (string?)metric ?? "")] : [];
         string? unknown = asked.Length == 0 ? "(none)" : asked.FirstOrDefault(metric => !Metrics[category].Contains(metric));
         if (unknown is not null)
+        {
             return Answer(400, Message($"Metric {unknown} is not valid for category {category}."));
+        }
 
         var rows = new JsonArray();
         long first = Math.Max((start + SampleMs - 1) / SampleMs * SampleMs, FirstSample);
@@ -240,7 +256,9 @@ public sealed class UnisphereStandIn : IStandIn
         {
             var row = new JsonObject { ["timestamp"] = at };
             foreach (string metric in asked)
+            {
                 row[metric] = Math.Round(Stable(objectName + metric) % 500 / 10.0 + at / SampleMs % 12, 1);
+            }
             rows.Add(row);
         }
         return Listing(rows, MetricsPageSize);
@@ -257,7 +275,9 @@ public sealed class UnisphereStandIn : IStandIn
             _ => ("srpInfo", "srpId", Provisioning["srp"].Ids),
         };
         if (keys is not { } found)
+        {
             return Answer(400, Message($"directorId {body["directorId"]} is not a front-end director of array {ArrayId}."));
+        }
         return Ok(new JsonObject { [found.Field] = new JsonArray([.. found.Ids.Select(id => Window(new JsonObject { [found.Id] = id }))]) });
     }
 
@@ -266,7 +286,9 @@ public sealed class UnisphereStandIn : IStandIn
     {
         string id = Guid.NewGuid().ToString();
         if (rows.Count > pageSize)
+        {
             _iterators[id] = rows;
+        }
         return Ok(new JsonObject
         {
             ["id"] = id,
@@ -285,9 +307,13 @@ public sealed class UnisphereStandIn : IStandIn
     private IResult Page(string id, IQueryCollection query)
     {
         if (!_iterators.TryGetValue(id, out var rows))
+        {
             return NotFound($"No iterator {id}.");
+        }
         if (!int.TryParse(query["from"], out int from) || !int.TryParse(query["to"], out int to) || from < 1 || to < from || to > rows.Count)
+        {
             return Answer(400, Message($"from and to must lie within 1 to {rows.Count}."));
+        }
         return Ok(new JsonObject
         {
             ["from"] = from,

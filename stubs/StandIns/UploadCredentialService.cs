@@ -35,11 +35,17 @@ public sealed class UploadCredentialService : IStandIn
             string? key = body.RootElement.TryGetProperty("licenseKey", out var k) ? k.GetString() : null;
             string? fileName = body.RootElement.TryGetProperty("fileName", out var f) ? f.GetString() : null;
             if (string.IsNullOrWhiteSpace(key))
+            {
                 return Results.BadRequest(new { errorCode = "LICENSE_KEY_MISSING" });
+            }
             if (!KeyForm.IsMatch(key))
+            {
                 return Results.BadRequest(new { errorCode = "LICENSE_KEY_FORMAT_INVALID" });
+            }
             if (string.IsNullOrWhiteSpace(fileName) || fileName.Contains('/') || fileName.Contains('\\'))
+            {
                 return Results.BadRequest(new { error = "fileName is required" });
+            }
 
             var options = new BlobClientOptions();
             options.Retry.MaxRetries = 0;

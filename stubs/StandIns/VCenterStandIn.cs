@@ -86,7 +86,9 @@ public sealed class VCenterStandIn : IStandIn
             operation = null;
         }
         if (operation is null)
+        {
             return Fault("InvalidRequest", "The request is not a SOAP request.");
+        }
 
         var name = operation.Name.LocalName;
         Calls.Enqueue(name);
@@ -98,7 +100,9 @@ public sealed class VCenterStandIn : IStandIn
             session = null;
         }
         if (session is not null)
+        {
             session.LastActive = DateTime.UtcNow;
+        }
         switch (name)
         {
             case "RetrieveServiceContent":
@@ -109,7 +113,9 @@ public sealed class VCenterStandIn : IStandIn
                 return Login(context, operation);
         }
         if (session is null)
+        {
             return Fault("NotAuthenticated", "The session is not authenticated.", $"<object type=\"{Attr(operation, "_this", "type")}\">{Esc(operation.Element(Vim + "_this")?.Value)}</object><privilegeId>System.View</privilegeId>");
+        }
 
         switch (name)
         {
@@ -137,7 +143,9 @@ public sealed class VCenterStandIn : IStandIn
     {
         var user = operation.Element(Vim + "userName")?.Value ?? string.Empty;
         if (!string.Equals(user, UserName, StringComparison.OrdinalIgnoreCase) || operation.Element(Vim + "password")?.Value != Password)
+        {
             return Fault("InvalidLogin", "Cannot complete login due to an incorrect user name or password.");
+        }
 
         var session = new Session("52" + Convert.ToHexString(RandomNumberGenerator.GetBytes(15)).ToLowerInvariant(), user);
         var cookie = Convert.ToHexString(RandomNumberGenerator.GetBytes(20)).ToLowerInvariant();
@@ -161,7 +169,9 @@ public sealed class VCenterStandIn : IStandIn
     {
         var token = operation.Element(Vim + "token")?.Value.Trim() ?? string.Empty;
         if (!session.Pending.TryRemove(token, out var pending))
+        {
             return Fault("InvalidArgument", "A specified parameter was not correct: token", "<invalidProperty>token</invalidProperty>");
+        }
         return Reply("ContinueRetrievePropertiesEx", Page(session, pending.Objects, pending.PageSize));
     }
 
@@ -170,7 +180,9 @@ public sealed class VCenterStandIn : IStandIn
     {
         var page = string.Concat(objects.Take(pageSize).Select(content => "<objects>" + content + "</objects>"));
         if (objects.Count <= pageSize)
+        {
             return "<returnval>" + page + "</returnval>";
+        }
         var token = Guid.NewGuid().ToString("N");
         session.Pending[token] = (objects.Skip(pageSize).ToList(), pageSize);
         return "<returnval><token>" + token + "</token>" + page + "</returnval>";
@@ -184,7 +196,9 @@ public sealed class VCenterStandIn : IStandIn
     {
         var spec = operation.Element(Vim + "specSet");
         if (spec is null)
+        {
             yield break;
+        }
         var propSets = spec.Elements(Vim + "propSet").Select(set => (
             Type: set.Element(Vim + "type")?.Value.Trim() ?? string.Empty,
             All: set.Element(Vim + "all")?.Value.Trim() == "true",
@@ -196,16 +210,22 @@ public sealed class VCenterStandIn : IStandIn
             var start = objectSet.Element(Vim + "obj");
             var id = start?.Value.Trim();
             if (objectSet.Elements(Vim + "selectSet").Any())
+            {
                 candidates.AddRange(everything);
+            }
             else if (everything.FirstOrDefault(item => item.Id == id) is { } single)
+            {
                 candidates.Add(single);
+            }
         }
 
         foreach (var item in candidates.Distinct())
         {
             var sets = propSets.Where(set => IsA(item.Type, set.Type)).ToList();
             if (sets.Count == 0)
+            {
                 continue;
+            }
             var paths = sets.Any(set => set.All)
                 ? item.Props.Keys.Select(key => key.Split('.')[0]).Distinct().ToList()
                 : sets.SelectMany(set => set.Paths).Distinct().ToList();
@@ -213,7 +233,9 @@ public sealed class VCenterStandIn : IStandIn
             foreach (var path in paths)
             {
                 if (Compose(item, path, "val") is { } value)
+                {
                     content.Append("<propSet><name>").Append(path).Append("</name>").Append(value).Append("</propSet>");
+                }
             }
             yield return content.ToString();
         }
@@ -243,7 +265,9 @@ public sealed class VCenterStandIn : IStandIn
         var children = item.Props.Keys.Where(key => key.StartsWith(path + ".", StringComparison.Ordinal))
             .Select(key => key[(path.Length + 1)..].Split('.')[0]).Distinct().ToList();
         if (children.Count == 0)
+        {
             return null;
+        }
         var type = item.Types.TryGetValue(path, out var composite) ? $" xsi:type=\"{composite}\"" : string.Empty;
         return $"<{element}{type}>" + string.Concat(children.Select(child => Compose(item, path + "." + child, child))) + $"</{element}>";
     }
@@ -251,7 +275,9 @@ public sealed class VCenterStandIn : IStandIn
     private IResult HasPrivilege(Session session, XElement operation)
     {
         if (operation.Element(Vim + "sessionId")?.Value.Trim() != session.Key)
+        {
             return Fault("InvalidArgument", "A specified parameter was not correct: sessionId", "<invalidProperty>sessionId</invalidProperty>");
+        }
         var entity = operation.Element(Vim + "entity");
         var answers = string.Concat(operation.Elements(Vim + "privId").Select(privilege =>
             $"<privAvailability><privId>{Esc(privilege.Value)}</privId><isGranted>{(GrantedPrivileges.Contains(privilege.Value) ? "true" : "false")}</isGranted></privAvailability>"));
@@ -262,7 +288,9 @@ public sealed class VCenterStandIn : IStandIn
     private IEnumerable<(int Key, string Instance)>? Available(string? type, string? id, int interval)
     {
         if (_inventory.FirstOrDefault(item => item.Id == id && item.Type == type) is null)
+        {
             return null;
+        }
         var level = interval == 20 ? (type is "HostSystem" or "VirtualMachine" ? 4 : 0) : Intervals.FirstOrDefault(item => item.Period == interval).Level;
         return Counters.Where(counter => counter.Types.Contains(type) && counter.Level <= level)
             .SelectMany(counter => counter.Instances.Select(instance => (counter.Key, instance)));
@@ -273,7 +301,9 @@ public sealed class VCenterStandIn : IStandIn
         var entity = operation.Element(Vim + "entity");
         var interval = (int?)operation.Element(Vim + "intervalId") ?? 20;
         if (Available((string?)entity?.Attribute("type"), entity?.Value.Trim(), interval) is not { } metrics)
+        {
             return NotFound(entity);
+        }
         return Reply("QueryAvailablePerfMetric", string.Concat(metrics.Select(metric => $"<returnval><counterId>{metric.Key}</counterId><instance>{Esc(metric.Instance)}</instance></returnval>")));
     }
 
@@ -287,9 +317,13 @@ public sealed class VCenterStandIn : IStandIn
             var id = entity?.Value.Trim();
             var interval = (int?)spec.Element(Vim + "intervalId") ?? 20;
             if (interval != 20 && Intervals.All(item => item.Period != interval))
+            {
                 return Fault("InvalidArgument", "A specified parameter was not correct: querySpec.interval", "<invalidProperty>querySpec.interval</invalidProperty>");
+            }
             if (Available(type, id, interval)?.ToList() is not { } available)
+            {
                 return NotFound(entity);
+            }
             var asked = spec.Elements(Vim + "metricId").Select(metric => ((int?)metric.Element(Vim + "counterId") ?? 0, metric.Element(Vim + "instance")?.Value ?? string.Empty)).ToList();
             var series = asked.Count == 0 ? available : asked.Where(available.Contains).ToList();
 
@@ -298,13 +332,21 @@ public sealed class VCenterStandIn : IStandIn
             var last = new DateTime(now.Ticks - now.Ticks % TimeSpan.FromSeconds(interval).Ticks, DateTimeKind.Utc);
             var times = Enumerable.Range(0, retention).Select(index => last.AddSeconds(-interval * (retention - 1 - index))).ToList();
             if (DateTime.TryParse(spec.Element(Vim + "startTime")?.Value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var start))
+            {
                 times = times.Where(time => time > start).ToList();
+            }
             if (DateTime.TryParse(spec.Element(Vim + "endTime")?.Value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var end))
+            {
                 times = times.Where(time => time <= end).ToList();
+            }
             if ((int?)spec.Element(Vim + "maxSample") is int max && max > 0)
+            {
                 times = times.TakeLast(max).ToList();
+            }
             if (times.Count == 0 || series.Count == 0)
+            {
                 continue;
+            }
 
             answer.Append($"<returnval xsi:type=\"PerfEntityMetricCSV\"><entity type=\"{type}\">{id}</entity><sampleInfoCSV>")
                 .Append(string.Join(",", times.Select(time => interval + "," + Time(time)))).Append("</sampleInfoCSV>");
