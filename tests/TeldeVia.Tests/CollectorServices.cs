@@ -19,8 +19,10 @@ internal static class CollectorServices
     {
         var settings = new Dictionary<string, string?>();
         if (insecureModule is not null)
+        {
             // The stand-in's self-signed certificate, through the module's own setting.
             settings[$"Modules:{insecureModule}:UseInsecure"] = "true";
+        }
         var services = new ServiceCollection();
         services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(settings).Build());
         services.AddTeldeViaCliLogging();

@@ -78,7 +78,9 @@ public class DataReviewTests
         Assert.Contains(found, r => r.SensitiveInfo.Contains("corp-example.com"));
 
         foreach (var (result, index) in found.Select((r, i) => (r, i)))
+        {
             result.ReplacementValue = $"REDACTED{index}";
+        }
 
         var log = services.GetRequiredService<ISubstitutionLogService>();
         await log.SaveAsync(found.ToRecords());

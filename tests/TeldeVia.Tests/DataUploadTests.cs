@@ -108,7 +108,9 @@ public class DataUploadTests : IClassFixture<AzuriteFixture>
         services.AddTransient<IBlobStorageService, BlobStorageService>();
         services.AddSingleton<BlobService>();
         if (dialog is not null)
+        {
             services.AddSingleton(dialog);
+        }
         return services.BuildServiceProvider();
     }
 
@@ -161,7 +163,9 @@ public class DataUploadTests : IClassFixture<AzuriteFixture>
         Assert.False(result.Success);
         Assert.Equal(UploadFailureKind.LicenseRejected, result.FailureKind);
         await foreach (var blob in _azurite.Container.GetBlobsAsync())
+        {
             Assert.DoesNotContain("Fabrikam", blob.Name);
+        }
     }
 
     [Fact]

@@ -35,7 +35,10 @@ public class FileAssessmentTests
         while (reader.Read())
         {
             var row = new object?[reader.FieldCount];
-            for (int i = 0; i < row.Length; i++) row[i] = reader.IsDBNull(i) ? null : reader.GetValue(i);
+            for (int i = 0; i < row.Length; i++)
+            {
+                row[i] = reader.IsDBNull(i) ? null : reader.GetValue(i);
+            }
             rows.Add(row);
         }
         return rows;
@@ -97,7 +100,10 @@ public class FileAssessmentTests
     public async Task ShareScanOutsideWindowsFailsWithTheReason()
     {
         // On Windows this call would connect to the share; the rule under test is the other systems'.
-        if (OperatingSystem.IsWindows()) return;
+        if (OperatingSystem.IsWindows())
+        {
+            return;
+        }
 
         var result = await ScanAsync(@"\\srv\share", @"CORP\user", TestDataRoot.NewFolder("smb"), "SMB");
 

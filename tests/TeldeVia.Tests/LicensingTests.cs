@@ -147,7 +147,9 @@ public class LicensingTests
             logging.ConfigureSeqLogging(true);
             logger.LogInformation("Seq switch on");
             for (int wait = 0; wait < 100 && !(File.Exists(seq.EventsPath) && File.ReadAllText(seq.EventsPath).Contains("Seq switch on")); wait++)
+            {
                 await Task.Delay(200);
+            }
             Assert.Contains("Seq switch on", File.ReadAllText(seq.EventsPath));
 
             logging.ConfigureSeqLogging(false);

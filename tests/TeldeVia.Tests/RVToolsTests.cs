@@ -61,9 +61,13 @@ public class RVToolsTests
         string folder = TestDataRoot.NewFolder("rvtools-bad");
         string input = Path.Combine(folder, "broken.xlsx");
         if (damage == "not a zip")
+        {
             File.WriteAllText(input, "this is not a workbook");
+        }
         else
+        {
             WriteWorkbook(input, new() { ["vInfo"] = [["VM"], ["web01"]] }, sheetXml: "<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData><row>");
+        }
         var (collector, paths) = Prepare();
 
         ScanResult result = await collector.CollectAsync(

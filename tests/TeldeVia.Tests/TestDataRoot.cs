@@ -27,7 +27,9 @@ internal static class TestDataRoot
         {
             var folder = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(folder.FullName, "TeldeVia.sln")))
+            {
                 folder = folder.Parent!;
+            }
             return folder.FullName;
         }
     }

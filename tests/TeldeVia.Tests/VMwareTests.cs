@@ -32,9 +32,13 @@ public sealed class VMwareTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         if (_services is not null)
+        {
             await _services.DisposeAsync();
+        }
         if (_app is not null)
+        {
             await _app.DisposeAsync();
+        }
     }
 
     private string Port => StandInHost.BaseAddress(_app!).Port.ToString();
