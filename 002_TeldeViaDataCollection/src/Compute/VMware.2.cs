@@ -22,6 +22,7 @@ using TeldeVia.DataCollection.Models.Compute;
 
 namespace TeldeVia.DataCollection.Compute
 {
+    using File = System.IO.File;
     public partial class VMware : IDisposable, IAsyncDisposable
     {
         public bool PrioritizeTwentySecondInterval { get; set; } = true;
@@ -198,7 +199,7 @@ namespace TeldeVia.DataCollection.Compute
                 {
                     await System.Text.Json.JsonSerializer.SerializeAsync(stream, evidence, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
                 }
-                System.IO.File.Move(temporary, Path.Combine(directory, filename), overwrite: true);
+                File.Move(temporary, Path.Combine(directory, filename), overwrite: true);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
@@ -206,10 +207,10 @@ namespace TeldeVia.DataCollection.Compute
             }
             finally
             {
-                // After a successful move the temporary file no longer exists, and System.IO.File.Delete
+                // After a successful move the temporary file no longer exists, and File.Delete
                 // does not throw for a missing file, so this cleanup only matters when
                 // serialization or the move failed.
-                try { System.IO.File.Delete(temporary); }
+                try { File.Delete(temporary); }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 { _logger.LogWarning("VMware: Could not remove temporary evidence file {Filename}: {ErrorType}", filename, ex.GetType().Name); }
             }

@@ -17,6 +17,7 @@ using TeldeVia.DataCollection.Models.Compute;
 
 namespace TeldeVia.DataCollection.Compute
 {
+    using File = System.IO.File;
     public partial class VMware : IDisposable, IAsyncDisposable
     {
         // Reads a probe response with a hard cap while streaming (so a lying
@@ -282,7 +283,7 @@ namespace TeldeVia.DataCollection.Compute
                         return;
                     // A cluster is probed only when its first hourly cluster-family file was
                     // already saved, which shows that the regular collection reached it.
-                    if (!System.IO.File.Exists(Path.Combine(vsanDirectoryPath, $"cluster-domclient_{clusterId}_1_1.xml")))
+                    if (!File.Exists(Path.Combine(vsanDirectoryPath, $"cluster-domclient_{clusterId}_1_1.xml")))
                         continue;
                     probed++;
 
@@ -297,7 +298,7 @@ namespace TeldeVia.DataCollection.Compute
                     // the host-family limit and when its own first hourly file exists.
                     if (cluster.Outcome == "ok"
                         && cluster.ResponseBytes <= VsanWindowProbeHostFamilyMaxBytes
-                        && System.IO.File.Exists(Path.Combine(vsanDirectoryPath, $"host-domclient_{clusterId}_1_1.xml")))
+                        && File.Exists(Path.Combine(vsanDirectoryPath, $"host-domclient_{clusterId}_1_1.xml")))
                     {
                         await ProbeVsanWindowAsync(
                             client, vsanSessionConfig, serverConfig, clusterId, ordinal, "host-domclient",
@@ -357,7 +358,7 @@ namespace TeldeVia.DataCollection.Compute
                 hourlyBytes += file.Length;
                 // The shared set dedupes entity ids across the four files, so HourlyEntities
                 // counts distinct entities over the window, not a per-file sum.
-                string body = await System.IO.File.ReadAllTextAsync(file.FullName, cancellationToken).ConfigureAwait(false);
+                string body = await File.ReadAllTextAsync(file.FullName, cancellationToken).ConfigureAwait(false);
                 (int bandSamples, _) = CountVsanSamples(body, hourlyEntities);
                 hourlySamples += bandSamples;
             }
@@ -669,7 +670,7 @@ namespace TeldeVia.DataCollection.Compute
             string filePath = Path.Combine(directoryPath, "PerformanceInterval.json");
             _scanDirectoryManager.EnsureCollectionDirectoryExists(directoryPath);
             // UTF-8 is written without a byte-order mark.
-            await System.IO.File.WriteAllTextAsync(filePath, json, new UTF8Encoding(false));
+            await File.WriteAllTextAsync(filePath, json, new UTF8Encoding(false));
 
             // The bag is emptied only after the file is written, so a failed write leaves the
             // collected data in place; items added during the write are removed too.

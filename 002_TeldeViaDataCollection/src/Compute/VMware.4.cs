@@ -21,6 +21,7 @@ using TeldeVia.DataCollection.Models.Compute;
 
 namespace TeldeVia.DataCollection.Compute
 {
+    using File = System.IO.File;
     /// <summary>
     /// Performs data collection from VMware vSphere (ESXi/vCenter) endpoints via SOAP API.
     /// </summary>
@@ -389,7 +390,7 @@ namespace TeldeVia.DataCollection.Compute
                     {
                         await JsonSerializer.SerializeAsync(stream, report, new JsonSerializerOptions { WriteIndented = true }).ConfigureAwait(false);
                     }
-                    System.IO.File.Move(temporary, Path.Combine(directory, PerformanceTelemetryFilename), overwrite: true);
+                    File.Move(temporary, Path.Combine(directory, PerformanceTelemetryFilename), overwrite: true);
                 }
                 finally
                 {
@@ -398,7 +399,7 @@ namespace TeldeVia.DataCollection.Compute
                         // After a successful move the temporary file no longer exists, and
                         // deleting a missing file does nothing, so this only cleans up after a
                         // failure.
-                        System.IO.File.Delete(temporary);
+                        File.Delete(temporary);
                     }
                     catch (Exception)
                     {
@@ -587,7 +588,7 @@ namespace TeldeVia.DataCollection.Compute
                 };
                 // CancellationToken.None lets the summary be written even when the scan was
                 // cancelled. The encoding is UTF-8 without a byte order mark.
-                await System.IO.File.WriteAllTextAsync(Path.Join(directoryPath, ConnectivitySummaryFileName), JsonSerializer.Serialize(payload, ConnectivityJsonOptions), new UTF8Encoding(false), CancellationToken.None).ConfigureAwait(false);
+                await File.WriteAllTextAsync(Path.Join(directoryPath, ConnectivitySummaryFileName), JsonSerializer.Serialize(payload, ConnectivityJsonOptions), new UTF8Encoding(false), CancellationToken.None).ConfigureAwait(false);
             }
             catch (Exception exception)
             {

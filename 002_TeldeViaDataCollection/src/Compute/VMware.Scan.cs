@@ -18,6 +18,7 @@ using TeldeVia.DataCollection.Compute.Metrics;
 using TeldeVia.DataCollection.Models.Compute;
 
 namespace TeldeVia.DataCollection.Compute;
+using File = System.IO.File;
 
 /// <summary>
 /// The run itself: sign in, the inventory reads, the performance passes, the vSAN pass, the
@@ -492,7 +493,7 @@ public partial class VMware
     {
         Directory.CreateDirectory(directory);
         var safe = VMwareSecretOptionRedactor.Redact(VMwareLicenseKeyMasker.Mask(soap), out _);
-        await System.IO.File.WriteAllTextAsync(Path.Combine(directory, filename), safe, new UTF8Encoding(false), cancellationToken).ConfigureAwait(false);
+        await File.WriteAllTextAsync(Path.Combine(directory, filename), safe, new UTF8Encoding(false), cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -31,6 +31,7 @@ using TeldeVia.DataCollection.Models.Compute;
 #pragma warning disable DBGEN008
 
 namespace TeldeVia.DataCollection.Compute;
+using File = System.IO.File;
 
 /// <summary>
 /// Collects inventory and performance data from VMware vSphere over its SOAP API.
@@ -448,7 +449,7 @@ public partial class VMware : IDisposable, IAsyncDisposable
             }
 
             // overwrite: true lets a later run replace an earlier summary instead of failing.
-            System.IO.File.Move(
+            File.Move(
                 temp_path,
                 Path.Combine(directory, AccountAccessSummaryFilename),
                 overwrite: true);
@@ -462,7 +463,7 @@ public partial class VMware : IDisposable, IAsyncDisposable
             // exception for the caller.
             try
             {
-                System.IO.File.Delete(temp_path);
+                File.Delete(temp_path);
             }
             catch (Exception)
             {

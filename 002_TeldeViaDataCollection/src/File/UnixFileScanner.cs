@@ -15,6 +15,7 @@ using TeldeVia.Core.Models;
 
 namespace TeldeVia.DataCollection.File
 {
+    using File = System.IO.File;
     [SupportedOSPlatform("linux")]
     [SupportedOSPlatform("macos")]
     public abstract class UnixFileScanner : IFileScanner, IDisposable
@@ -712,7 +713,7 @@ namespace TeldeVia.DataCollection.File
                 // If FileInfo reports no LinkTarget, the final target of the whole chain is
                 // resolved instead. Any failure returns null, and the caller stores that as an
                 // empty string.
-                return fi.LinkTarget ?? System.IO.File.ResolveLinkTarget(path.ToString(), returnFinalTarget: true)?.FullName;
+                return fi.LinkTarget ?? File.ResolveLinkTarget(path.ToString(), returnFinalTarget: true)?.FullName;
             }
             catch (Exception ex)
             {

@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging;
 using TeldeVia.Core.Networking;
 
 namespace TeldeVia.DataCollection.Networking;
+using File = System.IO.File;
 
 /// <summary>
 /// The TLS connection check a collector runs before it signs in: its default limits, its log line
@@ -29,7 +30,7 @@ internal static class TlsConnectionCheck
         {
             Directory.CreateDirectory(directory);
             string path = Path.Combine(directory, $"tls_check_{module.ToLowerInvariant()}.json");
-            System.IO.File.WriteAllText(path, JsonSerializer.Serialize(report, EvidenceJson));
+            File.WriteAllText(path, JsonSerializer.Serialize(report, EvidenceJson));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {

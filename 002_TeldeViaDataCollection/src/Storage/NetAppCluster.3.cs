@@ -23,6 +23,7 @@ using Microsoft.Extensions.Caching.Memory;
 using TeldeVia.DataCollection.Storage.Netapp;
 
 namespace TeldeVia.DataCollection.Storage;
+using File = System.IO.File;
 
     public partial class NetAppCluster : IDisposable
     {
@@ -478,7 +479,7 @@ namespace TeldeVia.DataCollection.Storage;
 
                 // The file is UTF-8 without a byte order mark, and the write can be cancelled with
                 // the scan.
-                await System.IO.File.WriteAllTextAsync(outputPath, json, new UTF8Encoding(false), _scanCancellation).ConfigureAwait(false);
+                await File.WriteAllTextAsync(outputPath, json, new UTF8Encoding(false), _scanCancellation).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {

@@ -24,6 +24,7 @@ using TeldeVia.DataCollection.Storage.Netapp;
 
 namespace TeldeVia.DataCollection.Storage
 {
+    using File = System.IO.File;
     /// <summary>
     /// Collects information from a NetApp cluster (ONTAP) using the syntax used for API calling, XML etc
     ///
@@ -640,7 +641,7 @@ namespace TeldeVia.DataCollection.Storage
                             scanConfig.DirectoryPath,
                             PathHelpers.GenerateFileNameFromEndpoint(endpoint) + "_failed.json");
 
-                        await System.IO.File.WriteAllTextAsync(
+                        await File.WriteAllTextAsync(
                             errPath,
                             JsonSerializer.Serialize(new { failed_error = ex.Message, failed = true }, new JsonSerializerOptions { WriteIndented = true }),
                             Encoding.UTF8,

@@ -15,6 +15,7 @@ using TeldeVia.DataCollection.Storage.Netapp;
 
 namespace TeldeVia.DataCollection.Storage
 {
+	using File = System.IO.File;
 	public partial class NetAppCluster : IDisposable
 	{
 		// --- Async Helper Methods ---
@@ -861,7 +862,7 @@ namespace TeldeVia.DataCollection.Storage
 			});
 
 			// Written as UTF-8 without a byte order mark.
-			await System.IO.File.WriteAllTextAsync(skippedFilePath, payload, new UTF8Encoding(false), ct).ConfigureAwait(false);
+			await File.WriteAllTextAsync(skippedFilePath, payload, new UTF8Encoding(false), ct).ConfigureAwait(false);
 		}
 
 		private async Task TryWriteSkippedNoteAsync(

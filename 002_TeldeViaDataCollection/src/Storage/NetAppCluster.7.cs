@@ -30,6 +30,7 @@ using TeldeVia.DataCollection.Storage.Netapp;
 using TeldeVia.Core.Diagnostics;
 using TeldeVia.Core.Networking;
 namespace TeldeVia.DataCollection.Storage;
+using File = System.IO.File;
 
 public partial class NetAppCluster : IDisposable
 {
@@ -241,7 +242,7 @@ public partial class NetAppCluster : IDisposable
             var capsFile = Path.Combine(cfg.DirectoryPath, "cluster_capabilities.json");
             var capsJson = JsonSerializer.Serialize(caps, new JsonSerializerOptions { WriteIndented = true });
             // Written as UTF-8 without a BOM.
-            await System.IO.File.WriteAllTextAsync(capsFile, capsJson, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
+            await File.WriteAllTextAsync(capsFile, capsJson, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
         }
         catch { /* best-effort observability file */ }
         _logger.LogInformation(

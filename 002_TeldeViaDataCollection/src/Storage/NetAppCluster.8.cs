@@ -19,6 +19,7 @@ using TeldeVia.DataCollection.Storage.Netapp;
 
 namespace TeldeVia.DataCollection.Storage
 {
+    using File = System.IO.File;
     public partial class NetAppCluster : IDisposable
     {
         // Protocol services discovery.
@@ -307,7 +308,7 @@ namespace TeldeVia.DataCollection.Storage
             for (int i = 2; ; i++)
             {
                 var candidate = Path.Combine(dir, $"{name}_{i}{ext}");
-                if (!System.IO.File.Exists(candidate)) yield break;
+                if (!File.Exists(candidate)) yield break;
                 yield return candidate;
             }
         }

@@ -7,6 +7,7 @@ using TeldeVia.DataCollection.Storage.Netapp;
 
 namespace TeldeVia.DataCollection.Storage
 {
+    using File = System.IO.File;
     public partial class NetAppCluster : IDisposable
     {
         private sealed class CifsPageStream(string baseFile)
@@ -29,7 +30,7 @@ namespace TeldeVia.DataCollection.Storage
             {
                 string path;
                 do { path = NumberedPagePath(BaseFile, ++Pages); }
-                while (System.IO.File.Exists(path));
+                while (File.Exists(path));
                 return path;
             }
         }

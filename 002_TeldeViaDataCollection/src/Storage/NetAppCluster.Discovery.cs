@@ -8,6 +8,7 @@ using TeldeVia.Core.Models;
 using static System.StringComparison;
 
 namespace TeldeVia.DataCollection.Storage;
+using File = System.IO.File;
 
 public partial class NetAppCluster
 {
@@ -330,7 +331,7 @@ public partial class NetAppCluster
                 pages,
                 reason,
             };
-            await System.IO.File.WriteAllTextAsync(coveragePath, JsonSerializer.Serialize(coverage))
+            await File.WriteAllTextAsync(coveragePath, JsonSerializer.Serialize(coverage))
                 .ConfigureAwait(false);
         }
         catch (Exception ex)

@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace TeldeVia.DataCollection.Storage;
+using File = System.IO.File;
 
 /// <summary>
 /// The result of one symcli command attempt, as recorded in the command outcome log.
@@ -160,7 +161,7 @@ internal static class PowerMaxCommandOutcomes
 
         string path = Path.Join(directory, FileName);
         // Overwrites any earlier log in the same directory.
-        System.IO.File.WriteAllText(path, JsonSerializer.Serialize(record, SerializerOptions));
+        File.WriteAllText(path, JsonSerializer.Serialize(record, SerializerOptions));
         return path;
     }
 }

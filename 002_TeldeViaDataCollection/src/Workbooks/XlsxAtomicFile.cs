@@ -1,4 +1,5 @@
 namespace TeldeVia.DataCollection.Workbooks;
+using File = System.IO.File;
 
 /// <summary>
 /// Output is written to a uniquely named temporary file beside the final path and only moved into
@@ -90,15 +91,15 @@ sealed class XlsxAtomicFile : IAsyncDisposable
         {
             foreach (XlsxAtomicFile file in files)
             {
-                if (System.IO.File.Exists(file._finalPath))
+                if (File.Exists(file._finalPath))
                 {
                     string backupPath = file._finalPath + ".previous-"
                         + Guid.NewGuid().ToString("N")[..8];
-                    System.IO.File.Move(file._finalPath, backupPath);
+                    File.Move(file._finalPath, backupPath);
                     replaced.Add((file._finalPath, backupPath));
                 }
 
-                System.IO.File.Move(file._temporaryPath, file._finalPath);
+                File.Move(file._temporaryPath, file._finalPath);
                 file._committed = true;
                 committed.Add(file);
             }
@@ -117,7 +118,7 @@ sealed class XlsxAtomicFile : IAsyncDisposable
                 {
                     // Restore failures are swallowed so the remaining backups are still attempted
                     // and the original exception survives.
-                    System.IO.File.Move(backupPath, finalPath, overwrite: true);
+                    File.Move(backupPath, finalPath, overwrite: true);
                 }
                 catch (Exception ex) when (
                     ex is IOException or UnauthorizedAccessException)
@@ -180,7 +181,7 @@ sealed class XlsxAtomicFile : IAsyncDisposable
     {
         try
         {
-            System.IO.File.Delete(path);
+            File.Delete(path);
         }
         catch (Exception ex) when (
             ex is IOException or UnauthorizedAccessException)

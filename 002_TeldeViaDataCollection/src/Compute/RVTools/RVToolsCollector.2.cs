@@ -9,6 +9,7 @@ using TeldeVia.DataCollection.Workbooks;
 
 namespace TeldeVia.DataCollection.Compute.RVTools
 {
+    using File = System.IO.File;
     public sealed partial class RVToolsCollector
     {
         public Task<ScanResult> CollectAsync(RVToolsOptions options, IProgress<double>? progress = null, CancellationToken ct = default)
@@ -60,7 +61,7 @@ namespace TeldeVia.DataCollection.Compute.RVTools
                 result.IsSuccessful = true;
                 result.ScanMessage = "RVTools conversion completed: " + meta.ScanDetails;
                 result.DirectoryPath = options.MoveOnSuccess ? options.FinalDir : options.WorkingDir;
-                await System.IO.File.WriteAllTextAsync(Path.Combine(options.WorkingDir, ScanResultFileName),
+                await File.WriteAllTextAsync(Path.Combine(options.WorkingDir, ScanResultFileName),
                     JsonSerializer.Serialize(result, new JsonSerializerOptions { WriteIndented = true }), ct).ConfigureAwait(false);
                 if (options.MoveOnSuccess)
                 {

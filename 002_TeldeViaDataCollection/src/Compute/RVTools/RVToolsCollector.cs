@@ -8,6 +8,7 @@ using TeldeVia.Core.Models.Compute;
 using TeldeVia.DataCollection.Workbooks;
 
 namespace TeldeVia.DataCollection.Compute.RVTools;
+using File = System.IO.File;
 
 /// <summary>
 /// Converts an RVTools export into the scan's JSON output and its cell ledger, and moves them into
@@ -169,7 +170,7 @@ public sealed partial class RVToolsCollector(ILogger<RVToolsCollector> log) : IR
         {
             // File.Delete does nothing for a missing file, so a first publish passes through here
             // without error.
-            System.IO.File.Delete(path);
+            File.Delete(path);
         }
         var files = new List<XlsxAtomicFile>(sourcePaths.Length);
         try
@@ -212,7 +213,7 @@ public sealed partial class RVToolsCollector(ILogger<RVToolsCollector> log) : IR
             }
             // File.Copy is synchronous, so it runs on the thread pool to avoid blocking the
             // caller.
-            await Task.Run(() => System.IO.File.Copy(filePath, destPath, overwrite: true), ct);
+            await Task.Run(() => File.Copy(filePath, destPath, overwrite: true), ct);
         }
     }
 }

@@ -4,6 +4,7 @@ using Polly.Timeout;
 using TeldeVia.Core.Services;
 
 namespace TeldeVia.DataCollection.Storage.DellEcs;
+using File = System.IO.File;
 
 /// <summary>
 /// The ECS admin reads a scan makes, with fixes that name what is wrong when a read or the
@@ -191,7 +192,7 @@ internal static class EcsAccessPreflight
 		// The file is overwritten on each run, so only the latest preflight is kept in the scan
 		// folder.
 		var json = JsonSerializer.Serialize(new { checks, gaps }, JsonOptions);
-		await System.IO.File.WriteAllTextAsync(Path.Join(directory, "ecs_access_preflight.json"), json, ct)
+		await File.WriteAllTextAsync(Path.Join(directory, "ecs_access_preflight.json"), json, ct)
 			.ConfigureAwait(false);
 	}
 }

@@ -2,6 +2,7 @@ using System.Net;
 using System.Text.Json;
 
 namespace TeldeVia.DataCollection.Storage.DellEcs;
+using File = System.IO.File;
 
 /// <summary>
 /// The collection ledger. One row per enumerated endpoint, answered for a 4.4
@@ -127,7 +128,7 @@ internal static class EcsCoverage
         string json = JsonSerializer.Serialize(
             new { SchemaVersion = LedgerSchemaVersion, Rows = rows }, JsonOptions);
         // Overwrites any existing ledger in the directory rather than appending.
-        await System.IO.File.WriteAllTextAsync(Path.Join(directory, "endpoint_coverage.json"), json, ct)
+        await File.WriteAllTextAsync(Path.Join(directory, "endpoint_coverage.json"), json, ct)
             .ConfigureAwait(false);
     }
 

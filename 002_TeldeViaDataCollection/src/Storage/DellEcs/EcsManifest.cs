@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 
 namespace TeldeVia.DataCollection.Storage.DellEcs
 {
+    using File = System.IO.File;
     /// <summary>
     /// The scan manifest, written as manifest.json.
     /// </summary>
@@ -173,7 +174,7 @@ namespace TeldeVia.DataCollection.Storage.DellEcs
         /// Overwrites any manifest.json already in the directory; the directory must exist
         /// beforehand, since nothing here creates it.
         /// </summary>
-        internal Task WriteAsync(string directory, CancellationToken ct) => System.IO.File.WriteAllTextAsync(Path.Join(directory, "manifest.json"), JsonSerializer.Serialize(this, JsonOptions), ct);
+        internal Task WriteAsync(string directory, CancellationToken ct) => File.WriteAllTextAsync(Path.Join(directory, "manifest.json"), JsonSerializer.Serialize(this, JsonOptions), ct);
 
         internal sealed record S3Endpoint(string Scheme, int Port, bool Reachable);
 

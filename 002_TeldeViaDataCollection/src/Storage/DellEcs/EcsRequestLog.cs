@@ -4,6 +4,7 @@ using System.Text;
 using Microsoft.Extensions.Logging;
 
 namespace TeldeVia.DataCollection.Storage.DellEcs;
+using File = System.IO.File;
 
 /// <summary>
 /// Timing record of every request made to Dell ECS in one run.
@@ -102,7 +103,7 @@ internal sealed class EcsRequestLog
             text.Append('\n');
         }
         // Any existing requests.log in the directory is replaced.
-        await System.IO.File.WriteAllTextAsync(Path.Join(directory, "requests.log"), text.ToString(), ct).ConfigureAwait(false);
+        await File.WriteAllTextAsync(Path.Join(directory, "requests.log"), text.ToString(), ct).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -4,6 +4,7 @@ using TeldeVia.Core.Models;
 using TeldeVia.Core.Services;
 
 namespace TeldeVia.DataCollection.Storage.PowerMaxLive;
+using File = System.IO.File;
 
 /// <summary>
 /// What the scan asked Unisphere, and what it found about what the account is allowed to read.
@@ -242,6 +243,6 @@ internal static class PowerMaxLiveAccessPreflight
         // One object holds both lists, so the file always has a checks key and a gaps key, even
         // when either list is empty.
         string json = JsonSerializer.Serialize(new { checks, gaps }, JsonOptions);
-        await System.IO.File.WriteAllTextAsync(Path.Join(directory, "powermax_live_access_preflight.json"), json, ct).ConfigureAwait(false);
+        await File.WriteAllTextAsync(Path.Join(directory, "powermax_live_access_preflight.json"), json, ct).ConfigureAwait(false);
     }
 }

@@ -1,6 +1,7 @@
 using System.Globalization;
 
 namespace TeldeVia.DataCollection.Storage.PowerMaxLive;
+using File = System.IO.File;
 
 /// <summary>
 /// Which windows are already on disk, so a scan that stops part way through an array's performance
@@ -31,9 +32,9 @@ internal sealed class PowerMaxLiveCheckpoint
         // Keys compare ordinally, so windows whose keys differ only by case count as different
         // windows.
         var done = new Dictionary<string, int>(StringComparer.Ordinal);
-        if (System.IO.File.Exists(path))
+        if (File.Exists(path))
         {
-            foreach (string line in System.IO.File.ReadLines(path))
+            foreach (string line in File.ReadLines(path))
             {
                 string[] parts = line.Split('\t');
                 // NumberStyles.None takes digits only: a sign, spaces or a malformed line are
@@ -70,6 +71,6 @@ internal sealed class PowerMaxLiveCheckpoint
         _done[key] = rows;
         // Appending at once, rather than writing at the end, is what lets a stopped scan resume
         // from the last finished window.
-        System.IO.File.AppendAllText(_path, FormattableString.Invariant($"{key}\t{rows}\n"));
+        File.AppendAllText(_path, FormattableString.Invariant($"{key}\t{rows}\n"));
     }
 }

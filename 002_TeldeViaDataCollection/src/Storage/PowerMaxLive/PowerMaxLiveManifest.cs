@@ -1,6 +1,7 @@
 using System.Text.Json;
 
 namespace TeldeVia.DataCollection.Storage.PowerMaxLive;
+using File = System.IO.File;
 
 /// <summary>
 /// The scan manifest, written as manifest.json: what was asked of which Unisphere, what it
@@ -54,7 +55,7 @@ internal sealed class PowerMaxLiveManifest
     public List<PowerMaxLiveAccessPreflight.Gap> Gaps { get; set; } = [];
 
     internal Task WriteAsync(string directory, CancellationToken ct) =>
-        System.IO.File.WriteAllTextAsync(Path.Join(directory, "manifest.json"), JsonSerializer.Serialize(this, JsonOptions), ct);
+        File.WriteAllTextAsync(Path.Join(directory, "manifest.json"), JsonSerializer.Serialize(this, JsonOptions), ct);
 
     /// <summary>Whether any performance sample of the array was read.</summary>
     internal static bool HasPerformanceRows(ArrayEntry entry) => entry.Performance.Any(category => category.Rows > 0);

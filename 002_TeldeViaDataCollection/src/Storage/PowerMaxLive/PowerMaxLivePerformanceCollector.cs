@@ -4,6 +4,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Logging;
 
 namespace TeldeVia.DataCollection.Storage.PowerMaxLive;
+using File = System.IO.File;
 
 /// <summary>
 /// Reads the performance metrics a scan may keep: the list of metrics every array's module
@@ -577,15 +578,15 @@ internal sealed class PowerMaxLivePerformanceCollector(ILogger logger)
             if (!_indexed.TryGetValue(folder, out var recorded))
             {
                 // A later scan into the same folder must not list a file twice.
-                recorded = System.IO.File.Exists(index)
-                    ? System.IO.File.ReadLines(index).Select(l => l.Split('\t')[0]).ToHashSet(StringComparer.OrdinalIgnoreCase)
+                recorded = File.Exists(index)
+                    ? File.ReadLines(index).Select(l => l.Split('\t')[0]).ToHashSet(StringComparer.OrdinalIgnoreCase)
                     : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 _indexed[folder] = recorded;
             }
 
             if (recorded.Add(file))
             {
-                System.IO.File.AppendAllText(index, line);
+                File.AppendAllText(index, line);
             }
         }
     }

@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 
 namespace TeldeVia.DataCollection.Storage.PowerMaxLive;
+using File = System.IO.File;
 
 /// <summary>
 /// Writes raw HTTP response bodies to files under a root folder, with every path part
@@ -19,7 +20,7 @@ internal static class PowerMaxLiveRawFiles
         var path = Path.Join([.. segments]);
         // The null-forgiving operator holds as long as at least one part follows root.
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        await System.IO.File.WriteAllTextAsync(path, body, ct).ConfigureAwait(false);
+        await File.WriteAllTextAsync(path, body, ct).ConfigureAwait(false);
     }
 
     // The safe name plus a hash of the full value, so ids that sanitize alike still get

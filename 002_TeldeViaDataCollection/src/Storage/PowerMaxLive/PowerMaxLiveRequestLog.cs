@@ -7,6 +7,7 @@ using TeldeVia.Core.Security;
 using Microsoft.Extensions.Logging;
 
 namespace TeldeVia.DataCollection.Storage.PowerMaxLive;
+using File = System.IO.File;
 
 /// <summary>
 /// One line per request that left the process, written to requests.log in the given
@@ -227,7 +228,7 @@ internal sealed partial class PowerMaxLiveRequestLog(ILogger? logger = null)
             }
             builder.Append('\n');
         }
-        await System.IO.File.WriteAllTextAsync(Path.Join(directory, "requests.log"), builder.ToString(), ct)
+        await File.WriteAllTextAsync(Path.Join(directory, "requests.log"), builder.ToString(), ct)
             .ConfigureAwait(false);
     }
 

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 namespace TeldeVia.DataCollection.Storage.PowerScale;
+using File = System.IO.File;
 
 /// <summary>
 /// Builds crawl_manifest.json in the working folder from the top-level files there, tagging each
@@ -73,7 +74,7 @@ internal static class CrawlManifestWriter
                 WriteIndented = true,
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
             });
-            await System.IO.File.WriteAllTextAsync(manifestPath, json, ct).ConfigureAwait(false);
+            await File.WriteAllTextAsync(manifestPath, json, ct).ConfigureAwait(false);
             return Path.GetFileName(manifestPath);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -269,7 +270,7 @@ internal static class CrawlManifestWriter
 
     private static string? FindLatestMatch(string workingDir, string pattern) =>
         Directory.EnumerateFiles(workingDir, pattern, SearchOption.TopDirectoryOnly)
-            .OrderByDescending(System.IO.File.GetLastWriteTimeUtc)
+            .OrderByDescending(File.GetLastWriteTimeUtc)
             .FirstOrDefault();
 
     /// <summary>
@@ -282,14 +283,14 @@ internal static class CrawlManifestWriter
         CancellationToken ct,
         params string[] propertyNames)
     {
-        if (string.IsNullOrWhiteSpace(filePath) || !System.IO.File.Exists(filePath))
+        if (string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath))
         {
             return null;
         }
 
         try
         {
-            using var document = JsonDocument.Parse(await System.IO.File.ReadAllTextAsync(filePath, ct).ConfigureAwait(false));
+            using var document = JsonDocument.Parse(await File.ReadAllTextAsync(filePath, ct).ConfigureAwait(false));
             if (document.RootElement.ValueKind != JsonValueKind.Object)
             {
                 return null;

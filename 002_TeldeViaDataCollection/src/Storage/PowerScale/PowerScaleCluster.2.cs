@@ -18,6 +18,7 @@ using System.Net.Sockets;
 using System.IO;
 
 namespace TeldeVia.DataCollection.Storage.PowerScale;
+using File = System.IO.File;
 
 public partial class PowerScaleCluster
 {
@@ -392,7 +393,7 @@ public partial class PowerScaleCluster
                         if (!content.TrimStart().StartsWith('{'))
                         {
                             var nonJsonPath = Path.Combine(dir, "nonjson_" + SafeFilename.FromPath(endpoint).Replace(".json", ".txt"));
-                            await System.IO.File.WriteAllTextAsync(nonJsonPath, content.Length > 2048 ? content[..2048] + "…" : content, cancellationToken);
+                            await File.WriteAllTextAsync(nonJsonPath, content.Length > 2048 ? content[..2048] + "…" : content, cancellationToken);
                             await LogFailureAsync(
                                 dir,
                                 endpoint,
@@ -454,7 +455,7 @@ public partial class PowerScaleCluster
                             }
                         }
 
-                        await System.IO.File.WriteAllTextAsync(path, content, cancellationToken).ConfigureAwait(false);
+                        await File.WriteAllTextAsync(path, content, cancellationToken).ConfigureAwait(false);
                         _logger.LogDebug("PowerScale: Wrote file: {Path} ({FileSize} bytes)", path,
                             new FileInfo(path).Length);
                         _logger.LogDebug("PowerScale: Successfully collected data from {Endpoint}", endpoint);

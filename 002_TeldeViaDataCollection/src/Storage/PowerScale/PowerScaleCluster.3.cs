@@ -11,6 +11,7 @@ using System.Text.Json;
 // ReSharper disable AccessToModifiedClosure
 
 namespace TeldeVia.DataCollection.Storage.PowerScale;
+using File = System.IO.File;
 
 /// <summary>
 /// Dell PowerScale cluster integration for isilon enterprise NAS systems
@@ -254,7 +255,7 @@ public partial class PowerScaleCluster
     {
         try
         {
-            if (System.IO.File.Exists(path)) System.IO.File.Delete(path);
+            if (File.Exists(path)) File.Delete(path);
         }
         catch
         {
@@ -523,7 +524,7 @@ public partial class PowerScaleCluster
     {
         string path = Path.Join(scanDirectory, fileName);
         // Files of two bytes or less (such as "{}" or "[]") are treated as having no content.
-        return System.IO.File.Exists(path) && new FileInfo(path).Length > 2;
+        return File.Exists(path) && new FileInfo(path).Length > 2;
     }
 
     internal async Task TryDeleteSessionAsync(

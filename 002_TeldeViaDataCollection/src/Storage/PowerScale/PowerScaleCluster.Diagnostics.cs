@@ -14,6 +14,7 @@ using TeldeVia.Core.UI;
 
 namespace TeldeVia.DataCollection.Storage.PowerScale
 {
+    using File = System.IO.File;
 
     public partial class PowerScaleCluster
     {
@@ -100,7 +101,7 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
                     PropertyNamingPolicy = JsonNamingPolicy.CamelCase
                 });
 
-                await System.IO.File.WriteAllTextAsync(filePath, json, ct).ConfigureAwait(false);
+                await File.WriteAllTextAsync(filePath, json, ct).ConfigureAwait(false);
                 _logger.LogInformation("PowerScale: API version access report written to {FilePath}", filePath);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -292,7 +293,7 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
                 var summaryJson = JsonSerializer.Serialize(summaryReport, options);
                 // Any failure here, whether serialization, I/O or cancellation, ends in the catch
                 // below and is only logged.
-                await System.IO.File.WriteAllTextAsync(filePath, summaryJson, ct);
+                await File.WriteAllTextAsync(filePath, summaryJson, ct);
 
                 _logger.LogInformation("PowerScale: Dynamic discovery summary report written to {FilePath}", filePath);
             }

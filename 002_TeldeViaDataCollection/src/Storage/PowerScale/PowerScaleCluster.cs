@@ -26,6 +26,7 @@ using TeldeVia.DataCollection.Networking;
 
 namespace TeldeVia.DataCollection.Storage.PowerScale
 {
+    using File = System.IO.File;
     public partial class PowerScaleCluster
     {
         #region Private Fields
@@ -352,7 +353,7 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
                 };
 
                 var json = JsonSerializer.Serialize(discoveryData, options);
-                await System.IO.File.WriteAllTextAsync(filePath, json, ct);
+                await File.WriteAllTextAsync(filePath, json, ct);
                 _logger.LogInformation("PowerScale: Dynamic discovery report written to {FilePath}", filePath);
 
                 // Minimal OpenAPI document listing every discovered path.
@@ -371,7 +372,7 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
 
                 var openApiFilename = "openapi_stub.json";
                 var openApiPath = Path.Combine(outputDirectory, openApiFilename);
-                await System.IO.File.WriteAllTextAsync(openApiPath, JsonSerializer.Serialize(openApiSpec, new JsonSerializerOptions { WriteIndented = true }), ct);
+                await File.WriteAllTextAsync(openApiPath, JsonSerializer.Serialize(openApiSpec, new JsonSerializerOptions { WriteIndented = true }), ct);
                 _logger.LogInformation("PowerScale: OpenAPI stub written to {FilePath}", openApiPath);
 
                 // Create a CSV version for easier analysis
@@ -394,7 +395,7 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
                     csvBuilder.AppendLine($"\"{endpoint.Path}\",\"{endpoint.Method}\",{endpoint.IsPerformanceRelated},\"{category}\",\"{escapedDescription}\",\"{filename}\"");
                 }
                 
-                await System.IO.File.WriteAllTextAsync(csvFilePath, csvBuilder.ToString(), ct);
+                await File.WriteAllTextAsync(csvFilePath, csvBuilder.ToString(), ct);
                 _logger.LogInformation("PowerScale: Discovery CSV report written to {FilePath}", csvFilePath);
                 
             }

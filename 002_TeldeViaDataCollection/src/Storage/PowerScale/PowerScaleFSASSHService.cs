@@ -14,6 +14,7 @@ using Renci.SshNet.Common;
 using TeldeVia.Core.Utils;
 
 namespace TeldeVia.DataCollection.Storage.PowerScale;
+using File = System.IO.File;
 
 internal class PowerScaleFSASSHService
 {
@@ -735,7 +736,7 @@ internal class PowerScaleFSASSHService
                 {
                     // ScpClient uses blocking stream operations, so execute it on the thread pool
                     // and let the linked cancellation token bound the whole transfer.
-                    using var fileStream = System.IO.File.Create(localPath);
+                    using var fileStream = File.Create(localPath);
                     scpClient.Download(remotePath, fileStream);
                 }, combinedCts.Token);
 

@@ -22,6 +22,7 @@ using System.Security.Cryptography.X509Certificates;
 
 
 namespace TeldeVia.DataCollection.Storage.PowerScale;
+using File = System.IO.File;
 public class PowerScalePerformanceCollector
 {
     private readonly ILogger<PowerScalePerformanceCollector> _logger;
@@ -916,7 +917,7 @@ public class PowerScalePerformanceCollector
         {
             var stamp = DateTime.UtcNow.ToString("yyyyMMdd_HHmmss");
             var filePath = WritePathBuilder.SafeUnder(workingDir, $"statistics_keys_{stamp}.json");
-            await System.IO.File.WriteAllTextAsync(filePath, json, ct).ConfigureAwait(false);
+            await File.WriteAllTextAsync(filePath, json, ct).ConfigureAwait(false);
             _logger.LogInformation("PowerScale: [Phase 0] Persisted statistics keys catalog to {FileName}", Path.GetFileName(filePath));
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -1097,7 +1098,7 @@ public class PowerScalePerformanceCollector
                             var fallbackIterSuffix = iterationCounter > 0 ? $"_iter{iterationCounter:D3}" : "";
                             var fallbackFilename = WritePathBuilder.SafeUnder(options.WorkingDir, $"perf_history_{fallbackSafeGroupName}{fallbackBatchSuffix}{fallbackIterSuffix}_{fallbackTimestamp}.json");
 
-                            await System.IO.File.WriteAllTextAsync(fallbackFilename, fallbackJson, ct);
+                            await File.WriteAllTextAsync(fallbackFilename, fallbackJson, ct);
                             var fallbackInfo = new FileInfo(fallbackFilename);
                             _logger.LogInformation("PowerScale: WROTE FILE: {FileName} ({FileSize:N0} bytes, {DataPoints:N0} value samples)",
                                 fallbackFilename, fallbackInfo.Length, fallbackValueCount);
@@ -1139,7 +1140,7 @@ public class PowerScalePerformanceCollector
                 var filename = $"perf_history_{safeGroupName}{batchSuffix}{iterSuffix}_{timestamp}.json";
                 var filePath = WritePathBuilder.SafeUnder(options.WorkingDir, filename);
 
-                await System.IO.File.WriteAllTextAsync(filePath, json, ct);
+                await File.WriteAllTextAsync(filePath, json, ct);
                 var fileInfo = new FileInfo(filePath);
 
                 _logger.LogInformation("PowerScale: WROTE FILE: {FileName} ({FileSize:N0} bytes, {DataPoints:N0} value samples)",
@@ -1328,7 +1329,7 @@ public class PowerScalePerformanceCollector
 
             var iterSuffix = iterationCounter > 0 ? $"_iter{iterationCounter:D3}" : "";
             var fileName = $"cluster_protocols_snapshot_{DateTime.UtcNow:yyyyMMdd_HHmmss}{iterSuffix}.json";
-            await System.IO.File.WriteAllTextAsync(WritePathBuilder.SafeUnder(options.WorkingDir, fileName), json, ct);
+            await File.WriteAllTextAsync(WritePathBuilder.SafeUnder(options.WorkingDir, fileName), json, ct);
             _logger.LogInformation("PowerScale: Saved protocol snapshot to {FileName}", fileName);
         }
         catch (Exception ex)
@@ -1357,7 +1358,7 @@ public class PowerScalePerformanceCollector
 
             var iterSuffix = iterationCounter > 0 ? $"_iter{iterationCounter:D3}" : "";
             var fileName = $"top_clients_{DateTime.UtcNow:yyyyMMdd_HHmmss}{iterSuffix}.json";
-            await System.IO.File.WriteAllTextAsync(WritePathBuilder.SafeUnder(options.WorkingDir, fileName), json, ct);
+            await File.WriteAllTextAsync(WritePathBuilder.SafeUnder(options.WorkingDir, fileName), json, ct);
             _logger.LogInformation("PowerScale: Saved top clients summary to {FileName}", fileName);
         }
         catch (Exception ex)
@@ -1389,7 +1390,7 @@ public class PowerScalePerformanceCollector
                 var iterSuffix = iterationCounter > 0 ? $"_iter{iterationCounter:D3}" : string.Empty;
                 var fileName = $"client_snapshot_{safeEndpoint}_{timestamp}{iterSuffix}.json";
 
-                await System.IO.File.WriteAllTextAsync(WritePathBuilder.SafeUnder(options.WorkingDir, fileName), json, ct);
+                await File.WriteAllTextAsync(WritePathBuilder.SafeUnder(options.WorkingDir, fileName), json, ct);
                 _logger.LogInformation("PowerScale: Saved client snapshot to {FileName}", fileName);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -1442,7 +1443,7 @@ public class PowerScalePerformanceCollector
                 var fileName = BuildRealtimeSnapshotFileName(endpoint, timestamp, iterationCounter);
                 var filePath = WritePathBuilder.SafeUnder(options.WorkingDir, fileName);
 
-                await System.IO.File.WriteAllTextAsync(filePath, json, ct);
+                await File.WriteAllTextAsync(filePath, json, ct);
                 writtenFiles.Add(filePath);
                 _logger.LogInformation("PowerScale: Saved realtime operational snapshot to {FileName}", fileName);
             }
@@ -1563,7 +1564,7 @@ public class PowerScalePerformanceCollector
             _logger.LogInformation("PowerScale: Downloading performance database to {LocalPath}", fileName);
 
             // Download the performance database file using SCP
-            using (var fileStream = System.IO.File.Create(localPath))
+            using (var fileStream = File.Create(localPath))
             {
                 // Download with timeout protection
                 using (var downloadCts = CancellationTokenSource.CreateLinkedTokenSource(ct))
@@ -1578,11 +1579,11 @@ public class PowerScalePerformanceCollector
                     catch (OperationCanceledException)
                     {
                         _logger.LogWarning("PowerScale: Download timeout while collecting performance database");
-                        // The stream is closed before System.IO.File.Delete, because the open handle would
+                        // The stream is closed before File.Delete, because the open handle would
                         // otherwise keep the partial file locked on Windows.
                         fileStream.Close();
                         // Delete incomplete file
-                        try { System.IO.File.Delete(localPath); } catch { }
+                        try { File.Delete(localPath); } catch { }
                         return;
                     }
                 }
@@ -1600,7 +1601,7 @@ public class PowerScalePerformanceCollector
             else
             {
                 _logger.LogWarning("PowerScale: Performance database file was empty or not created");
-                try { System.IO.File.Delete(localPath); } catch { }
+                try { File.Delete(localPath); } catch { }
             }
         }
         catch (Renci.SshNet.Common.SshAuthenticationException authEx)
@@ -2005,7 +2006,7 @@ public class PowerScalePerformanceCollector
                 // Success - save results
                 if (!string.IsNullOrWhiteSpace(result))
                 {
-                    await System.IO.File.WriteAllTextAsync(localPath, result, ct);
+                    await File.WriteAllTextAsync(localPath, result, ct);
                     var fileInfo = new FileInfo(localPath);
                     
                     if (fileInfo.Exists && fileInfo.Length > 0)
@@ -2239,7 +2240,7 @@ public class PowerScalePerformanceCollector
             }
 
             // Save result to file
-            await System.IO.File.WriteAllTextAsync(localPath, result, ct);
+            await File.WriteAllTextAsync(localPath, result, ct);
             var fileInfo = new FileInfo(localPath);
             
             // An empty stdout produces an empty file here, which is then deleted, so zero-byte
@@ -2252,7 +2253,7 @@ public class PowerScalePerformanceCollector
             else
             {
                 _logger.LogWarning("PowerScale: {Description} file was empty or not created", description);
-                try { System.IO.File.Delete(localPath); } catch { }
+                try { File.Delete(localPath); } catch { }
             }
 
             return result ?? string.Empty;

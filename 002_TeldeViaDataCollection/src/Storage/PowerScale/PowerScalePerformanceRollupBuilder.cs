@@ -2,6 +2,7 @@ using System.Text.Json;
 using Serilog;
 
 namespace TeldeVia.DataCollection.Storage.PowerScale;
+using File = System.IO.File;
 
 internal static class PowerScalePerformanceRollupBuilder
 {
@@ -23,7 +24,7 @@ internal static class PowerScalePerformanceRollupBuilder
 		string fileName = $"performance_rollup_{DateTime.UtcNow:yyyyMMdd_HHmmss}{iterationSuffix}.json";
 		string filePath = WritePathBuilder.SafeUnder(workingDir, fileName);
 		string json = JsonSerializer.Serialize(rollup, PowerScaleCluster.JsonOpts);
-		await System.IO.File.WriteAllTextAsync(filePath, json, ct).ConfigureAwait(false);
+		await File.WriteAllTextAsync(filePath, json, ct).ConfigureAwait(false);
 		return fileName;
 	}
 
@@ -97,7 +98,7 @@ internal static class PowerScalePerformanceRollupBuilder
 		// when nothing matches.
 		return Directory.EnumerateFiles(workingDir, prefix + "*.json", SearchOption.TopDirectoryOnly)
 			.Where(path => MatchesIteration(path, iterationCounter))
-			.OrderByDescending(System.IO.File.GetLastWriteTimeUtc)
+			.OrderByDescending(File.GetLastWriteTimeUtc)
 			.FirstOrDefault();
 	}
 
@@ -264,7 +265,7 @@ internal static class PowerScalePerformanceRollupBuilder
 		ISet<int> devicesSeen,
 		bool preferClusterOps)
 	{
-		using JsonDocument document = JsonDocument.Parse(System.IO.File.ReadAllText(filePath));
+		using JsonDocument document = JsonDocument.Parse(File.ReadAllText(filePath));
 		if (!document.RootElement.TryGetProperty("stats", out JsonElement stats) || stats.ValueKind != JsonValueKind.Array)
 		{
 			return;
@@ -511,7 +512,7 @@ internal static class PowerScalePerformanceRollupBuilder
 
 	private static IReadOnlyDictionary<string, NumericStatSummary> ReadNumericStatSummaries(string filePath, params string[] keys)
 	{
-		using JsonDocument document = JsonDocument.Parse(System.IO.File.ReadAllText(filePath));
+		using JsonDocument document = JsonDocument.Parse(File.ReadAllText(filePath));
 		if (!document.RootElement.TryGetProperty("stats", out JsonElement stats) || stats.ValueKind != JsonValueKind.Array)
 		{
 			return new Dictionary<string, NumericStatSummary>(StringComparer.Ordinal);
