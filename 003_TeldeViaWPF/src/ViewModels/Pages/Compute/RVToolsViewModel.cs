@@ -23,6 +23,7 @@ using TeldeVia.WPF.ViewModels.Controls;
 using TeldeVia.Core.Models.Compute;
 
 namespace TeldeVia.WPF.ViewModels.Pages.Compute;
+using File = System.IO.File;
 
 public partial class RVToolsViewModel : ScanPageViewModelBase
 {
@@ -356,7 +357,7 @@ public partial class RVToolsViewModel : ScanPageViewModelBase
         // Valid only for an existing file with an .xlsx extension in any letter case; a path typed
         // or bound from elsewhere is checked here, not in the dialog.
         PathValid = !string.IsNullOrWhiteSpace(value) &&
-                    System.IO.File.Exists(value) &&
+                    File.Exists(value) &&
                     string.Equals(Path.GetExtension(value), ".xlsx", StringComparison.OrdinalIgnoreCase);
     }
 

@@ -22,6 +22,7 @@ using System.Windows;
 using System.Windows.Input;
 
 namespace TeldeVia.WPF.ViewModels.Pages.Storage;
+using File = System.IO.File;
 
 public partial class DellPowerMaxViewModel : ScanPageViewModelBase
 {
@@ -449,19 +450,19 @@ public partial class DellPowerMaxViewModel : ScanPageViewModelBase
     /// </summary>
     partial void OnWorkingDirectoryChanged(string value)
     {
-        PathValid = !string.IsNullOrWhiteSpace(value) && (System.IO.File.Exists(value) || Directory.Exists(value));
+        PathValid = !string.IsNullOrWhiteSpace(value) && (File.Exists(value) || Directory.Exists(value));
     }
 
     partial void OnSymapiDbFilePathChanged(string value)
     {
-        FileValid = !string.IsNullOrWhiteSpace(value) && System.IO.File.Exists(value);
+        FileValid = !string.IsNullOrWhiteSpace(value) && File.Exists(value);
     }
 
     partial void OnUpvPathChanged(string value)
     {
         // An empty path counts as valid because the file is optional. A chosen path must still
         // exist on disk.
-        UpvValid = string.IsNullOrWhiteSpace(value) || System.IO.File.Exists(value);
+        UpvValid = string.IsNullOrWhiteSpace(value) || File.Exists(value);
     }
 
     /// <summary>
