@@ -7,6 +7,7 @@ public enum ScanStage
 {
     /// <summary>
     /// Stages are listed in run order; Completed and Failed are the terminal ones.
+    /// The members after Failed were appended later and are not in run order.
     /// </summary>
     Starting,
     Authenticating,
