@@ -30,6 +30,7 @@ using TeldeVia.DataCollection.Storage.Netapp;
 using TeldeVia.Core.Diagnostics;
 using TeldeVia.Core.Networking;
 namespace TeldeVia.DataCollection.Storage;
+using File = System.IO.File;
 
 public partial class NetAppCluster : IDisposable
 {
@@ -241,7 +242,7 @@ public partial class NetAppCluster : IDisposable
             var capsFile = Path.Combine(cfg.DirectoryPath, "cluster_capabilities.json");
             var capsJson = JsonSerializer.Serialize(caps, new JsonSerializerOptions { WriteIndented = true });
             // Written as UTF-8 without a BOM.
-            await System.IO.File.WriteAllTextAsync(capsFile, capsJson, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
+            await File.WriteAllTextAsync(capsFile, capsJson, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
         }
         catch { /* best-effort observability file */ }
         _logger.LogInformation(
@@ -543,9 +544,13 @@ public partial class NetAppCluster : IDisposable
                                                           HttpRequestMessage request, string? logLabel)
     {
         if (disablePerRequestTimeout)
+        {
             request.Options.Set(NetAppHttpExtensions.RequestOptions.DisablePerRequestTimeout, true);
+        }
         else if (perRequestTimeout is { } timeout)
+        {
             request.Options.Set(NetAppHttpExtensions.RequestOptions.PerRequestTimeout, timeout);
+        }
 
         var ct = RequestCancellation;
         using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
@@ -556,10 +561,14 @@ public partial class NetAppCluster : IDisposable
         if (!response.IsSuccessStatusCode)
         {
             if (status is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+            {
                 ThrowIfSignInRefused(status, apiUrl, isCanaryCall);
+            }
             if (status == HttpStatusCode.TooManyRequests)
+            {
                 throw new ThrottleException(response.Headers.RetryAfter?.Delta
                     ?? (response.Headers.RetryAfter?.Date - DateTimeOffset.UtcNow));
+            }
 
             var body = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
             var ontapError = TryParseOntapError(body);
@@ -580,7 +589,9 @@ public partial class NetAppCluster : IDisposable
         {
             var text = await ReadMaintenanceResponseAsync(response.Content, ct).ConfigureAwait(false);
             if (persist)
+            {
                 await WriteCollectionTextAsync(filePath!, text).ConfigureAwait(false);
+            }
             return text;
         }
 
