@@ -12,7 +12,10 @@ using TeldeVia.Core.Networking;
 using TeldeVia.Core.Diagnostics;
 using Polly;
 using TeldeVia.DataCollection.Storage.Netapp;
+using TeldeVia.Core.Utils.Collections;
+using static TeldeVia.DataCollection.Storage.Netapp.NetAppConstants;
 using static TeldeVia.DataCollection.Storage.Netapp.NetAppErrorCategory;
+using static TeldeVia.DataCollection.Storage.Netapp.NetAppRequestClassifier;
 
 namespace TeldeVia.DataCollection.Storage
 {
@@ -263,5 +266,87 @@ namespace TeldeVia.DataCollection.Storage
             await WriteCollectionTextAsync($"{file}_audit_sample.json", marker).ConfigureAwait(false);
         }
 
+        private async Task<bool> CollectApiFamilyAsync(
+            HttpClient client,
+            string baseApiUrl,
+            ScanConfig scanConfig,
+            string baseFilePath,
+            TimeSpan? perPageTimeout = null,
+            int? maxRecordsOverride = null,
+            int? returnTimeoutOverride = null,
+            int? maxAttemptsOverride = null,
+            Action<string, bool>? onUnavailable = null)
+        {
+            var seenUrls = new HashSet<string>();
+            int pageCount = 0;
+            // Overrides work by replacing the default paging parameters in the URL that WithPaging
+            // builds, so they only take effect if that URL contains the default values.
+            var currentApiUrl = maxRecordsOverride is int maxRecords
+                ? WithPaging(baseApiUrl).Replace($"max_records={MaxRecordsPerPage}", $"max_records={maxRecords}")
+                : WithPaging(baseApiUrl);
+            if (returnTimeoutOverride is int returnTimeout)
+                currentApiUrl = currentApiUrl.Replace($"return_timeout={ReturnTimeoutSeconds}", $"return_timeout={returnTimeout}");
+
+            while (currentApiUrl is not null)
+            {
+                var apiUrl = currentApiUrl;
+                // A page URL that was already fetched ends the loop, which guards against servers
+                // that return a cycle of next links.
+                if (!seenUrls.Add(apiUrl))
+                {
+                    break;
+                }
+                var pageFilePath = pageCount == 0 ? baseFilePath : GetPageFilePath(baseFilePath, pageCount);
+                string? response;
+                try
+                {
+                    response = await MakeApiCallWithRetryAsync(
+                        client,
+                        apiUrl,
+                        pageFilePath,
+                        scanConfig,
+                        timeout: perPageTimeout,
+                        maxAttempts: maxAttemptsOverride).ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    NetAppRequestEndpoint endpoint = new("GET", new Uri(apiUrl));
+                    NetAppErrorClassification classification = ClassifyError(ex, endpoint, false, false);
+                    string family = NetAppRouteContract.TryMatchManifest(apiUrl, out NetAppRestManifestEntry entry) ? entry.Family : "unknown";
+                    // Only a capability gap on a route matched in the manifest is treated as
+                    // optional. Any other error, or an unknown route, is rethrown to the caller.
+                    if (!classification.IsCapabilityGap || string.Equals(family, "unknown", StringComparison.OrdinalIgnoreCase))
+                    {
+                        throw;
+                    }
+
+                    onUnavailable?.Invoke(family, false);
+                    _logger.LogWarning("Optional REST API resource '{Family}' was unavailable on endpoint {EndpointKey}. NetApp version={Version}; status={Status}; operation={Operation}; apiLayer={ApiLayer}; classification={Classification}",
+                        family,
+                        classification.Context.EndpointKey,
+                        classification.Context.Version,
+                        classification.Context.HttpStatusCode,
+                        classification.Context.Operation,
+                        classification.Context.ApiLayer,
+                        classification.Category);
+                    // False means the family was skipped as unsupported. The callback has already
+                    // been told, and pages fetched before the gap are kept.
+                    return false;
+                }
+
+                // A null response ends paging for this family without an error, and the family
+                // still counts as collected.
+                if (response == null)
+                {
+                    break;
+                }
+
+                using JsonDocument doc = JsonDocument.Parse(response);
+                pageCount++;
+                currentApiUrl = TryGetNextHref(doc.RootElement, out string nextHref) ? ToAbsoluteNextUrl(nextHref, scanConfig) : null;
+            }
+
+            return true;
+        }
     }
 }
