@@ -29,6 +29,7 @@ internal sealed partial class EcsManagement
         OtherSites = EcsConstants.OtherSitesFromEnvironment();
         ProgressInterval = EcsConstants.ProgressInterval;
         AccountAccess = EcsAccountAccess.EnabledFromEnvironment();
+        UtcNow = () => DateTimeOffset.UtcNow;
     }
 
     /// <summary>Thresholds and caps; <see cref="EcsLimits.Default"/> unless set.</summary>

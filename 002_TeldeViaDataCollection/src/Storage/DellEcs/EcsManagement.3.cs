@@ -11,7 +11,7 @@ internal sealed partial class EcsManagement
     /// This is the time source for the history window, which lets the window's end be fixed from
     /// outside.
     /// </summary>
-    internal Func<DateTimeOffset> UtcNow { get; init; } = () => DateTimeOffset.UtcNow;
+    internal Func<DateTimeOffset> UtcNow { get; init; }
 
     // A failed or skipped area records a gap, annotated with its site. Held
     // behind the same lock as the coverage rows: a batch runs two at a time.

@@ -44,39 +44,51 @@ internal sealed partial class EcsManagement
 
     private JsonElement? _storagePools, _localVdc, _vdcs;
 
-    // The system settings read into system/config (area, path, file; a .txt file is kept as text).
-    private static readonly (string, string, string)[] ConfigurationReads =
-    [
-        ("SNMP targets", "/vdc/snmp-config", "snmp_targets.json"),
-        ("syslog servers", "/vdc/syslog-config", "syslog_servers.json"),
-        ("management certificate", "/vdc/keystore", "keystore.txt"),
-    ];
-    // The identity settings read into system/identity.
-    private static readonly (string, string, string)[] IdentityReads =
-    [
-        ("authentication providers", "/vdc/admin/authnproviders", "authentication_providers.json"),
-    ];
-    private static readonly string[] IamActions = ["ListUsers", "ListGroups", "ListRoles", "ListPolicies"];
-    // A bucket's own settings (area, path suffix, file, whether every bucket has one): policy and
-    // object lock exist only where they were set.
-    private static readonly (string, string, string, bool)[] BucketReads =
-    [
-        ("bucket ACL", "/acl", "acl.json", true),
-        ("bucket policy", "/policy", "policy.json", false),
-        ("bucket versioning", "/versioning", "versioning.json", true),
-        ("bucket object lock", "/object-lock", "object_lock.json", false),
-        ("bucket info", "/info", "info.json", true),
-    ];
+    private static readonly (string, string, string)[] ConfigurationReads;
+    private static readonly (string, string, string)[] IdentityReads;
+    private static readonly string[] IamActions;
+    private static readonly (string, string, string, bool)[] BucketReads;
     private const string CheckpointFile = "checkpoint.json";
-    private static readonly JsonSerializerOptions CheckpointJson = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+    private static readonly JsonSerializerOptions CheckpointJson;
     private EcsSignInMethod _signInMethod;
-    // What is read from another site of a federation: nodes, capacity and alerts.
-    private static readonly (string, string, string, EcsJson.Required?)[] SiteReads =
-    [
-        ("nodes", "/vdc/nodes", "nodes.json", EcsJson.List("node")),
-        ("capacity", "/object/capacity", "capacity.json", EcsJson.Numeric("totalProvisioned_gb")),
-        ("alerts", "/vdc/alerts?limit=1000", "alerts.json", EcsJson.List("alert")),
-    ];
+    private static readonly (string, string, string, EcsJson.Required?)[] SiteReads;
+
+    // The values of the static tables declared above.
+    static EcsManagement()
+    {
+        // The system settings read into system/config (area, path, file; a .txt file is kept as
+        // text).
+        ConfigurationReads =
+        [
+            ("SNMP targets", "/vdc/snmp-config", "snmp_targets.json"),
+            ("syslog servers", "/vdc/syslog-config", "syslog_servers.json"),
+            ("management certificate", "/vdc/keystore", "keystore.txt"),
+        ];
+        // The identity settings read into system/identity.
+        IdentityReads =
+        [
+            ("authentication providers", "/vdc/admin/authnproviders", "authentication_providers.json"),
+        ];
+        IamActions = ["ListUsers", "ListGroups", "ListRoles", "ListPolicies"];
+        // A bucket's own settings (area, path suffix, file, whether every bucket has one): policy
+        // and object lock exist only where they were set.
+        BucketReads =
+        [
+            ("bucket ACL", "/acl", "acl.json", true),
+            ("bucket policy", "/policy", "policy.json", false),
+            ("bucket versioning", "/versioning", "versioning.json", true),
+            ("bucket object lock", "/object-lock", "object_lock.json", false),
+            ("bucket info", "/info", "info.json", true),
+        ];
+        CheckpointJson = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+        // What is read from another site of a federation: nodes, capacity and alerts.
+        SiteReads =
+        [
+            ("nodes", "/vdc/nodes", "nodes.json", EcsJson.List("node")),
+            ("capacity", "/object/capacity", "capacity.json", EcsJson.Numeric("totalProvisioned_gb")),
+            ("alerts", "/vdc/alerts?limit=1000", "alerts.json", EcsJson.List("alert")),
+        ];
+    }
 
     private async Task<EcsAccountAccess.Summary> ReadAccountAccessAsync(
         EcsClient client,
