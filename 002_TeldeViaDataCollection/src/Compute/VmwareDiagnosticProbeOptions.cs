@@ -71,4 +71,4 @@ internal sealed record VmwareProbeResult(
     double ElapsedMs,
     long ResponseBytes,
     bool ContainsWsu,
-    string? Body);
+    string Body);

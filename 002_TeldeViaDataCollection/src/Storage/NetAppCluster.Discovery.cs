@@ -432,7 +432,7 @@ public partial class NetAppCluster
     private sealed record CifsSvmOutcome(string Uuid, string Name, string Status,
                                          int Pages, string FirstPage, string Reason);
 
-    private sealed record CifsScratchResult(
+    private sealed partial record CifsScratchResult(
         int Pages, string? FirstPage, string? PartialReason, string? Unavailable,
         bool RouteMissing, ExceptionDispatchInfo? Cancelled, int? LastStatus = null);
 }

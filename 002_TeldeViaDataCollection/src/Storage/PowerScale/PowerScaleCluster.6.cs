@@ -51,7 +51,7 @@ public partial class PowerScaleCluster
                     if (node.ValueKind == JsonValueKind.Object
                         && node.TryGetProperty("release", out JsonElement releaseElement)
                         && releaseElement.ValueKind == JsonValueKind.String
-                        && System.Version.TryParse(releaseElement.GetString(), out System.Version? release))
+                        && Version.TryParse(releaseElement.GetString(), out Version? release))
                     {
                         releases.Add(release.ToString());
                     }

@@ -4,6 +4,10 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
 {
     internal partial class PowerScaleFSAHelper
     {
+        // Where OneFS publishes the latest FSA results (PowerScaleFSASSHService keeps the same
+        // path as its own FSA_DIRECTORY_PATH).
+        private const string PublishedFsaDirectory = "/ifs/.ifsvar/modules/fsa/pub/latest";
+
         /// <summary>
         /// Fetches the published FSA files over SSH into the scan folder. A failed collection
         /// throws, so the caller logs it as such; the plan's warnings go to the scan's warnings.
@@ -12,7 +16,7 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
         {
             var result = await _sshService.CollectFSAFilesAsync(
                 client.Hostname, client.Username, client.Password, client.LocalDirectory,
-                PowerScaleFSASSHService.FSA_DIRECTORY_PATH, null, client.CancellationToken).ConfigureAwait(false);
+                PublishedFsaDirectory, null, client.CancellationToken).ConfigureAwait(false);
             if (!result.IsSuccessful)
                 throw new InvalidOperationException(result.ErrorMessage ?? "FSA SSH collection failed");
 

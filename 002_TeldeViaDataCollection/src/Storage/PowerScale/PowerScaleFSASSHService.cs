@@ -18,7 +18,7 @@ namespace TeldeVia.DataCollection.Storage.PowerScale;
 internal class PowerScaleFSASSHService
 {
     private readonly ILogger<PowerScaleFSASSHService> _logger;
-    internal const string FSA_DIRECTORY_PATH = "/ifs/.ifsvar/modules/fsa/pub/latest";
+    private const string FSA_DIRECTORY_PATH = "/ifs/.ifsvar/modules/fsa/pub/latest";
     private const int SSH_PORT = 22;
     private const int CONNECTION_TIMEOUT_SECONDS = 30;
     private const int OPERATION_TIMEOUT_SECONDS = 300; // 5 minutes
