@@ -378,10 +378,13 @@ namespace TeldeVia.Core.Helpers.FileSystem
 
                 watcher = _watcherFactory(path);
 
-                // Raw event forwarding only ever triggers a debounced folder rescan, so
-                // per-file notifications are not needed at all: DirectoryName ensures
-                // directory creation, deletion, and rename are still noticed.
-                watcher.NotifyFilter = NotifyFilters.DirectoryName;
+                // Raw event forwarding only ever triggers a debounced folder rescan. File
+                // and directory creation, deletion, rename and content changes are all
+                // noticed so folder sizes and upload markers stay current.
+                watcher.NotifyFilter = NotifyFilters.DirectoryName
+                    | NotifyFilters.FileName
+                    | NotifyFilters.Size
+                    | NotifyFilters.LastWrite;
                 watcher.IncludeSubdirectories = includeSubdirectories;
                 watcher.EnableRaisingEvents = false;
                 watcher.Filter = "*";
@@ -390,6 +393,7 @@ namespace TeldeVia.Core.Helpers.FileSystem
                 watcher.Created += OnFolderChangedRaw;
                 watcher.Deleted += OnFolderChangedRaw;
                 watcher.Renamed += OnFolderChangedRaw;
+                watcher.Changed += OnFolderChangedRaw;
                 watcher.Error   += OnWatcherError;
 
                 lock (_watcherGate)
@@ -1042,6 +1046,7 @@ namespace TeldeVia.Core.Helpers.FileSystem
                         watcher.Created -= OnFolderChangedRaw;
                         watcher.Deleted -= OnFolderChangedRaw;
                         watcher.Renamed -= OnFolderChangedRaw;
+                        watcher.Changed -= OnFolderChangedRaw;
                         watcher.Error -= OnWatcherError;
                         watcher.Dispose();
                     }
