@@ -135,18 +135,14 @@ public static class LoggingServiceCollectionExtensions
             // CLI: debug if verbose was requested, otherwise information
             var level = verbose ? LogEventLevel.Debug : LogEventLevel.Information;
 
-            // This level is overwritten by MinimumLevel.Information() inside
-            // ConfigureLoggerForHostType, because the later call wins.
+            // MinimumLevel.Information() inside ConfigureLoggerForHostType would win over this
+            // level, so it is set again once the host configuration is done.
             var config = new LoggerConfiguration()
                 .MinimumLevel.Is(level);
 
-            // ConfigureCliLogging already adds a console sink here, and the call below adds a
-            // second with the same template.
+            // ConfigureCliLogging adds the console sink here.
             ConfigureLoggerForHostType(config, TeldeViaHostType.CLI, new SeqOptions(), sharedSeqLevelSwitch, batchedFileSink);
-
-            LogOnlyEvents.WriteToUserConsole(config, console =>
-                console.Sink(SensitiveDataRedactingSink.Create(writeTo =>
-                    writeTo.Console(outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}"))));
+            config.MinimumLevel.Is(level);
 
             var serilogLogger = config.CreateLogger();
             Log.Logger = serilogLogger;
