@@ -31,5 +31,5 @@ namespace TeldeVia.Core.Services;
 /// </list>
 /// </param>
 public sealed record HttpClientWrapperOptions(
-    bool AllowInvalidCertificates = true,
+    bool AllowInvalidCertificates = false,
     string ClientName = "Default");
