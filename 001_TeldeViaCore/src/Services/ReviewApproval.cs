@@ -283,8 +283,12 @@ internal sealed class ReviewApprovalMover
     {
         Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
         // Directory.Move fails onto an existing folder, so a scan already in Reviewed goes
-        // straight to the copy-and-merge path.
-        if (!Directory.Exists(destination))
+        // straight to the copy-and-merge path. So does a scan holding a file that failed
+        // redaction, where the copy path refuses it.
+        if (!Directory.Exists(destination) &&
+            (_unredacted.Count == 0 ||
+             !Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories)
+                 .Any(f => _unredacted.Contains(Path.GetFullPath(f)))))
         {
             for (var attempt = 0; ; attempt++)
             {
@@ -464,6 +468,13 @@ internal sealed class ReviewApprovalMover
         List<string> left,
         CancellationToken cancellationToken)
     {
+        // A file that failed redaction is refused as the copy path refuses one in a scan folder.
+        if (_unredacted.Contains(Path.GetFullPath(source)))
+        {
+            _logger.LogError("Approve: redaction could not change {Entry}; it stays in Collected until the next Approve", entry);
+            left.Add(entry);
+            return;
+        }
         Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
         // overwrite replaces a file of the same name already in Reviewed.
         if (await TryWithRetriesAsync(() => File.Move(source, destination, overwrite: true), cancellationToken).ConfigureAwait(false))
