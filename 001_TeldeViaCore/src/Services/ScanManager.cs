@@ -100,6 +100,7 @@ public partial class ScanManager : ObservableObject, IScanManager, IDisposable
         await LoadScanListAsync();
         // Subscribed only after the load, so the Clear and Add calls during reload do not trigger
         // a save per item or count loaded items twice.
+        _scanList.CollectionChanged -= ScanList_CollectionChanged;
         _scanList.CollectionChanged += ScanList_CollectionChanged;
     }
 
