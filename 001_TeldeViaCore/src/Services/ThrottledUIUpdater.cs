@@ -127,6 +127,7 @@ namespace TeldeVia.Core.Services
 
         private async Task DrainAsync()
         {
+            var faulted = false;
             try
             {
                 while (true)
@@ -209,14 +210,18 @@ namespace TeldeVia.Core.Services
             }
             catch (Exception)
             {
+                faulted = true;
             }
             finally
             {
-                // Any exit path, including an exception from the dispatcher, clears _inFlight so
-                // later Set calls can start a new drain.
-                lock (_lock)
+                // Normal exits clear _inFlight under the lock before returning; an exception, such
+                // as one from the dispatcher, clears it here so later Set calls can start a new drain.
+                if (faulted)
                 {
-                    _inFlight = false;
+                    lock (_lock)
+                    {
+                        _inFlight = false;
+                    }
                 }
             }
         }
