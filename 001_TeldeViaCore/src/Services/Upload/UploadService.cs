@@ -51,8 +51,8 @@ namespace TeldeVia.Core.Services.Upload
                 { "Veeam", "VEAM" },
                 {"SQL", "SQLS" },
                 {"OracleAWR", "OAWR" },
-                {"FileAssessment", "FILE" },
                 {"NetworkFileAssessment", "SMBF" },
+                {"FileAssessment", "FILE" },
                 {"Compression", "COMP" }
             };
 
@@ -432,10 +432,16 @@ namespace TeldeVia.Core.Services.Upload
                     ReportCombinedProgress(uploadProgresses, sourcePaths.Count, completedCount, currentFileIndex, progress);
 
                     // The pause runs only between uploads, never after the last. It honors
-                    // cancellation, which throws into the catch below.
+                    // cancellation, which ends the pause early so the next upload reports it.
                     if (i < sourcePaths.Count - 1)
                     {
-                        await Task.Delay(UPLOAD_DELAY_MS, cancellationToken);
+                        try
+                        {
+                            await Task.Delay(UPLOAD_DELAY_MS, cancellationToken);
+                        }
+                        catch (OperationCanceledException)
+                        {
+                        }
                     }
                 }
                 catch (Exception ex)
