@@ -576,8 +576,10 @@ namespace TeldeVia.DataCollection.Compute
 
             // Min and Max compare the date strings as text, so the range is right only when all
             // timestamps share one sortable format.
-            if (!DateTime.TryParse(dates.Min(), out DateTime startTime) ||
-                !DateTime.TryParse(dates.Max(), out DateTime endTime))
+            if (!DateTime.TryParse(dates.Min(), CultureInfo.InvariantCulture,
+                    DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out DateTime startTime) ||
+                !DateTime.TryParse(dates.Max(), CultureInfo.InvariantCulture,
+                    DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out DateTime endTime))
             {
                 string sanitized = XmlHelper.MaskSensitiveXml(xmlString);
                 _logger.LogWarning("VMware: Failed to parse date times from <sampleInfoCSV> for " + context + "\nSanitized XML:\n" + sanitized);
