@@ -497,9 +497,9 @@ public partial class VMware : IDisposable, IAsyncDisposable
                     }
 
                     reauthenticationContext = _reauthenticationContext;
-                    // The credential is built only here and is disposed in the finally block
-                    // together with the context. This applies whether sign-in succeeds, fails or
-                    // throws.
+                    // The credential is built only here and is disposed in the finally block,
+                    // while the shared context is kept for later refreshes. This applies whether
+                    // sign-in succeeds, fails or throws.
                     credential = new AuthCredential(SecureStringHelper.ConvertToString(reauthenticationContext.Password));
                     var (outcome, _) = await SignInAsync(
                             _authenticator,
@@ -525,6 +525,7 @@ public partial class VMware : IDisposable, IAsyncDisposable
                     await LogoutExpiredSessionAsync(authenticatedSession, cancellationToken)
                         .ConfigureAwait(false);
                     CopySessionAuthentication(freshSessionConfig, SessionConfig);
+                    CopySessionAuthentication(freshSessionConfig, requestSessionConfig);
                 }
 
                 _logger.LogInformationSafe(
@@ -549,7 +550,6 @@ public partial class VMware : IDisposable, IAsyncDisposable
             {
                 // The lock is released only if WaitAsync completed. A cancellation while waiting
                 // must not release a slot that was never taken.
-                reauthenticationContext?.Dispose();
                 credential?.Dispose();
                 if (exclusiveLockTaken)
                 {
