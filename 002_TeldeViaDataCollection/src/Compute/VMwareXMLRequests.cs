@@ -452,8 +452,9 @@ public class VMwareXMLRequests
 ";
 
     /// <summary>
-    /// Every property of each StoragePod the walk reaches, which can be a large response. The walk
-    /// and placeholders are the same as in requestDatastoreList.
+    /// Every property of each StoragePod the walk reaches, which can be a large response. The
+    /// placeholders are the same as in requestDatastoreList; the walk enters each datacenter's
+    /// datastoreFolder and its subfolders.
     /// </summary>
     public static string requestDatastoreClusterList =
         @"
@@ -486,7 +487,7 @@ public class VMwareXMLRequests
                                     </selectSet>
                                     <selectSet xsi:type=""TraversalSpec"">
                                         <type>Datacenter</type>
-                                        <path>datastore</path>
+                                        <path>datastoreFolder</path>
                                         <selectSet>
                                             <name>traverseChild</name>
                                         </selectSet>
@@ -1489,7 +1490,7 @@ public class VMwareXMLRequests
                                         <type>ComputeResource</type>
                                         <path>resourcePool</path>
                                         <selectSet>
-                                            <name>visitFolders</name>
+                                            <name>rpToRp</name>
                                         </selectSet>
                                     </selectSet>
                                     <selectSet xsi:type=""TraversalSpec"">
@@ -1497,7 +1498,7 @@ public class VMwareXMLRequests
                                         <type>ResourcePool</type>
                                         <path>resourcePool</path>
                                         <selectSet>
-                                            <name>visitFolders</name>
+                                            <name>rpToRp</name>
                                         </selectSet>
                                     </selectSet>
                                 </selectSet>
