@@ -10,14 +10,14 @@ namespace TeldeVia.DataCollection.File;
 [System.Runtime.Versioning.SupportedOSPlatform("macos")]
 internal static class PosixInterop
 {
-    internal const int S_IFMT = 170000;
-    internal const int S_IFSOCK = 140000;
-    internal const int S_IFLNK = 120000;
-    internal const int S_IFREG = 100000;
-    internal const int S_IFBLK = 60000;
-    internal const int S_IFDIR = 40000;
-    internal const int S_IFCHR = 20000;
-    internal const int S_IFIFO = 10000;
+    internal const int S_IFMT = 0xF000;
+    internal const int S_IFSOCK = 0xC000;
+    internal const int S_IFLNK = 0xA000;
+    internal const int S_IFREG = 0x8000;
+    internal const int S_IFBLK = 0x6000;
+    internal const int S_IFDIR = 0x4000;
+    internal const int S_IFCHR = 0x2000;
+    internal const int S_IFIFO = 0x1000;
 
     // Error codes
     internal const int ENOENT = 2;      // No such file or directory
