@@ -426,6 +426,10 @@ public class ReparsePointManager : IDisposable
             // .NET 10 approach: Use FileInfo.LinkTarget as recommended
             var fileInfo = new FileInfo(path);
             var resolvedTarget = fileInfo.LinkTarget;
+            if (resolvedTarget is not null && !System.IO.Path.IsPathFullyQualified(resolvedTarget))
+            {
+                resolvedTarget = System.IO.Path.GetFullPath(resolvedTarget, fileInfo.DirectoryName!);
+            }
 
             // Fall back to resolving the final link target when LinkTarget is not available
             resolvedTarget ??= System.IO.File.ResolveLinkTarget(path, true)?.FullName;
