@@ -125,6 +125,7 @@ namespace TeldeVia.DataCollection.File
 
             using var monitorCts = new CancellationTokenSource();
             var monitorTask = Task.CompletedTask;
+            var databaseWriterTask = Task.CompletedTask;
 
             // Add the root path to the directory queue.
             dirQueue.Add((rootPath, 0, 0));
@@ -141,7 +142,7 @@ namespace TeldeVia.DataCollection.File
                 }
 
                 // Start nested tasks for database writer and progress monitor.
-                var databaseWriterTask = BlockingWorker.Start(() => DatabaseWriterLoop(scannedFiles));
+                databaseWriterTask = BlockingWorker.Start(() => DatabaseWriterLoop(scannedFiles));
                 monitorTask = MonitorProgress(dirQueue, scannedFiles, monitorCts.Token);
 
                 // The wait runs on its own blocking worker so the countdown wait does not tie up
@@ -210,6 +211,12 @@ namespace TeldeVia.DataCollection.File
 
                 _logger.Error($"Error during directory scan: {ex.Message}");
                 _logger.Error($"Stack trace: {ex.StackTrace}");
+                // A database writer failure is the scan's failure, as in WindowsFileScanner; any
+                // other error falls through to return the partial result.
+                if (databaseWriterTask.IsFaulted)
+                {
+                    throw;
+                }
             }
             finally
             {
@@ -535,7 +542,13 @@ namespace TeldeVia.DataCollection.File
                     // which would complete dirQueue while this child is still pending.
                     _countdownEvent.AddCount();
                     countdownIncremented = true;
-                    dirQueue.Add((fileInfo.FullPath, depth + 1, 0));
+                    if (!dirQueue.TryAdd((fileInfo.FullPath, depth + 1, 0)))
+                    {
+                        // A full queue would leave every walker waiting on it, so this child is
+                        // walked on the current thread instead. The helper signals its count.
+                        countdownIncremented = false;
+                        WalkDirectoryInline(fileInfo.FullPath, depth + 1, dirQueue, scannedFiles);
+                    }
                     _fileScanResult.AddDirectory();
                 }
                 catch (Exception ex)
@@ -560,6 +573,46 @@ namespace TeldeVia.DataCollection.File
             else
             {
                 HandleSkippedReparsePointDirectory(fileInfo, scannedFiles);
+            }
+        }
+
+        private void WalkDirectoryInline(
+            string dir,
+            int depth,
+            BlockingCollection<(string path, int depth, int attemptCount)> dirQueue,
+            BlockingCollection<ScannedFileInfo> scannedFiles)
+        {
+            try
+            {
+                if (ShouldExcludeFileSystem(dir))
+                {
+                    _logger.Debug("Skipping excluded filesystem {DirectoryPath}", dir);
+                    return;
+                }
+
+                _fileScanResult.UpdateMaxDepth(depth);
+                if (depth >= MaxDepth)
+                {
+                    TaskLogOnlyEvents.TaskLogOnly(_logger).Warning($"Max depth of {depth} reached for directory: {dir}. Skipping further traversal.");
+                    return;
+                }
+
+                ProcessDirectory(dir, depth, 0, dirQueue, scannedFiles);
+            }
+            catch (Exception ex)
+            {
+                HandleEnumerationFailure(dirQueue, dir, depth, 0, ex);
+            }
+            finally
+            {
+                try
+                {
+                    _countdownEvent.Signal();
+                }
+                catch (InvalidOperationException iox)
+                {
+                    _logger.Error($"Error signaling CountdownEvent: {iox.Message}");
+                }
             }
         }
 
@@ -890,6 +943,8 @@ namespace TeldeVia.DataCollection.File
             catch (Exception ex)
             {
                 _logger.Error($"Database writer error: {ex.Message}");
+                // No one drains the file queue after this, so walkers must stop waiting on it.
+                scannedFiles.CompleteAdding();
                 // Rethrowing faults databaseWriterTask, so the error reaches ScanDirectoryAsync
                 // through Task.WhenAll.
                 throw;
