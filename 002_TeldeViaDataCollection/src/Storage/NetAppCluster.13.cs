@@ -255,7 +255,7 @@ namespace TeldeVia.DataCollection.Storage
             {
                 windowDays = 30,
                 cutoffUtc = sampleStarted.AddDays(-30),
-                complete = true,
+                complete = nextLinkStatus == "window_complete",
                 byteLimit = Math.Min(byteLimit, AuditHistoryMaxBytes),
                 bytesStored = Math.Min(byteLimit, AuditHistoryMaxBytes) - budget.RemainingBytes,
                 pages,
