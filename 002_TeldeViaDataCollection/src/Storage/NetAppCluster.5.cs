@@ -327,6 +327,15 @@ public partial class NetAppCluster : IDisposable
             {
                 // Preserve the original inventory failure.
             }
+            catch (Exception) when (inFlight.Any(t => t.IsFaulted))
+            {
+                // Drained volume tasks that faulted are counted like those seen in FlushOneAsync.
+                foreach (var faulted in inFlight.Where(t => t.IsFaulted))
+                {
+                    failedVolumeCount++;
+                    _logger.LogWarning(faulted.Exception, "[VolumeParallelism] A volume-details task failed");
+                }
+            }
             finally
             {
             if (invalidVolumeCount > 0)
