@@ -105,9 +105,9 @@ namespace TeldeVia.DataCollection.Storage
             // Releases below 9 support none of these endpoints.
             if (_clusterVersion.Major < 9) return false;
 
-            // Only the minor number is compared. A release with a major above 9 but a small minor,
-            // such as 10.1, is therefore rejected for every protocol here.
-            var minor = _clusterVersion.Minor;
+            // The minor number is compared only for 9.x; a release with a major above 9 passes
+            // every known protocol's lower bound.
+            var minor = _clusterVersion.Major > 9 ? int.MaxValue : _clusterVersion.Minor;
             return protocol switch
             {
                 "nvme"  => minor >= 14,
@@ -358,9 +358,10 @@ namespace TeldeVia.DataCollection.Storage
                 zapiCategory == NetAppErrorCategory.LoginRejected &&
                 restFailure is not null &&
                 restCategory != NetAppErrorCategory.Unreachable;
-            // When neither side is actionable, ZAPI's failure is preferred as the inner exception
-            // unless the ZAPI login-rejection preference applies.
-            if (!preferZapiAuthDiagnostic && IsActionableApiFailure(zapiFailure)) return zapiFailure!;
+            // An actionable ZAPI failure is returned first, except a ZAPI login rejection while
+            // REST could not connect. When neither side is actionable, ZAPI's failure is preferred
+            // as the inner exception.
+            if (!(zapiCategory == NetAppErrorCategory.LoginRejected && restCategory == NetAppErrorCategory.Unreachable) && IsActionableApiFailure(zapiFailure)) return zapiFailure!;
             if (IsActionableApiFailure(restFailure)) return restFailure!;
 
             return new NetAppCategorizedException(
