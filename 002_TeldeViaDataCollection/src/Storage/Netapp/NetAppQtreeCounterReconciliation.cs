@@ -72,10 +72,12 @@ internal static class NetAppQtreeCounterReconciliation
 
         try
         {
-            await using var stream = new FileStream(
-                stagingPath, FileMode.Create, FileAccess.Write, FileShare.None);
-            await JsonSerializer.SerializeAsync(stream, document, cancellationToken: cancellationToken)
-                .ConfigureAwait(false);
+            await using (var stream = new FileStream(
+                stagingPath, FileMode.Create, FileAccess.Write, FileShare.None))
+            {
+                await JsonSerializer.SerializeAsync(stream, document, cancellationToken: cancellationToken)
+                    .ConfigureAwait(false);
+            }
             // The artifact is written to the staging name and only then moved over the final name.
             // A reader therefore sees either no file or a fully serialized one, never a
             // half-written document.
