@@ -310,9 +310,9 @@ public class PowerScaleCollector : IPowerScaleCollector
                 // A stop the connection recorded describes the failure; anything else keeps its own reason.
                 var exception = engine.TlsStop ?? engine.SignInStop ??
                                 new Exception(result.ScanMessage ?? "Scan failed without specific error message");
-                // No progress reporter is passed here, so the Failed stage goes out once, from the
-                // final report below, and is not sent twice.
-                await HandleScanExceptionAsync(result, scanStatus, exception, opts);
+                // The progress reporter is passed here, so the Failed stage goes out once, from the
+                // handler, since the early return below skips the final report.
+                await HandleScanExceptionAsync(result, scanStatus, exception, opts, scanProgress);
                 // Also skips the directory move and the final status update, which
                 // HandleScanExceptionAsync already did for the task.
                 return result; // Return early with error result
