@@ -786,6 +786,15 @@ internal class PowerScaleFSASSHService
                 _logger.LogWarning(ex,
                     $"{LogHeader}: Failed to download file {{FileName}} after {{Attempts}} attempts",
                     fileName, maxRetries + 1);
+                try
+                {
+                    File.Delete(Path.Combine(localDir, fileName));
+                }
+                catch (Exception deleteEx) when (deleteEx is IOException or UnauthorizedAccessException)
+                {
+                    _logger.LogWarning($"{LogHeader}: Could not remove incomplete file {{FileName}}: {{Message}}",
+                        fileName, deleteEx.Message);
+                }
             }
         }
     }
