@@ -1549,7 +1549,7 @@ public class PowerScalePerformanceCollector
                 connectCts.CancelAfter(TimeSpan.FromSeconds(30));
                 try
                 {
-                    await Task.Run(() => scpClient.Connect(), connectCts.Token);
+                    await Task.Run(() => scpClient.Connect(), connectCts.Token).WaitAsync(connectCts.Token);
                 }
                 catch (OperationCanceledException)
                 {
@@ -1585,7 +1585,7 @@ public class PowerScalePerformanceCollector
                     {
                         await Task.Run(() =>
                             scpClient.Download("/ifs/.ifsvar/modules/stats/persistence.db", fileStream),
-                            downloadCts.Token);
+                            downloadCts.Token).WaitAsync(downloadCts.Token);
                     }
                     catch (OperationCanceledException)
                     {
