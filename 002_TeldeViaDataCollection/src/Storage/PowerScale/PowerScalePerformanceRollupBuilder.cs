@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using Serilog;
 
@@ -655,9 +656,9 @@ internal static class PowerScalePerformanceRollupBuilder
 			case JsonValueKind.Number:
 				return element.TryGetDouble(out value);
 			case JsonValueKind.String:
-				// String numbers are parsed with the current culture, because no format provider
-				// is given.
-				return double.TryParse(element.GetString(), out value);
+				// String numbers are parsed with the invariant culture, so the host locale does
+				// not affect the decimal separator.
+				return double.TryParse(element.GetString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
 			default:
 				value = 0;
 				return false;
