@@ -28,7 +28,7 @@ internal static class WritePathBuilder
 
         // A candidate such as "/" or "dir/" has no leaf after GetFileName, and it is refused here
         // rather than resolving to the directory itself.
-        if (string.IsNullOrWhiteSpace(name))
+        if (string.IsNullOrWhiteSpace(name) || name == "..")
             throw new ArgumentException("Candidate file name must resolve to a leaf file name.", nameof(candidateFileName));
 
         // The leaf has no directory part left, so the joined path stays directly inside the
