@@ -223,7 +223,18 @@ public sealed class ScanExitCoordinator
                         .ToArray();
                     if (workers.Length == 0)
                     {
-                        break;
+                        // A scan that is neither completed nor tracked may still register its
+                        // work, so the round checks again shortly instead of ending the wait.
+                        if (!stopped.Any(scan => !scan.Completed && !scan.IsWorkTracked))
+                        {
+                            break;
+                        }
+
+                        await Task.WhenAny(
+                            lateAdded,
+                            deadline,
+                            Task.Delay(NoWaitSaveTimeout, _timeProvider, deadlineSource.Token)).ConfigureAwait(true);
+                        continue;
                     }
 
                     // Wakes when all known workers finish, when a new scan is added, or at the
