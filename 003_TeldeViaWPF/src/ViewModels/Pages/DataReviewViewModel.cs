@@ -730,6 +730,13 @@ namespace TeldeVia.WPF.ViewModels.Pages
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "Redaction failed unexpectedly; continuing so the assessment is not stuck");
+                    _unredactedFiles = NewSubstitutionsTemp.Union(LockedJsonSubstitutions)
+                        .Where(s => !string.IsNullOrEmpty(s.ReplacementValue) && s.Details != null)
+                        .SelectMany(s => s.Details)
+                        .Select(d => d.FileName)
+                        .Where(f => !string.IsNullOrEmpty(f))
+                        .Distinct(StringComparer.Ordinal)
+                        .ToList();
                     return true;
                 }
             }
@@ -858,7 +865,11 @@ namespace TeldeVia.WPF.ViewModels.Pages
 
                 ReviewPlaybackLog.NotApproved("AccessDenied");
 
-                await UiThread.RunAsync(() => IsLoading = Visibility.Collapsed);
+                await UiThread.RunAsync(() =>
+                {
+                    IsLoading = Visibility.Collapsed;
+                    ShowApproveButton = Visibility.Visible;
+                });
                 await _dialogService.ShowMessageBoxAsync(
                     "Access denied. Please close any open instances of files from the Collected folder and try again.",
                     "Access Denied",
@@ -873,7 +884,11 @@ namespace TeldeVia.WPF.ViewModels.Pages
 
                 ReviewPlaybackLog.NotApproved("IOError");
 
-                await UiThread.RunAsync(() => IsLoading = Visibility.Collapsed);
+                await UiThread.RunAsync(() =>
+                {
+                    IsLoading = Visibility.Collapsed;
+                    ShowApproveButton = Visibility.Visible;
+                });
                 await _dialogService.ShowMessageBoxAsync(
                     "An I/O error occurred. Please ensure no files are open and try again.",
                     "I/O Error",
@@ -886,7 +901,11 @@ namespace TeldeVia.WPF.ViewModels.Pages
             {
                 _logger.LogError(ex, "Unexpected error in DataApprovedAsync");
 
-                await UiThread.RunAsync(() => IsLoading = Visibility.Collapsed);
+                await UiThread.RunAsync(() =>
+                {
+                    IsLoading = Visibility.Collapsed;
+                    ShowApproveButton = Visibility.Visible;
+                });
                 await _dialogService.ShowMessageBoxAsync(
                     $"An unexpected error occurred: {ex.Message}",
                     "Error",
