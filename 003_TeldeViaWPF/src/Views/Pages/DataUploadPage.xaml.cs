@@ -43,6 +43,10 @@ public partial class DataUploadPage : Page, INavigableView<DataUploadViewModel>
 
     private void DataUploadPage_Loaded(object sender, RoutedEventArgs e)
     {
+        if (!WeakReferenceMessenger.Default.IsRegistered<ShowDialogMessage, string>(this, "DataUploadToken"))
+        {
+            RegisterMessages();
+        }
     }
 
     private void RegisterMessages()
