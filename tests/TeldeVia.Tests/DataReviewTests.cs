@@ -123,6 +123,30 @@ public class DataReviewTests
     }
 
     [Fact]
+    public async Task AFileThatFailedRedactionStaysInCollectedWhetherInANewScanOrLoose()
+    {
+        string root = TestDataRoot.NewFolder("unredacted");
+        string collected = Path.Combine(root, "Collected");
+        string scan = Path.Combine(collected, "VMware", "20260101_000000_VMware_Lic");
+        Directory.CreateDirectory(scan);
+        string inScan = Path.Combine(scan, "hosts.txt");
+        string loose = Path.Combine(collected, "notes.txt");
+        File.WriteAllText(inScan, "esx01 at 10.20.30.40\n");
+        File.WriteAllText(loose, "vcenter at 10.20.30.41\n");
+
+        using var services = BuildServices(Path.Combine(root, "Private", "substitutionLog.json"));
+        string reviewed = Path.Combine(root, "Reviewed");
+        var move = await services.GetRequiredService<ScanDirectoryManager>()
+            .MoveReviewedScansAsync(collected, reviewed, null, default, [inScan, loose]);
+
+        Assert.Equal(2, move.LeftInCollected.Count);
+        Assert.True(File.Exists(inScan));
+        Assert.True(File.Exists(loose));
+        Assert.False(Directory.Exists(Path.Combine(reviewed, "VMware", Path.GetFileName(scan))));
+        Assert.False(File.Exists(Path.Combine(reviewed, "notes.txt")));
+    }
+
+    [Fact]
     public async Task AValueInNoFileIsNotFoundRatherThanAnError()
     {
         string folder = TestDataRoot.NewFolder("absent");

@@ -116,9 +116,9 @@ public class DataUploadTests : IClassFixture<AzuriteFixture>
 
     private string SasTokenUrl => $"{StandInHost.BaseAddress(_azurite.Credentials)}api/sas";
 
-    private static string ReviewedScan()
+    private static string ReviewedScan(string module = "VMware")
     {
-        string folder = Path.Combine(ApplicationPaths.ReviewedPath, "VMware", $"20260101_{Guid.NewGuid():N}_VMware_Lic"[..40]);
+        string folder = Path.Combine(ApplicationPaths.ReviewedPath, module, $"20260101_{Guid.NewGuid():N}_{module}_Lic"[..40]);
         Directory.CreateDirectory(Path.Combine(folder, "P"));
         File.WriteAllText(Path.Combine(folder, "hosts.json"), "{\"hosts\":[\"esx01\",\"esx02\"]}");
         File.WriteAllText(Path.Combine(folder, "P", "perf.xml"), "<perf>" + new string('x', 5000) + "</perf>");
@@ -151,6 +151,17 @@ public class DataUploadTests : IClassFixture<AzuriteFixture>
         await blob.DownloadToAsync(content);
         content.Position = 0;
         AssertWoolPackage(content, "tenant-42");
+    }
+
+    [Fact]
+    public async Task ANetworkFileAssessmentScanGetsItsOwnProductCode()
+    {
+        using var services = Services(SasTokenUrl);
+        var result = await services.GetRequiredService<IUploadService>()
+            .UploadAsync(ReviewedScan("NetworkFileAssessment"), "Contoso", Key, "tenant-42", isLocal: false);
+
+        Assert.True(result.Success, result.Message);
+        Assert.Matches(@"^\d{8}_\d{6}_SMBF_", result.BlobName);
     }
 
     [Fact]

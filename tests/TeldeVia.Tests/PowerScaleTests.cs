@@ -106,6 +106,7 @@ public class PowerScaleTests
         Assert.Equal(paths.DataCollectionPath, result.DirectoryPath);
         Assert.Empty(Directory.GetFiles(paths.DataCollectionPath, "*.json"));
         Assert.DoesNotContain(ScanStage.PreparingData, stages);
+        Assert.Equal(ScanStage.Failed, stages[^1]);
     }
 
     [Fact]
