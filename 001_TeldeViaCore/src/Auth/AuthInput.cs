@@ -1,7 +1,7 @@
 namespace TeldeVia.Core.Auth;
 
 /// <summary>
-/// Normalized input handed to <see cref="IAuthStrategy.AcquireAsync"/>.
+/// Normalized input handed to <see cref="IAuthenticator.AuthenticateAsync"/>.
 /// </summary>
 public sealed record AuthInput(
     string Host,
