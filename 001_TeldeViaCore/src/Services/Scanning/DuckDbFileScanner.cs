@@ -126,7 +126,7 @@ public sealed class DuckDbFileScanner : ISensitiveInfoScanner
     private static async Task ScanTableAsync(
         DuckDBConnection connection,
         DuckDbVarcharSchema.TableVarcharColumns table,
-        IReadOnlyList<(Regex Regex, bool IsCompanyName)> regexPatterns,
+        IReadOnlyList<(Regex Regex, bool IsCustom)> regexPatterns,
         Dictionary<string, Dictionary<(string Table, string Column), ColumnOccurrence>> occurrences,
         CancellationToken ct)
     {
