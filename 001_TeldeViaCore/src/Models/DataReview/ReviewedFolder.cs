@@ -145,9 +145,9 @@ public class ReviewedFolder(IClipboardService clipboardService, IFileService fil
 
     private async Task ExecuteDeleteFolderAsync()
     {
-        var responce = await _dialogService.ShowMessageBoxAsync($"Are you sure you want to delete {FolderDisplayName}?", "Delete Folder", Helpers.Interfaces.MessageBoxButtons.YesNo, Helpers.Interfaces.MessageBoxIcon.Warning);
+        var response = await _dialogService.ShowMessageBoxAsync($"Are you sure you want to delete {FolderDisplayName}?", "Delete Folder", Helpers.Interfaces.MessageBoxButtons.YesNo, Helpers.Interfaces.MessageBoxIcon.Warning);
 
-        if (responce != Helpers.Interfaces.MessageBoxResult.Yes) return;
+        if (response != Helpers.Interfaces.MessageBoxResult.Yes) return;
 
         // Checked after confirmation because a batch may have started while the user was
         // answering.
