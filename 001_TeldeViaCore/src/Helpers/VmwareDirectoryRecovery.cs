@@ -44,7 +44,7 @@ internal static class VmwareDirectoryRecovery
  /// errno 28 or 122.
  /// </summary>
  private static bool IsDiskFull(Exception ex)
- { const int EDISKFULL=28; var code=ex.HResult & 0xFFFF; return OperatingSystem.IsWindows() ? (ex.HResult & unchecked((int)0xFFFF0000))==unchecked((int)0x80070000) && code is 39 or 112 : ex.HResult==EDISKFULL || (!OperatingSystem.IsWindows() && ex.HResult==122); }
+ { const int ENOSPC=28; var code=ex.HResult & 0xFFFF; return OperatingSystem.IsWindows() ? (ex.HResult & unchecked((int)0xFFFF0000))==unchecked((int)0x80070000) && code is 39 or 112 : ex.HResult==ENOSPC || (!OperatingSystem.IsWindows() && ex.HResult==122); }
  private static Exception Original(Exception ex)
  { return ex.InnerException is null? ex : Original(ex.InnerException); }
  private static StringComparison PathComparison => OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
