@@ -129,8 +129,8 @@ namespace TeldeVia.Core.Scanning
         /// </summary>
         public FrozenSet<uint> AllowedTags { get; init; } = new HashSet<uint>()
         {
-            2684354572u, // SYMLINK - Safe filesystem symlinks
-            2684354563u  // MOUNT_POINT - Safe volume mount points
+            ReparseTags.Symlink, // SYMLINK - Safe filesystem symlinks
+            ReparseTags.MountPoint  // MOUNT_POINT - Safe volume mount points
         }.ToFrozenSet();
 
         /// <summary>
@@ -261,8 +261,8 @@ namespace TeldeVia.Core.Scanning
             Scope = ReparseScope.Local,
             AllowedTags = new HashSet<uint>
             {
-                2684354572u, // SYMLINK
-                2684354563u  // MOUNT_POINT
+                ReparseTags.Symlink, // SYMLINK
+                ReparseTags.MountPoint  // MOUNT_POINT
             }.ToFrozenSet(),
             MaxLinkDepth = 1,
             ResolveLinks = true
@@ -277,7 +277,7 @@ namespace TeldeVia.Core.Scanning
             Scope = ReparseScope.Local,
             AllowedTags = new HashSet<uint>
             {
-                2684354572u  // SYMLINK
+                ReparseTags.Symlink  // SYMLINK
             }.ToFrozenSet(),
             MaxLinkDepth = 1,
             ResolveLinks = true
@@ -327,9 +327,9 @@ namespace TeldeVia.Core.Scanning
                     Scope = ReparseScope.All,
                     AllowedTags = new HashSet<uint>
                     {
-                        2684354572u, // SYMLINK
-                        2684354563u, // MOUNT_POINT
-                        2147483658u  // DFS
+                        ReparseTags.Symlink, // SYMLINK
+                        ReparseTags.MountPoint, // MOUNT_POINT
+                        ReparseTags.Dfs  // DFS
                     }.ToFrozenSet(),
                     MaxLinkDepth = 3,
                     ResolveLinks = true
@@ -414,10 +414,6 @@ namespace TeldeVia.Core.Scanning
     {
         // Standard Microsoft reparse point tags
         public const uint Symlink = 0xA000000C;
-        /// <summary>
-        /// The decimal literals used in AllowedTags and the presets are these same values:
-        /// 2684354572 is Symlink, 2684354563 is MountPoint, and 2147483658 is Dfs.
-        /// </summary>
         public const uint MountPoint = 0xA0000003;
         public const uint Dfs = 0x8000000A;
         public const uint DfsCopy = 0x400000FF;
@@ -522,8 +518,8 @@ namespace TeldeVia.Core.Scanning
         /// </summary>
         public static readonly FrozenSet<uint> SafeFilesystemTags = new HashSet<uint>
         {
-            0xA000000C, // IO_REPARSE_TAG_SYMLINK - safe filesystem symlinks
-            0xA0000003  // IO_REPARSE_TAG_MOUNT_POINT - safe volume mount points
+            Symlink, // IO_REPARSE_TAG_SYMLINK - safe filesystem symlinks
+            MountPoint  // IO_REPARSE_TAG_MOUNT_POINT - safe volume mount points
         }.ToFrozenSet();
 
         // Build the full cloud tag set with the per-instance suffix nibble
@@ -567,11 +563,11 @@ namespace TeldeVia.Core.Scanning
         /// </summary>
         public static readonly FrozenSet<uint> SystemTags = new HashSet<uint>
         {
-            0x80000017, // IO_REPARSE_TAG_WOF - Windows Overlay Filter
-            0x80000008, // IO_REPARSE_TAG_WIM - WIM mount
-            0x80000009, // IO_REPARSE_TAG_CSV - CSVFS
-            0x80000013, // IO_REPARSE_TAG_DEDUP - Data deduplication
-            0xC0000014  // IO_REPARSE_TAG_APPX_STREAM - Appx streaming
+            Wof, // IO_REPARSE_TAG_WOF - Windows Overlay Filter
+            Wim, // IO_REPARSE_TAG_WIM - WIM mount
+            Csv, // IO_REPARSE_TAG_CSV - CSVFS
+            Dedup, // IO_REPARSE_TAG_DEDUP - Data deduplication
+            AppxStream  // IO_REPARSE_TAG_APPX_STREAM - Appx streaming
         }.ToFrozenSet();
 
         /// <summary>
@@ -581,9 +577,9 @@ namespace TeldeVia.Core.Scanning
         /// </summary>
         public static readonly FrozenSet<uint> NetworkTags = new HashSet<uint>
         {
-            0x8000000A, // IO_REPARSE_TAG_DFS - DFS root or leaf
-            0x400000FF, // DFS copy
-            0x80000014  // IO_REPARSE_TAG_NFS - NFS client
+            Dfs, // IO_REPARSE_TAG_DFS - DFS root or leaf
+            DfsCopy, // DFS copy
+            Nfs  // IO_REPARSE_TAG_NFS - NFS client
         }.ToFrozenSet();
 
         /// <summary>
