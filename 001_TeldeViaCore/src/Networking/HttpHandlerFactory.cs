@@ -13,14 +13,12 @@ internal static class HttpHandlerFactory
 {
     private static SocketsHttpHandler CreateBaseHandler(TimeSpan? connectTimeout, TimeSpan? poolLifetime)
     {
-        var httpHandler = new SocketsHttpHandler
+        return new SocketsHttpHandler
         {
             ConnectTimeout = connectTimeout ?? SmartSockets.DefaultConnectTimeout,
             PooledConnectionLifetime = poolLifetime ?? SmartSockets.DefaultPooledLifetime,
             AutomaticDecompression = DecompressionMethods.All
         };
-
-        return httpHandler;
     }
 
     private static SocketsHttpHandler CreateInsecureHandler(TimeSpan? connectTimeout = null, TimeSpan? poolLifetime = null)

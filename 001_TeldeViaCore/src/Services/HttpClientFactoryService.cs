@@ -59,9 +59,7 @@ public class HttpClientFactoryService : IHttpClientFactoryService
             }
             : _sharedSecureHandler;
 
-        var disposeHandler = allowInvalidCerts;
-
-        var client = new HttpClient(handler, disposeHandler)
+        var client = new HttpClient(handler, disposeHandler: allowInvalidCerts)
         {
             Timeout = TimeSpan.FromMilliseconds(timeoutMs)
         };

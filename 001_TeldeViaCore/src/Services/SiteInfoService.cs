@@ -298,9 +298,7 @@ public class SiteInfoService : ISiteInfoService, IDisposable
             lastProject = projectNames[projIndex];
         }
 
-        var result = new SiteConfiguration(siteNames, projectNames, lastSite, lastProject);
-
-        return result;
+        return new SiteConfiguration(siteNames, projectNames, lastSite, lastProject);
     }
 
     /// <summary>

@@ -193,7 +193,7 @@ namespace TeldeVia.Core.Helpers.FileSystem
                         // Get folder size with improved error handling
                         var totalSize = await GetFolderSizeAsync(scanFolder).ConfigureAwait(false);
 
-                        var folderInfo = new ReviewedFolder(_clipboardService, _fileService, _dialogService)
+                        return new ReviewedFolder(_clipboardService, _fileService, _dialogService)
                         {
                             FolderDisplayName = Path.GetRelativePath(rootPath, scanFolder),
                             FolderPath = scanFolder,
@@ -202,8 +202,6 @@ namespace TeldeVia.Core.Helpers.FileSystem
                             // Pre-read the upload marker so bindings stay synchronous.
                             UnconfirmedUpload = UnconfirmedUploadMarker.TryRead(scanFolder)
                         };
-
-                        return folderInfo;
                     }
                     catch (DirectoryNotFoundException ex)
                     {

@@ -348,9 +348,7 @@ namespace TeldeVia.Core.Services.Upload
             }
 
             // Create the blob name
-            string blobName = $"{timestampUtc:yyyyMMdd_HHmmss}_{productCode}{licenseKeyPart}{customerNamePart}.wool";
-
-            return blobName;
+            return $"{timestampUtc:yyyyMMdd_HHmmss}_{productCode}{licenseKeyPart}{customerNamePart}.wool";
         }
 
         public async Task<List<UploadResult>> UploadMultipleAsync(
