@@ -93,7 +93,7 @@ namespace TeldeVia.WPF
             catch (Exception ex)
             {
                 Log.Fatal(ex, "Failed to create required application directories.");
-                AppCloseTrigger.Record("startup_failure");
+                AppCloseTrigger.Record(AppCloseTrigger.StartupFailure);
                 MessageBox.Show($"A critical error occurred while preparing the application folders:\n{ex.Message}", "Startup Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 Shutdown(1);
                 return;
@@ -113,7 +113,7 @@ namespace TeldeVia.WPF
             catch (Exception ex)
             {
                 Log.Fatal(ex, "Host creation failed.");
-                AppCloseTrigger.Record("startup_failure");
+                AppCloseTrigger.Record(AppCloseTrigger.StartupFailure);
                 MessageBox.Show($"A critical error occurred during application startup:\n{ex.Message}", "Fatal Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 Shutdown(1);
                 return;
@@ -169,7 +169,7 @@ namespace TeldeVia.WPF
                     if (!ReferenceEquals(initCompletedTask, initState.InitializationComplete))
                     {
                         Log.Error("Initialization timed out after 180 seconds.");
-                        AppCloseTrigger.Record("startup_timeout");
+                        AppCloseTrigger.Record(AppCloseTrigger.StartupTimeout);
                         ShowFatalDialogAndShutdown("Startup timed out. Please check logs.", "Startup Error");
                         return;
                     }
@@ -181,7 +181,7 @@ namespace TeldeVia.WPF
                 catch (Exception ex)
                 {
                     Log.Fatal(ex, "Critical initialization failed.");
-                    AppCloseTrigger.Record("startup_failure");
+                    AppCloseTrigger.Record(AppCloseTrigger.StartupFailure);
                     ShowFatalDialogAndShutdown($"Initialization failed: {ex.Message}", "Startup Error");
                     return;
                 }
@@ -194,7 +194,7 @@ namespace TeldeVia.WPF
             catch (Exception ex)
             {
                 Log.Error(ex, "An error occurred during startup.");
-                AppCloseTrigger.Record("startup_failure");
+                AppCloseTrigger.Record(AppCloseTrigger.StartupFailure);
                 ShowFatalDialogAndShutdown($"An error occurred during startup: {ex.Message}", "Startup Error");
             }
         }
@@ -417,7 +417,7 @@ namespace TeldeVia.WPF
                 Log.Warning(e.Exception, "Recoverable network exception occurred");
             }
 
-            AppCloseTrigger.Record("unhandled_exception");
+            AppCloseTrigger.Record(AppCloseTrigger.UnhandledException);
             // Marked handled even when no dialog can be claimed, so WPF does not also crash the
             // process while another error or exit is in progress.
             if (!_fatalDialogs.TryClaim())
@@ -625,7 +625,7 @@ namespace TeldeVia.WPF
 
                 try
                 {
-                    AppCloseTrigger.Record("unhandled_exception");
+                    AppCloseTrigger.Record(AppCloseTrigger.UnhandledException);
                     var disp = Application.Current?.Dispatcher;
                     // A dialog is queued only while the dispatcher and the app are still running;
                     // otherwise the log is flushed at once below.

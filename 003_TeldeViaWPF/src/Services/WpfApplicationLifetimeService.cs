@@ -15,7 +15,7 @@ public sealed class WpfApplicationLifetimeService : IApplicationLifetimeService
 		// Stores the root atomically so a concurrent TakeLocalDataDeletionRequest sees either the
 		// old value or this one.
 		System.Threading.Interlocked.Exchange(ref _localDataRootToDelete, dataRoot);
-		AppCloseTrigger.Record("delete_all_data");
+		AppCloseTrigger.Record(AppCloseTrigger.DeleteAllData);
 		System.Windows.Application.Current?.Shutdown();
 	}
 

@@ -232,7 +232,7 @@ public partial class MainWindow : IWindow, IDisposable
     // without waiting for them to finish.
     private void OnSessionEnding(object? sender, SessionEndingCancelEventArgs e)
     {
-        AppCloseTrigger.Record("session_ending");
+        AppCloseTrigger.Record(AppCloseTrigger.SessionEnding);
         try
         {
             // Zero is logged when no coordinator is present; nothing waits here, because Windows
@@ -425,7 +425,7 @@ public partial class MainWindow : IWindow, IDisposable
         // The call-site stamp for the afterlog: scan rows still mid-playback
         // cannot wait out their reveal animation once the process is tearing
         // down, so their held remainder goes in now, with the reason.
-        AppCloseTrigger.Record("window_close");
+        AppCloseTrigger.Record(AppCloseTrigger.WindowClose);
         // Runs before the scans are stopped, so rows still playing back are written out before
         // anything else is torn down.
         ScanRowPlaybackLog.FinishAllWaiting();
