@@ -43,7 +43,7 @@ public partial class DataUploadPage : Page, INavigableView<DataUploadViewModel>
 
     private void DataUploadPage_Loaded(object sender, RoutedEventArgs e)
     {
-        if (!WeakReferenceMessenger.Default.IsRegistered<ShowDialogMessage, string>(this, "DataUploadToken"))
+        if (!WeakReferenceMessenger.Default.IsRegistered<ShowDialogMessage, string>(this, DataUploadViewModel.DialogToken))
         {
             RegisterMessages();
         }
@@ -53,7 +53,7 @@ public partial class DataUploadPage : Page, INavigableView<DataUploadViewModel>
     {
         // Only messages sent with the "DataUploadToken" token reach this page; senders must use
         // the same string.
-        WeakReferenceMessenger.Default.Register<ShowDialogMessage, string>(this, "DataUploadToken", (r, m) =>
+        WeakReferenceMessenger.Default.Register<ShowDialogMessage, string>(this, DataUploadViewModel.DialogToken, (r, m) =>
         {
             // Ensure this runs on UI thread
             if (r is DataUploadPage recipientPage)
