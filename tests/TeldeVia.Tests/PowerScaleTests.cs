@@ -21,7 +21,7 @@ public class PowerScaleTests
     [Fact]
     public async Task StandardScanCollectsTheCatalogueTreeAndPerformanceAndMovesTheFolderToCollected()
     {
-        await using var oneFs = await StandInHost.StartAsync(new OneFsStandIn(), 8080);
+        await using var oneFs = await StandInHost.StartAsync(new OneFsStandIn(), PowerScaleConstants.DefaultPort);
         var (result, paths, stages, _) = await RunAsync(realtime: false);
 
         Assert.True(result.IsSuccessful, result.ScanMessage);
@@ -64,7 +64,7 @@ public class PowerScaleTests
     [Fact]
     public async Task RealtimeScanCollectsTwentyMinuteWindowsEachIterationAndHourlyGroupsOnTheHour()
     {
-        await using var oneFs = await StandInHost.StartAsync(new OneFsStandIn(), 8080);
+        await using var oneFs = await StandInHost.StartAsync(new OneFsStandIn(), PowerScaleConstants.DefaultPort);
         var (result, paths, _, _) = await RunAsync(realtime: true);
 
         Assert.True(result.IsSuccessful, result.ScanMessage);
@@ -95,7 +95,7 @@ public class PowerScaleTests
     [Fact]
     public async Task AWrongPasswordStopsWithTheRefusedSignIn()
     {
-        await using var oneFs = await StandInHost.StartAsync(new OneFsStandIn(), 8080);
+        await using var oneFs = await StandInHost.StartAsync(new OneFsStandIn(), PowerScaleConstants.DefaultPort);
         var (result, paths, stages, _) = await RunAsync(realtime: false, password: "wrong");
 
         Assert.False(result.IsSuccessful);
@@ -122,7 +122,7 @@ public class PowerScaleTests
     [Fact]
     public async Task APortWithoutTlsStopsTheScanAtTheConnectionCheckWithItsEvidence()
     {
-        await using var plain = await StandInHost.StartAsync(new WithoutTls(new OneFsStandIn()), 8080);
+        await using var plain = await StandInHost.StartAsync(new WithoutTls(new OneFsStandIn()), PowerScaleConstants.DefaultPort);
         var (result, paths, _, _) = await RunAsync(realtime: false);
 
         Assert.False(result.IsSuccessful);

@@ -402,7 +402,7 @@ public partial class DellPowerScaleViewModel : ScanPageViewModelBase
             // The classification and the status code decide the dialog text. The status code can
             // be null when no response was received, such as on a connection failure.
             var classification = ScanError.Classify(httpEx, httpEx.StatusCode);
-            var dialog = ScanError.BuildUserDialog("PowerScale Array", Hostname ?? "<unknown>", 8080, classification, httpEx.StatusCode, httpEx.Message);
+            var dialog = ScanError.BuildUserDialog("PowerScale Array", Hostname ?? "<unknown>", PowerScaleConstants.DefaultPort, classification, httpEx.StatusCode, httpEx.Message);
             scanMessage = dialog.Message;
             _logger.LogError("API call failed: {Message}", httpEx.Message);
             scanSucceeded = false;
