@@ -239,8 +239,8 @@ public partial class RVToolsViewModel : ScanPageViewModelBase
             // the error path below handles the resulting exception.
             var result = await _collector.CollectAsync(
                 options,
-                (IProgress<ScanProgress>)progress,
-                (IProgress<double>)simpleProgress,
+                progress,
+                simpleProgress,
                 _ct.Token);
 
             // Persist scan metadata (non-fatal)

@@ -209,7 +209,7 @@ public partial class NetworkFileAssessmentViewModel : ScanPageViewModelBase, INa
         // Forwards the count service's property names unchanged, which relies on them matching
         // ScanCountReview and ScanCountUpload on this view model.
         _scanCountPropHandler = (s, e) => OnPropertyChanged(e.PropertyName!);
-        ((INotifyPropertyChanged)_scanCountService).PropertyChanged += _scanCountPropHandler;
+        _scanCountService.PropertyChanged += _scanCountPropHandler;
 
         OngoingScansControlViewModel = new OngoingScansControlViewModel(_scanManager);
         FileAnalyzerScanCommand = new AsyncRelayCommand(ExecuteScansAsync, CanExecuteScanCommand);
@@ -788,7 +788,7 @@ public partial class NetworkFileAssessmentViewModel : ScanPageViewModelBase, INa
     {
         _scanManager.ScansChanged -= _scansHandler;
         _scanManager.OngoingScansCountChanged -= _ongoingHandler;
-        ((INotifyPropertyChanged)_scanCountService).PropertyChanged -= _scanCountPropHandler;
+        _scanCountService.PropertyChanged -= _scanCountPropHandler;
         base.Dispose();
     }
 }

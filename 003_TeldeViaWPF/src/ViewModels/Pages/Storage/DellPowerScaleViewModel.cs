@@ -370,7 +370,7 @@ public partial class DellPowerScaleViewModel : ScanPageViewModelBase
             // implementation of the interface fails here with an invalid cast.
             scanResult = await ((PowerScaleCollector)scope.ServiceProvider
               .GetRequiredService<IPowerScaleCollector>())
-              .CollectAsync(options, null, (IProgress<ScanProgress>)progress, _cancellationTokenSource?.Token ?? CancellationToken.None);
+              .CollectAsync(options, null, progress, _cancellationTokenSource?.Token ?? CancellationToken.None);
 
             scanSucceeded = scanResult.IsSuccessful;
             scanMessage = scanResult?.ScanMessage ?? "Error: ScanResult is null.";
