@@ -529,7 +529,7 @@ namespace TeldeVia.WPF.ViewModels.Pages.File
             const string scanType = nameof(DataCollection.File.FileAssessment);
             const string version = "1.1.0";
             // IsSuccessful starts true; the scan or error handlers set it to false on failure.
-            const bool updateInventory = true;
+            const bool isSuccessful = true;
 
             // Device comes from the remote host name; when scanning locally with no host entered
             // it is an empty string.
@@ -544,7 +544,7 @@ namespace TeldeVia.WPF.ViewModels.Pages.File
                 DesktopAppVersion = GetDesktopVersion(),
                 ScanType = scanType,
                 ScanVersion = version,
-                IsSuccessful = updateInventory,
+                IsSuccessful = isSuccessful,
                 Device = deviceName,
                 ScanDetails = $"{scanType} scan of {deviceName} with version {version}",
                 ScanDate = DateTimeOffset.UtcNow
