@@ -64,22 +64,22 @@ namespace TeldeVia.WPF.ViewModels.Pages.Storage
 
         #region Input
 
-        [ObservableProperty, NotifyCanExecuteChangedFor(nameof(QuickCheckCommand)), NotifyDataErrorInfo]
+        [ObservableProperty, NotifyCanExecuteChangedFor(nameof(ScanCommand)), NotifyDataErrorInfo]
         [CustomValidation(typeof(DellPowerMaxLiveViewModel), nameof(ValidateHost))]
         [Required(ErrorMessage = "Hostname is required")]
         private string _hostname;
 
-        [ObservableProperty, NotifyCanExecuteChangedFor(nameof(QuickCheckCommand)), NotifyDataErrorInfo]
+        [ObservableProperty, NotifyCanExecuteChangedFor(nameof(ScanCommand)), NotifyDataErrorInfo]
         [CustomValidation(typeof(DellPowerMaxLiveViewModel), nameof(ValidatePort))]
         [Required(ErrorMessage = "Port is required")]
         private string _portText;
 
-        [ObservableProperty, NotifyCanExecuteChangedFor(nameof(QuickCheckCommand)), NotifyDataErrorInfo]
+        [ObservableProperty, NotifyCanExecuteChangedFor(nameof(ScanCommand)), NotifyDataErrorInfo]
         [CustomValidation(typeof(DellPowerMaxLiveViewModel), nameof(ValidateUsername))]
         [Required(ErrorMessage = "Username is required"), StringLength(256, MinimumLength = 1, ErrorMessage = "Username must be 1–256 characters")]
         private string _username;
 
-        [ObservableProperty, NotifyCanExecuteChangedFor(nameof(QuickCheckCommand)), NotifyDataErrorInfo]
+        [ObservableProperty, NotifyCanExecuteChangedFor(nameof(ScanCommand)), NotifyDataErrorInfo]
         [CustomValidation(typeof(DellPowerMaxLiveViewModel), nameof(ValidatePassword))]
         [Required(ErrorMessage = "Password is required"), StringLength(256, MinimumLength = 1, ErrorMessage = "Password must be 1–256 characters")]
         private string _password;
@@ -137,10 +137,10 @@ namespace TeldeVia.WPF.ViewModels.Pages.Storage
             // Validation errors can change without any property change reaching the command, for
             // example when ClearErrors runs. Requerying here keeps the button's enabled state in
             // step with HasErrors.
-            ErrorsChanged += (_, _) => QuickCheckCommand.NotifyCanExecuteChanged();
+            ErrorsChanged += (_, _) => ScanCommand.NotifyCanExecuteChanged();
         }
 
-        private bool CanExecuteQuickCheck()
+        private bool CanExecuteScan()
         {
             // The null and whitespace checks also cover fields that have not yet been validated.
             // HasErrors alone would let a fresh form pass before any edit is made.
@@ -152,14 +152,14 @@ namespace TeldeVia.WPF.ViewModels.Pages.Storage
                 && !HasErrors;
         }
 
-        [ObservableProperty, NotifyCanExecuteChangedFor(nameof(QuickCheckCommand))]
+        [ObservableProperty, NotifyCanExecuteChangedFor(nameof(ScanCommand))]
         private bool _isScanning;
 
         [ObservableProperty]
         private Visibility _scanBarVisibility;
 
-        [RelayCommand(CanExecute = nameof(CanExecuteQuickCheck), AllowConcurrentExecutions = true)]
-        private async Task QuickCheckAsync()
+        [RelayCommand(CanExecute = nameof(CanExecuteScan), AllowConcurrentExecutions = true)]
+        private async Task ScanAsync()
         {
             // Every click gets a new run number and takes ownership of the form.
             // AllowConcurrentExecutions lets a later click start while an earlier scan is still
@@ -211,7 +211,7 @@ namespace TeldeVia.WPF.ViewModels.Pages.Storage
             // If normalization returns null, the raw text is used. The empty string is the last
             // fallback, so the rest of the method never sees a null host.
             string host = InputNormalization.NormalizeHost(Hostname) ?? Hostname ?? string.Empty;
-            // This parse relies on CanExecuteQuickCheck having required no validation errors, and
+            // This parse relies on CanExecuteScan having required no validation errors, and
             // ValidatePort has already accepted the same digit-only invariant parse.
             // NumberStyles.None rejects signs, spaces and separators, so "8443" parses but " 8443"
             // and "+8443" do not.
