@@ -204,11 +204,11 @@ public partial class DellPowerMaxViewModel : ScanPageViewModelBase
             _logger.LogError(ex, "PowerMaxViewModel: Error creating directory");
         }
 
-        // Move the UPV file to the new directory
-        await MoveUpvFileAsync(dataCollectionPath);
+        // Copy the UPV file to the new directory
+        await CopyUpvFileAsync(dataCollectionPath);
         
-        // Move the symapi db file to the new directory
-        await MoveBinFileAsync(dataCollectionPath);
+        // Copy the symapi db file to the new directory
+        await CopyBinFileAsync(dataCollectionPath);
 
         // Perform the scan
         string scanmessage;
@@ -357,7 +357,7 @@ public partial class DellPowerMaxViewModel : ScanPageViewModelBase
             }
             else
             {
-                // MoveBinFileAsync uses this value as a marker to skip the copy.
+                // CopyBinFileAsync uses this value as a marker to skip the copy.
                 SymapiDbFilePath = "INVALID";
                 FileValid = false;
                 _logger.LogWarning("PowerMaxViewModel: SelectFileBin - Selected file is not a .bin file");
@@ -389,10 +389,10 @@ public partial class DellPowerMaxViewModel : ScanPageViewModelBase
     
     
     /// <summary>
-    /// Copies the file rather than moving it; the source is left in place despite the method name.
+    /// Copies the file rather than moving it; the source is left in place.
     /// Any error is logged and swallowed, so the scan goes ahead without the copy.
     /// </summary>
-    private async Task MoveBinFileAsync(string directoryPath)
+    private async Task CopyBinFileAsync(string directoryPath)
     {
         try
         {
@@ -417,10 +417,10 @@ public partial class DellPowerMaxViewModel : ScanPageViewModelBase
     }
 
     /// <summary>
-    /// Copies the optional file the same way as MoveBinFileAsync. An empty UpvPath means there is
+    /// Copies the optional file the same way as CopyBinFileAsync. An empty UpvPath means there is
     /// nothing to copy.
     /// </summary>
-    private async Task MoveUpvFileAsync(string directoryPath)
+    private async Task CopyUpvFileAsync(string directoryPath)
     {
         try
         {
