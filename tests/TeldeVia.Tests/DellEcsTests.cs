@@ -12,7 +12,7 @@ using TeldeVia.StandIns;
 
 namespace TeldeVia.Tests;
 
-/// <summary>J11: the Dell ECS collection as DellEcsViewModel runs it, against the ECS stand-in.</summary>
+/// <summary>The Dell ECS collection as DellEcsViewModel runs it, against the ECS stand-in.</summary>
 public sealed class DellEcsTests : IAsyncLifetime
 {
     private WebApplication _standIn = null!;

@@ -10,7 +10,7 @@ using TeldeVia.DataCollection.File;
 
 namespace TeldeVia.Tests;
 
-/// <summary>J3 (local folder) and J4 (SMB share) file assessment, run as the two view models run them.</summary>
+/// <summary>Local folder and SMB share file assessment, run as the two view models run them.</summary>
 public class FileAssessmentTests
 {
 

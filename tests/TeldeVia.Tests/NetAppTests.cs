@@ -12,7 +12,7 @@ using TeldeVia.StandIns;
 
 namespace TeldeVia.Tests;
 
-/// <summary>J7: NetAppViewModel -> NetAppCluster -> ONTAP (the ONTAP stand-in).</summary>
+/// <summary>NetAppViewModel -> NetAppCluster -> ONTAP (the ONTAP stand-in).</summary>
 public sealed class NetAppTests : IAsyncLifetime
 {
     private readonly OntapStandIn _ontap = new();

@@ -12,7 +12,7 @@ using TeldeVia.StandIns;
 
 namespace TeldeVia.Tests;
 
-/// <summary>J10: DellPowerMaxLiveViewModel -> IPowerMaxLiveCollector -> Unisphere (the stand-in).</summary>
+/// <summary>DellPowerMaxLiveViewModel -> IPowerMaxLiveCollector -> Unisphere (the stand-in).</summary>
 public class PowerMaxLiveTests
 {
     private const string ArrayId = UnisphereStandIn.ArrayId;

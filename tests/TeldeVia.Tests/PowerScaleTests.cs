@@ -12,7 +12,7 @@ using TeldeVia.StandIns;
 
 namespace TeldeVia.Tests;
 
-/// <summary>J8: DellPowerScaleViewModel -> PowerScaleCollector -> OneFS (the stand-in, on the port the code fixes).</summary>
+/// <summary>DellPowerScaleViewModel -> PowerScaleCollector -> OneFS (the stand-in, on the port the code fixes).</summary>
 [Collection("FixedPorts")]
 public class PowerScaleTests
 {

@@ -3,7 +3,7 @@ using TeldeVia.Core.Models.Keygen;
 
 namespace TeldeVia.Tests;
 
-/// <summary>J18: the menu and the hub pages show a module only when EntitlementHelper finds it in a valid licence.</summary>
+/// <summary>The menu and the hub pages show a module only when EntitlementHelper finds it in a valid licence.</summary>
 public class ShellTests
 {
     // The menu's Tags (MainWindowViewModel), which are the licence's entitlement codes.

@@ -2,7 +2,7 @@ using TeldeVia.Core.Helpers;
 
 namespace TeldeVia.Tests;
 
-/// <summary>J17: "delete all local data" on exit, through LocalDataRootDeletion as App.OnExit calls it.</summary>
+/// <summary>"Delete all local data" on exit, through LocalDataRootDeletion as App.OnExit calls it.</summary>
 public class SupportTests
 {
     [Fact]

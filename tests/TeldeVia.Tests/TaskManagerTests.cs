@@ -5,7 +5,7 @@ using TeldeVia.Core.Services;
 
 namespace TeldeVia.Tests;
 
-/// <summary>J16: the scans list the Task manager shows (IScanManager) and aborting a scan from it.</summary>
+/// <summary>The scans list the Task manager shows (IScanManager) and aborting a scan from it.</summary>
 public class TaskManagerTests
 {
     [Fact]

@@ -10,7 +10,7 @@ using TeldeVia.StandIns;
 
 namespace TeldeVia.Tests;
 
-/// <summary>J6: VMwareViewModel -> VMware.ScanCluster -> vCenter (the stand-in).</summary>
+/// <summary>VMwareViewModel -> VMware.ScanCluster -> vCenter (the stand-in).</summary>
 public sealed class VMwareTests : IAsyncLifetime
 {
     private readonly VCenterStandIn _vcenter = new();
