@@ -276,7 +276,7 @@ namespace TeldeVia.DataCollection.Compute
             // Log split definition: first 20s requests run in the 20s phase, the rest in the other phase
             try
             {
-                int first20 = list.Count(r => r.Interval == RepeatedPerformanceFaultThreshold);
+                int first20 = list.Count(r => r.Interval == 20);
                 _logger.LogInformation("VMware: Request ordering applied: 20s-first by entity type (VM, Host, Datastore, DC). Phase sizes: 20s={Twenty}, other={Other}", first20, list.Count - first20);
             }
             catch { }

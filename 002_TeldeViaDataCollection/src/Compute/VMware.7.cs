@@ -115,7 +115,7 @@ public partial class VMware : IDisposable, IAsyncDisposable
 				// RepeatedPerformanceFaultThreshold and at least 5 distinct targets must share the
 				// fault, so one target failing repeatedly never stops the batch.
 				if (_consecutive < RepeatedPerformanceFaultThreshold ||
-					_targets.Count < 5)
+					_targets.Count < RepeatedPerformanceFaultTargetThreshold)
 				{
 					return null;
 				}
