@@ -918,7 +918,7 @@ public class FileAssessment : IDisposable
             53 => "Network path not found. Please check the share name and ensure the server is accessible.",
             67 => "The network name cannot be found. The specified share does not exist or has been renamed.",
             161 => "The specified path is invalid.",
-            1219 => GetCredentialConflictMessage(uncPath!),
+            SessionCredentialConflict => GetCredentialConflictMessage(uncPath!),
             1231 => $"The network location {GetServerDisplayName(uncPath)} cannot be reached. Check the server name and the network connection.",
             1326 => "Logon failure: The user name or password is incorrect.",
             // The server's service ticket does not certify the SPN Windows derived from the name
@@ -1905,7 +1905,7 @@ public class FileAssessment : IDisposable
                 SUM(CASE WHEN (reparse_tag & $4) = $5 OR reparse_tag = $6 THEN 1 ELSE 0 END) as cloud_stubs_onedrive,
                 -- Azure File Sync (IO_REPARSE_TAG_STORAGE_SYNC, IO_REPARSE_TAG_STORAGE_SYNC_FOLDER).
                 SUM(CASE WHEN reparse_tag IN ($7, $8) THEN 1 ELSE 0 END) as cloud_stubs_azure,
-                -- The scanner stores the category as CLOUD_TIERING (#2988); 'CLOUD' never matched.
+                -- The scanner stores the category as CLOUD_TIERING; 'CLOUD' never matched.
                 SUM(CASE WHEN reparse_category = 'CLOUD_TIERING'
                     AND NOT ((reparse_tag & $4) = $5 OR reparse_tag IN ($6, $7, $8)) THEN 1 ELSE 0 END) as cloud_stubs_other,
                 SUM(CASE WHEN rpd.reparse_error_code IS NOT NULL OR (rpd.root_path IS NOT NULL AND rpd.final_target IS NULL) THEN 1 ELSE 0 END) as broken_links,
