@@ -263,7 +263,7 @@ internal sealed class XlsxWorkbook : IDisposable
 			CheckRootNamespace(reader, null);
 			if (reader.NodeType != XmlNodeType.Element || !IsMain(reader))
 				continue;
-			switch ((string)reader.LocalName)
+			switch (reader.LocalName)
 			{
 				case "workbookPr":
 					var dateBase = reader.GetAttribute("date1904");
@@ -437,7 +437,7 @@ internal sealed class XlsxWorkbook : IDisposable
 				CheckRootNamespace(reader, null);
 				if (reader.NodeType != XmlNodeType.Element || !IsMain(reader))
 					continue;
-				switch ((string)reader.LocalName)
+				switch (reader.LocalName)
 				{
 					case "numFmts" when !reader.IsEmptyElement:
 						inFormats = reader.Depth;
@@ -677,7 +677,7 @@ internal sealed class XlsxWorkbook : IDisposable
 				continue;
 			// Custom properties carry their name in an attribute and wrap their value in a
 			// variant element.
-			var name = set == "custom" ? reader.GetAttribute("name") ?? (string)reader.LocalName : (string)reader.LocalName;
+			var name = set == "custom" ? reader.GetAttribute("name") ?? reader.LocalName : reader.LocalName;
 			var value = ReadSimpleText(reader, part, descendIntoOneChild: set == "custom");
 			// ReadSimpleText leaves the reader past the property's end tag.
 			read = false;
@@ -849,7 +849,7 @@ internal sealed class XlsxWorkbook : IDisposable
 			CheckRootNamespace(reader, sheetName);
 			if (reader.NodeType != XmlNodeType.Element || !IsMain(reader))
 				continue;
-			switch ((string)reader.LocalName)
+			switch (reader.LocalName)
 			{
 				case "table":
 					found = true;
