@@ -238,8 +238,7 @@ namespace TeldeVia.DataCollection.Compute
                     RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
                 if (match.Success)
                 {
-                    var name = match.Groups["name"].Value;
-                    return name;
+                    return match.Groups["name"].Value;
                 }
                 // Fallback to looking for specific tags
                 if (xmlString.IndexOf("<QueryPerf", StringComparison.OrdinalIgnoreCase) >= 0) return "QueryPerf";

@@ -223,14 +223,12 @@ namespace TeldeVia.DataCollection.File
                 // Scan end reconciliation: one terminal sample for the backlog monitor.
                 try
                 {
-                    var t = BacklogMonitor;
-                    var reconSample = TakeBacklogSample(dirQueue.Count, scannedFiles.Count);
-                    t.ScanEnded(reconSample);
+                    BacklogMonitor.ScanEnded(TakeBacklogSample(dirQueue.Count, scannedFiles.Count));
                 }
-                catch (Exception bx)
+                catch (Exception ex)
                 {
                     // Terminal diagnostics must not mask the real scan outcome.
-                    _logger.Debug(bx, "Backlog check failed while the scan ended; ignored.");
+                    _logger.Debug(ex, "Backlog check failed while the scan ended; ignored.");
                 }
 
                 // The queues are disposed only after every task that uses them has been awaited or
@@ -293,9 +291,7 @@ namespace TeldeVia.DataCollection.File
 
                 // ── Distress detection ──
                 // Single route through the scanner's shared BacklogMonitor.
-                var bm = BacklogMonitor;
-                var obsSample = TakeBacklogSample(dirQueueCount, fileQueueCount);
-                bm.Observe(obsSample);
+                BacklogMonitor.Observe(TakeBacklogSample(dirQueueCount, fileQueueCount));
 
                 // Check for 1,000,000 file intervals for logging
                 if (_fileScanResult.TotalFiles - lastLoggedFileCount >= 1_000_000)
@@ -646,7 +642,7 @@ namespace TeldeVia.DataCollection.File
                     _logger.Error("Unable to determine root path for " + fullPath.ToString());
                     throw new InvalidOperationException("Unable to determine root path for " + fullPath.ToString());
                 }
-                string rootPathPooked = PoolRootPath(rootPath);
+                string rootPathPooled = PoolRootPath(rootPath);
                 // For example, "/data/a/b.txt" with root "/" gives "data/a/b.txt".
                 // GetRelativePathSpan then gives "data/a".
                 ReadOnlySpan<char> fullRelativePath = fullPath.Slice(rootPath.Length);
@@ -682,7 +678,7 @@ namespace TeldeVia.DataCollection.File
 
                 return new ScannedFileInfo
                 {
-                    RootPath = rootPathPooked,
+                    RootPath = rootPathPooled,
                     RelativePath = _includeRelativePath ? relativePath.ToString() : null,
                     FileName = _includeFileName ? fileNameSpan.ToString() : null,
                     FileExtension = fileExtensionPooled, // Use the pooled file extension

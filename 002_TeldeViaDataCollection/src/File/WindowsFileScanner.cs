@@ -490,11 +490,9 @@ public async Task<FileScanResult> ScanDirectoryAsync(string rootPath)
         // Publish the terminal queue depths.
         try
         {
-            var monitor = BacklogMonitor;
-            var ended = TakeBacklogSample(dirQueue.Count, scannedFiles.Count);
             // The terminal sample is taken in finally so it is published on every path, including
             // a rethrow.
-            monitor.ScanEnded(in ended);
+            BacklogMonitor.ScanEnded(TakeBacklogSample(dirQueue.Count, scannedFiles.Count));
         }
         catch (Exception ex) { _logger.Debug(ex, "Backlog check failed while the scan ended; ignored."); }
 
