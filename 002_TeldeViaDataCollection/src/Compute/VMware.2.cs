@@ -49,8 +49,8 @@ namespace TeldeVia.DataCollection.Compute
 
         internal VmwareVsanDiagnostics VsanDiagnostics { get; } = new();
 
-        private HashSet<int> _labelToIdLimited = new();
-        private HashSet<int> _labelToIdEnhanced = new();
+        private HashSet<int> _limitedCounterIds = new();
+        private HashSet<int> _enhancedCounterIds = new();
         private IReadOnlyDictionary<int, (string Group, int Rollup)> _counterMeta = new Dictionary<int, (string, int)>();
 
         // Opt-in datastore-file inventory, enabled through an environment override.

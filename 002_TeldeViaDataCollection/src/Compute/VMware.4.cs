@@ -601,8 +601,8 @@ namespace TeldeVia.DataCollection.Compute
         /// profile.
         /// </summary>
         internal bool ActivePerformanceProfileUnresolved =>
-            (_limitedScanActive && _labelToIdLimited.Count == 0) ||
-            (_enhancedScanActive && _labelToIdEnhanced.Count == 0);
+            (_limitedScanActive && _limitedCounterIds.Count == 0) ||
+            (_enhancedScanActive && _enhancedCounterIds.Count == 0);
 
         /// <summary>
         /// Parses the XML response from a PerformanceManager QueryAvailablePerfMetric operation

@@ -563,10 +563,10 @@ public partial class VMware
         var intervalLevels = GetIntervalAndLevelPairs(manager.Soap!);
         var counterLevels = ParseMetricsLevel(manager.Soap!);
         var counters = PerfCounterResolver.ParseCounters(manager.Soap!);
-        _labelToIdLimited = PerfCounterResolver.BuildMetricIdMap(counters, MetricCatalog.Limited.Metrics).Values.ToHashSet();
-        _labelToIdEnhanced = PerfCounterResolver.BuildMetricIdMap(counters, MetricCatalog.Enhanced.Metrics).Values.ToHashSet();
+        _limitedCounterIds = PerfCounterResolver.BuildMetricIdMap(counters, MetricCatalog.Limited.Metrics).Values.ToHashSet();
+        _enhancedCounterIds = PerfCounterResolver.BuildMetricIdMap(counters, MetricCatalog.Enhanced.Metrics).Values.ToHashSet();
         _logger.LogInformation("VMware: Performance counters. Counters={Counters} Essential={Essential} Enhanced={Enhanced} Intervals={Intervals}",
-            counters.Count, PerfCounterResolver.SummarizeByGroup(counters, _labelToIdLimited), PerfCounterResolver.SummarizeByGroup(counters, _labelToIdEnhanced),
+            counters.Count, PerfCounterResolver.SummarizeByGroup(counters, _limitedCounterIds), PerfCounterResolver.SummarizeByGroup(counters, _enhancedCounterIds),
             string.Join(",", intervalLevels.Keys.Order()));
         if (ActivePerformanceProfileUnresolved)
         {
@@ -735,15 +735,15 @@ public partial class VMware
     {
         if (_limitedScanActive)
         {
-            return _labelToIdLimited.Contains(counterId);
+            return _limitedCounterIds.Contains(counterId);
         }
         if (_enhancedScanActive)
         {
-            return _labelToIdEnhanced.Contains(counterId);
+            return _enhancedCounterIds.Contains(counterId);
         }
         if (requestData.Interval == 20)
         {
-            return !(REALTIME_FILTER_TO_ESSENTIAL && RealtimeEssentialFilterEnabled && _labelToIdLimited.Count > 0) || _labelToIdLimited.Contains(counterId);
+            return !(REALTIME_FILTER_TO_ESSENTIAL && RealtimeEssentialFilterEnabled && _limitedCounterIds.Count > 0) || _limitedCounterIds.Contains(counterId);
         }
         return !requestData.MetricsLevel.TryGetValue(counterId, out var level) || level <= requestData.Level;
     }
