@@ -279,7 +279,7 @@ namespace TeldeVia.DataCollection.Compute
                     ordinal++;
                     // At most two clusters are probed; the limit check comes after the ordinal
                     // increment, so the third eligible cluster ends the loop.
-                    if (probed >= 2 || cancellationToken.IsCancellationRequested)
+                    if (probed >= MaximumVsanWindowProbeClusters || cancellationToken.IsCancellationRequested)
                         return;
                     // A cluster is probed only when its first hourly cluster-family file was
                     // already saved, which shows that the regular collection reached it.
@@ -330,7 +330,7 @@ namespace TeldeVia.DataCollection.Compute
         {
             // A fixed four-hour window ending at windowEndUtc, matching the four hourly files
             // counted below and the WindowHours value logged.
-            DateTime startUtc = windowEndUtc.AddHours(-4);
+            DateTime startUtc = windowEndUtc.AddHours(-VsanWindowProbeHours);
             string request = returnXMLrequest(
                 VMwareXMLRequests.requestVsanPerformanceEntity, vsanSessionConfig, serverConfig, string.Empty,
                 0, null, clusterId, family,
@@ -349,7 +349,7 @@ namespace TeldeVia.DataCollection.Compute
             var hourlyEntities = new HashSet<string>(StringComparer.Ordinal);
             // Hourly files are named family_cluster_window_1.xml for windows 1 to 4; missing files
             // and files over 32 MiB are skipped, not counted.
-            for (int window = 1; window <= 4; window++)
+            for (int window = 1; window <= VsanWindowProbeHours; window++)
             {
                 var file = new FileInfo(Path.Combine(vsanDirectoryPath, $"{family}_{clusterId}_{window}_1.xml"));
                 if (!file.Exists || file.Length > 33_554_432)
@@ -371,7 +371,7 @@ namespace TeldeVia.DataCollection.Compute
                 "HourlyBytes={HourlyBytes} HourlySamples={HourlySamples} HourlyEntities={HourlyEntities} " +
                 "ScanId={ScanId}",
                 ordinal, family,
-                4, windowEndUtc.ToString("O", CultureInfo.InvariantCulture),
+                VsanWindowProbeHours, windowEndUtc.ToString("O", CultureInfo.InvariantCulture),
                 result.Outcome, result.HttpStatus, result.FaultType, result.ElapsedMs, result.ResponseBytes,
                 samples, entities, hourly, hourlyBytes, hourlySamples, hourlyEntities.Count,
                 _vmwareDiagnosticScanId);
