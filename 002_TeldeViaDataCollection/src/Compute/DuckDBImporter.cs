@@ -418,18 +418,17 @@ public class DuckDBImporter
             throw new ArgumentException("XML content cannot be null or empty", nameof(xmlContent));
         }
 
-        string xml = xmlContent;
         XDocument doc;
 
         // Parse XML
         try
         {
-            doc = XDocument.Parse(xml);
-            _logger.LogDebug("Successfully parsed XML content of length: {XmlContentLength}", xml.Length);
+            doc = XDocument.Parse(xmlContent);
+            _logger.LogDebug("Successfully parsed XML content of length: {XmlContentLength}", xmlContent.Length);
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, $"Failed to parse XML content of length: {xml.Length}");
+            _logger.LogError(ex, $"Failed to parse XML content of length: {xmlContent.Length}");
             throw;
         }
 
@@ -750,8 +749,6 @@ public class DuckDBImporter
         // An empty list is skipped so that no temp table is created for nothing.
         if (data == null || data.Count == 0) return;
 
-        var safeData = data;
-
         string tempTableName = $"temp_{tableName}";
 
         try
@@ -768,7 +765,7 @@ public class DuckDBImporter
             // Append data to temporary table
             using (var appender = conn.CreateAppender(tempTableName))
             {
-                foreach (var item in safeData)
+                foreach (var item in data)
                 {
                     var row = appender.CreateRow();
                     appendAction(row, item);

@@ -649,8 +649,7 @@ private void EnumerateDirectory(
                         incrementedSignal = true;
 
                         // Enqueue the sub-directory for further scanning (depth+1, attemptCount=0)
-                        var subDir = fileInfo.FullPath;
-                        SafeEnqueueDir(dirQueue, (subDir, depth + 1, 0), scannedFiles, token);
+                        SafeEnqueueDir(dirQueue, (fileInfo.FullPath, depth + 1, 0), scannedFiles, token);
 
                         // Let the scan result know a new directory has been discovered
                         _fileScanResult.AddDirectory();
