@@ -358,7 +358,7 @@ namespace TeldeVia.DataCollection.Compute
             {
                 var (outcome, timeoutKind) = ClassifyPerformanceException(exception, cancellationToken.IsCancellationRequested, budgeted);
                 int? status = exception is HttpRequestException { StatusCode: HttpStatusCode value } ? (int)value : null;
-                PerformanceTelemetry.Complete(attempt, outcome, status, SafeVmwareDiagnosticToken(exception.GetType().Name, MaximumWsSecurityObservationKeys), timeoutKind);
+                PerformanceTelemetry.Complete(attempt, outcome, status, SafeVmwareDiagnosticToken(exception.GetType().Name, 64), timeoutKind);
             }
             catch (Exception)
             {
