@@ -135,7 +135,7 @@ public partial class VMware
         {
             // The 64 MiB cap is checked before parsing so an oversized capture is never loaded
             // into memory.
-            if (new FileInfo(path) is not { Exists: true } file || file.Length > 64L * 1024 * 1024) return null;
+            if (new FileInfo(path) is not { Exists: true } file || file.Length > MaximumVsanHealthFileBytes) return null;
             // Prohibiting DTDs makes a DTD-bearing file throw XmlException, which is caught below
             // and returns null; no external resolver is used.
             using var reader = XmlReader.Create(file.FullName, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
@@ -201,7 +201,7 @@ public partial class VMware
             "yellow" => "yellow",
             "red" => "red",
             "info" => "info",
-            DatastoreBrowserSkipped => DatastoreBrowserSkipped,
+            "skipped" => "skipped",
             "unknown" => "unknown",
             "" or null => "unknown",
             _ => "other",
@@ -235,7 +235,7 @@ public partial class VMware
             aggregateBytes += file.Length;
             // Returning here drops the distinct count but keeps the number of files already read,
             // e.g. (null, 40).
-            if (aggregateBytes > 64L * 1024 * 1024) return (null, hostFilesWithEntityRef); // never-OOM ceiling respected
+            if (aggregateBytes > MaximumVsanCoverageBytesPerCluster) return (null, hostFilesWithEntityRef); // never-OOM ceiling respected
             try
             {
                 using var reader = XmlReader.Create(file.FullName, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
