@@ -283,7 +283,7 @@ internal sealed class VmwareVsanDiagnostics
             XElement? detail = fault?.Elements().FirstOrDefault(x => x.Name.LocalName is "detail" or "Detail");
             // Request values default to "Unknown" and go through redaction and truncation before
             // they are stored.
-            string Value(string name) => Bound(operation.Descendants().FirstOrDefault(x => x.Name.LocalName == name)?.Value ?? "Unknown", MaximumRecords);
+            string Value(string name) => Bound(operation.Descendants().FirstOrDefault(x => x.Name.LocalName == name)?.Value ?? "Unknown", 256);
             XElement? concreteFault = detail?.Elements().FirstOrDefault();
             string faultType = (string?)concreteFault?.Attribute(xsi + "type") ?? concreteFault?.Name.LocalName ?? (fault is not null ? "SOAPFault" : protocol ? "HttpError" : "InvalidSoapResponse");
             // Removes any namespace prefix taken from xsi:type, for example "vim25:NotSupported"
@@ -328,7 +328,7 @@ internal sealed class VmwareVsanDiagnostics
                 Bound(soapAction, 256), Bound(operation.Descendants().FirstOrDefault(x => x.Name.LocalName == "_this")?.Attribute("versionId")?.Value ?? "", 128),
                 start, end, start, end, sanitized, pmemNotMonitored, 1, 0)
             {
-                InvalidProperty = Bound(fault?.Descendants().FirstOrDefault(x => x.Name.LocalName == "invalidProperty")?.Value.Trim() ?? "", MaximumRecords)
+                InvalidProperty = Bound(fault?.Descendants().FirstOrDefault(x => x.Name.LocalName == "invalidProperty")?.Value.Trim() ?? "", 256)
             };
         }
         catch (XmlException) { return null; }
