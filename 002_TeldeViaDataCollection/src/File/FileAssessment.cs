@@ -103,12 +103,12 @@ public class FileAssessment : IDisposable
     internal static Serilog.Core.Logger CreateTaskLogger(string taskLogFilePath)
     {
         // The file sink is wrapped in the redacting sink like the other scan log files.
-        var taskLoggerChange = new LoggingLevelSwitch(LogEventLevel.Information);
+        var levelSwitch = new LoggingLevelSwitch(LogEventLevel.Information);
         // Events go to two places. The global Serilog logger receives everything except
         // task-log-only events. The redacting file sink receives all events at Verbose and above.
         // The level switch at Information still gates both.
-        var taskLogger = new LoggerConfiguration()
-            .MinimumLevel.ControlledBy(taskLoggerChange)
+        return new LoggerConfiguration()
+            .MinimumLevel.ControlledBy(levelSwitch)
             .Enrich.WithProperty("ScanId", Guid.NewGuid().ToString("N"))
             .WriteTo.Logger(forward => forward
                 .MinimumLevel.Verbose()
@@ -124,7 +124,6 @@ public class FileAssessment : IDisposable
                 rollOnFileSizeLimit: false,
                 retainedFileCountLimit: 5))
             .CreateLogger();
-        return taskLogger;
     }
 
     private void DestroyTaskLogger()
@@ -138,8 +137,7 @@ public class FileAssessment : IDisposable
             (_taskLogger as IDisposable)?.Dispose();
 
             // Replace the reference with a null logger.
-            var configuration = new Serilog.LoggerConfiguration();
-            _taskLogger = configuration.CreateLogger();
+            _taskLogger = new Serilog.LoggerConfiguration().CreateLogger();
 
             (_taskLogger as IDisposable)?.Dispose();
 

@@ -335,7 +335,7 @@ namespace TeldeVia.DataCollection.File
             BlockingCollection<ScannedFileInfo> scannedFiles)
         {
             // Counter for how many directories this particular walker task processes
-            int walkerTasksCount = 0;
+            int dirsProcessed = 0;
 
             try
             {
@@ -359,7 +359,7 @@ namespace TeldeVia.DataCollection.File
                     }
                     // Counts only directories that were not excluded. This is the figure in the
                     // walker's final log line.
-                    walkerTasksCount++;
+                    dirsProcessed++;
 
                     _fileScanResult.UpdateMaxDepth(depth);
                     try
@@ -404,7 +404,7 @@ namespace TeldeVia.DataCollection.File
             }
             finally
             {
-                _logger.Information($"WalkDirectories task completed. Total directories processed: {walkerTasksCount}");
+                _logger.Information($"WalkDirectories task completed. Total directories processed: {dirsProcessed}");
             }
         }
 
@@ -920,14 +920,14 @@ namespace TeldeVia.DataCollection.File
                     // collection completes, so a final partial batch is not lost.
                     if (batch.Count >= _batchSize)
                     {
-                        ProcessBatchWithRetry(connection, batch);
+                        ProcessBatch(connection, batch);
                         batch.Clear();
                     }
                 }
 
                 if (batch.Count > 0)
                 {
-                    ProcessBatchWithRetry(connection, batch);
+                    ProcessBatch(connection, batch);
                 }
 
                 _logger.Information($"Completed inserting all {_fileScanResult.TotalInserted} records into the database");
@@ -957,7 +957,7 @@ namespace TeldeVia.DataCollection.File
         /// <summary>
         /// Appends one batch to file_info, then records it in the scan result counters.
         /// </summary>
-        private void ProcessBatchWithRetry(
+        private void ProcessBatch(
             DuckDBConnection connection,
             List<ScannedFileInfo> batch)
         {
