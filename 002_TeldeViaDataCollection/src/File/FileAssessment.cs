@@ -993,12 +993,11 @@ public class FileAssessment : IDisposable
             if (string.IsNullOrWhiteSpace(drivePath))
             {
                 TaskLogger.Error("GetDriveInformation: Drive path is empty.");
-                var driveInfo = new CollectedDriveInfo
+                return new CollectedDriveInfo
                 {
                     IsReady = false,
                     ErrorMessage = "Drive path is empty."
                 };
-                return driveInfo;
             }
 
             // A leading double backslash is treated as a share path, and space is queried through
@@ -1014,12 +1013,11 @@ public class FileAssessment : IDisposable
             if (!drive.IsReady)
             {
                 TaskLogger.Error("GetDriveInformation: Drive '" + drivePath + "' is not ready.");
-                var driveInfo = new CollectedDriveInfo
+                return new CollectedDriveInfo
                 {
                     IsReady = false,
                     ErrorMessage = "Drive not ready."
                 };
-                return driveInfo;
             }
 
             var volumeLabel = string.IsNullOrEmpty(drive.VolumeLabel) ? "No Label" : drive.VolumeLabel;
@@ -1039,7 +1037,7 @@ public class FileAssessment : IDisposable
             // FormatDriveInformation labels the drive.
             var isNetworkDrive = NetworkDriveDetector.IsNetworkDrive(drivePath);
 
-            CollectedDriveInfo collectedInfo = new CollectedDriveInfo
+            return new CollectedDriveInfo
             {
                 DriveName = driveName,
                 RootDirectory = rootDirectory,
@@ -1053,20 +1051,17 @@ public class FileAssessment : IDisposable
                 AvailableFreeSpaceBytes = availableFreeSpaceBytes,
                 IsNetworkDrive = isNetworkDrive
             };
-
-            return collectedInfo;
         }
         catch (Exception ex)
         {
             TaskLogger.Error("Error getting drive information for '" + drivePath + "': " + ex.Message);
-            var driveInfo = new CollectedDriveInfo
+            return new CollectedDriveInfo
             {
                 DriveName = drivePath,
                 IsReady = false,
                 ErrorMessage = ex.Message,
                 IsNetworkDrive = NetworkDriveDetector.IsNetworkDrive(drivePath)
             };
-            return driveInfo;
         }
     }
 
@@ -1120,14 +1115,13 @@ public class FileAssessment : IDisposable
         catch (Exception ex)
         {
             TaskLogger.Error("Error getting network drive information for '" + uncPath + "': " + ex.Message);
-            var driveInfo = new CollectedDriveInfo
+            return new CollectedDriveInfo
             {
                 DriveName = uncPath,
                 IsReady = false,
                 ErrorMessage = ex.Message,
                 IsNetworkDrive = true
             };
-            return driveInfo;
         }
     }
 

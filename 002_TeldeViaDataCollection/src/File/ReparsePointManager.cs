@@ -195,7 +195,7 @@ public class ReparsePointManager : IDisposable
             }
 
             sw.Stop();
-            var decision = new EnhancedReparsePointDecision
+            return new EnhancedReparsePointDecision
             {
                 ShouldFollow = true,
                 LinkTarget = resolvedTarget,
@@ -208,8 +208,6 @@ public class ReparsePointManager : IDisposable
                 Chain = [.. currentChain], // Recursion Protection: Include chain for tracing
                 Reason = "Link approved for following"
             };
-
-            return decision;
         }
         catch (Exception ex)
         {
