@@ -1643,7 +1643,7 @@ public class FileAssessment : IDisposable
         ScanMode scanMode)
     {
         // Per-scan context carried by every reconciliation event.
-        var teamLog = logger.ForContext("ScanRowReconciliation", "Checked")
+        var reconciliationLog = logger.ForContext("ScanRowReconciliation", "Checked")
             .ForContext("FileScanId", scanId)
             .ForContext("ScanMode", scanMode)
             .ForContext("LinkDirectoryRows", result.LinkDirectoryRows);
@@ -1666,7 +1666,7 @@ public class FileAssessment : IDisposable
         {
             // The reconciliation is a consistency guard, not scan data: a count query failure
             // must not fail a finished scan.
-            teamLog.Warning(ex, "Could not count the stored file rows for scan {ScanId}; comparing the expected rows with the writer's count instead.", scanId);
+            reconciliationLog.Warning(ex, "Could not count the stored file rows for scan {ScanId}; comparing the expected rows with the writer's count instead.", scanId);
             result.RecordWriterRowMismatch();
         }
 
@@ -1675,20 +1675,20 @@ public class FileAssessment : IDisposable
         if (!result.HasRowReconciliationMismatch)
         {
             // A reconciled scan is logged at Debug only, and mismatches at Warning.
-            teamLog.Debug(
+            reconciliationLog.Debug(
                 "File rows reconcile: counted {CountedFiles}, writer reported {WriterRows}, database holds {PersistedRows}.",
                 result.ExpectedRows, result.TotalInserted, result.StoredRows);
         }
         else if (result.StoredRows is { } persistedRows)
         {
             // Counts of rows only, never paths or names.
-            teamLog.Warning(
+            reconciliationLog.Warning(
                 "File rows do not reconcile: counted {CountedFiles}, writer reported {WriterRows}, database holds {PersistedRows}. The results may be incomplete.",
                 result.ExpectedRows, result.TotalInserted, persistedRows);
         }
         else
         {
-            teamLog.Warning(
+            reconciliationLog.Warning(
                 "File rows do not reconcile: counted {CountedFiles}, writer reported {WriterRows}; the database count is unknown. The results may be incomplete.",
                 result.ExpectedRows, result.TotalInserted);
         }
@@ -1722,7 +1722,7 @@ public class FileAssessment : IDisposable
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // Counts stay in the log even when the table write fails.
-            teamLog.Warning(ex, "Could not record the row reconciliation for scan {ScanId}; the scan log keeps the counts.", scanId);
+            reconciliationLog.Warning(ex, "Could not record the row reconciliation for scan {ScanId}; the scan log keeps the counts.", scanId);
         }
     }
 
