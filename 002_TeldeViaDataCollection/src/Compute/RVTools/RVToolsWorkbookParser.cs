@@ -205,12 +205,12 @@ internal static class RVToolsWorkbookParser {
         // never written to JSON.
         int width = cells[cells.Count - 1].ColumnIndex + 1;
         string[] columns = new string[width];
-        bool[] headerFormulaScaffold = new bool[width];
+        bool[] headerRendersFormulaText = new bool[width];
         int cursor = 0;
         for (int col = 0; col < width; col++) {
             if (TryCell(cells, ref cursor, col, out XlsxCell cell)) {
                 columns[col] = Render(cell, workbook, legacyDateStyles);
-                headerFormulaScaffold[col] = RVToolsCellText.RendersFormulaText(cell);
+                headerRendersFormulaText[col] = RVToolsCellText.RendersFormulaText(cell);
             } else {
                 // A gap in the header gets a positional name, for example "Column3", so every
                 // column has a key.
@@ -233,7 +233,7 @@ internal static class RVToolsWorkbookParser {
             // Host headers are masked because header text becomes JSON property names, which would
             // otherwise expose a key.
             string baseKey = hostSheet
-                ? headerFormulaScaffold[col]
+                ? headerRendersFormulaText[col]
                     ? RVToolsLicenseMasking.ApplyToStoredText(RVToolsCellMask.KeyShapedText, columns[col])
                     : RVToolsLicenseMasking.MaskEmbeddedLicenseKeys(columns[col])
                 : columns[col];
@@ -289,18 +289,18 @@ internal static class RVToolsWorkbookParser {
             jw.WriteStartObject();
             for (int col = 0; col < width; col++) {
                 jw.WritePropertyName(keys[col]);
-                bool scaffold = false;
+                bool rendersFormulaText = false;
                 string? text = null;
                 if (TryCell(row.Cells, ref cursor, col, out XlsxCell cell)) {
                     text = Render(cell, workbook, legacyDateStyles);
-                    scaffold = RVToolsCellText.RendersFormulaText(cell);
+                    rendersFormulaText = RVToolsCellText.RendersFormulaText(cell);
                 }
 
                 // Empty or absent cells skip masking and are written as empty strings.
                 if (masks != null && masks[col] != RVToolsCellMask.None && !string.IsNullOrEmpty(text)) {
                     // A cell that renders formula text is masked against its stored text;
                     // any other cell masks its rendered value.
-                    text = scaffold
+                    text = rendersFormulaText
                         ? RVToolsLicenseMasking.ApplyToStoredText(masks[col], text)
                         : RVToolsLicenseMasking.Apply(masks[col], text);
                 }
