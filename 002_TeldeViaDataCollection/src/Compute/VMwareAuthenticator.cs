@@ -83,7 +83,7 @@ public sealed class VMwareAuthenticator : IAuthenticator
         _logger.LogDebugSafe(
             "VMwareAuthenticator: Sending Login to endpoint {EndpointUrl} ({EndpointFingerprint}).",
             baseUrl,
-            baseUrl.ToString().GetFingerprint());
+            baseUrl.GetFingerprint());
         HttpResponseMessage loginResponse;
         var loginStopwatch = Stopwatch.StartNew();
         try
@@ -170,7 +170,7 @@ public sealed class VMwareAuthenticator : IAuthenticator
         _logger.LogInformationSafe(
             "VMwareAuthenticator: Signed in. Endpoint={EndpointUrl} ({EndpointFingerprint}) CookieName={CookieName} Fingerprint={Fingerprint} ({ElapsedMs}ms)",
             baseUrl,
-            baseUrl.ToString().GetFingerprint(),
+            baseUrl.GetFingerprint(),
             cookieName,
             cookieValue.Length == 0 ? "none" : FingerprintFaultReason(cookieValue),
             loginStopwatch.Elapsed.TotalMilliseconds.ToString("F2")
