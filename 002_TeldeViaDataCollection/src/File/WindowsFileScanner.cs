@@ -1704,7 +1704,7 @@ private void ProcessBatchWithRetry(DuckDBConnection connection, List<ScannedFile
             var extensionSpan = Path.GetExtension(path);
             // Example: "\\srv\s\a\b.TXT" stores root "\\srv\s\", relative path "a", name "b" and
             // extension "TXT".
-            extensionString = !extensionSpan.IsEmpty ? PoolFileExtension((extensionSpan[1..].ToString()) ?? string.Empty) : string.Empty;
+            extensionString = !extensionSpan.IsEmpty ? PoolFileExtension(extensionSpan[1..]) : string.Empty;
         }
 
         return new ScannedFileInfo
