@@ -49,8 +49,8 @@ namespace TeldeVia.DataCollection.Compute
 
         internal VmwareVsanDiagnostics VsanDiagnostics { get; } = new();
 
-        private HashSet<int> _labelToIdLimited = new();
-        private HashSet<int> _labelToIdEnhanced = new();
+        private HashSet<int> _limitedCounterIds = new();
+        private HashSet<int> _enhancedCounterIds = new();
         private IReadOnlyDictionary<int, (string Group, int Rollup)> _counterMeta = new Dictionary<int, (string, int)>();
 
         // Opt-in datastore-file inventory, enabled through an environment override.
@@ -238,8 +238,7 @@ namespace TeldeVia.DataCollection.Compute
                     RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
                 if (match.Success)
                 {
-                    var name = match.Groups["name"].Value;
-                    return name;
+                    return match.Groups["name"].Value;
                 }
                 // Fallback to looking for specific tags
                 if (xmlString.IndexOf("<QueryPerf", StringComparison.OrdinalIgnoreCase) >= 0) return "QueryPerf";
@@ -276,7 +275,7 @@ namespace TeldeVia.DataCollection.Compute
             // Log split definition: first 20s requests run in the 20s phase, the rest in the other phase
             try
             {
-                int first20 = list.Count(r => r.Interval == RepeatedPerformanceFaultThreshold);
+                int first20 = list.Count(r => r.Interval == 20);
                 _logger.LogInformation("VMware: Request ordering applied: 20s-first by entity type (VM, Host, Datastore, DC). Phase sizes: 20s={Twenty}, other={Other}", first20, list.Count - first20);
             }
             catch { }

@@ -358,7 +358,7 @@ namespace TeldeVia.DataCollection.Compute
             {
                 var (outcome, timeoutKind) = ClassifyPerformanceException(exception, cancellationToken.IsCancellationRequested, budgeted);
                 int? status = exception is HttpRequestException { StatusCode: HttpStatusCode value } ? (int)value : null;
-                PerformanceTelemetry.Complete(attempt, outcome, status, SafeVmwareDiagnosticToken(exception.GetType().Name, MaximumWsSecurityObservationKeys), timeoutKind);
+                PerformanceTelemetry.Complete(attempt, outcome, status, SafeVmwareDiagnosticToken(exception.GetType().Name, 64), timeoutKind);
             }
             catch (Exception)
             {
@@ -601,8 +601,8 @@ namespace TeldeVia.DataCollection.Compute
         /// profile.
         /// </summary>
         internal bool ActivePerformanceProfileUnresolved =>
-            (_limitedScanActive && _labelToIdLimited.Count == 0) ||
-            (_enhancedScanActive && _labelToIdEnhanced.Count == 0);
+            (_limitedScanActive && _limitedCounterIds.Count == 0) ||
+            (_enhancedScanActive && _enhancedCounterIds.Count == 0);
 
         /// <summary>
         /// Parses the XML response from a PerformanceManager QueryAvailablePerfMetric operation

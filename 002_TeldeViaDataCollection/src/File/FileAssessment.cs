@@ -103,12 +103,12 @@ public class FileAssessment : IDisposable
     internal static Serilog.Core.Logger CreateTaskLogger(string taskLogFilePath)
     {
         // The file sink is wrapped in the redacting sink like the other scan log files.
-        var taskLoggerChange = new LoggingLevelSwitch(LogEventLevel.Information);
+        var levelSwitch = new LoggingLevelSwitch(LogEventLevel.Information);
         // Events go to two places. The global Serilog logger receives everything except
         // task-log-only events. The redacting file sink receives all events at Verbose and above.
         // The level switch at Information still gates both.
-        var taskLogger = new LoggerConfiguration()
-            .MinimumLevel.ControlledBy(taskLoggerChange)
+        return new LoggerConfiguration()
+            .MinimumLevel.ControlledBy(levelSwitch)
             .Enrich.WithProperty("ScanId", Guid.NewGuid().ToString("N"))
             .WriteTo.Logger(forward => forward
                 .MinimumLevel.Verbose()
@@ -124,7 +124,6 @@ public class FileAssessment : IDisposable
                 rollOnFileSizeLimit: false,
                 retainedFileCountLimit: 5))
             .CreateLogger();
-        return taskLogger;
     }
 
     private void DestroyTaskLogger()
@@ -138,8 +137,7 @@ public class FileAssessment : IDisposable
             (_taskLogger as IDisposable)?.Dispose();
 
             // Replace the reference with a null logger.
-            var configuration = new Serilog.LoggerConfiguration();
-            _taskLogger = configuration.CreateLogger();
+            _taskLogger = new Serilog.LoggerConfiguration().CreateLogger();
 
             (_taskLogger as IDisposable)?.Dispose();
 
@@ -918,7 +916,7 @@ public class FileAssessment : IDisposable
             53 => "Network path not found. Please check the share name and ensure the server is accessible.",
             67 => "The network name cannot be found. The specified share does not exist or has been renamed.",
             161 => "The specified path is invalid.",
-            1219 => GetCredentialConflictMessage(uncPath!),
+            SessionCredentialConflict => GetCredentialConflictMessage(uncPath!),
             1231 => $"The network location {GetServerDisplayName(uncPath)} cannot be reached. Check the server name and the network connection.",
             1326 => "Logon failure: The user name or password is incorrect.",
             // The server's service ticket does not certify the SPN Windows derived from the name
@@ -995,12 +993,11 @@ public class FileAssessment : IDisposable
             if (string.IsNullOrWhiteSpace(drivePath))
             {
                 TaskLogger.Error("GetDriveInformation: Drive path is empty.");
-                var driveInfo = new CollectedDriveInfo
+                return new CollectedDriveInfo
                 {
                     IsReady = false,
                     ErrorMessage = "Drive path is empty."
                 };
-                return driveInfo;
             }
 
             // A leading double backslash is treated as a share path, and space is queried through
@@ -1016,12 +1013,11 @@ public class FileAssessment : IDisposable
             if (!drive.IsReady)
             {
                 TaskLogger.Error("GetDriveInformation: Drive '" + drivePath + "' is not ready.");
-                var driveInfo = new CollectedDriveInfo
+                return new CollectedDriveInfo
                 {
                     IsReady = false,
                     ErrorMessage = "Drive not ready."
                 };
-                return driveInfo;
             }
 
             var volumeLabel = string.IsNullOrEmpty(drive.VolumeLabel) ? "No Label" : drive.VolumeLabel;
@@ -1041,7 +1037,7 @@ public class FileAssessment : IDisposable
             // FormatDriveInformation labels the drive.
             var isNetworkDrive = NetworkDriveDetector.IsNetworkDrive(drivePath);
 
-            CollectedDriveInfo collectedInfo = new CollectedDriveInfo
+            return new CollectedDriveInfo
             {
                 DriveName = driveName,
                 RootDirectory = rootDirectory,
@@ -1055,20 +1051,17 @@ public class FileAssessment : IDisposable
                 AvailableFreeSpaceBytes = availableFreeSpaceBytes,
                 IsNetworkDrive = isNetworkDrive
             };
-
-            return collectedInfo;
         }
         catch (Exception ex)
         {
             TaskLogger.Error("Error getting drive information for '" + drivePath + "': " + ex.Message);
-            var driveInfo = new CollectedDriveInfo
+            return new CollectedDriveInfo
             {
                 DriveName = drivePath,
                 IsReady = false,
                 ErrorMessage = ex.Message,
                 IsNetworkDrive = NetworkDriveDetector.IsNetworkDrive(drivePath)
             };
-            return driveInfo;
         }
     }
 
@@ -1122,14 +1115,13 @@ public class FileAssessment : IDisposable
         catch (Exception ex)
         {
             TaskLogger.Error("Error getting network drive information for '" + uncPath + "': " + ex.Message);
-            var driveInfo = new CollectedDriveInfo
+            return new CollectedDriveInfo
             {
                 DriveName = uncPath,
                 IsReady = false,
                 ErrorMessage = ex.Message,
                 IsNetworkDrive = true
             };
-            return driveInfo;
         }
     }
 
@@ -1651,7 +1643,7 @@ public class FileAssessment : IDisposable
         ScanMode scanMode)
     {
         // Per-scan context carried by every reconciliation event.
-        var teamLog = logger.ForContext("ScanRowReconciliation", "Checked")
+        var reconciliationLog = logger.ForContext("ScanRowReconciliation", "Checked")
             .ForContext("FileScanId", scanId)
             .ForContext("ScanMode", scanMode)
             .ForContext("LinkDirectoryRows", result.LinkDirectoryRows);
@@ -1674,7 +1666,7 @@ public class FileAssessment : IDisposable
         {
             // The reconciliation is a consistency guard, not scan data: a count query failure
             // must not fail a finished scan.
-            teamLog.Warning(ex, "Could not count the stored file rows for scan {ScanId}; comparing the expected rows with the writer's count instead.", scanId);
+            reconciliationLog.Warning(ex, "Could not count the stored file rows for scan {ScanId}; comparing the expected rows with the writer's count instead.", scanId);
             result.RecordWriterRowMismatch();
         }
 
@@ -1683,20 +1675,20 @@ public class FileAssessment : IDisposable
         if (!result.HasRowReconciliationMismatch)
         {
             // A reconciled scan is logged at Debug only, and mismatches at Warning.
-            teamLog.Debug(
+            reconciliationLog.Debug(
                 "File rows reconcile: counted {CountedFiles}, writer reported {WriterRows}, database holds {PersistedRows}.",
                 result.ExpectedRows, result.TotalInserted, result.StoredRows);
         }
         else if (result.StoredRows is { } persistedRows)
         {
             // Counts of rows only, never paths or names.
-            teamLog.Warning(
+            reconciliationLog.Warning(
                 "File rows do not reconcile: counted {CountedFiles}, writer reported {WriterRows}, database holds {PersistedRows}. The results may be incomplete.",
                 result.ExpectedRows, result.TotalInserted, persistedRows);
         }
         else
         {
-            teamLog.Warning(
+            reconciliationLog.Warning(
                 "File rows do not reconcile: counted {CountedFiles}, writer reported {WriterRows}; the database count is unknown. The results may be incomplete.",
                 result.ExpectedRows, result.TotalInserted);
         }
@@ -1730,7 +1722,7 @@ public class FileAssessment : IDisposable
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // Counts stay in the log even when the table write fails.
-            teamLog.Warning(ex, "Could not record the row reconciliation for scan {ScanId}; the scan log keeps the counts.", scanId);
+            reconciliationLog.Warning(ex, "Could not record the row reconciliation for scan {ScanId}; the scan log keeps the counts.", scanId);
         }
     }
 
@@ -1905,7 +1897,7 @@ public class FileAssessment : IDisposable
                 SUM(CASE WHEN (reparse_tag & $4) = $5 OR reparse_tag = $6 THEN 1 ELSE 0 END) as cloud_stubs_onedrive,
                 -- Azure File Sync (IO_REPARSE_TAG_STORAGE_SYNC, IO_REPARSE_TAG_STORAGE_SYNC_FOLDER).
                 SUM(CASE WHEN reparse_tag IN ($7, $8) THEN 1 ELSE 0 END) as cloud_stubs_azure,
-                -- The scanner stores the category as CLOUD_TIERING (#2988); 'CLOUD' never matched.
+                -- The scanner stores the category as CLOUD_TIERING; 'CLOUD' never matched.
                 SUM(CASE WHEN reparse_category = 'CLOUD_TIERING'
                     AND NOT ((reparse_tag & $4) = $5 OR reparse_tag IN ($6, $7, $8)) THEN 1 ELSE 0 END) as cloud_stubs_other,
                 SUM(CASE WHEN rpd.reparse_error_code IS NOT NULL OR (rpd.root_path IS NOT NULL AND rpd.final_target IS NULL) THEN 1 ELSE 0 END) as broken_links,

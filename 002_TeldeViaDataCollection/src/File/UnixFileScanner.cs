@@ -223,14 +223,12 @@ namespace TeldeVia.DataCollection.File
                 // Scan end reconciliation: one terminal sample for the backlog monitor.
                 try
                 {
-                    var t = BacklogMonitor;
-                    var reconSample = TakeBacklogSample(dirQueue.Count, scannedFiles.Count);
-                    t.ScanEnded(reconSample);
+                    BacklogMonitor.ScanEnded(TakeBacklogSample(dirQueue.Count, scannedFiles.Count));
                 }
-                catch (Exception bx)
+                catch (Exception ex)
                 {
                     // Terminal diagnostics must not mask the real scan outcome.
-                    _logger.Debug(bx, "Backlog check failed while the scan ended; ignored.");
+                    _logger.Debug(ex, "Backlog check failed while the scan ended; ignored.");
                 }
 
                 // The queues are disposed only after every task that uses them has been awaited or
@@ -293,9 +291,7 @@ namespace TeldeVia.DataCollection.File
 
                 // ── Distress detection ──
                 // Single route through the scanner's shared BacklogMonitor.
-                var bm = BacklogMonitor;
-                var obsSample = TakeBacklogSample(dirQueueCount, fileQueueCount);
-                bm.Observe(obsSample);
+                BacklogMonitor.Observe(TakeBacklogSample(dirQueueCount, fileQueueCount));
 
                 // Check for 1,000,000 file intervals for logging
                 if (_fileScanResult.TotalFiles - lastLoggedFileCount >= 1_000_000)
@@ -339,7 +335,7 @@ namespace TeldeVia.DataCollection.File
             BlockingCollection<ScannedFileInfo> scannedFiles)
         {
             // Counter for how many directories this particular walker task processes
-            int walkerTasksCount = 0;
+            int dirsProcessed = 0;
 
             try
             {
@@ -363,7 +359,7 @@ namespace TeldeVia.DataCollection.File
                     }
                     // Counts only directories that were not excluded. This is the figure in the
                     // walker's final log line.
-                    walkerTasksCount++;
+                    dirsProcessed++;
 
                     _fileScanResult.UpdateMaxDepth(depth);
                     try
@@ -408,7 +404,7 @@ namespace TeldeVia.DataCollection.File
             }
             finally
             {
-                _logger.Information($"WalkDirectories task completed. Total directories processed: {walkerTasksCount}");
+                _logger.Information($"WalkDirectories task completed. Total directories processed: {dirsProcessed}");
             }
         }
 
@@ -646,7 +642,7 @@ namespace TeldeVia.DataCollection.File
                     _logger.Error("Unable to determine root path for " + fullPath.ToString());
                     throw new InvalidOperationException("Unable to determine root path for " + fullPath.ToString());
                 }
-                string rootPathPooked = PoolRootPath(rootPath);
+                string rootPathPooled = PoolRootPath(rootPath);
                 // For example, "/data/a/b.txt" with root "/" gives "data/a/b.txt".
                 // GetRelativePathSpan then gives "data/a".
                 ReadOnlySpan<char> fullRelativePath = fullPath.Slice(rootPath.Length);
@@ -682,7 +678,7 @@ namespace TeldeVia.DataCollection.File
 
                 return new ScannedFileInfo
                 {
-                    RootPath = rootPathPooked,
+                    RootPath = rootPathPooled,
                     RelativePath = _includeRelativePath ? relativePath.ToString() : null,
                     FileName = _includeFileName ? fileNameSpan.ToString() : null,
                     FileExtension = fileExtensionPooled, // Use the pooled file extension
@@ -924,14 +920,14 @@ namespace TeldeVia.DataCollection.File
                     // collection completes, so a final partial batch is not lost.
                     if (batch.Count >= _batchSize)
                     {
-                        ProcessBatchWithRetry(connection, batch);
+                        ProcessBatch(connection, batch);
                         batch.Clear();
                     }
                 }
 
                 if (batch.Count > 0)
                 {
-                    ProcessBatchWithRetry(connection, batch);
+                    ProcessBatch(connection, batch);
                 }
 
                 _logger.Information($"Completed inserting all {_fileScanResult.TotalInserted} records into the database");
@@ -961,7 +957,7 @@ namespace TeldeVia.DataCollection.File
         /// <summary>
         /// Appends one batch to file_info, then records it in the scan result counters.
         /// </summary>
-        private void ProcessBatchWithRetry(
+        private void ProcessBatch(
             DuckDBConnection connection,
             List<ScannedFileInfo> batch)
         {

@@ -490,11 +490,9 @@ public async Task<FileScanResult> ScanDirectoryAsync(string rootPath)
         // Publish the terminal queue depths.
         try
         {
-            var monitor = BacklogMonitor;
-            var ended = TakeBacklogSample(dirQueue.Count, scannedFiles.Count);
             // The terminal sample is taken in finally so it is published on every path, including
             // a rethrow.
-            monitor.ScanEnded(in ended);
+            BacklogMonitor.ScanEnded(TakeBacklogSample(dirQueue.Count, scannedFiles.Count));
         }
         catch (Exception ex) { _logger.Debug(ex, "Backlog check failed while the scan ended; ignored."); }
 
@@ -651,8 +649,7 @@ private void EnumerateDirectory(
                         incrementedSignal = true;
 
                         // Enqueue the sub-directory for further scanning (depth+1, attemptCount=0)
-                        var subDir = fileInfo.FullPath;
-                        SafeEnqueueDir(dirQueue, (subDir, depth + 1, 0), scannedFiles, token);
+                        SafeEnqueueDir(dirQueue, (fileInfo.FullPath, depth + 1, 0), scannedFiles, token);
 
                         // Let the scan result know a new directory has been discovered
                         _fileScanResult.AddDirectory();
@@ -1707,7 +1704,7 @@ private void ProcessBatchWithRetry(DuckDBConnection connection, List<ScannedFile
             var extensionSpan = Path.GetExtension(path);
             // Example: "\\srv\s\a\b.TXT" stores root "\\srv\s\", relative path "a", name "b" and
             // extension "TXT".
-            extensionString = !extensionSpan.IsEmpty ? PoolFileExtension((extensionSpan[1..].ToString()) ?? string.Empty) : string.Empty;
+            extensionString = !extensionSpan.IsEmpty ? PoolFileExtension(extensionSpan[1..]) : string.Empty;
         }
 
         return new ScannedFileInfo
