@@ -9,9 +9,9 @@ using TeldeVia.DataCollection.Storage.Netapp;
 namespace TeldeVia.DataCollection.Storage;
 
 /// <summary>
-/// The members the first commit's CollectApiFamilyAsync (NetAppCluster.13.cs) calls, written for
+/// The members the first commit's CollectApiFamilyAsync (NetAppCluster.ScanAndAuditHistory.cs) calls, written for
 /// it and following its calls. Nothing calls CollectApiFamilyAsync: the collector pages through
-/// CollectRestPagesAsync (NetAppCluster.14.cs), the fuller copy.
+/// CollectRestPagesAsync (NetAppCluster.RestPagesAndEnums.cs), the fuller copy.
 /// </summary>
 public partial class NetAppCluster
 {

@@ -1,24 +1,24 @@
 using System;
 
-// The types below are what the first commit's CollectApiFamilyAsync (NetAppCluster.13.cs) names;
+// The types below are what the first commit's CollectApiFamilyAsync (NetAppCluster.ScanAndAuditHistory.cs) names;
 // they were written for it and follow its calls.
 
 namespace TeldeVia.Core.Utils.Collections
 {
-    // Named by a using of NetAppCluster.13.cs; nothing of it is called.
+    // Named by a using of NetAppCluster.ScanAndAuditHistory.cs; nothing of it is called.
 }
 
 namespace TeldeVia.DataCollection.Storage.Netapp
 {
     /// <summary>
-    /// Named by a using static of NetAppCluster.13.cs; the constants it reads are NetAppCluster's own.
+    /// Named by a using static of NetAppCluster.ScanAndAuditHistory.cs; the constants it reads are NetAppCluster's own.
     /// </summary>
     internal static class NetAppConstants
     {
     }
 
     /// <summary>
-    /// Named by a using static of NetAppCluster.13.cs; the classification it calls is
+    /// Named by a using static of NetAppCluster.ScanAndAuditHistory.cs; the classification it calls is
     /// NetAppCluster.ClassifyError, which reads the cluster's private exceptions.
     /// </summary>
     internal static class NetAppRequestClassifier
