@@ -4,7 +4,7 @@ namespace TeldeVia.DataCollection.Storage.DellEcs;
 
 /// <summary>
 /// The exact spellings ECS uses, one place, so a renamed field is a one-line
-/// change. Where PLAN.md had to guess, the constant names its source; nothing
+/// change. Where a spelling had to be guessed, the constant names its source; nothing
 /// here invents a name to make an empty field look like an answer.
 /// </summary>
 internal static class EcsFields

@@ -1,7 +1,7 @@
 namespace TeldeVia.DataCollection.Storage.DellEcs;
 /// <summary>
-/// Chunking and area budgets, all defaults per Phase 1A.5. Kept in their own
-/// module so Phase 1B's deliberate fan-out is a one-line, config-driven change
+/// Chunking and area budgets with their defaults. Kept in their own
+/// module so a deliberate fan-out is a one-line, config-driven change
 /// instead of edits scattered through the collector.
 /// </summary>
 internal sealed record EcsLimits
