@@ -526,7 +526,7 @@ public partial class NetAppCluster : IDisposable
                 success ? TryGetFileLengthBytes(filePath) : null,
                 benign, error, category,
                 errorCode, errorTarget, errorMessage,
-                perRequestTimeout.HasValue ? (int)perRequestTimeout.Value.TotalMilliseconds : (int?)null,
+                perRequestTimeout.HasValue ? (int)perRequestTimeout.Value.TotalMilliseconds : null,
                 gateQueueMs);
         }
     }

@@ -211,8 +211,8 @@ internal sealed partial class EcsManagement
         {
             JsonValueKind.True => true,
             JsonValueKind.False => false,
-            JsonValueKind.String when bool.TryParse(value.GetString(), out var text) => text,
-            _ => (bool?)null,
+            JsonValueKind.String when bool.TryParse(value.GetString(), out var parsed) => parsed,
+            _ => null,
         }
         : null;
 

@@ -306,7 +306,7 @@ public partial class PowerScaleCluster
                 // and 5 of 10 done, progress is 0.3 + 0.5 × 0.4 = 0.5.
                 var currentProcessed = Interlocked.Increment(ref processedCount);
                 // Calculate progress based on endpoints processed within this batch
-                var currentProgress = baseProgress + ((double)currentProcessed / (double)endpoints.Count * progressRange);
+                var currentProgress = baseProgress + ((double)currentProcessed / endpoints.Count * progressRange);
 
                 if (scanStatus != null)
                 {
