@@ -111,7 +111,7 @@ internal static class EcsAccessPreflight
 				"(HTTP " + (int)response.Status + " for " + response.Path +
 				(response.IsSuccess ? " with no session token" : "") + "). " +
 				"Check that the address is an ECS or ObjectScale node and that the port is its " +
-				"management port, " + 4443 + " by default."),
+				"management port, " + EcsConstants.DefaultPort + " by default."),
 		};
 	}
 

@@ -167,7 +167,7 @@ internal sealed class EcsClient : IDisposable
     {
         // After three reads in a row that ended with no answer, the appliance is treated as gone
         // and no further request is sent.
-        if (Volatile.Read(ref _readsWithoutAnswer) >= 3)
+        if (Volatile.Read(ref _readsWithoutAnswer) >= EcsConstants.MaxReadsWithoutAnswer)
         {
             throw new EcsStoppedAnsweringException();
         }
@@ -221,7 +221,7 @@ internal sealed class EcsClient : IDisposable
 
             // No second sign-in without stored credentials, after a 401 on an earlier attempt, or
             // after three attempts in this client's lifetime.
-            if ((_basic is null && _jsonSignIn is null) || _reLoginRefused || _reLogins >= 3)
+            if ((_basic is null && _jsonSignIn is null) || _reLoginRefused || _reLogins >= EcsConstants.MaxReLogins)
             {
                 return false;
             }
@@ -245,13 +245,13 @@ internal sealed class EcsClient : IDisposable
                 {
                     _logger?.LogInformation(
                         "Dell ECS: the session ended during the scan; signed in again ({ReLogin} of {MaxReLogins}) with {SignInMethod} on port {Port}",
-                        _reLogins, 3, Describe(_method), Port);
+                        _reLogins, EcsConstants.MaxReLogins, Describe(_method), Port);
                 }
                 else
                 {
                     _logger?.LogWarning(
                         "Dell ECS: the session ended during the scan; signing in again ({ReLogin} of {MaxReLogins}) was answered HTTP {Status}{NotRepeated}",
-                        _reLogins, 3, (int)answer.Status,
+                        _reLogins, EcsConstants.MaxReLogins, (int)answer.Status,
                         _reLoginRefused ? "; it is not tried again, so the account is not locked" : string.Empty);
                 }
 
@@ -261,7 +261,7 @@ internal sealed class EcsClient : IDisposable
             {
                 _logger?.LogWarning(
                     "Dell ECS: the session ended during the scan; signing in again ({ReLogin} of {MaxReLogins}) got no answer: {ErrorType}",
-                    _reLogins, 3, ex.GetType().Name);
+                    _reLogins, EcsConstants.MaxReLogins, ex.GetType().Name);
                 return false;
             }
         }

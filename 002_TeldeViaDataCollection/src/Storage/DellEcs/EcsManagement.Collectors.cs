@@ -21,7 +21,7 @@ internal sealed partial class EcsManagement
             var dayEnd = end.AddDays(-dayIndex);
             var dayStart = dayEnd.AddDays(-1);
             var firstPath = string.Create(CultureInfo.InvariantCulture,
-                $"{basePath}?limit={1000}&start_time={dayStart:yyyy-MM-ddTHH:mm}&end_time={dayEnd:yyyy-MM-ddTHH:mm}");
+                $"{basePath}?limit={EcsConstants.PageSize}&start_time={dayStart:yyyy-MM-ddTHH:mm}&end_time={dayEnd:yyyy-MM-ddTHH:mm}");
             var path = firstPath;
             // Markers are tracked per day, so the same marker seen on a different day does not
             // stop paging.

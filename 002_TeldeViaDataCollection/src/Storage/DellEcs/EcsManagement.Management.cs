@@ -10,7 +10,7 @@ internal sealed partial class EcsManagement
     /// </summary>
     private async Task<HistoryResult> ReadMostRecentAlertsAsync(EcsClient client, string folder, EcsManifest manifest, CancellationToken ct)
     {
-        var body = await ReadAsync(client, "alerts", string.Create(CultureInfo.InvariantCulture, $"/vdc/alerts?limit={1000}"), folder,
+        var body = await ReadAsync(client, "alerts", string.Create(CultureInfo.InvariantCulture, $"/vdc/alerts?limit={EcsConstants.AlertLimit}"), folder,
             "alerts_most_recent.json", manifest, null, ct, new[] { EcsJson.List("alert") }).ConfigureAwait(false);
         // A failed read reports nothing read at all, so AnyRead is false.
         if (body is null)
@@ -25,7 +25,7 @@ internal sealed partial class EcsManagement
         {
             // Records the omission of older alerts in the manifest rather than a gap, because the
             // most recent page was read.
-            LeaveOut(manifest, "alerts", "AlertLimit", 1000.ToString(CultureInfo.InvariantCulture),
+            LeaveOut(manifest, "alerts", "AlertLimit", EcsConstants.AlertLimit.ToString(CultureInfo.InvariantCulture),
                 "alerts older than the most recent page (this ECS refused a time window)");
         }
         return new HistoryResult(alerts.Count, alerts.Count(Unacknowledged), complete, true);

@@ -177,12 +177,12 @@ internal sealed partial class EcsManagement
                 return (items, true);
             }
             // A repeated page marker, or a runaway page count, must not page forever.
-            if (!markers.Add(marker) || page >= 1000)
+            if (!markers.Add(marker) || page >= EcsConstants.MaxPages)
             {
                 _coverage.Add(pageRollup);
                 _logger.Log(EcsConstants.VerboseLevel,
                     "Dell ECS: cap: {Area} paging stopped after {Pages} pages ({Reason}); {Count} items read, the rest of the list was not read",
-                    area, page, page >= 1000
+                    area, page, page >= EcsConstants.MaxPages
                         ? "at most 1000 pages are read" : "ECS repeated a page marker", items);
                 manifest.Gaps.Add(new EcsAccessPreflight.Gap(area, "paging_stopped",
                     $"ECS kept offering more pages of {area}; the scan read {items} and stopped. Send the scan folder to ObroLix."));

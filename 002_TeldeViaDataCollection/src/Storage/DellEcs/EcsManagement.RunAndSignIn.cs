@@ -231,8 +231,7 @@ internal sealed partial class EcsManagement
         var skipped = manifest.EndpointCoverage.GetValueOrDefault("skipped");
         if (skipped > 0)
         {
-            // The value 3 is written into the message as a literal and is not read from Limits.
-            _logger.Log(EcsConstants.VerboseLevel, "Dell ECS: cap: ECS stopped answering after {MaxReadsWithoutAnswer} reads in a row got no answer; {Skipped} reads were not sent", 3, skipped);
+            _logger.Log(EcsConstants.VerboseLevel, "Dell ECS: cap: ECS stopped answering after {MaxReadsWithoutAnswer} reads in a row got no answer; {Skipped} reads were not sent", EcsConstants.MaxReadsWithoutAnswer, skipped);
         }
 
         // The wider-collection tallies.

@@ -647,6 +647,6 @@ internal sealed partial class EcsManagement
     {
         return string.Create(
             CultureInfo.InvariantCulture,
-            $"{path}{(path.Contains('?', StringComparison.Ordinal) ? "&" : "?")}limit=1000");
+            $"{path}{(path.Contains('?', StringComparison.Ordinal) ? "&" : "?")}limit={EcsConstants.PageSize}");
     }
 }
