@@ -143,7 +143,7 @@ public partial class PowerScaleCluster
                         FileMode.Create,
                         FileAccess.Write,
                         FileShare.None,
-                        bufferSize: 65536,
+                        bufferSize: PowerScaleConstants.DefaultBufferSize,
                         useAsync: true);
                     writer = new Utf8JsonWriter(fs);
                     writer.WriteStartObject();

@@ -170,7 +170,7 @@ namespace TeldeVia.DataCollection.Storage.PowerScale;
             _logger.LogWarning(
                 "PowerScale: Version probe answer is not the OneFS API. CorrelationId={CorrelationId} Host={Host} HttpStatus={HttpStatus}",
                 TlsCorrelationId, HostLogText.Describe(host), status);
-            SignInStop = new PowerScaleSignInException(failure, PowerScaleSignInMessages.For(failure, port ?? 8080, ConnectionStageBrowserCheck()))
+            SignInStop = new PowerScaleSignInException(failure, PowerScaleSignInMessages.For(failure, port ?? PowerScaleConstants.DefaultPort, ConnectionStageBrowserCheck()))
             {
                 CorrelationId = TlsCorrelationId
             };

@@ -215,10 +215,10 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
             IScanManager scanManager,
             IUIDispatcher dispatcher,
             IModuleHttpClientResolver httpResolver,
-            int parallelism = 10,
+            int parallelism = PowerScaleConstants.DefaultParallelism,
             bool collectAllHistoricalData = true,
-            int historyDays = 365,
-            int historyIntervalSecs = 3600)
+            int historyDays = PowerScaleConstants.DefaultHistoryDays,
+            int historyIntervalSecs = PowerScaleConstants.DefaultHistoryIntervalSeconds)
         {
             _logger = logger;
             _scanManager = scanManager;
@@ -227,7 +227,7 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
             _http = httpResolver.Get("PowerScale");
             // Parallelism is held to 1..32, history to at least one day and the sample interval to
             // at least 60 seconds.
-            _parallelism = Math.Clamp(parallelism, 1, 32);
+            _parallelism = Math.Clamp(parallelism, 1, PowerScaleConstants.MaxParallelism);
             _collectAllHistoricalData = collectAllHistoricalData;
             _historyDays = Math.Max(1, historyDays);
             _historyIntervalSecs = Math.Max(60, historyIntervalSecs);
@@ -242,7 +242,7 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
         /// <summary>
         /// Port 8080 is used when none is given.
         /// </summary>
-        public string BaseUrl(string host, int? port = null) => $"https://{host}:{(port ?? 8080)}";
+        public string BaseUrl(string host, int? port = null) => $"https://{host}:{(port ?? PowerScaleConstants.DefaultPort)}";
         #endregion
 
         #region Discovery Methods

@@ -162,15 +162,13 @@ public class PowerScaleCollector : IPowerScaleCollector
             {
                 Log.Information("PowerScale: Using comprehensive collection mode");
 
-                // The remote port is a literal "8080", which matches
-                // PowerScaleConstants.DefaultRemotePort.
                 var scanConfig = new ScanConfig
                 {
                     Hostname = opts.Hostname,
                     Username = opts.Username,
                     Password = opts.Password,
                     DirectoryPath = opts.WorkingDir,
-                    RemotePort = "8080",
+                    RemotePort = PowerScaleConstants.DefaultRemotePort,
                     Timestamp = DateTime.UtcNow.ToString("yyyyMMdd_HHmmss")
                 };
                 scanConfig.AddParameter("LatestApiOnly", opts.LatestApiOnly);

@@ -1049,7 +1049,7 @@ public class PowerScalePerformanceCollector
                     queryString += $"&begin={twentyMinAgo}&end={nowEpoch}";
                     _logger.LogDebug("PowerScale: Using 20-minute rolling window for realtime data (begin={Begin}, end={End})", twentyMinAgo, nowEpoch);
                 }
-                var url = $"https://{options.Hostname}:8080/platform/{apiVersion}/statistics/history?{queryString}";
+                var url = $"https://{options.Hostname}:{SessionApiPort}/platform/{apiVersion}/statistics/history?{queryString}";
 
                 _logger.LogDebug("PowerScale: Fetching history batch {BatchNumber}/{BatchCount} for '{GroupName}' ({KeyCount} keys)",
                     batchNumber, batches.Count, groupName, batch.Count);
@@ -1076,7 +1076,7 @@ public class PowerScalePerformanceCollector
                                 "&devid=all",
                                 string.Empty,
                                 StringComparison.Ordinal);
-                            var fallbackUrl = $"https://{options.Hostname}:8080/platform/{apiVersion}/statistics/history?{fallbackQueryString}";
+                            var fallbackUrl = $"https://{options.Hostname}:{SessionApiPort}/platform/{apiVersion}/statistics/history?{fallbackQueryString}";
                             var fallbackRequest = _cluster.CreateRequest(HttpMethod.Get, fallbackUrl, session, options.Hostname);
 
                             using var fallbackResponse = await SendWithRetryAsync(client, fallbackRequest, ct, 3);
@@ -1331,7 +1331,7 @@ public class PowerScalePerformanceCollector
         try
         {
             ct.ThrowIfCancellationRequested();
-            var url = $"https://{options.Hostname}:8080/platform/{apiVersion}/statistics/protocols?scope=cluster";
+            var url = $"https://{options.Hostname}:{SessionApiPort}/platform/{apiVersion}/statistics/protocols?scope=cluster";
             var request = _cluster.CreateRequest(HttpMethod.Get, url, session, options.Hostname);
             using var response = await SendWithRetryAsync(client, request, ct, 3);
             response.EnsureSuccessStatusCode();
@@ -1360,7 +1360,7 @@ public class PowerScalePerformanceCollector
         try
         {
             ct.ThrowIfCancellationRequested();
-            var url = $"https://{options.Hostname}:8080/platform/{apiVersion}/statistics/summary/client";
+            var url = $"https://{options.Hostname}:{SessionApiPort}/platform/{apiVersion}/statistics/summary/client";
             var request = _cluster.CreateRequest(HttpMethod.Get, url, session, options.Hostname);
             using var response = await SendWithRetryAsync(client, request, ct, 3);
             response.EnsureSuccessStatusCode();
@@ -1390,7 +1390,7 @@ public class PowerScalePerformanceCollector
         {
             try
             {
-                var url = $"https://{options.Hostname}:8080/platform/{apiVersion}{endpoint}";
+                var url = $"https://{options.Hostname}:{SessionApiPort}/platform/{apiVersion}{endpoint}";
                 var request = _cluster.CreateRequest(HttpMethod.Get, url, session, options.Hostname);
                 using var response = await SendWithRetryAsync(client, request, ct, 3);
                 response.EnsureSuccessStatusCode();
@@ -1444,7 +1444,7 @@ public class PowerScalePerformanceCollector
                 // Cancellation is checked before each endpoint, so a cancel between endpoints
                 // stops the loop without sending another request.
                 ct.ThrowIfCancellationRequested();
-                var url = $"https://{options.Hostname}:8080/platform/{apiVersion}{endpoint}";
+                var url = $"https://{options.Hostname}:{SessionApiPort}/platform/{apiVersion}{endpoint}";
                 var request = _cluster.CreateRequest(HttpMethod.Get, url, session, options.Hostname);
                 using var response = await SendWithRetryAsync(_http, request, ct, 3);
                 response.EnsureSuccessStatusCode();
@@ -2135,7 +2135,7 @@ public class PowerScalePerformanceCollector
         string localPath,
         string description,
         CancellationToken ct,
-        int maxAttempts = 2)
+        int maxAttempts = SshMaxAttempts)
     {
         var result = string.Empty;
         var attempt = 1;
