@@ -615,14 +615,14 @@ namespace TeldeVia.DataCollection.Storage
                         returnTimeoutOverride: overrides?.ReturnTimeout);
 
                     processed++;
-                    // The percentage starts at DefaultMaxConcurrentRest and adds up to 13 points
+                    // The percentage starts at 16 and adds up to 13 points
                     // over the endpoint list, then is clamped to no more than 29. For example,
                     // with a base of 16, 80 of 160 endpoints gives 16 + floor(80 * 13 / 160) = 22.
-                    var percent = DefaultMaxConcurrentRest + (int)Math.Floor((processed * 13.0) / total);
-                    // The clamp keeps the figure inside the band even when the base constant
+                    var percent = 16 + (int)Math.Floor((processed * 13.0) / total);
+                    // The clamp keeps the figure inside the band even when the base
                     // pushes the sum past 29, and it keeps the number from dropping below the
                     // base.
-                    percent = Math.Max(DefaultMaxConcurrentRest, Math.Min(29, percent));
+                    percent = Math.Max(16, Math.Min(29, percent));
                     ui.Message($"{percent}% - REST endpoints {processed}/{total}");
                 }
                 catch (OperationCanceledException) { throw; }

@@ -328,9 +328,9 @@ using File = System.IO.File;
                     // Cancellation is shown as "Canceled" based on the exception type alone, apart
                     // from the category chosen above.
                     scanStatus.Status = ex is OperationCanceledException ? "Canceled" : "Failed";
-                    // Long messages are cut to WarnAtPage characters with "..." added; the full
+                    // Long messages are cut to 50 characters with "..." added; the full
                     // text still goes into the scan result and the progress report.
-                    scanStatus.Message = errorMessage.Length > WarnAtPage ? errorMessage.Substring(0, WarnAtPage) + "..." : errorMessage;
+                    scanStatus.Message = errorMessage.Length > 50 ? errorMessage.Substring(0, 50) + "..." : errorMessage;
                     scanStatus.Completed = true;
                 });
             }
