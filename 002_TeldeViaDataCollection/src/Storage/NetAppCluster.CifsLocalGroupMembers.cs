@@ -108,7 +108,7 @@ namespace TeldeVia.DataCollection.Storage
                     string groupPath = $"/local-groups/{Uri.EscapeDataString(svmUuid)}/{Uri.EscapeDataString(sid)}/members";
                     string membersUrl = $"https://{scanConfig.Hostname}:{scanConfig.RemotePort}/api/protocols/cifs{groupPath}?fields=**";
                     CifsScratchResult result = await CollectIntoStreamAsync(client, scanConfig, stream, scratchDir,
-                        membersUrl, p => IsEmbeddedInContour6Page(p, "local-group-members"),
+                        membersUrl, p => IsManifestUrlOfKind(p, "local-group-members"),
                         NormalTimeout, null, null, 1,
                         "CIFS local group members for SVM " + (described.SvmName ?? svmUuid),
                         page => records += ConsumeCifsGroupMembersPage(page, groupPath)
@@ -198,7 +198,7 @@ namespace TeldeVia.DataCollection.Storage
 
         // True when a manifest URL is a request of the given kind, so only those entries follow
         // their pages out of scratch.
-        private static bool IsEmbeddedInContour6Page(string url, string kind) =>
+        private static bool IsManifestUrlOfKind(string url, string kind) =>
             kind == "local-group-members"
             && url.Contains("/protocols/cifs/local-groups/", StringComparison.Ordinal)
             && url.Contains("/members", StringComparison.Ordinal);

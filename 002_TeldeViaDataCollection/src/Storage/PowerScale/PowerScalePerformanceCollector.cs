@@ -1030,13 +1030,13 @@ public class PowerScalePerformanceCollector
                 if (iterationCounter == 0)
                 {
                     // --- FIRST ITERATION ONLY: 24-hour history dump ---
-                    var despEpoch = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                    var nowEpoch = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                     // The first iteration asks for the full 24 hours ending now. Every later
                     // iteration asks for only the last 20 minutes, so iteration files overlap
                     // whenever the interval is shorter than 20 minutes.
-                    var beginEpoch = despEpoch - (long)TimeSpan.FromHours(24).TotalSeconds;
-                    queryString += $"&begin={beginEpoch}&end={despEpoch}";
-                    _logger.LogDebug("PowerScale: Using 24-hour window for historical data (begin={Begin}, end={End})", beginEpoch, despEpoch);
+                    var beginEpoch = nowEpoch - (long)TimeSpan.FromHours(24).TotalSeconds;
+                    queryString += $"&begin={beginEpoch}&end={nowEpoch}";
+                    _logger.LogDebug("PowerScale: Using 24-hour window for historical data (begin={Begin}, end={End})", beginEpoch, nowEpoch);
                 }
                 else
                 {
