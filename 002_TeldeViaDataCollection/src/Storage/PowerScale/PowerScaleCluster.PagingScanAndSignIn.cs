@@ -87,8 +87,7 @@ public partial class PowerScaleCluster
             {
                 url = url.Split('?', 2)[0] + "?resume=" + Uri.EscapeDataString(resumeToken);
             }
-            HttpRequestMessage req = CreateRequest(HttpMethod.Get, url, session, hostname);
-            return req;
+            return CreateRequest(HttpMethod.Get, url, session, hostname);
         }
 
         var paginator = new OneFsPaginator(_logger, JsonOpts);
