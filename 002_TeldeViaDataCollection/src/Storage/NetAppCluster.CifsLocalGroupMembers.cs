@@ -31,7 +31,7 @@ namespace TeldeVia.DataCollection.Storage
                 return;
             }
 
-            (List<JsonElement> inventory, bool ownershipkeyed) = ReadSavedInventory(inventoryPath);
+            (List<JsonElement> inventory, bool inventoryComplete) = ReadSavedInventory(inventoryPath);
             var stream = new CifsPageStream(Path.Join(dir, CifsLocalGroupMembersFileName));
             string scratchDir = Path.Join(dir, CifsScratchDirectoryName);
             var budget = Stopwatch.StartNew();
@@ -192,7 +192,7 @@ namespace TeldeVia.DataCollection.Storage
                 // Runs on every exit, including a rethrown cancellation, so the ledger always
                 // holds one row per inventory entry.
                 await WriteCifsLocalGroupMembersCoverageAsync(
-                    dir, stream, outcomes, ownershipkeyed, cancelled);
+                    dir, stream, outcomes, inventoryComplete, cancelled);
             }
         }
 

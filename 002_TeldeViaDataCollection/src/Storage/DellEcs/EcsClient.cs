@@ -303,15 +303,15 @@ internal sealed class EcsClient : IDisposable
         // checks look only at the path.
         var pathPart = path.Split('?', 2)[0];
         // A leading "//" would be read as a host name when combined with the base address.
-        var wired = path.StartsWith('/') && !path.StartsWith("//", StringComparison.Ordinal);
+        var rooted = path.StartsWith('/') && !path.StartsWith("//", StringComparison.Ordinal);
         var clean = !pathPart.Split('/').Any(segment => segment == ".." || segment == ".");
         var noFragment = !path.Contains('#', StringComparison.Ordinal);
         var noAbsolute = !path.Contains("://", StringComparison.Ordinal);
         // Prefix match with case ignored, so "/LOGIN" and "/object/secret-keys/x" are refused as
         // well.
         var neverSent = !NeverSent.Any(never => pathPart.StartsWith(never, StringComparison.OrdinalIgnoreCase));
-        var recycleBin = !pathPart.EndsWith("/pea", StringComparison.OrdinalIgnoreCase);
-        return wired && clean && noFragment && noAbsolute && neverSent && recycleBin;
+        var noPeaFile = !pathPart.EndsWith("/pea", StringComparison.OrdinalIgnoreCase);
+        return rooted && clean && noFragment && noAbsolute && neverSent && noPeaFile;
     }
 
     private static bool IsTransient(HttpStatusCode status) =>

@@ -363,7 +363,7 @@ internal sealed partial class EcsManagement
             }
 
             site.Folder = UniqueName(EcsRawFiles.SafeName(site.Name), used);
-            await this.MeasureAsync(Path.Join(directory, "sites", site.Folder), site, port, username, password, manifest, ct).ConfigureAwait(false);
+            await this.ReadSiteAsync(Path.Join(directory, "sites", site.Folder), site, port, username, password, manifest, ct).ConfigureAwait(false);
             this._logger.LogInformation(
                 "Dell ECS: site {Site}: {Status} at {Tried}{Reason}",
                 site.Name,

@@ -14,7 +14,7 @@ internal sealed partial class EcsManagement
     /// a session, or at the first answer without one; only a refused connection moves on to the
     /// next address.
     /// </summary>
-    internal async Task MeasureAsync(
+    internal async Task ReadSiteAsync(
         string folder,
         EcsManifest.SiteEntry site,
         int port,
@@ -26,7 +26,7 @@ internal sealed partial class EcsManagement
         // One request log covers every address tried, so the saved evidence shows all attempts for
         // the site.
         var requestLog = new EcsRequestLog(null);
-        EcsClient? sited = null;
+        EcsClient? signedIn = null;
         var opened = new List<EcsClient>();
         try
         {
@@ -43,7 +43,7 @@ internal sealed partial class EcsManagement
                     var response = await candidate.LoginAsync(username, password, ct, port, _signInMethod).ConfigureAwait(false);
                     if (candidate.HasSession)
                     {
-                        sited = candidate;
+                        signedIn = candidate;
                         break;
                     }
 
@@ -70,18 +70,18 @@ internal sealed partial class EcsManagement
                 }
             }
 
-            if (sited is not null)
+            if (signedIn is not null)
             {
                 // Clears any reason left by an earlier address that took no connection.
                 site.Reason = null;
                 _site = site.Name;
                 var collected = 0;
-                foreach (var (call, query, measured, proves) in SiteReads)
+                foreach (var (area, path, fileName, required) in SiteReads)
                 {
                     ct.ThrowIfCancellationRequested();
                     var (document, coverage) = await ReadWithAsync(
-                        sited, call, query, folder, measured, manifest, new ReadOptions(), ct,
-                        proves.HasValue ? new[] { proves.Value } : Array.Empty<EcsJson.Required>())
+                        signedIn, area, path, folder, fileName, manifest, new ReadOptions(), ct,
+                        required.HasValue ? new[] { required.Value } : Array.Empty<EcsJson.Required>())
                         .ConfigureAwait(false);
                     if (coverage.Outcome == "collected")
                     {
@@ -92,15 +92,15 @@ internal sealed partial class EcsManagement
                     {
                         // No lens to apply.
                     }
-                    else if (call == "nodes")
+                    else if (area == "nodes")
                     {
                         site.NodeCount = Objects(document, "node").Count;
                     }
-                    else if (call == "capacity")
+                    else if (area == "capacity")
                     {
                         site.TotalProvisionedGb = Number(document, "totalProvisioned_gb");
                     }
-                    else if (call == "alerts")
+                    else if (area == "alerts")
                     {
                         site.AlertCount = Objects(document, "alert").Count;
                     }
