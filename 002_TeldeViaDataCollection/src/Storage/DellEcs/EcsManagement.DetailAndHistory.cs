@@ -209,7 +209,7 @@ internal sealed partial class EcsManagement
         {
             AddCoverage(totals.Row);
         }
-        // A non-null result from ReadDaysAsync is returned as it stands: the page-cap gap and the
+        // A non-null result from ReadHistoryDaysAsync is returned as it stands: the page-cap gap and the
         // summary log below are skipped for it.
         if (bounded is not null)
         {
