@@ -345,8 +345,8 @@ internal sealed partial class EcsManagement
             // listening; a port that gave no answer is not worth a second pass.
             foreach (var method in new[] { EcsSignInMethod.MgmtLogin, EcsSignInMethod.MgmtAuthLogin })
             {
-                var (answered, _) = await TrySignInAsync(client, host, listeningPort, username, password, manifest, checks, ct, method).ConfigureAwait(false);
-                if (answered == null)
+                var (stop, _) = await TrySignInAsync(client, host, listeningPort, username, password, manifest, checks, ct, method).ConfigureAwait(false);
+                if (stop == null)
                 {
                     manifest.SignIn.Method = EcsClient.Describe(method);
                     manifest.SignIn.Port = listeningPort;
@@ -354,9 +354,9 @@ internal sealed partial class EcsManagement
                     return;
                 }
 
-                if (answered.Reason is EcsStop.WrongCredentials || client.HasSession)
+                if (stop.Reason is EcsStop.WrongCredentials || client.HasSession)
                 {
-                    throw listeningPort == port ? answered : FromPort(answered, listeningPort);
+                    throw listeningPort == port ? stop : FromPort(stop, listeningPort);
                 }
             }
 
