@@ -21,7 +21,7 @@ internal sealed partial class EcsManagement
     {
         // The timer covers the request, the save and the parse, so logged milliseconds include
         // disk time.
-        var speed = Stopwatch.StartNew();
+        var clock = Stopwatch.StartNew();
         var level = _quiet ? LogLevel.Debug : _inNamespace ? EcsConstants.VerboseLevel : LogLevel.Information;
         var template = EcsRequestLog.Template(path);
         var pageNote = page is null ? string.Empty : $" page {page}";
@@ -42,7 +42,7 @@ internal sealed partial class EcsManagement
             var unanswered = EcsCoverage.Classify(ex);
             _logger.Log(level,
                 "Dell ECS: {Area} read{Page} got no answer after {Milliseconds} ms: {ErrorType}; {PathTemplate} is {Classification}",
-                area, pageNote, speed.ElapsedMilliseconds, ex.GetType().Name, template, unanswered);
+                area, pageNote, clock.ElapsedMilliseconds, ex.GetType().Name, template, unanswered);
             if (keepsGaps)
                 AddGap(manifest, EcsAccessPreflight.GapFor(area, ex));
             if (options.Optional)
@@ -50,7 +50,7 @@ internal sealed partial class EcsManagement
             // No answer means 0 bytes and one read; the tries column is 0 when ECS stopped
             // answering, otherwise 3.
             return (null, new EcsCoverage.Row(area, "GET", template, _namespaceIndex, unanswered, null,
-                ex is EcsStoppedAnsweringException ? 0 : 3, speed.ElapsedMilliseconds, 0, 1, null, _site));
+                ex is EcsStoppedAnsweringException ? 0 : 3, clock.ElapsedMilliseconds, 0, 1, null, _site));
         }
         // Quiet mode records no access checks; a null checks list falls back to the shared
         // _checks.
@@ -88,10 +88,10 @@ internal sealed partial class EcsManagement
         var errorText = response.IsSuccess ? null : EcsJson.LoggableError(response.Body);
         _logger.Log(level,
             "Dell ECS: {Area} read{Page}: HTTP {Status} in {Milliseconds} ms, {Bytes} bytes, {Attempts} tries; {PathTemplate} is {Classification}{ErrorText}",
-            area, pageNote, (int)response.Status, speed.ElapsedMilliseconds, response.Bytes, response.Attempts,
+            area, pageNote, (int)response.Status, clock.ElapsedMilliseconds, response.Bytes, response.Attempts,
             template, classification, errorText is null ? string.Empty : $"; ECS said: {errorText}");
         var row = new EcsCoverage.Row(area, "GET", template, _namespaceIndex, classification,
-            (int)response.Status, response.Attempts, speed.ElapsedMilliseconds, response.Bytes, 1,
+            (int)response.Status, response.Attempts, clock.ElapsedMilliseconds, response.Bytes, 1,
             // The saved body of an unusable answer explains it; a JSON 200 leaves nothing to report.
             classification == "collected" ? null : EcsJson.TrimmedErrorBody(response.Body),
             _site);
@@ -203,7 +203,7 @@ internal sealed partial class EcsManagement
         // When the scan folder is already full, nothing is read and no totals are logged.
         if (FolderFullFor(manifest, "configuration and identity", "the configuration, identity and IAM reads"))
             return;
-        var speed = Stopwatch.StartNew();
+        var clock = Stopwatch.StartNew();
         var configuration = Path.Join(directory, "system", "config");
         var collected = 0;
         foreach (var (area, path, fileName) in ConfigurationReads)
@@ -262,6 +262,6 @@ internal sealed partial class EcsManagement
             "Dell ECS: configuration and identity: {Collected} of {Reads} system reads collected, IAM {IamCollected} of {IamReads} reads collected over {NamespaceCount} namespaces, in {Milliseconds} ms",
             collected, ConfigurationReads.Length + identityReads.Count,
             collectedIam, manifest.Namespaces.Count * IamActions.Length,
-            manifest.Namespaces.Count, speed.ElapsedMilliseconds);
+            manifest.Namespaces.Count, clock.ElapsedMilliseconds);
     }
 }
