@@ -420,7 +420,7 @@ public partial class NetAppCluster : IDisposable
                        || callUrl.EndsWith(svmFilter, StringComparison.Ordinal),
             timeout, maxRecords: 100, returnTimeout,
             attempts, context, null);
-        var base0 = attempt.FirstPage is null ? null : Path.GetFileName(attempt.FirstPage);
+        var firstPage = attempt.FirstPage is null ? null : Path.GetFileName(attempt.FirstPage);
         // The order of checks matters. A cancellation with no pages wins first. Next, an
         // unavailable category counts as unavailable only when it is one of the expected ones. Any
         // other zero-page result is a failure. Once at least one page has landed, the result can
@@ -434,9 +434,9 @@ public partial class NetAppCluster : IDisposable
                     ? new CifsSvmOutcome(uuid, name, Coverage.Failed, 0, null,
                         attempt.PartialReason ?? attempt.Unavailable ?? "no page returned")
                     : attempt.PartialReason is not null
-                        ? new CifsSvmOutcome(uuid, name, Coverage.Partial, attempt.Pages, base0,
+                        ? new CifsSvmOutcome(uuid, name, Coverage.Partial, attempt.Pages, firstPage,
                             attempt.PartialReason)
-                        : new CifsSvmOutcome(uuid, name, Coverage.Completed, attempt.Pages, base0, null);
+                        : new CifsSvmOutcome(uuid, name, Coverage.Completed, attempt.Pages, firstPage, null);
         stream.Svms.Add(outcome);
 
         // A cancelled collection is recorded as cancelled, never as retried
