@@ -471,7 +471,7 @@ public partial class NetAppCluster : IDisposable
     #endregion
 
     #region ZAPI Methods
-    private async Task<(ScanResult scanResult, bool success, string? notice, List<(string serial, string shortName, string FromZapiScan, string uuid)> clusterSystemShelfInformation)>
+    private async Task<(ScanResult scanResult, bool success, string? notice, List<(string Name, string Model, string Serial, string SystemId)> clusterSystemShelfInformation)>
         TryZapiScanAsync(ScanResult scanResult, ScanConfig scanConfig, HttpClient client, bool clusterIdentityAlreadyConfirmed)
     {
         _logger.LogInformation("Starting ZAPI scan for " + scanConfig.Hostname);
@@ -584,7 +584,7 @@ public partial class NetAppCluster : IDisposable
     private async Task ProcessPerNodeShelfCallsAsync(
         HttpClient client,
         ScanConfig scanConfig,
-        IReadOnlyList<(string serial, string shortName, string FromZapiScan, string uuid)> nodeInfo)
+        IReadOnlyList<(string Name, string Model, string Serial, string SystemId)> nodeInfo)
     {
         // With no nodes, no per-node shelf calls are made.
         if (nodeInfo.Count == 0) return;
@@ -599,12 +599,12 @@ public partial class NetAppCluster : IDisposable
         // Track suffixes already assigned this session.
         var usedSuffixes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-        foreach (var (nodeName, _, _, uuid) in nodeInfo)
+        foreach (var (nodeName, _, _, systemId) in nodeInfo)
         {
             // Suffixes stay unique across nodes through the shared set, so per-node shelf files
             // can't overwrite each other. The comparison ignores case, which suits
             // case-insensitive file systems.
-            var nodeSuffix = BuildUniqueNodeFileSuffix(nodeName, uuid, usedSuffixes);
+            var nodeSuffix = BuildUniqueNodeFileSuffix(nodeName, systemId, usedSuffixes);
             foreach (var (name, body) in shelfCalls)
             {
                 var zapiFilePath = Path.Combine(scanConfig.DirectoryPath, $"zapi_{name}_{nodeSuffix}.xml");

@@ -254,12 +254,12 @@ internal sealed partial class EcsManagement
                     var bucket = Uri.EscapeDataString(name);
                     var ns = Uri.EscapeDataString(entry.Name);
                     var clean = true;
-                    foreach (var (area, suffix, file, expectUnlessExplicit) in BucketReads)
+                    foreach (var (area, suffix, file, everyBucketHasOne) in BucketReads)
                     {
                         var (result, row) = await ReadWithAsync(client, area,
                             $"/object/bucket/{bucket}{suffix}?namespace={ns}",
                             folder, file, manifest, new ReadOptions(Optional: true,
-                                SuppressSchemeFallback: !expectUnlessExplicit),
+                                SuppressSchemeFallback: !everyBucketHasOne),
                             ct).ConfigureAwait(false);
                         // Every bucket read is still attempted after one fails; the bucket only
                         // counts as failed overall.

@@ -26,7 +26,7 @@ public partial class PowerScaleCluster
     /// Returns catalog routes plus discovered routes. With discovery off or failed, the second list
     /// is empty.
     /// </summary>
-    internal async Task<(List<(string Endpoint, string Filename, string? TimestampParam)> CoreEndpoints, List<(string Endpoint, string Filename, string? TimestampParam)> DynamicOnlyEndpoints)> BuildEndpointListAsync(
+    internal async Task<(List<(string Endpoint, string Filename, string? CollectionKey)> CoreEndpoints, List<(string Endpoint, string Filename, string? CollectionKey)> DynamicOnlyEndpoints)> BuildEndpointListAsync(
         HttpClient client,
         SessionInfo session,
         string hostname,
@@ -40,7 +40,7 @@ public partial class PowerScaleCluster
         CancellationToken ct)
     {
         var coreEndpoints = BuildEndpointList(apiVersion, onlyPerformance);
-        var dynamicOnlyEndpoints = new List<(string Endpoint, string Filename, string? TimestampParam)>();
+        var dynamicOnlyEndpoints = new List<(string Endpoint, string Filename, string? CollectionKey)>();
 
         // Dedupe set across BOTH lists, so discovered copies of the same routes don't duplicate static coverage.
         var seenEndpointFilePairs = new HashSet<string>(coreEndpoints.Select(endpoint => $"{endpoint.Endpoint}|{endpoint.Filename}"), StringComparer.OrdinalIgnoreCase);
@@ -58,7 +58,7 @@ public partial class PowerScaleCluster
 
                 // ToDictionary throws on a duplicate Path, which would send the whole method to
                 // the static fallback.
-                var staticFileMap = EndpointCatalog.ToDictionary(ep => ep.Path, ep => (File: ep.FileName, Desc: ep.CollectionKey));
+                var staticFileMap = EndpointCatalog.ToDictionary(ep => ep.Path, ep => (File: ep.FileName, CollectionKey: ep.CollectionKey));
                 // Computed once from the full discovered list, before any filtering in the loop
                 // below.
                 bool nodeSubresourcesDiscovered = HasReadableNodeHardware(discovered);
@@ -124,10 +124,10 @@ public partial class PowerScaleCluster
                                 continue; // already present — drop this duplicate
                             }
 
-                            // The catalog description goes in the third slot.
-                            // CollectEndpointsAsync reads that slot as the timestamp parameter,
+                            // The catalog collection key goes in the third slot.
+                            // CollectEndpointsAsync reads that slot as the items key,
                             // and any non-null value selects the paginated fetch.
-                            coreEndpoints.Add((requestPath, dynFilename, staticInfo.Desc));
+                            coreEndpoints.Add((requestPath, dynFilename, staticInfo.CollectionKey));
                         }
                         else
                         {
@@ -172,7 +172,7 @@ public partial class PowerScaleCluster
 
         // Entries added to coreEndpoints before an exception stay in the list. Only the
         // dynamic-only list is reset to empty.
-        return (coreEndpoints, new List<(string Endpoint, string Filename, string? TimestampParam)>());
+        return (coreEndpoints, new List<(string Endpoint, string Filename, string? CollectionKey)>());
     }
 
     internal static bool IsBlacklistedPath(string path)
@@ -206,9 +206,9 @@ public partial class PowerScaleCluster
         return requestPath;
     }
 
-    private List<(string Endpoint, string Filename, string? TimestampParam)> BuildEndpointList(int apiVersion, bool onlyPerformance = false)
+    private List<(string Endpoint, string Filename, string? CollectionKey)> BuildEndpointList(int apiVersion, bool onlyPerformance = false)
     {
-        var result = new List<(string Endpoint, string Filename, string? TimestampParam)>();
+        var result = new List<(string Endpoint, string Filename, string? CollectionKey)>();
 
         // Filter to performance-related endpoints if requested
         var endpointsToUse = onlyPerformance
@@ -217,7 +217,7 @@ public partial class PowerScaleCluster
 
         _logger.LogDebug("PowerScale: BuildEndpointList - onlyPerformance={OnlyPerformance}, catalog size: {OriginalSize} -> {FilteredSize}", onlyPerformance, EndpointCatalog.Length, endpointsToUse.Length);
 
-        foreach (var (minVer, path, file, desc) in endpointsToUse)
+        foreach (var (minVer, path, file, collectionKey) in endpointsToUse)
         {
             // Entries that need a newer API than the negotiated version are left out.
             if (apiVersion < minVer)
@@ -232,9 +232,9 @@ public partial class PowerScaleCluster
             // Catalog paths are already base paths, so the same value is passed for both
             // arguments.
             var requestPath = ApplyRequestShapeOverrides(path, path);
-            // As with discovered entries, the description fills the third slot and selects
+            // As with discovered entries, the collection key fills the third slot and selects
             // paginated fetching.
-            result.Add(($"/platform/{apiVersion}{requestPath}", dynamicFilename, desc));
+            result.Add(($"/platform/{apiVersion}{requestPath}", dynamicFilename, collectionKey));
         }
 
         return result;
@@ -242,7 +242,7 @@ public partial class PowerScaleCluster
 
     private async Task<int> CollectEndpointsAsync(HttpClient client, string hostname, SessionInfo session,
         string dir, int apiVersion,
-        List<(string Endpoint, string Filename, string? TimestampParam)> endpoints, string progressMessage,
+        List<(string Endpoint, string Filename, string? CollectionKey)> endpoints, string progressMessage,
         ScanTask? scanStatus, IProgress<double>? progress, double baseProgress, double nextProgress, CancellationToken token,
         int? port = null, int counter = 0)
     {
@@ -259,15 +259,15 @@ public partial class PowerScaleCluster
         {
             await using var _ = await semaphore.LeaseAsync(token).ConfigureAwait(false);
 
-            var (ep, f, ts) = item;
+            var (ep, f, collectionKey) = item;
             _logger.LogDebug("PowerScale Collector: ▶️ GET {Endpoint}", ep);
             try
             {
                 var endpointPathForFiles = ep.Replace($"/platform/{apiVersion}", "");
                 bool isSuccessFlag;
-                if (ts != null)
+                if (collectionKey != null)
                 {
-                    var paginated = await FetchPaginatedCollectionAsync(client, hostname, session, dir, apiVersion, endpointPathForFiles, ts, f, port, counter, token).ConfigureAwait(false);
+                    var paginated = await FetchPaginatedCollectionAsync(client, hostname, session, dir, apiVersion, endpointPathForFiles, collectionKey, f, port, counter, token).ConfigureAwait(false);
                     // An incomplete pagination keeps its written data but is not counted as a
                     // success.
                     isSuccessFlag = paginated == PaginatedCollection.Complete;

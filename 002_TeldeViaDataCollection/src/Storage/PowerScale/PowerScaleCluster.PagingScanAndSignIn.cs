@@ -385,7 +385,7 @@ public partial class PowerScaleCluster
                 // Zone-scoped protocol endpoints once more for every access zone besides System,
                 // paged like the endpoint they vary.
                 var zones = await ReadAccessZoneNamesAsync(client, host, sessionInfo, apiVersion, port, cancellationToken).ConfigureAwait(false);
-                var itemKeys = coreEndpoints.GroupBy(endpoint => endpoint.Endpoint).ToDictionary(group => group.Key, group => group.First().TimestampParam);
+                var itemKeys = coreEndpoints.GroupBy(endpoint => endpoint.Endpoint).ToDictionary(group => group.Key, group => group.First().CollectionKey);
                 var zoneEndpoints = BuildAccessZoneProtocolEndpoints(
                         coreEndpoints.Select(endpoint => (endpoint.Endpoint, endpoint.Filename, "GET")).ToList(), zones, apiVersion)
                     .Select(variant => (variant.Path, variant.File, itemKeys.GetValueOrDefault(variant.Path.Split('?', 2)[0])))
