@@ -87,8 +87,7 @@ public partial class PowerScaleCluster
             {
                 url = url.Split('?', 2)[0] + "?resume=" + Uri.EscapeDataString(resumeToken);
             }
-            HttpRequestMessage req = CreateRequest(HttpMethod.Get, url, session, hostname);
-            return req;
+            return CreateRequest(HttpMethod.Get, url, session, hostname);
         }
 
         var paginator = new OneFsPaginator(_logger, JsonOpts);
@@ -143,7 +142,7 @@ public partial class PowerScaleCluster
                         FileMode.Create,
                         FileAccess.Write,
                         FileShare.None,
-                        bufferSize: 65536,
+                        bufferSize: PowerScaleConstants.DefaultBufferSize,
                         useAsync: true);
                     writer = new Utf8JsonWriter(fs);
                     writer.WriteStartObject();
@@ -386,7 +385,7 @@ public partial class PowerScaleCluster
                 // Zone-scoped protocol endpoints once more for every access zone besides System,
                 // paged like the endpoint they vary.
                 var zones = await ReadAccessZoneNamesAsync(client, host, sessionInfo, apiVersion, port, cancellationToken).ConfigureAwait(false);
-                var itemKeys = coreEndpoints.GroupBy(endpoint => endpoint.Endpoint).ToDictionary(group => group.Key, group => group.First().TimestampParam);
+                var itemKeys = coreEndpoints.GroupBy(endpoint => endpoint.Endpoint).ToDictionary(group => group.Key, group => group.First().CollectionKey);
                 var zoneEndpoints = BuildAccessZoneProtocolEndpoints(
                         coreEndpoints.Select(endpoint => (endpoint.Endpoint, endpoint.Filename, "GET")).ToList(), zones, apiVersion)
                     .Select(variant => (variant.Path, variant.File, itemKeys.GetValueOrDefault(variant.Path.Split('?', 2)[0])))

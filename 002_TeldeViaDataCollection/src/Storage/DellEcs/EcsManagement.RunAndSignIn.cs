@@ -231,8 +231,7 @@ internal sealed partial class EcsManagement
         var skipped = manifest.EndpointCoverage.GetValueOrDefault("skipped");
         if (skipped > 0)
         {
-            // The value 3 is written into the message as a literal and is not read from Limits.
-            _logger.Log(EcsConstants.VerboseLevel, "Dell ECS: cap: ECS stopped answering after {MaxReadsWithoutAnswer} reads in a row got no answer; {Skipped} reads were not sent", 3, skipped);
+            _logger.Log(EcsConstants.VerboseLevel, "Dell ECS: cap: ECS stopped answering after {MaxReadsWithoutAnswer} reads in a row got no answer; {Skipped} reads were not sent", EcsConstants.MaxReadsWithoutAnswer, skipped);
         }
 
         // The wider-collection tallies.
@@ -346,8 +345,8 @@ internal sealed partial class EcsManagement
             // listening; a port that gave no answer is not worth a second pass.
             foreach (var method in new[] { EcsSignInMethod.MgmtLogin, EcsSignInMethod.MgmtAuthLogin })
             {
-                var (answered, _) = await TrySignInAsync(client, host, listeningPort, username, password, manifest, checks, ct, method).ConfigureAwait(false);
-                if (answered == null)
+                var (stop, _) = await TrySignInAsync(client, host, listeningPort, username, password, manifest, checks, ct, method).ConfigureAwait(false);
+                if (stop == null)
                 {
                     manifest.SignIn.Method = EcsClient.Describe(method);
                     manifest.SignIn.Port = listeningPort;
@@ -355,9 +354,9 @@ internal sealed partial class EcsManagement
                     return;
                 }
 
-                if (answered.Reason is EcsStop.WrongCredentials || client.HasSession)
+                if (stop.Reason is EcsStop.WrongCredentials || client.HasSession)
                 {
-                    throw listeningPort == port ? answered : FromPort(answered, listeningPort);
+                    throw listeningPort == port ? stop : FromPort(stop, listeningPort);
                 }
             }
 
