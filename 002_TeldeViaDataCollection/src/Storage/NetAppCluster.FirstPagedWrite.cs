@@ -20,7 +20,7 @@ namespace TeldeVia.DataCollection.Storage;
 // Not built (see the csproj and README, "Kept out of the build"): the first commit's
 // WritePagedCollectionAsync from NetAppCluster.5.cs, moved here unchanged. It wrote one GUID-named
 // file per record; its first-commit readers need the numbered pages and partial markers that
-// CollectRestPagesAsync writes, which the WritePagedCollectionAsync in .5 now calls.
+// CollectRestPagesAsync writes, which the WritePagedCollectionAsync in .PagingAndVolumes now calls.
 public partial class NetAppCluster : IDisposable
 {
     private async Task<bool> WritePagedCollectionAsync(

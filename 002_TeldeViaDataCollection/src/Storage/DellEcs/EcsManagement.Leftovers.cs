@@ -10,7 +10,7 @@ namespace TeldeVia.DataCollection.Storage.DellEcs;
 
 // Not built (see the csproj and README, "Kept out of the build"): the compiler-generated
 // leftovers of lost methods that the first commit's EcsManagement.5.cs held, moved here
-// unchanged. The methods written again from them (EcsManagement.5.cs and the other parts of
+// unchanged. The methods written again from them (EcsManagement.MeteringAndPerformance.cs and the other parts of
 // EcsManagement) stand for them.
 internal sealed partial class EcsManagement
 {

@@ -14,7 +14,7 @@ namespace TeldeVia.DataCollection.Storage.PowerScale;
 
 // Not built (see the csproj and README, "Kept out of the build"): the first commit's
 // ScanClusterAsync, moved here unchanged from PowerScaleCluster.3.cs. It has the same signature as
-// the ScanClusterAsync in .3 that the collector runs, and it calls members that stand nowhere in
+// the ScanClusterAsync in .PagingScanAndSignIn that the collector runs, and it calls members that stand nowhere in
 // the first commit.
 public partial class PowerScaleCluster
 {
