@@ -8,7 +8,7 @@ using TeldeVia.Core.Repositories.Keygen;
 namespace TeldeVia.Tests;
 
 /// <summary>
-/// The settings file the program embeds (003_TeldeViaWPF/appsettings.Production.json, linked
+/// The settings file the program embeds (TeldeVia.WPF/appsettings.Production.json, linked
 /// into the test output), bound as AddCoreApplicationServices binds it.
 /// </summary>
 public class StartupTests
