@@ -30,7 +30,7 @@ internal sealed partial class EcsManagement
     private async Task ProbeS3Async(string host, EcsManifest manifest, CancellationToken ct)
     {
         // HTTPS 9021 is tried before HTTP 9020, and both are always recorded, reachable or not.
-        foreach (var (scheme, port) in new (string, int)[] { ("https", 9021), ("http", 9020) })
+        foreach (var (scheme, port) in new (string, int)[] { ("https", EcsConstants.S3HttpsPort), ("http", EcsConstants.S3HttpPort) })
         {
             var reachable = await _s3Probe(host, port, ct).ConfigureAwait(false);
             manifest.S3Endpoints.Add(new EcsManifest.S3Endpoint(scheme, port, reachable));
