@@ -217,7 +217,7 @@ internal sealed partial class EcsManagement
             // Only reads classified as "collected" count toward the totals; optional failures stay
             // out of them.
             if ((await ReadWithAsync(client, area, path, configuration, fileName,
-                    manifest, options, ct, []).ConfigureAwait(false)).Item2.Outcome == "collected")
+                    manifest, options, ct, []).ConfigureAwait(false)).Row.Outcome == "collected")
                 collected++;
         }
         var identity = Path.Join(directory, "system", "identity");
@@ -229,7 +229,7 @@ internal sealed partial class EcsManagement
         {
             ct.ThrowIfCancellationRequested();
             if ((await ReadWithAsync(client, area, path, identity, fileName,
-                    manifest, OptionalRead, ct, []).ConfigureAwait(false)).Item2.Outcome == "collected")
+                    manifest, OptionalRead, ct, []).ConfigureAwait(false)).Row.Outcome == "collected")
                 collected++;
         }
         var collectedIam = 0;
@@ -252,7 +252,7 @@ internal sealed partial class EcsManagement
                         $"IAM {action} in namespace {ns.Name}",
                         $"/?Action={action}&Limit={EcsConstants.PageSize:D}",
                         nsFolder, $"iam_{action.ToLowerInvariant()}.json", manifest, iamOptions, ct, [])).ConfigureAwait(false))
-                    .Item2.Outcome == "collected")
+                    .Row.Outcome == "collected")
                     collectedIam++;
             }
         }
