@@ -415,9 +415,8 @@ internal sealed partial class EcsManagement
 
         // Reading order: roles, licence, capacity, nodes, local VDC, VDC list, storage pools,
         // namespace list.
-        var whoami = await ReadAsync(client, "account roles", "/user/whoami", system, "whoami.json", manifest, checks, ct,
+        _whoami = await ReadAsync(client, "account roles", "/user/whoami", system, "whoami.json", manifest, checks, ct,
             EcsJson.List("roles")).ConfigureAwait(false);
-        _whoami = whoami;
         manifest.Roles = EcsJson.Strings(_whoami, "roles");
 
         var license = await ReadAsync(client, "licence", "/license", system, "license.json", manifest, checks, ct,
@@ -452,8 +451,7 @@ internal sealed partial class EcsManagement
             manifest.SoftwareVersion = manifest.NodeVersions.LastOrDefault();
         }
 
-        var localVdc = await ReadAsync(client, "local virtual data centre", "/object/vdcs/vdc/local", system, "vdc_local.json", manifest, checks, ct).ConfigureAwait(false);
-        _localVdc = localVdc;
+        _localVdc = await ReadAsync(client, "local virtual data centre", "/object/vdcs/vdc/local", system, "vdc_local.json", manifest, checks, ct).ConfigureAwait(false);
 
         var vdcs = await ReadAsync(client, "virtual data centres", "/object/vdcs/vdc/list", system, "vdc_list.json", manifest, checks, ct,
             EcsJson.List("vdc")).ConfigureAwait(false);
