@@ -55,7 +55,7 @@ public sealed class DellPowerMax
 
             Directory.CreateDirectory(dataCollectionPath);
             var run = new CommandRunner(symcliBinDir, symapiDbPath, redactions, row.CancellationTokenSource.Token);
-            var (list, listOutcome) = await run.Async(ListArraysCommand, "text", Path.Join(dataCollectionPath, "symcfg_list.txt")).ConfigureAwait(false);
+            var (list, listOutcome) = await run.RunAsync(ListArraysCommand, "text", Path.Join(dataCollectionPath, "symcfg_list.txt")).ConfigureAwait(false);
             PowerMaxCommandOutcomes.Write(dataCollectionPath, null, [listOutcome]);
             if (list.State != PowerMaxCommandState.Succeeded)
             {
@@ -120,12 +120,12 @@ public sealed class DellPowerMax
         Directory.CreateDirectory(directory);
         var outcomes = new List<PowerMaxCommandOutcome>();
         string listPath = Path.Join(directory, "symcfg_list_cuimage.xml");
-        var (list, listOutcome) = await run.Async(PowerMaxCuImages.ListCommand(sid), "xml", listPath).ConfigureAwait(false);
+        var (list, listOutcome) = await run.RunAsync(PowerMaxCuImages.ListCommand(sid), "xml", listPath).ConfigureAwait(false);
         outcomes.Add(listOutcome);
         if (list.State == PowerMaxCommandState.Failed)
         {
             // Kept as plain text when the XML form is refused; no image can be read from it.
-            var (text, textOutcome) = await run.Async(PowerMaxCuImages.ListCommand(sid), "text", Path.Join(directory, "symcfg_list_cuimage.txt")).ConfigureAwait(false);
+            var (text, textOutcome) = await run.RunAsync(PowerMaxCuImages.ListCommand(sid), "text", Path.Join(directory, "symcfg_list_cuimage.txt")).ConfigureAwait(false);
             list = text.State == PowerMaxCommandState.Succeeded ? text with { State = PowerMaxCommandState.CollectedAsTextOnly } : text;
             outcomes.Add(list.State == PowerMaxCommandState.CollectedAsTextOnly ? textOutcome with { Status = PowerMaxCommandOutcomes.CollectedAsText } : textOutcome);
         }
@@ -135,7 +135,7 @@ public sealed class DellPowerMax
             : [];
         var shows = await PowerMaxCuImages.RunInGroupsAsync(
             images.Select(image => PowerMaxCuImages.ShowCommand(sid, image)).ToList(),
-            command => run.Async(command, "text", Path.Join(directory, FileNameOf(command) + ".txt"))).ConfigureAwait(false);
+            command => run.RunAsync(command, "text", Path.Join(directory, FileNameOf(command) + ".txt"))).ConfigureAwait(false);
         outcomes.AddRange(shows.Select(show => show.Outcome));
         PowerMaxCommandOutcomes.Write(directory, sid, outcomes);
 
@@ -175,7 +175,7 @@ public sealed class DellPowerMax
     {
         private static readonly Regex NotApplicableText = new(@"not applicable|no (ckd|cu) ?images?|not supported", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
-        public async Task<(PowerMaxCommandResult Result, PowerMaxCommandOutcome Outcome)> Async(string command, string format, string outputPath)
+        public async Task<(PowerMaxCommandResult Result, PowerMaxCommandOutcome Outcome)> RunAsync(string command, string format, string outputPath)
         {
             var clock = Stopwatch.StartNew();
             var start = new ProcessStartInfo(ToolPath(binDir)!)
