@@ -157,11 +157,11 @@ internal static class PowerMaxCuImages
     /// <summary>
     /// Number of Device UCB Address lines in the show report; 0 when the file is missing or unreadable.
     /// </summary>
-    internal static int CountUcbAddresses(string symdevTextPath)
+    internal static int CountUcbAddresses(string showReportPath)
     {
         try
         {
-            return File.Exists(symdevTextPath) ? File.ReadLines(symdevTextPath).Count(line => UcbAddress.IsMatch(line)) : 0;
+            return File.Exists(showReportPath) ? File.ReadLines(showReportPath).Count(line => UcbAddress.IsMatch(line)) : 0;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
