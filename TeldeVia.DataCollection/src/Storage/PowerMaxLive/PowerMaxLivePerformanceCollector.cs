@@ -196,7 +196,7 @@ internal sealed class PowerMaxLivePerformanceCollector(ILogger logger)
                 {
                     // Once five directors in a row went unanswered, every later director is
                     // counted as skipped without a request, even if Unisphere would answer again.
-                    if (unansweredInARow >= 5)
+                    if (unansweredInARow >= PowerMaxLiveConfigurationCollector.UnansweredLimit)
                     {
                         skipped++;
                         continue;
@@ -361,7 +361,7 @@ internal sealed class PowerMaxLivePerformanceCollector(ILogger logger)
             // see four failures and then race past the limit of five.
             lock (failures)
             {
-                stopped = failures.UnansweredInARow >= 5;
+                stopped = failures.UnansweredInARow >= PowerMaxLiveConfigurationCollector.UnansweredLimit;
                 if (stopped)
                 {
                     failures.Skipped++;
@@ -397,10 +397,10 @@ internal sealed class PowerMaxLivePerformanceCollector(ILogger logger)
                     {
                         // The counter is capped at five, so the stop message is logged once even
                         // when both reads in flight fail after the limit is reached.
-                        if (failures.UnansweredInARow < 5)
+                        if (failures.UnansweredInARow < PowerMaxLiveConfigurationCollector.UnansweredLimit)
                         {
                             failures.UnansweredInARow++;
-                            if (failures.UnansweredInARow == 5)
+                            if (failures.UnansweredInARow == PowerMaxLiveConfigurationCollector.UnansweredLimit)
                             {
                                 logger.LogInformation(
                                     "PowerMax Live: array {SymmetrixId} performance {Category}: {Count} reads in a row got no answer ({Reason}); Unisphere has stopped answering, the rest of {Category} is skipped and the report keeps what is on disk",
