@@ -97,8 +97,8 @@ internal sealed partial class PowerMaxLiveRequestLog(ILogger? logger = null)
         }
         // Redaction comes before line joining so header patterns that end at a line break still
         // see it.
-        var oneLine = Redact(text);
-        var trimmed = string.Join(' ', oneLine.Split(['\r', '\n', '\t'],
+        var redacted = Redact(text);
+        var trimmed = string.Join(' ', redacted.Split(['\r', '\n', '\t'],
             StringSplitOptions.RemoveEmptyEntries)).Trim();
         // Double quotes become single ones because requests.log wraps the error in double quotes.
         return StringUtilities.Truncate(trimmed.Replace('"', '\''), MaxErrorLength, "...");
