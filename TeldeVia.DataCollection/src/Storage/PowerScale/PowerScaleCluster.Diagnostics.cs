@@ -192,24 +192,24 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
         }
 
         /// <summary>
-        /// An endpoint counts as skipped only when its minimum version (Item1) is strictly greater
+        /// An endpoint counts as skipped only when its minimum version (MinPlatform) is strictly greater
         /// than the effective version. An endpoint whose minimum equals the effective version is
         /// still collected. Results are sorted by minimum version, then by path ignoring case, so
-        /// the report order stays the same from run to run. Item3 is reported as the file name.
+        /// the report order stays the same from run to run. FileName is reported as the file.
         /// </summary>
         internal static IReadOnlyList<SkippedStaticEndpointInfo> GetSkippedStaticCatalogEndpointsForVersion(
             int effectiveCollectionVersion,
             bool onlyPerformance)
         {
-            IEnumerable<(int, string, string, string)> catalog = onlyPerformance
+            IEnumerable<(int MinPlatform, string Path, string FileName, string CollectionKey)> catalog = onlyPerformance
                 ? FilterToPerformanceEndpoints(EndpointCatalog)
                 : EndpointCatalog;
 
             return catalog
-                .Where(endpoint => endpoint.Item1 > effectiveCollectionVersion)
-                .OrderBy(endpoint => endpoint.Item1)
-                .ThenBy(endpoint => endpoint.Item2, StringComparer.OrdinalIgnoreCase)
-                .Select(endpoint => new SkippedStaticEndpointInfo(endpoint.Item1, endpoint.Item2, endpoint.Item3))
+                .Where(endpoint => endpoint.MinPlatform > effectiveCollectionVersion)
+                .OrderBy(endpoint => endpoint.MinPlatform)
+                .ThenBy(endpoint => endpoint.Path, StringComparer.OrdinalIgnoreCase)
+                .Select(endpoint => new SkippedStaticEndpointInfo(endpoint.MinPlatform, endpoint.Path, endpoint.FileName))
                 .ToList();
         }
 
@@ -459,7 +459,7 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
                     : ex is PowerScaleSignInException signIn
                         ? PowerScaleSignInMessages.StatusLabel(signIn.Failure.Code)
                         : connectionDiagnostic.HasValue
-                            ? connectionDiagnostic.Value.Item2
+                            ? connectionDiagnostic.Value.Message
                             : errorMessage.Length > 50 ? errorMessage.Substring(0, 50) + "..." : errorMessage;
                 scanStatus.Completed = true;
             });

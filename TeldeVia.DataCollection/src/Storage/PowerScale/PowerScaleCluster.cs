@@ -246,21 +246,21 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
         #endregion
 
         #region Discovery Methods
-        private static (int, string, string, string)[] FilterToPerformanceEndpoints((int, string, string, string)[] catalog)
+        private static (int MinPlatform, string Path, string FileName, string CollectionKey)[] FilterToPerformanceEndpoints((int MinPlatform, string Path, string FileName, string CollectionKey)[] catalog)
         {
             // Every "/statistics/" path is kept; any other path is kept only on an exact,
             // case-sensitive match.
             return catalog.Where(endpoint =>
                 // Performance endpoints (what we want for dynamic discovery)
-                endpoint.Item2.Contains("/statistics/") ||
-                endpoint.Item2 == "/cluster/identity" ||  // System resource collection
-                endpoint.Item2 == "/cluster/nodes" ||    // Node info
-                endpoint.Item2 == "/cluster/statfs" ||   // Cluster statistics
-                endpoint.Item2 == "/cluster/time" ||     // Time synchronization
-                endpoint.Item2 == "/cluster/timezone" || // Timezone info
-                endpoint.Item2 == "/storagepool/storagepools" || // Storage info
-                endpoint.Item2 == "/storagepool/status" ||  // Filesystem info
-                endpoint.Item2 == "/cluster/nodes/{lnn}/drives").ToArray(); // Drive collection per node
+                endpoint.Path.Contains("/statistics/") ||
+                endpoint.Path == "/cluster/identity" ||  // System resource collection
+                endpoint.Path == "/cluster/nodes" ||    // Node info
+                endpoint.Path == "/cluster/statfs" ||   // Cluster statistics
+                endpoint.Path == "/cluster/time" ||     // Time synchronization
+                endpoint.Path == "/cluster/timezone" || // Timezone info
+                endpoint.Path == "/storagepool/storagepools" || // Storage info
+                endpoint.Path == "/storagepool/status" ||  // Filesystem info
+                endpoint.Path == "/cluster/nodes/{lnn}/drives").ToArray(); // Drive collection per node
         }
 
         /// <summary>Classify if an endpoint is performance-related for PowerScale OneFS.</summary>
