@@ -80,7 +80,6 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
             // With no usable zones the result is an empty list, never null.
             if (zones.Count == 0) return variants;
 
-            var zoneScopedFamilies = ZoneScopedProtocolEndpoints;
             var prefix = $"/platform/{apiVersion}";
             var seen = new HashSet<string>(StringComparer.Ordinal);
             foreach (var (path, file, method) in plannedEndpoints)
@@ -94,7 +93,7 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
                 // "/platform/13/protocols/smb/shares?x=1" gives family "/protocols/smb/shares",
                 // which must match an entry in ZoneScopedProtocolEndpoints exactly, ordinal.
                 var family = path[prefix.Length..].Split('?', 2)[0];
-                if (!zoneScopedFamilies.Contains(family, StringComparer.Ordinal)) continue;
+                if (!ZoneScopedProtocolEndpoints.Contains(family, StringComparer.Ordinal)) continue;
 
                 foreach (var zone in zones)
                 {
