@@ -259,7 +259,7 @@ public partial class PowerScaleCluster
         {
             await using var _ = await semaphore.LeaseAsync(token).ConfigureAwait(false);
 
-            var (ep, f, collectionKey) = item;
+            var (ep, filename, collectionKey) = item;
             _logger.LogDebug("PowerScale Collector: ▶️ GET {Endpoint}", ep);
             try
             {
@@ -267,7 +267,7 @@ public partial class PowerScaleCluster
                 bool isSuccessFlag;
                 if (collectionKey != null)
                 {
-                    var paginated = await FetchPaginatedCollectionAsync(client, hostname, session, dir, apiVersion, endpointPathForFiles, collectionKey, f, port, counter, token).ConfigureAwait(false);
+                    var paginated = await FetchPaginatedCollectionAsync(client, hostname, session, dir, apiVersion, endpointPathForFiles, collectionKey, filename, port, counter, token).ConfigureAwait(false);
                     // An incomplete pagination keeps its written data but is not counted as a
                     // success.
                     isSuccessFlag = paginated == PaginatedCollection.Complete;
@@ -280,7 +280,7 @@ public partial class PowerScaleCluster
                 {
                     // A false return, such as after a 404, still counts toward successCount.
                     // Not-collected reasons are tallied inside the call.
-                    await ProcessEndpointAsync(client, hostname, session, dir, apiVersion, ep, f, port, counter, token).ConfigureAwait(false);
+                    await ProcessEndpointAsync(client, hostname, session, dir, apiVersion, ep, filename, port, counter, token).ConfigureAwait(false);
                     // ProcessEndpointAsync returns Task<bool>; here we just consider it successful if no exception
                     isSuccessFlag = true;
                 }
@@ -411,8 +411,8 @@ public partial class PowerScaleCluster
                         {
                             try
                             {
-                                var j = JsonSerializer.Deserialize<JsonElement>(content, JsonOpts);
-                                if (j.TryGetProperty("stats", out var statsArray) && statsArray.ValueKind == JsonValueKind.Array)
+                                var root = JsonSerializer.Deserialize<JsonElement>(content, JsonOpts);
+                                if (root.TryGetProperty("stats", out var statsArray) && statsArray.ValueKind == JsonValueKind.Array)
                                 {
                                     var count = statsArray.GetArrayLength();
                                     _logger.LogInformation($"PowerScale: {endpoint} returned {count} data points");
