@@ -746,7 +746,7 @@ public partial class PowerScaleCluster
         SignInStep? jwt = null;
 
         // 1 — JWT (OneFS 9.5+, pAPI ≥ v15)
-        if (latestApiVer >= 15)
+        if (latestApiVer >= PowerScaleConstants.JwtSupportedApiVersion)
         {
             (jwt, PowerScaleSignInFailure? jwtFailure) = await AttemptSignInAsync(
                 "jwt",
