@@ -319,8 +319,8 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
 
                 // 1) List the latest FSA jobs
                 var jobsUrl = _cluster.BaseUrl(hostname, port) + $"/platform/{apiVersion}/fsa/results";
-                var listR = _cluster.CreateRequest(HttpMethod.Get, jobsUrl, session, hostname);
-                using var listResponse = await client.SendAsync(listR, ct);
+                var listRequest = _cluster.CreateRequest(HttpMethod.Get, jobsUrl, session, hostname);
+                using var listResponse = await client.SendAsync(listRequest, ct);
 
                 if (!listResponse.IsSuccessStatusCode)
                 {
