@@ -73,7 +73,7 @@ internal class PowerScaleFSASSHService
         var remainingBytes = space.AvailableBytes - totalBytes;
         _logger.LogInformation(
             $"{LogHeader}: Download plan for {{FileCount}} FSA files: {{TotalBytes}} bytes to download, {{RequiredBytes}} bytes free needed ({{Multiplier}} x size + {{ReserveBytes}} reserve); drive {{Location}} has {{DriveTotalBytes}} bytes, {{FreeBytes}} free; {{RemainingBytes}} bytes ({{RemainingPercent:F1}}%) would remain free after the downloads; fits all: {{FitsAll}}",
-            ordered.Count, totalBytes, FsaFreeSpaceRule.RequiredFreeBytes(totalBytes), 2.5, 2147483648L,
+            ordered.Count, totalBytes, FsaFreeSpaceRule.RequiredFreeBytes(totalBytes), FsaFreeSpaceRule.SizeMultiplier, FsaFreeSpaceRule.ReserveBytes,
             space.Location, space.TotalBytes, space.AvailableBytes, remainingBytes,
             FsaFreeSpaceRule.PercentOf(remainingBytes, space.TotalBytes), fitsAll);
         if (fitsAll)
