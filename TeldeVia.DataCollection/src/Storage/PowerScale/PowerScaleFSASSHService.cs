@@ -376,10 +376,9 @@ internal class PowerScaleFSASSHService
 
         try
         {
-            var fsaLocalDir = localDirectory;
             // The folder must exist before the free-space probe and the downloads; CreateDirectory
             // does nothing if it already exists.
-            Directory.CreateDirectory(fsaLocalDir);
+            Directory.CreateDirectory(localDirectory);
 
             progress?.Report(new FSASSHProgress
             {
@@ -419,29 +418,27 @@ internal class PowerScaleFSASSHService
             _logger.LogInformation($"{LogHeader}: Running diagnostics on target folder: {{RemotePath}}",
                 remoteDirectoryPath);
 
-            var remotePath = remoteDirectoryPath;
-
             // 1. List the folder
-            var lsCommand = sshClient.CreateCommand($"ls -l {QuoteRemotePath(remotePath)}");
+            var lsCommand = sshClient.CreateCommand($"ls -l {QuoteRemotePath(remoteDirectoryPath)}");
             var lsResult = await ExecuteCommandAsync(lsCommand, ct);
 
             if (lsCommand.ExitStatus == 0)
             {
                 _logger.LogInformation($"{LogHeader}: Directory listing for '{{Path}}':\n{{Result}}",
-                    remotePath, lsResult);
+                    remoteDirectoryPath, lsResult);
             }
             else
             {
                 _logger.LogWarning(
                     $"{LogHeader}: Could not list directory '{{Path}}'. Exit code: {{ExitStatus}}. Error: {{Error}}",
-                    remotePath, lsCommand.ExitStatus, lsCommand.Error);
+                    remoteDirectoryPath, lsCommand.ExitStatus, lsCommand.Error);
             }
 
             // 2. Check file access for results.db, stats_all.db, system_squash_map.db
             var dbFiles = new[] { "results.db", "stats_all.db", "system_squash_map.db" };
             foreach (var dbFile in dbFiles)
             {
-                var targetFile = $"{remotePath}/{dbFile}";
+                var targetFile = $"{remoteDirectoryPath}/{dbFile}";
                 var testCommand =
                     sshClient.CreateCommand(
                         $"test -r {QuoteRemotePath(targetFile)} && echo 'Read test PASSED' || echo 'Read test FAILED'");
@@ -464,10 +461,10 @@ internal class PowerScaleFSASSHService
 
             // 4. Check if the directory literally exists
             var checkDirCommand = sshClient.CreateCommand(
-                $"test -d {QuoteRemotePath(remotePath)} && echo 'Directory exists' || echo 'Directory does not exist'");
+                $"test -d {QuoteRemotePath(remoteDirectoryPath)} && echo 'Directory exists' || echo 'Directory does not exist'");
             var checkDirResult = await ExecuteCommandAsync(checkDirCommand, ct);
             _logger.LogInformation($"{LogHeader}: Directory existence check for '{{Path}}': {{Result}}",
-                remotePath, checkDirResult.Trim());
+                remoteDirectoryPath, checkDirResult.Trim());
 
             _logger.LogInformation($"{LogHeader}: Diagnostics finished.");
 
@@ -575,7 +572,7 @@ internal class PowerScaleFSASSHService
                 skippedCount++;
             }
 
-            var plan = PlanDownloads(afterWholeUnits, fsaLocalDir);
+            var plan = PlanDownloads(afterWholeUnits, localDirectory);
             // The running skip total covers unsafe names, oversized files, companions dropped
             // alongside them, and units skipped for space; failed downloads are not counted.
             skippedCount += plan.SkippedForSpace.Count;
@@ -594,7 +591,7 @@ internal class PowerScaleFSASSHService
                 }
 
                 var downloadTask = DownloadFileAsync(scpClient, file.Name,
-                    fsaLocalDir, remoteDirectoryPath, semaphore, ct, downloaded =>
+                    localDirectory, remoteDirectoryPath, semaphore, ct, downloaded =>
                     {
                         var currentCount = Interlocked.Increment(ref downloadedCount);
                         // The progress share runs from 25 to 90 against TotalFiles, so when files
