@@ -16,7 +16,7 @@ internal static class PowerScaleUtils
         // Keys are added in order and a batch is cut only before a key that would overflow it, so
         // an empty input yields no batches and every key lands in exactly one batch.
         var batch = new List<string>();
-        var c = 0;
+        var batchLength = 0;
         foreach (var k in keys)
         {
             // The comma counts only after the first key: keys of lengths 3 and 4 join to
@@ -24,8 +24,8 @@ internal static class PowerScaleUtils
             var add = k.Length + (batch.Count > 0 ? 1 : 0);
             // A single key longer than the headroom still goes out alone in its own batch, because
             // a batch is only cut when it already holds something.
-            if (c + add > headroom && batch.Count > 0) { yield return [.. batch]; batch.Clear(); c = 0; }
-            batch.Add(k); c += add;
+            if (batchLength + add > headroom && batch.Count > 0) { yield return [.. batch]; batch.Clear(); batchLength = 0; }
+            batch.Add(k); batchLength += add;
         }
         if (batch.Count > 0) yield return [.. batch];
     }
