@@ -12,11 +12,11 @@ internal static class SafeFilename
     {
         // Every character outside letters, digits, dot, underscore and hyphen becomes an
         // underscore, so "/platform/1/quota" becomes "platform_1_quota".
-        var n = Unsafe.Replace(apiPath.Trim('/'), "_");
-        while (n.Contains("__", StringComparison.Ordinal))
-            n = n.Replace("__", "_");
+        var name = Unsafe.Replace(apiPath.Trim('/'), "_");
+        while (name.Contains("__", StringComparison.Ordinal))
+            name = name.Replace("__", "_");
         // The cap is applied before ".json" is added, so a file name is at most 145 characters.
-        if (n.Length > 140) n = n[..140];
-        return n + ".json";
+        if (name.Length > 140) name = name[..140];
+        return name + ".json";
     }
 }
