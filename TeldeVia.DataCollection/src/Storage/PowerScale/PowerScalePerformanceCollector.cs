@@ -711,7 +711,7 @@ public class PowerScalePerformanceCollector
         };
 
         // Smart authentication with SSH-to-HTTPS failover
-        var authResult = await _cluster.AuthenticateSmartAsync(
+        return await _cluster.AuthenticateSmartAsync(
             _http,
             options.Hostname,
             options.Username,
@@ -719,8 +719,6 @@ public class PowerScalePerformanceCollector
             latestApiVer: 23,
             port: config.Port,
             ct);
-
-        return authResult;
     }
 
     /// <summary>
