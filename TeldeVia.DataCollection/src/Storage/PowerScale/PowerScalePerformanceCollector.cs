@@ -437,7 +437,7 @@ public class PowerScalePerformanceCollector
     }
 
     // ────────────────────────────────────────────────────────────────
-    //        NEW: COLLECT PERFORMANCE FOR SPECIFIED DURATION
+    //        COLLECT PERFORMANCE FOR SPECIFIED DURATION
     // ────────────────────────────────────────────────────────────────
     /// <summary>
     /// Collects performance history and supporting one-shot artifacts into one working directory.
@@ -1316,7 +1316,7 @@ public class PowerScalePerformanceCollector
     }
 
     // ────────────────────────────────────────────────────────────────
-    //                    NEW: PROTOCOL SNAPSHOT COLLECTION
+    //                    PROTOCOL SNAPSHOT COLLECTION
     // ────────────────────────────────────────────────────────────────
     private async Task FetchAndSaveProtocolSnapshotAsync(
         HttpClient client,
@@ -1513,7 +1513,7 @@ public class PowerScalePerformanceCollector
     }
 
     // ────────────────────────────────────────────────────────────────
-    //                    NEW: PERFORMANCE DATABASE COLLECTION
+    //                    PERFORMANCE DATABASE COLLECTION
     // ────────────────────────────────────────────────────────────────
     internal virtual async Task CollectPerformanceDatabaseAsync(
         PowerScaleOptions options, 
