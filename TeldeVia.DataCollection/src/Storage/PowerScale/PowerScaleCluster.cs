@@ -80,7 +80,6 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
             // With no usable zones the result is an empty list, never null.
             if (zones.Count == 0) return variants;
 
-            var zoneScopedFamilies = ZoneScopedProtocolEndpoints;
             var prefix = $"/platform/{apiVersion}";
             var seen = new HashSet<string>(StringComparer.Ordinal);
             foreach (var (path, file, method) in plannedEndpoints)
@@ -94,7 +93,7 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
                 // "/platform/13/protocols/smb/shares?x=1" gives family "/protocols/smb/shares",
                 // which must match an entry in ZoneScopedProtocolEndpoints exactly, ordinal.
                 var family = path[prefix.Length..].Split('?', 2)[0];
-                if (!zoneScopedFamilies.Contains(family, StringComparer.Ordinal)) continue;
+                if (!ZoneScopedProtocolEndpoints.Contains(family, StringComparer.Ordinal)) continue;
 
                 foreach (var zone in zones)
                 {
@@ -246,21 +245,21 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
         #endregion
 
         #region Discovery Methods
-        private static (int, string, string, string)[] FilterToPerformanceEndpoints((int, string, string, string)[] catalog)
+        private static (int MinPlatform, string Path, string FileName, string CollectionKey)[] FilterToPerformanceEndpoints((int MinPlatform, string Path, string FileName, string CollectionKey)[] catalog)
         {
             // Every "/statistics/" path is kept; any other path is kept only on an exact,
             // case-sensitive match.
             return catalog.Where(endpoint =>
                 // Performance endpoints (what we want for dynamic discovery)
-                endpoint.Item2.Contains("/statistics/") ||
-                endpoint.Item2 == "/cluster/identity" ||  // System resource collection
-                endpoint.Item2 == "/cluster/nodes" ||    // Node info
-                endpoint.Item2 == "/cluster/statfs" ||   // Cluster statistics
-                endpoint.Item2 == "/cluster/time" ||     // Time synchronization
-                endpoint.Item2 == "/cluster/timezone" || // Timezone info
-                endpoint.Item2 == "/storagepool/storagepools" || // Storage info
-                endpoint.Item2 == "/storagepool/status" ||  // Filesystem info
-                endpoint.Item2 == "/cluster/nodes/{lnn}/drives").ToArray(); // Drive collection per node
+                endpoint.Path.Contains("/statistics/") ||
+                endpoint.Path == "/cluster/identity" ||  // System resource collection
+                endpoint.Path == "/cluster/nodes" ||    // Node info
+                endpoint.Path == "/cluster/statfs" ||   // Cluster statistics
+                endpoint.Path == "/cluster/time" ||     // Time synchronization
+                endpoint.Path == "/cluster/timezone" || // Timezone info
+                endpoint.Path == "/storagepool/storagepools" || // Storage info
+                endpoint.Path == "/storagepool/status" ||  // Filesystem info
+                endpoint.Path == "/cluster/nodes/{lnn}/drives").ToArray(); // Drive collection per node
         }
 
         /// <summary>Classify if an endpoint is performance-related for PowerScale OneFS.</summary>

@@ -437,7 +437,7 @@ public class PowerScalePerformanceCollector
     }
 
     // ────────────────────────────────────────────────────────────────
-    //        NEW: COLLECT PERFORMANCE FOR SPECIFIED DURATION
+    //        COLLECT PERFORMANCE FOR SPECIFIED DURATION
     // ────────────────────────────────────────────────────────────────
     /// <summary>
     /// Collects performance history and supporting one-shot artifacts into one working directory.
@@ -711,7 +711,7 @@ public class PowerScalePerformanceCollector
         };
 
         // Smart authentication with SSH-to-HTTPS failover
-        var authResult = await _cluster.AuthenticateSmartAsync(
+        return await _cluster.AuthenticateSmartAsync(
             _http,
             options.Hostname,
             options.Username,
@@ -719,8 +719,6 @@ public class PowerScalePerformanceCollector
             latestApiVer: 23,
             port: config.Port,
             ct);
-
-        return authResult;
     }
 
     /// <summary>
@@ -1318,7 +1316,7 @@ public class PowerScalePerformanceCollector
     }
 
     // ────────────────────────────────────────────────────────────────
-    //                    NEW: PROTOCOL SNAPSHOT COLLECTION
+    //                    PROTOCOL SNAPSHOT COLLECTION
     // ────────────────────────────────────────────────────────────────
     private async Task FetchAndSaveProtocolSnapshotAsync(
         HttpClient client,
@@ -1515,7 +1513,7 @@ public class PowerScalePerformanceCollector
     }
 
     // ────────────────────────────────────────────────────────────────
-    //                    NEW: PERFORMANCE DATABASE COLLECTION
+    //                    PERFORMANCE DATABASE COLLECTION
     // ────────────────────────────────────────────────────────────────
     internal virtual async Task CollectPerformanceDatabaseAsync(
         PowerScaleOptions options, 
