@@ -247,17 +247,17 @@ namespace TeldeVia.DataCollection.Storage
             if (m.TryGetProperty("latency", out var lat) && lat.ValueKind == JsonValueKind.Object &&
                 m.TryGetProperty("iops", out var latIops) && latIops.ValueKind == JsonValueKind.Object)
             {
-                long lr = GetInt64(lat, "read"), iopsr = GetInt64(latIops, "read");
-                long lo = GetInt64(lat, "write"), iopso = GetInt64(latIops, "write");
-                long lot = GetInt64(lat, "other"), iopsot = GetInt64(latIops, "other");
-                long lt = GetInt64(lat, "total"), iopst = GetInt64(latIops, "total");
+                long latRead = GetInt64(lat, "read"), iopsRead = GetInt64(latIops, "read");
+                long latWrite = GetInt64(lat, "write"), iopsWrite = GetInt64(latIops, "write");
+                long latOther = GetInt64(lat, "other"), iopsOther = GetInt64(latIops, "other");
+                long latTotal = GetInt64(lat, "total"), iopsTotal = GetInt64(latIops, "total");
                 // Latency is weighted by its matching IOPS and negative IOPS are clamped to 0, so
                 // sums divided by total IOPS give an IOPS-weighted mean. A latency of 200 at 50
                 // IOPS adds 10000.
-                a.lat_read_ws += lr * Math.Max(0d, iopsr);
-                a.lat_write_ws += lo * Math.Max(0d, iopso);
-                a.lat_other_ws += lot * Math.Max(0d, iopsot);
-                a.lat_total_ws += lt * Math.Max(0d, iopst);
+                a.lat_read_ws += latRead * Math.Max(0d, iopsRead);
+                a.lat_write_ws += latWrite * Math.Max(0d, iopsWrite);
+                a.lat_other_ws += latOther * Math.Max(0d, iopsOther);
+                a.lat_total_ws += latTotal * Math.Max(0d, iopsTotal);
             }
         }
 
