@@ -214,7 +214,7 @@ namespace TeldeVia.DataCollection.Storage
         }
 
 
-        private async Task<(ScanResult, bool)> TryRestApiScanAsync(ScanResult scanResult, ScanConfig scanConfig, HttpClient client, List<(string name, string uuid)> nodeInfoList)
+        private async Task<(ScanResult, bool)> TryRestApiScanAsync(ScanResult scanResult, ScanConfig scanConfig, HttpClient client, List<(string Name, string Uuid)> nodeInfoList)
         {
             // Falls outside the per-endpoint REST collection, so scope it to a manifest.
             await using var manifest = BeginManifest(scanConfig.DirectoryPath, "general", "rest-bootstrap");

@@ -87,7 +87,7 @@ namespace TeldeVia.DataCollection.Storage
                 }
 
                 progress?.Report(new ScanProgress("NetApp", scanConfig?.Hostname ?? string.Empty, ScanStage.Scan, null));
-                var nodeInfoList = new List<(string Name, string Version)>();
+                var nodeInfoList = new List<(string Name, string Uuid)>();
 
                 scanResult.Device = scanConfig?.Hostname ?? string.Empty;
                 if (scanConfig != null)

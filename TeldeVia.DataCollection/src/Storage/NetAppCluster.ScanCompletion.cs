@@ -29,7 +29,7 @@ using File = System.IO.File;
     {
         private async Task<bool> PerformRestApiScanAsync(
             ScanResult scanResult, ScanConfig scanConfig, ScanTask scanStatus, HttpClient client,
-            List<(string NodeName, string SerialNumber)> nodeInfoList, ThrottledScanStatus ui)
+            List<(string Name, string Uuid)> nodeInfoList, ThrottledScanStatus ui)
         {
             _logger.LogInformation($"Attempting REST API scan for {scanConfig.Hostname}");
             ui.Now("Connecting via REST API", "10% - Establishing connection to REST API");
@@ -137,7 +137,7 @@ using File = System.IO.File;
         /// <summary>Runs the ZAPI sweep; returns false when ZAPI did not succeed.</summary>
         private async Task<bool> PerformZapiScanAsync(
             ScanResult scanResult, ScanConfig scanConfig, ScanTask scanStatus, ThrottledScanStatus ui,
-            IReadOnlyCollection<(string NodeName, string SerialNumber)> existingRestNodes)
+            IReadOnlyCollection<(string Name, string Uuid)> existingRestNodes)
         {
             _logger.LogInformation($"Attempting ZAPI scan for {scanConfig.Hostname}");
             ui.Now("Connecting via ZAPI", "60% - Establishing connection via ZAPI");
