@@ -399,7 +399,7 @@ public partial class NetAppCluster
     private static readonly EndpointOverrides SuperHeavy =
         new(HeavyTimeout, 50, 120);
     private static readonly EndpointOverrides UnixGroups =
-        new(null, null, null, "svm,name,id,users");
+        new(null, null, null, UnixGroupFields);
 
     internal static readonly DirectoryAnalyticsLimits DefaultDirectoryAnalyticsLimits =
         new(MaxDepth: 2,
