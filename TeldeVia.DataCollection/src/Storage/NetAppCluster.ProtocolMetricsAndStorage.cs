@@ -181,8 +181,7 @@ namespace TeldeVia.DataCollection.Storage
                 ui.Update(string.Format(CultureInfo.InvariantCulture, "Collecting NetApp {0} protocol metrics {1}/{2}...", protocol, Volatile.Read(ref processed), total));
 
             // Up to four SVM requests are in flight at a time.
-            const int fetchParallelism = 4;
-            var inFlight = new List<Task>(fetchParallelism);
+            var inFlight = new List<Task>(DefaultMaxSvmsInFlight);
             foreach (var (uuid, name) in svms)
             {
                 var task = Task.Run(async () =>
@@ -219,7 +218,7 @@ namespace TeldeVia.DataCollection.Storage
                 // Once four requests are in flight, the loop waits for any one to finish before
                 // starting the next. Awaiting the finished task rethrows cancellation from the
                 // continuation.
-                if (inFlight.Count >= fetchParallelism)
+                if (inFlight.Count >= DefaultMaxSvmsInFlight)
                 {
                     var done = await Task.WhenAny(inFlight).ConfigureAwait(false);
                     await done.ConfigureAwait(false);

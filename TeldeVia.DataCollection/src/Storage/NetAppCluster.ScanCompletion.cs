@@ -84,7 +84,7 @@ using File = System.IO.File;
 
             // GuardAsync returns null when the pass fails, so the pattern match below tells a
             // skipped volume pass apart from one that finished with zero volumes.
-            var fetchedVolumes = await GuardAsync(() => HandleVolumesWithParallelismAsync(client, scanConfig, scanStatus, ui, maxVolumesInFlight: 5), "Volumes pass");
+            var fetchedVolumes = await GuardAsync(() => HandleVolumesWithParallelismAsync(client, scanConfig, scanStatus, ui, maxVolumesInFlight: DefaultMaxVolumesInFlight), "Volumes pass");
             // volTotal can be null when no total count is known; the message then shows only the
             // number done, e.g. "(12)" rather than "(12/40)".
             if (fetchedVolumes is var (volDone, volTotal))
