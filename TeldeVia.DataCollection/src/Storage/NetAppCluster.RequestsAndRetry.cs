@@ -677,7 +677,7 @@ public partial class NetAppCluster : IDisposable
         {
             if (!IsProtocolMetricsSupported(proto))
             {
-                _logger.LogDebug("Skipping {Proto} metrics discovery (cluster version {Ver} unsupported)", proto, $"{_clusterVersion.Item1}.{_clusterVersion.Item2}");
+                _logger.LogDebug("Skipping {Proto} metrics discovery (cluster version {Ver} unsupported)", proto, $"{_clusterVersion.Major}.{_clusterVersion.Minor}");
                 continue;
             }
 
