@@ -41,7 +41,7 @@ namespace TeldeVia.DataCollection.Storage
             // group's failure never translates into a mislabeled later row or a missing one.
             var outcomes = new List<CifsGroupOutcome>(inventory.Count);
             int collected = 0;
-            bool stopped = false;
+            bool groupInFlight = false;
             string groupsUnavailableReason = null;
             bool cancelled = false;
 
@@ -100,7 +100,7 @@ namespace TeldeVia.DataCollection.Storage
                     collected++;
                     // Marks this group as in flight; if anything escapes before the reset below,
                     // the cleanup names it "stopped during this group" rather than "before".
-                    stopped = true;
+                    groupInFlight = true;
 
                     int records = 0;
                     // Both ids are escaped since they become path segments; a raw slash in either
@@ -145,7 +145,7 @@ namespace TeldeVia.DataCollection.Storage
                                         });
                     // Reached only after this group's row is added, so the cleanup loop never
                     // relabels a group that already has an outcome.
-                    stopped = false;
+                    groupInFlight = false;
                     // One missing-route answer marks every later addressable group "unavailable"
                     // without a request; other unavailable categories stay per group.
                     if (isRouteMissing && result.RouteMissing)
@@ -182,12 +182,12 @@ namespace TeldeVia.DataCollection.Storage
                     {
                         Status = cancelled ? "cancelled" : "failed",
                         Reason = cancelled ? "collection cancelled"
-                            : stopped ? "collection stopped during this group"
+                            : groupInFlight ? "collection stopped during this group"
                             : "collection stopped before this group"
                     });
                     // Only the first unresolved entry can be the one in flight; every later entry
                     // was never started and reads "stopped before this group".
-                    stopped = false;
+                    groupInFlight = false;
                 }
                 // Runs on every exit, including a rethrown cancellation, so the ledger always
                 // holds one row per inventory entry.
