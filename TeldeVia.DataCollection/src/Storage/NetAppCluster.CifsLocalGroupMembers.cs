@@ -40,7 +40,7 @@ namespace TeldeVia.DataCollection.Storage
             // contract, so one row per inventory entry is written for EVERY entry — a
             // group's failure never translates into a mislabeled later row or a missing one.
             var outcomes = new List<CifsGroupOutcome>(inventory.Count);
-            int collected = 0;
+            int requested = 0;
             bool groupInFlight = false;
             string groupsUnavailableReason = null;
             bool cancelled = false;
@@ -87,7 +87,7 @@ namespace TeldeVia.DataCollection.Storage
                     }
                     // The cap counts attempted groups, not successful ones; the budget is checked
                     // before each request, so one request can run past it.
-                    string skip = collected >= CifsLocalGroupMembersMaxGroups ? "group cap reached"
+                    string skip = requested >= CifsLocalGroupMembersMaxGroups ? "group cap reached"
                         : budget.Elapsed >= CifsLocalGroupMembersBudget ? "time budget spent"
                         : null;
                     if (skip is not null)
@@ -97,7 +97,7 @@ namespace TeldeVia.DataCollection.Storage
                     }
 
                     // The value counts from here: the account asked this cluster.
-                    collected++;
+                    requested++;
                     // Marks this group as in flight; if anything escapes before the reset below,
                     // the cleanup names it "stopped during this group" rather than "before".
                     groupInFlight = true;
