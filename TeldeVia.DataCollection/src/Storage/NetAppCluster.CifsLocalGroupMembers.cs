@@ -111,7 +111,7 @@ namespace TeldeVia.DataCollection.Storage
                         membersUrl, p => IsManifestUrlOfKind(p, "local-group-members"),
                         NormalTimeout, null, null, 1,
                         "CIFS local group members for SVM " + (described.SvmName ?? svmUuid),
-                        page => records += ConsumeCifsGroupMembersPage(page, groupPath)
+                        record => records += StampCifsGroupMember(record, groupPath)
                     );
 
                     bool isRouteMissing = result.Unavailable is not null
@@ -205,7 +205,7 @@ namespace TeldeVia.DataCollection.Storage
 
         // Member records do not name their group, so each is stamped with the route it was read
         // from; returns the number of records stamped.
-        private static int ConsumeCifsGroupMembersPage(JsonObject record, string groupPath)
+        private static int StampCifsGroupMember(JsonObject record, string groupPath)
         {
             record["group_path"] = groupPath;
             return 1;
