@@ -44,8 +44,7 @@ namespace TeldeVia.DataCollection.Storage
             };
             _scanManager.AddScan(scanStatus);
 
-            int uiProgressMinIntervalMs = UiProgressMinIntervalMsDefault;
-            using var ui = new ThrottledScanStatus(_dispatcher, scanStatus, uiProgressMinIntervalMs);
+            using var ui = new ThrottledScanStatus(_dispatcher, scanStatus, UiProgressMinIntervalMsDefault);
 
             try
             {
