@@ -483,11 +483,10 @@ namespace TeldeVia.DataCollection.Storage
             TeldeVia.Core.Models.ScanTask scanStatus)
         {
             // Populate port status on the scan result
-            var portCheckResult = await TeldeVia.Core.Networking.NetworkTools.CheckPortsAsync(
+            scanResult = await TeldeVia.Core.Networking.NetworkTools.CheckPortsAsync(
                 scanResult, scanConfig.Hostname, ScanPort(scanConfig), [80, 22], TimeSpan.FromSeconds(5));
             // From here on the local variable refers to the result returned by the port check, not
             // to the caller's object.
-            scanResult = portCheckResult;
 
             // Any message from the port check is treated as fatal.
             if (!string.IsNullOrEmpty(scanResult.ScanMessage))
