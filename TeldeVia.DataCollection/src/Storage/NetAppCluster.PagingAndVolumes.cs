@@ -476,17 +476,17 @@ public partial class NetAppCluster : IDisposable
     {
         _logger.LogInformation("Starting ZAPI scan for " + scanConfig.Hostname);
 
-        var ontapVersionNumber = await GetOntapiVersion(client, scanConfig, isCanaryCall: true);
+        var ontapiVersion = await GetOntapiVersion(client, scanConfig, isCanaryCall: true);
         // A failed canary drops only the ZAPI part. The notice depends on whether REST bootstrap
         // succeeded.
-        if (ontapVersionNumber == null)
+        if (ontapiVersion == null)
         {
             // Skip the ZAPI portion instead of failing the scan.
             _logger.LogWarning("ZAPI canary call failed. Skipping ZAPI portion of the scan.");
             return (scanResult, false, BuildZapiCanarySkipNotice(_restBootstrapSucceeded), []);
         }
         EnsureScanState().RecordWeakIdentity();
-        _logger.LogInformation("Retrieved ONTAPI Version: " + ontapVersionNumber + " for " + scanConfig.Hostname);
+        _logger.LogInformation("Retrieved ONTAPI Version: " + ontapiVersion + " for " + scanConfig.Hostname);
 
         var (ontapVersionString, _) = await GetOntapVersion(client, scanConfig);
         EnsureScanState().RecordWeakIdentity();
