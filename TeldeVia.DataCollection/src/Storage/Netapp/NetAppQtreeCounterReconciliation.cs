@@ -495,7 +495,7 @@ internal static class NetAppQtreeCounterReconciliation
 
         // Pages are discovered by file numbering; a continuation link on the
         // last page read with no following page is itself partial evidence.
-        var continue_ = false;
+        var nextLinkPending = false;
         for (var page = 1; ; page++)
         {
             var path = Path.Join(directory, page is 1 ? source.Artifact : $"{baseName}_{page}.json");
@@ -523,7 +523,7 @@ internal static class NetAppQtreeCounterReconciliation
                 source.UnparseablePages.Add(page);
                 // This clears any continuation link from an earlier page, so an unparseable last
                 // page is reported as unparseable_page and not also as a missing continuation.
-                continue_ = false;
+                nextLinkPending = false;
                 continue;
             }
             source.Records.AddRange(records.OfType<JsonObject>().Select(r => (record: r, page)));
@@ -533,7 +533,7 @@ internal static class NetAppQtreeCounterReconciliation
             var next = Str(json["_links"]?["next"]?["href"]);
             // Only the last parsed page's link matters. A non-empty href there means the
             // collection stopped before the final page.
-            continue_ = next is { Length: > 0 };
+            nextLinkPending = next is { Length: > 0 };
         }
         // "not_collected" applies only when there are no pages and no receipt status. A receipt
         // that says completed but has no page files keeps its status.
@@ -563,7 +563,7 @@ internal static class NetAppQtreeCounterReconciliation
                 source.Status = "partial";
                 source.Reason = "non_object_records";
             }
-            else if (continue_)
+            else if (nextLinkPending)
             {
                 source.Status = "partial";
                 source.Reason = "missing_continuation_page";
