@@ -548,10 +548,9 @@ internal static class NetAppQtreeCounterReconciliation
             source.Status = "partial";
             source.Reason = "file_unreadable";
         }
-        var observedStatus = source.Status;
         // Page-level checks only downgrade a status that is unset or "completed". Existing
         // partial, failed or unavailable statuses and their reasons are kept.
-        if (observedStatus is null or "completed")
+        if (source.Status is null or "completed")
         {
             if (source.UnparseablePages.Count > 0)
             {
