@@ -310,8 +310,7 @@ namespace TeldeVia.DataCollection.Storage
         {
             // One metrics file is written per node and interval, using the interval as the file
             // name suffix.
-            string[] intervals = { "1d", "1w", "1m", "1y" };
-            foreach (var interval in intervals)
+            foreach (var interval in LongIntervals)
             {
                 var metricsUrl = $"https://{scanConfig.Hostname}:{scanConfig.RemotePort}/api/cluster/nodes/{uuid}/metrics?fields=**&interval={interval}";
             var metricsFileName = $"api_cluster_nodes_metrics_{uuid}_{interval}.json";
