@@ -40,8 +40,8 @@ namespace TeldeVia.DataCollection.Storage
             // contract, so one row per inventory entry is written for EVERY entry — a
             // group's failure never translates into a mislabeled later row or a missing one.
             var outcomes = new List<CifsGroupOutcome>(inventory.Count);
-            int collected = 0;
-            bool stopped = false;
+            int requested = 0;
+            bool groupInFlight = false;
             string groupsUnavailableReason = null;
             bool cancelled = false;
 
@@ -87,7 +87,7 @@ namespace TeldeVia.DataCollection.Storage
                     }
                     // The cap counts attempted groups, not successful ones; the budget is checked
                     // before each request, so one request can run past it.
-                    string skip = collected >= CifsLocalGroupMembersMaxGroups ? "group cap reached"
+                    string skip = requested >= CifsLocalGroupMembersMaxGroups ? "group cap reached"
                         : budget.Elapsed >= CifsLocalGroupMembersBudget ? "time budget spent"
                         : null;
                     if (skip is not null)
@@ -97,10 +97,10 @@ namespace TeldeVia.DataCollection.Storage
                     }
 
                     // The value counts from here: the account asked this cluster.
-                    collected++;
+                    requested++;
                     // Marks this group as in flight; if anything escapes before the reset below,
                     // the cleanup names it "stopped during this group" rather than "before".
-                    stopped = true;
+                    groupInFlight = true;
 
                     int records = 0;
                     // Both ids are escaped since they become path segments; a raw slash in either
@@ -111,7 +111,7 @@ namespace TeldeVia.DataCollection.Storage
                         membersUrl, p => IsManifestUrlOfKind(p, "local-group-members"),
                         NormalTimeout, null, null, 1,
                         "CIFS local group members for SVM " + (described.SvmName ?? svmUuid),
-                        page => records += ConsumeCifsGroupMembersPage(page, groupPath)
+                        record => records += StampCifsGroupMember(record, groupPath)
                     );
 
                     bool isRouteMissing = result.Unavailable is not null
@@ -145,7 +145,7 @@ namespace TeldeVia.DataCollection.Storage
                                         });
                     // Reached only after this group's row is added, so the cleanup loop never
                     // relabels a group that already has an outcome.
-                    stopped = false;
+                    groupInFlight = false;
                     // One missing-route answer marks every later addressable group "unavailable"
                     // without a request; other unavailable categories stay per group.
                     if (isRouteMissing && result.RouteMissing)
@@ -182,12 +182,12 @@ namespace TeldeVia.DataCollection.Storage
                     {
                         Status = cancelled ? "cancelled" : "failed",
                         Reason = cancelled ? "collection cancelled"
-                            : stopped ? "collection stopped during this group"
+                            : groupInFlight ? "collection stopped during this group"
                             : "collection stopped before this group"
                     });
                     // Only the first unresolved entry can be the one in flight; every later entry
                     // was never started and reads "stopped before this group".
-                    stopped = false;
+                    groupInFlight = false;
                 }
                 // Runs on every exit, including a rethrown cancellation, so the ledger always
                 // holds one row per inventory entry.
@@ -205,7 +205,7 @@ namespace TeldeVia.DataCollection.Storage
 
         // Member records do not name their group, so each is stamped with the route it was read
         // from; returns the number of records stamped.
-        private static int ConsumeCifsGroupMembersPage(JsonObject record, string groupPath)
+        private static int StampCifsGroupMember(JsonObject record, string groupPath)
         {
             record["group_path"] = groupPath;
             return 1;

@@ -44,8 +44,7 @@ namespace TeldeVia.DataCollection.Storage
             };
             _scanManager.AddScan(scanStatus);
 
-            int uiProgressMinIntervalMs = UiProgressMinIntervalMsDefault;
-            using var ui = new ThrottledScanStatus(_dispatcher, scanStatus, uiProgressMinIntervalMs);
+            using var ui = new ThrottledScanStatus(_dispatcher, scanStatus, UiProgressMinIntervalMsDefault);
 
             try
             {
@@ -87,7 +86,7 @@ namespace TeldeVia.DataCollection.Storage
                 }
 
                 progress?.Report(new ScanProgress("NetApp", scanConfig?.Hostname ?? string.Empty, ScanStage.Scan, null));
-                var nodeInfoList = new List<(string Name, string Version)>();
+                var nodeInfoList = new List<(string Name, string Uuid)>();
 
                 scanResult.Device = scanConfig?.Hostname ?? string.Empty;
                 if (scanConfig != null)
