@@ -13,7 +13,7 @@ public sealed record EcsOptions(
     string? LicenseKey = null,
     string? ScanName = null,
     bool MoveOnSuccess = true,
-    bool ValidateCertificates = false,
+    bool ValidateCertificates = true,
     bool Quiet = false)
 {
     /// <summary>

@@ -13,7 +13,7 @@ public sealed record PowerMaxLiveOptions(
     string? LicenseKey = null,
     string? ScanName = null,
     bool MoveOnSuccess = true,
-    bool ValidateCertificates = false)
+    bool ValidateCertificates = true)
 {
     /// <summary>
     /// Overrides the compiler-generated record ToString so Password, LicenseKey and folder paths
