@@ -173,6 +173,16 @@ public sealed class VMwareTests : IAsyncLifetime
         Assert.Equal(failed.ScanMessage, VMware.BuildCustomerScanMessage(failed));
     }
 
+    [Fact]
+    public void AnUndeclaredWsuHeaderIsStrippedBeforeTheEnvelopeIsRead()
+    {
+        var soap = "<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\"><soapenv:Header>"
+            + "<wsu:Timestamp>2026-12-17T00:00:00Z</wsu:Timestamp></soapenv:Header><soapenv:Body><Found/></soapenv:Body></soapenv:Envelope>";
+        var envelope = System.Xml.Linq.XDocument.Parse(XmlHelper.StripWsuHeaders(soap));
+        Assert.DoesNotContain("Timestamp", envelope.ToString());
+        Assert.Contains("Found", envelope.ToString());
+    }
+
     private sealed class RecordingProgress(List<ScanStage> stages) : IProgress<ScanProgress>
     {
         public void Report(ScanProgress value)

@@ -420,9 +420,12 @@ public static class XmlHelper
         {
             try
             {
-                // This parse fails on an unbound prefix, so the catch returns the input unchanged
-                // in exactly that case.
-                var doc = XDocument.Parse(xmlString, LoadOptions.PreserveWhitespace);
+                // The parser is given the wsu binding, since a plain parse fails on the unbound prefix.
+                var namespaces = new XmlNamespaceManager(new NameTable());
+                namespaces.AddNamespace("wsu", WsuNamespaceUri);
+                using var reader = XmlReader.Create(new StringReader(xmlString), new XmlReaderSettings(),
+                    new XmlParserContext(null, namespaces, null, XmlSpace.None));
+                var doc = XDocument.Load(reader, LoadOptions.PreserveWhitespace);
                 doc.Root?.SetAttributeValue(XNamespace.Xmlns + "wsu", WsuNamespaceUri);
                 xmlString = doc.ToString(SaveOptions.DisableFormatting);
             }
