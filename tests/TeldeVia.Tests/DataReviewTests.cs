@@ -147,6 +147,24 @@ public class DataReviewTests
     }
 
     [Fact]
+    public async Task ASubstitutedFileKeepsItsEncodingAndLineEndings()
+    {
+        string folder = TestDataRoot.NewFolder("legacy");
+        string file = Path.Combine(folder, "notes.txt");
+        var latin1 = System.Text.Encoding.Latin1;
+        File.WriteAllBytes(file, latin1.GetBytes("Caf\u00e9 r\u00e9seau\r\nhost 10.20.30.40\r\n"));
+        using var services = BuildServices(Path.Combine(folder, "map.json"));
+
+        var found = await services.GetRequiredService<IFolderScanOrchestrator>().ScanFolderAsync(folder, new ScanOptions(true, false, string.Empty, string.Empty));
+        var ip = Assert.Single(found, r => r.SensitiveInfo == "10.20.30.40");
+        ip.ReplacementValue = "REDACTED";
+        var outcome = await services.GetRequiredService<ISensitiveInfoSubstituter>().SubstituteBatchAsync(ByFile([ip]), SubstitutionOptions.Default);
+
+        Assert.Equal(1, outcome.ModifiedFiles);
+        Assert.Equal(latin1.GetBytes("Caf\u00e9 r\u00e9seau\r\nhost REDACTED\r\n"), File.ReadAllBytes(file));
+    }
+
+    [Fact]
     public async Task AValueInNoFileIsNotFoundRatherThanAnError()
     {
         string folder = TestDataRoot.NewFolder("absent");

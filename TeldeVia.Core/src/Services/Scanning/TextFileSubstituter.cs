@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 using TeldeVia.Core.Interfaces;
@@ -102,7 +103,7 @@ public sealed class TextFileSubstituter : ISensitiveInfoSubstituter
                         {
                             // The lines are read and substituted exactly as in a real run, but the
                             // modified array is discarded.
-                            var lines = await File.ReadAllLinesAsync(filePath, ct).ConfigureAwait(false);
+                            var (lines, _) = await ReadLinesAsync(filePath, ct).ConfigureAwait(false);
                             var (modified, replacements, previewConflicts) = ApplySubstitutionsToFile(lines, orderedSubs, filePath);
 
                             if (modified)
@@ -275,7 +276,7 @@ public sealed class TextFileSubstituter : ISensitiveInfoSubstituter
 
         ct.ThrowIfCancellationRequested();
 
-        var lines = await File.ReadAllLinesAsync(filePath, ct).ConfigureAwait(false);
+        var (lines, encoding) = await ReadLinesAsync(filePath, ct).ConfigureAwait(false);
 
         var (modified, replacementsMade, conflicts) = ApplySubstitutionsToFile(lines, orderedSubs, filePath);
 
@@ -291,11 +292,11 @@ public sealed class TextFileSubstituter : ISensitiveInfoSubstituter
         {
             if (options.AtomicWrites)
             {
-                await WriteFileAtomicAsync(filePath, lines, ct).ConfigureAwait(false);
+                await WriteFileAtomicAsync(filePath, lines, encoding, ct).ConfigureAwait(false);
             }
             else
             {
-                await File.WriteAllLinesAsync(filePath, lines, ct).ConfigureAwait(false);
+                await File.WriteAllTextAsync(filePath, string.Join('\n', lines), encoding, ct).ConfigureAwait(false);
             }
         }
         catch (IOException ex)
@@ -331,6 +332,26 @@ public sealed class TextFileSubstituter : ISensitiveInfoSubstituter
             .OrderByDescending(s => s.SensitiveInfo.Length)
             .ThenBy(s => s.SensitiveInfo, StringComparer.Ordinal)
             .ToList();
+    }
+
+    /// <summary>
+    /// Reads a file's lines split at '\n' alone, so a carriage return stays at the end of its line,
+    /// with the encoding it is written in; joined with '\n' in that encoding, the lines give the
+    /// file back byte for byte. Text that is not valid UTF-8 is read as Latin-1, which maps each
+    /// byte to one character and back.
+    /// </summary>
+    private static async Task<(string[] Lines, Encoding Encoding)> ReadLinesAsync(string filePath, CancellationToken ct)
+    {
+        var bytes = await File.ReadAllBytesAsync(filePath, ct).ConfigureAwait(false);
+        using var reader = new StreamReader(new MemoryStream(bytes), new UTF8Encoding(false, throwOnInvalidBytes: true), detectEncodingFromByteOrderMarks: true);
+        try
+        {
+            return (reader.ReadToEnd().Split('\n'), reader.CurrentEncoding);
+        }
+        catch (DecoderFallbackException)
+        {
+            return (Encoding.Latin1.GetString(bytes).Split('\n'), Encoding.Latin1);
+        }
     }
 
     /// <summary>
@@ -420,7 +441,7 @@ public sealed class TextFileSubstituter : ISensitiveInfoSubstituter
     /// <summary>
     /// Writes file atomically using a temporary file and rename.
     /// </summary>
-    private static async Task WriteFileAtomicAsync(string filePath, string[] lines, CancellationToken ct)
+    private static async Task WriteFileAtomicAsync(string filePath, string[] lines, Encoding encoding, CancellationToken ct)
     {
         // The temporary file sits next to the target so the rename stays on the same volume. Eight
         // hex digits of a new GUID keep concurrent writes to the same name from colliding.
@@ -428,7 +449,7 @@ public sealed class TextFileSubstituter : ISensitiveInfoSubstituter
 
         try
         {
-            await File.WriteAllLinesAsync(tempPath, lines, ct).ConfigureAwait(false);
+            await File.WriteAllTextAsync(tempPath, string.Join('\n', lines), encoding, ct).ConfigureAwait(false);
 
             try
             {
