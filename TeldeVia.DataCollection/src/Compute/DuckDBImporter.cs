@@ -113,7 +113,7 @@ public class DuckDBImporter
                             entity_id USMALLINT NOT NULL,
                             metric_id UINTEGER NOT NULL,
                             instance_id UINTEGER NOT NULL,
-                            interval USMALLINT NOT NULL,
+                            interval UINTEGER NOT NULL,
                             timestamp TIMESTAMPTZ NOT NULL,
                             value BIGINT NOT NULL
                         )";
@@ -272,8 +272,7 @@ public class DuckDBImporter
                 throw new ArgumentException($"Interval must be positive, got: {interval}", nameof(interval));
             }
             // Only the listed sampling periods are accepted. 20 is the finest, and 86400 is one
-            // day in seconds. All of them fit in the USMALLINT interval column except 86400, which
-            // exceeds 65535 and wraps when cast to ushort below.
+            // day in seconds, past a USMALLINT's 65535, so the interval column is a UINTEGER.
             if (!knownIntervals.Contains(interval))
             {
                 _logger.LogError($"Interval {interval} not in known intervals: {string.Join(", ", knownIntervals)}");
@@ -338,9 +337,7 @@ public class DuckDBImporter
                                 // Every instance name in metricValues was added to instanceIds
                                 // beforehand, so this lookup is not expected to throw.
                                 row.AppendValue(instanceIds[metric.Instance]);    // instance_id (UINTEGER)
-                                // A ushort holds values up to 65535, so 86400 becomes 86400 −
-                                // 65536 = 20864 when it is stored.
-                                row.AppendValue((ushort)interval);                // interval (USMALLINT)
+                                row.AppendValue((uint)interval);                  // interval (UINTEGER)
                                 DateTime timestamp = timestamps[i];
                                 // A timestamp whose Kind is Unspecified is marked as UTC before it
                                 // is written to TIMESTAMPTZ. Without this, the value could be read
@@ -390,7 +387,7 @@ public class DuckDBImporter
                             var sampleEntityId = (ushort)reader.GetInt32(1);
                             var sampleMetricId = (uint)reader.GetInt32(2);
                             var sampleInstance = reader.IsDBNull(3) ? "" : reader.GetString(3);
-                            var sampleInterval = (ushort)reader.GetInt32(4);
+                            var sampleInterval = (uint)reader.GetInt32(4);
                             var sampleTimestamp = reader.GetDateTime(5);
                             var sampleValue = reader.GetInt64(6);
                             _logger.LogDebug("Row: {EntityTypeId}, {EntityId}, {MetricId}, {Instance}, {Interval}, {Timestamp}, {Value}",
