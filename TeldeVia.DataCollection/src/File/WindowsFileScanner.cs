@@ -109,6 +109,8 @@ private readonly CancellationTokenSource _writerCts = new();
     internal TimeSpan StopFlushDeadline { get; init; } = TimeSpan.FromSeconds(30);
 
 private readonly CountdownEvent _countdownEvent = new(1);
+// Entries of a directory handed on before a transient failure; its retry skips that many.
+private readonly ConcurrentDictionary<string, int> _entriesHandedOnBeforeRetry = new(StringComparer.OrdinalIgnoreCase);
 private readonly TimeSpan _stallTimeout = TimeSpan.FromSeconds(120);
 /// <summary>
 /// The progress loop updates this value only while there is queue depth or count movement.
@@ -526,13 +528,19 @@ private void SafeEnqueueDir(
     BlockingCollection<ScannedFileInfo> scannedFiles,
     CancellationToken token)
 {
-    // Never block forever on a stuck consumer: on a full queue enumerate on the spot.
+    // Never block forever on a stuck consumer: on a full queue enumerate on the spot, with the
+    // walker's depth limit.
     if (!dirQueue.TryAdd(item, 0, token))
     {
         try
         {
-            EnumerateDirectory(item.Path, item.Depth, item.AttemptCount,
-                               dirQueue, scannedFiles, token);
+            _fileScanResult.UpdateMaxDepth(item.Depth);
+            if (item.Depth >= MaxDepth)
+                TaskLogOnlyEvents.TaskLogOnly(_logger).Warning(
+                    $"Max depth of {item.Depth} reached for directory: {item.Path}. Skipping further traversal.");
+            else
+                EnumerateDirectory(item.Path, item.Depth, item.AttemptCount,
+                                   dirQueue, scannedFiles, token);
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
@@ -569,6 +577,9 @@ private void EnumerateDirectory(
     var timeToFirstEntry = 0.0;
     var filesCount = 0;
     var dirCount = 0;
+    var handedOn = 0;
+    // A retry lists the directory again in the same order and skips what its failed attempt handed on.
+    var alreadyHandedOn = attemptCount > 0 && _entriesHandedOnBeforeRetry.TryRemove(dir, out var earlier) ? earlier : 0;
 
     try
     {
@@ -600,6 +611,8 @@ private void EnumerateDirectory(
         foreach (var fileInfo in entries)
         {
             token.ThrowIfCancellationRequested();
+            if (handedOn++ < alreadyHandedOn)
+                continue;
             totalBytes += fileInfo.FileSize ?? 0;
 
             if (fileInfo.IsDirectory)
@@ -729,7 +742,8 @@ private void EnumerateDirectory(
     {
         // Every non-cancellation failure of this directory, including one partway through
         // enumeration, goes to the retry-or-omit decision. Entries queued before the failure stay
-        // queued.
+        // queued, and a retry skips them.
+        _entriesHandedOnBeforeRetry[dir] = Math.Max(handedOn, alreadyHandedOn);
         HandleEnumerationFailure(dirQueue, dir, depth, attemptCount, ex, token);
     }
 }
@@ -1350,9 +1364,9 @@ private void ProcessBatchWithRetry(DuckDBConnection connection, List<ScannedFile
                 i++;
             }
 
-            // When the lengths match, the original text is returned without copying from the
+            // When nothing changed, the original text is returned without copying from the
             // buffer. Only a shorter result is logged as sanitized.
-            if (sanitizedIndex == inputSpan.Length)
+            if (sanitizedSpan[..sanitizedIndex].SequenceEqual(inputSpan))
                 return inputSpan.ToString();
 
             var result = new string(sanitizedSpan[..sanitizedIndex]);
@@ -2098,8 +2112,8 @@ private void OnStopRequested()
             var shouldFollowReparsePoint = false;
             if (_reparsePointManager is not null && !recallOnOpenRisk)
             {
-                // The manager's out value becomes the link target even when it declines to follow
-                // the link. "[NOT_RESOLVED]" is used only when it left the target null.
+                // The manager's out value becomes the link target when it follows the link. A link
+                // it declines is marked "[NOT_RESOLVED]".
                 var decision = _reparsePointManager.ShouldFollowReparsePoint(fullPath.ToString(), out linkTarget);
 
                 // Get enhanced decision info if available
@@ -2118,7 +2132,7 @@ private void OnStopRequested()
                         _logger.Debug("Skipping reparse point '{Path}': {Reason}", fullPath.ToString(), decision.Reason);
                         // The marker starts with "[", which EnumerateDirectory reads as "do not
                         // descend".
-                        linkTarget ??= "[NOT_RESOLVED]";
+                        linkTarget = "[NOT_RESOLVED]";
                     }
                     else
                     {
@@ -2143,11 +2157,10 @@ private void OnStopRequested()
                 }
             }
 
-            // Fallback to direct link resolution if the manager did not follow it
-            if (!shouldFollowReparsePoint && _resolveLinks && !recallOnOpenRisk)
+            // Fallback to direct link resolution if the manager gave no decision on it
+            if (linkTarget is null && _resolveLinks && !recallOnOpenRisk)
             {
-                // Direct resolution replaces whatever the manager returned, and can be null when
-                // resolution fails.
+                // Direct resolution can be null when resolution fails.
                 linkTarget = GetLinkTarget(fullPath.ToString());
             }
             else if (linkTarget is null)
