@@ -224,9 +224,9 @@ namespace TeldeVia.WPF.ViewModels.Pages
 
         public Task OnNavigatedFromAsync()
         {
-            // Leaving the page disposes it and unsubscribes from the manager; the constructor does
-            // not run again and nothing resubscribes, so the list no longer updates on a later
-            // visit.
+            // The page and this view model are made anew on each visit (both are transient), so
+            // leaving the page lets go of the manager's events; the next visit's constructor
+            // subscribes again.
             Dispose();
             return Task.CompletedTask;
         }
