@@ -133,6 +133,15 @@ public class PowerScaleTests
     }
 
     [Fact]
+    public void AnUntrustedRootIsClassifiedAsACertificateRejection()
+    {
+        var handshake = new System.Security.Authentication.AuthenticationException("The SSL connection could not be established.",
+            new System.ComponentModel.Win32Exception(unchecked((int)0x80090325)));
+        var failure = PowerScaleCluster.TlsHandshakeRefusal(new HttpRequestException("An SSL error occurred.", handshake));
+        Assert.Equal(TlsHandshakeFailureKind.CertificateRejected, failure?.Kind);
+    }
+
+    [Fact]
     public void ApiFourteenAndFifteenAreHeldAtThirteenUnlessAnOfferedVersionIsPinned()
     {
         int[] offered = Enumerable.Range(1, 15).ToArray();

@@ -159,7 +159,7 @@ public static class TlsHandshakeClassifier
 
             if (code is SecEUntrustedRoot or SecECertUnknown or SecECertExpired or SecECertWrongUsage)
             {
-                return new TlsHandshakeFailure(TlsHandshakeFailureKind.RefusedByPeer, nativeCodeText, null);
+                return new TlsHandshakeFailure(TlsHandshakeFailureKind.CertificateRejected, nativeCodeText, null);
             }
 
             if (code is SecEUnsupportedFunction or SecEAlgorithmMismatch)
