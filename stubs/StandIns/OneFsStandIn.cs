@@ -99,7 +99,8 @@ public sealed class OneFsStandIn : IStandIn
             new("statistics/history", History, RequiredArgument: "keys"),
             new("statistics/protocols", (c, _) => new JsonObject { ["protocols"] = Array(new[] { "nfs3", "smb2" }.Select(p => new JsonObject { ["name"] = p, ["type"] = c.Request.Query["type"].FirstOrDefault() ?? "total" })) }),
             new("fsa/settings", (_, _) => new JsonObject { ["settings"] = new JsonObject { ["default_template"] = "default", ["max_age"] = 2592000 } }),
-            new("fsa/results", (_, _) => new JsonObject { ["results"] = new JsonArray(FsaResult()), ["total"] = 1 }),
+            // A job still running has no content path or FSA state yet.
+            new("fsa/results", (_, _) => new JsonObject { ["results"] = new JsonArray(FsaResult(), new JsonObject { ["id"] = 2, ["job_state"] = new JsonArray("job", "STATE_RUNNING") }), ["total"] = 2 }),
             new("fsa/results/<ID>", (_, a) => a[0] == "1" ? new JsonObject { ["results"] = new JsonArray(FsaResult()) } : null),
             new("fsa/results/<ID>/directories", (_, a) => a[0] == "1" ? new JsonObject { ["directories"] = Array(Shares.Select(s => new JsonObject { ["path"] = s.Path, ["log_size_sum"] = Size(s) })) } : null),
             new("fsa/results/<ID>/histogram", (_, a) => a[0] == "1" ? new JsonObject { ["histogram"] = new JsonArray() } : null),

@@ -382,10 +382,10 @@ namespace TeldeVia.DataCollection.Storage.PowerScale
                     {
                         _logger.LogWarning(
                             " • Skipping job id={JobId} fsa_state={State} begin_time={BeginTime} content_path={ContentPath}",
-                            duplicates[i].GetProperty("id").GetInt32(),
-                            duplicates[i].GetProperty("fsa_state").GetString(),
-                            duplicates[i].GetProperty("begin_time").GetInt64(),
-                            duplicates[i].GetProperty("content_path").GetString()
+                            candidateJobs[i].id,
+                            duplicates[i].TryGetProperty("fsa_state", out var skippedState) ? skippedState.GetString() : null,
+                            candidateJobs[i].beginTime,
+                            candidateJobs[i].contentPath
                         );
                     }
                 }
