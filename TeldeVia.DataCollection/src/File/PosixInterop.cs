@@ -30,7 +30,7 @@ internal static class PosixInterop
     internal const int ENAMETOOLONG = 36; // File name too long
 
     /// <summary>
-    /// Stat structure for Linux (simplified version of glibc stat).
+    /// Stat structure for 64-bit Linux on x86-64 (glibc's struct stat, 144 bytes).
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
     internal struct StatStruct
@@ -40,19 +40,26 @@ internal static class PosixInterop
         /// stat and lstat, so reordering or resizing any field shifts where every later value is
         /// read from.
         /// </summary>
-        internal uint st_dev;      // Device
-        internal uint st_ino;      // Inode
+        internal ulong st_dev;     // Device
+        internal ulong st_ino;     // Inode
+        internal ulong st_nlink;   // Number of hard links
         internal uint st_mode;     // File mode (type + permissions)
-        internal uint st_nlink;    // Number of hard links
         internal uint st_uid;      // User ID
         internal uint st_gid;      // Group ID
-        internal uint st_rdev;     // Device ID (for special files)
+        internal int st_pad0;      // Padding
+        internal ulong st_rdev;    // Device ID (for special files)
         internal long st_size;     // File size in bytes
         internal long st_blksize;  // Optimal I/O block size
         internal long st_blocks;   // Number of 512-byte blocks allocated
         internal long st_atime;    // Last access time (seconds since epoch)
+        internal long st_atime_nsec;
         internal long st_mtime;    // Last modification time
+        internal long st_mtime_nsec;
         internal long st_ctime;    // Last status change time
+        internal long st_ctime_nsec;
+        internal long st_reserved0;
+        internal long st_reserved1;
+        internal long st_reserved2;
     }
 
     /// <summary>
