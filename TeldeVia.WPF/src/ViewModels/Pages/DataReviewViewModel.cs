@@ -1048,6 +1048,7 @@ namespace TeldeVia.WPF.ViewModels.Pages
                 {
                     LockedJsonSubstitutions.Clear();
                     _inMemorySubstitutions.Clear();
+                    NewSubstitutionsTemp.Clear();
                     OnPropertyChanged(nameof(HasLockedJsonSubstitutions));
                     UpdateUI();
                 });
